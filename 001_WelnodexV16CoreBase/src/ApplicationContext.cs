@@ -44,6 +44,10 @@ namespace Welnodex.V16.Core.Base
 
         public void Initialize(OEMVersion version, IFileSystem fileSystem)
         {
+            // Device names and texts use code page 1252 (WelnodexCharacterHelper, PackageCreator),
+            // which .NET offers only once the code pages provider is registered.
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+
             // A null file system leaves any previously set FileSystem unchanged.
             if (fileSystem != null)
             {
@@ -108,9 +112,9 @@ namespace Welnodex.V16.Core.Base
 
             switch (version)
             {
-                case OEMVersion.Valnoren:
+                case OEMVersion.Dalvera:
                     return "G-Smart";
-                case OEMVersion.SodaGunJetter:
+                case OEMVersion.TALLARA:
                     return "Soda Gun Jetter";
                 default:
                     return "talento smart";
@@ -124,9 +128,9 @@ namespace Welnodex.V16.Core.Base
 
         public bool IsPlatformIos()
         {
-            // Checks Windows first so the Xamarin.Forms platform name is only consulted off
-            // Windows.
-            return !Instance.IsPlatformWindows() && Device.RuntimePlatform == "iOS";
+            // Xamarin.Forms' platform name needs Forms.Init, which this program never runs, so the
+            // runtime's own check is used.
+            return !Instance.IsPlatformWindows() && OperatingSystem.IsIOS();
         }
 
         private String GetCopyrightText(OEMVersion version)
@@ -137,12 +141,12 @@ namespace Welnodex.V16.Core.Base
             var currYear = DateTime.Now.Year;
             switch (version)
             {
-                case OEMVersion.Valnoren:
+                case OEMVersion.Dalvera:
                     startYear = 2018;
                     if (currYear == startYear)
                         return $"© Dalvera G-Smart {currYear}";
                     return $"© Dalvera G-Smart {startYear}-{currYear}";
-                case OEMVersion.SodaGunJetter:
+                case OEMVersion.TALLARA:
                     startYear = 2018;
                     if (currYear == startYear)
                         return $"© Soda Gun Jetter {currYear}";

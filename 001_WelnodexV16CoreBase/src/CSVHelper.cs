@@ -42,7 +42,7 @@ namespace Welnodex.V16.Core.Base
       if (baseCoreLines.Length == 0)
         return list;
 
-      Logger.Write(Level.DEBUG, "CSVHelper->GetTemplateTimer: Read base templates from file: " + fileSystem.TemplateTimerPath);
+      Logger.Write(Level.Dev, "CSVHelper->GetTemplateTimer: Read base templates from file: " + fileSystem.TemplateTimerPath);
       string[] header = baseCoreLines[0].Trim(charSeparators).Split(';');
 
       // Row 0 is the header, so a file with only a header yields an empty list.
@@ -50,7 +50,7 @@ namespace Welnodex.V16.Core.Base
       {
         if (!baseCoreLines[i].Equals(""))
         {
-          Logger.Write(Level.DEBUG, baseCoreLines[i]);
+          Logger.Write(Level.Dev, baseCoreLines[i]);
           // A row with fewer fields than the header throws IndexOutOfRangeException for the first
           // missing column, and a bad bool or int throws FormatException; neither is caught, so
           // one bad row aborts the whole load.
@@ -155,14 +155,14 @@ namespace Welnodex.V16.Core.Base
 
       foreach (var path in allGroupFilePaths)
       {
-        Logger.Write(Level.DEBUG, "CSVHelper->GetGroups: File - " + path);
+        Logger.Write(Level.Dev, "CSVHelper->GetGroups: File - " + path);
 
         IGroup g = new Group();
         // A file that is not valid XML throws from FromXml and stops the loading of every later
         // group.
         g.FromXml(ApplicationContext.Instance.FileSystem.LoadFile(path));
 
-        Logger.Write(Level.DEBUG, "CSVHelper->GetGroups: Group - " + g.Name);
+        Logger.Write(Level.Dev, "CSVHelper->GetGroups: Group - " + g.Name);
         allGroups.Add(g);
       }
 
@@ -182,7 +182,7 @@ namespace Welnodex.V16.Core.Base
 
       if (fileSystem.FileExists(fileSystem.SettingsFilePath))
       {
-        Logger.Write(Level.DEBUG, "CSVHelper->GetSettings: Loading settings from csv-file...");
+        Logger.Write(Level.Dev, "CSVHelper->GetSettings: Loading settings from csv-file...");
         string settingsFile = fileSystem.LoadFile(fileSystem.SettingsFilePath);
         char[] charSeparators = {' '};
         // Throws if the settings file exists but is empty, because lines[0] is read without
@@ -306,7 +306,7 @@ namespace Welnodex.V16.Core.Base
       }
       else
       {
-        Logger.Write(Level.DEBUG, "CSVHelper->GetSettings: No settings csv-file found. Loading default settings...");
+        Logger.Write(Level.Dev, "CSVHelper->GetSettings: No settings csv-file found. Loading default settings...");
         // With no settings file, the defaults replace everything, including GeoData and
         // DaylightSavingTime.
         settings.LoadDefault();
@@ -328,7 +328,7 @@ namespace Welnodex.V16.Core.Base
       }
       catch (Exception)
       {
-        Logger.Write(Level.ERROR, "CSV-Helper: Error to read language '" + text + "'");
+        Logger.Write(Level.Error, "CSV-Helper: Error to read language '" + text + "'");
         settings.Language = Languages.Instance.DefaultLanguage;
       }
     }

@@ -112,7 +112,7 @@ namespace Welnodex.V16.Core.Base
 
             if (lanGateway != null)
             {               
-                Logger.Write(Level.Debug, string.Format("{0}->{1}: {2}", "LanGatewayManager", "RemoveLanGatewayFromList", lanGatewayId));
+                Logger.Write(Level.Dev, string.Format("{0}->{1}: {2}", "LanGatewayManager", "RemoveLanGatewayFromList", lanGatewayId));
                 LanGateways.Remove(lanGateway);
             }
         }
@@ -128,7 +128,7 @@ namespace Welnodex.V16.Core.Base
             var lanGateways = new ObservableCollection<ILanGateway>();
             foreach (var path in paths)
             {
-                Logger.Write(Level.Debug, "LanGatewayManager->GetLanGateways: File - " + path);
+                Logger.Write(Level.Dev, "LanGatewayManager->GetLanGateways: File - " + path);
                 ILanGateway lanGateway = new LanGateway();
                 var lanGatewayXml = ApplicationContext.Instance.FileSystem.LoadFile(path);
                 // A file that loads as null is retried up to 8 more times, 500 ms apart, blocking
@@ -143,7 +143,7 @@ namespace Welnodex.V16.Core.Base
                 if (lanGatewayXml != null)
                 {
                     lanGateway.FromXml(lanGatewayXml);
-                    Logger.Write(Level.Debug, "LanGatewayManager->GetLanGateways: LanGateway - " + lanGateway.Name);
+                    Logger.Write(Level.Dev, "LanGatewayManager->GetLanGateways: LanGateway - " + lanGateway.Name);
                     lanGateways.Add(lanGateway);
                 }
             }

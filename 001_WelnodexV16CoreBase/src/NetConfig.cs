@@ -190,7 +190,7 @@ namespace Welnodex.V16.Core.Base
             }
             catch (Exception e)
             {
-                Logger.Write(Level.WARNING, $"{nameof(NetConfig)}->{nameof(FromJSON)}: {e}");
+                Logger.Write(Level.Warning, $"{nameof(NetConfig)}->{nameof(FromJSON)}: {e}");
                 return null;
             }
         }

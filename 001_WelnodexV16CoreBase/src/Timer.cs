@@ -256,7 +256,7 @@ namespace Welnodex.V16.Core.Base
         {
             get
             {
-                if (IsLanTimer) return TimerStatus.LanGateway;
+                if (IsLanTimer) return TimerStatus.Lan;
                 if (IsTimerTemplate) return TimerStatus.Template;
                 if (OnlineState) return TimerStatus.Online;
                 return TimerStatus.Offline;

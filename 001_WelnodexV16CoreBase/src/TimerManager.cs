@@ -91,7 +91,7 @@ namespace Welnodex.V16.Core.Base
 
             foreach(string file in timerPaths)
             {
-                Logger.Write(Level.Debug, "TimerManager->GetTimerList: File - " + file);
+                Logger.Write(Level.Dev, "TimerManager->GetTimerList: File - " + file);
                 ITimer timer = new Timer().FromXml(ApplicationContext.Instance.FileSystem.LoadFile(file));
                 if (!RuntimeInformation.IsOSPlatform(OSPlatform.Windows))
                 {
@@ -103,7 +103,7 @@ namespace Welnodex.V16.Core.Base
                     }
                 }
                 
-                Logger.Write(Level.Debug, "TimerManager->GetTimerList: timer - " + timer.Name );
+                Logger.Write(Level.Dev, "TimerManager->GetTimerList: timer - " + timer.Name );
                 timerlist.Add(timer);
             }
 

@@ -63,7 +63,7 @@ namespace Welnodex.V16.Core.Base
         }
 
         /// <summary>
-        /// True if any time command in any program has a TimeType other than Clock. The break
+        /// True if any time command in any program has a TimeType other than Time. The break
         /// leaves only the inner loop, but the result is unaffected.
         /// </summary>
         public bool HasAstroEntries
@@ -75,7 +75,7 @@ namespace Welnodex.V16.Core.Base
                 {
                     foreach (ITimeCommand timeOffset in switchingProgram.TimeCommands)
                     {
-                        if (!timeOffset.TimeType.Equals(TimeType.Clock))
+                        if (!timeOffset.TimeType.Equals(TimeType.Time))
                         {
                             temp = true;
                             break;

@@ -459,12 +459,12 @@ namespace Welnodex.V16.Core.Base
             }
             catch (FormatException e)
             {
-                Logger.Write(Level.ERROR, $"{nameof(XMLParser)}->{nameof(ParseTicks)}: {e}");
+                Logger.Write(Level.Error, $"{nameof(XMLParser)}->{nameof(ParseTicks)}: {e}");
                 return 0;
             }
             catch (Exception e)
             {
-                Logger.Write(Level.ERROR, $"{nameof(XMLParser)}->{nameof(ParseTicks)}: {e}");
+                Logger.Write(Level.Error, $"{nameof(XMLParser)}->{nameof(ParseTicks)}: {e}");
                 return 0;
             }
         }

@@ -192,7 +192,7 @@ namespace Welnodex.V16.Core.Base.Draw
         /// <summary>
         ///     Gets the used zoom mode.
         /// </summary>
-        public ZoomMode Zoom => ZoomMode.X;
+        public ZoomMode Zoom => ZoomMode.xAxis;
 
         /// <summary>
         ///     Gets the chart margin.
@@ -421,9 +421,8 @@ namespace Welnodex.V16.Core.Base.Draw
                 y = y * (_canvasSize.Y / sizeOfControl.Y);
             }
 
-            // The result is built on _day, which is set to the construction time, not on the Date
-            // parameter.
-            var dayDate = _day.Date;
+            // The result is built on the drawn day.
+            var dayDate = _startDate.Date;
 
             // Correction for 5
             const int yOffset = 5;
@@ -557,7 +556,7 @@ namespace Welnodex.V16.Core.Base.Draw
         {
             RequiredParameter = new List<ChartParameterType>
             {
-                ChartParameterType.Date
+                ChartParameterType.Day
             };
         }
 
@@ -575,7 +574,7 @@ namespace Welnodex.V16.Core.Base.Draw
                 // With no channel list, one channel is assumed.
                 _channelCount = TimerSettings.Channels?.Count ?? 1;
 
-                if (Parameter.Data.TryGetValue(ChartParameterType.Date, out var dateTime))
+                if (Parameter.Data.TryGetValue(ChartParameterType.Day, out var dateTime))
                 {
                     var oldStartDate = _startDate;
 
@@ -589,7 +588,7 @@ namespace Welnodex.V16.Core.Base.Draw
                         _switchingMap = null;
                 }
 
-                if (Parameter.Data.TryGetValue(ChartParameterType.ZoomStartDateTime, out dateTime))
+                if (Parameter.Data.TryGetValue(ChartParameterType.ZoomStart, out dateTime))
                 {
                     _zoomStart = (DateTime) dateTime;
                     // Zoom times keep only their clock time and are moved onto the chart day, so a
@@ -598,7 +597,7 @@ namespace Welnodex.V16.Core.Base.Draw
                         _zoomStart.Minute, _zoomStart.Second);
 
 
-                    if (Parameter.Data.TryGetValue(ChartParameterType.ZoomEndDateTime, out dateTime))
+                    if (Parameter.Data.TryGetValue(ChartParameterType.ZoomEnd, out dateTime))
                     {
                         _zoomEnd = (DateTime) dateTime;
                         _zoomEnd = new DateTime(_endDate.Year, _endDate.Month, _endDate.Day, _zoomEnd.Hour,

@@ -25,7 +25,7 @@ namespace Welnodex.V16.Core.Base.Draw
         public double DaysPerPixel { get; private set; }
         public double MinutesPerPixel { get; private set; }
         public string ChartName => Name;
-        public ZoomMode Zoom => ZoomMode.Minute;
+        public ZoomMode Zoom => ZoomMode.xAxis;
         public Margin ChartMargin { get; }
 
         /// <summary>
@@ -412,7 +412,7 @@ namespace Welnodex.V16.Core.Base.Draw
                     }
                 }
 
-                if (Parameter.Data.TryGetValue(ChartParameterType.ZoomStartTime, out value))
+                if (Parameter.Data.TryGetValue(ChartParameterType.ZoomStart, out value))
                 {
                     _zoomStart = (DateTime)value;
                     // Only the time of day from the zoom values is kept. The start is pinned to
@@ -420,7 +420,7 @@ namespace Welnodex.V16.Core.Base.Draw
                     // of each row, not the days.
                     _zoomStart = new DateTime(_startDate.Year, _startDate.Month, _startDate.Day, _zoomStart.Hour, _zoomStart.Minute, _zoomStart.Second);
 
-                    if (Parameter.Data.TryGetValue(ChartParameterType.ZoomEndTime, out value))
+                    if (Parameter.Data.TryGetValue(ChartParameterType.ZoomEnd, out value))
                     {
                         _zoomEnd = (DateTime)value;
                         _zoomEnd = new DateTime(_endDate.Year, _endDate.Month, _endDate.Day, _zoomEnd.Hour, _zoomEnd.Minute, _zoomEnd.Second);

@@ -24,16 +24,16 @@ namespace Welnodex.V16.Core.Base.Draw
         public double DaysPerPixel { get; private set; }
         public double MinutesPerPixel { get; private set; }
         public string ChartName => Name;
-        public ZoomMode Zoom => ZoomMode.Month;
+        public ZoomMode Zoom => ZoomMode.Both;
         public Margin ChartMargin { get; }
 
         private readonly int BOTTOM_MARGIN = ApplicationContext.Instance.IsPlatformWindows()
             ? 25
-            : Xamarin.Forms.Device.RuntimePlatform == "Android" ? 50 : 35;
+            : OperatingSystem.IsAndroid() ? 50 : 35;
 
         private readonly int LEFT_MARGIN = ApplicationContext.Instance.IsPlatformWindows()
             ? 45
-            : Xamarin.Forms.Device.RuntimePlatform == "Android" ? 100 : 40;
+            : OperatingSystem.IsAndroid() ? 100 : 40;
 
         private int _endDay = DAYS_IN_YEAR;
         private int _endMinute = 1439;
@@ -322,12 +322,12 @@ namespace Welnodex.V16.Core.Base.Draw
                     _year = (DateTime)value;
                 }
 
-                if (Parameter.Data.TryGetValue(ChartParameterType.ZoomStartTime, out value))
+                if (Parameter.Data.TryGetValue(ChartParameterType.ZoomStart, out value))
                 {
                     _zoomStart = (DateTime)value;
                     // Zoom is switched on only when both bounds exist. With a start but no end,
                     // the previous zoom state stays.
-                    if (Parameter.Data.TryGetValue(ChartParameterType.ZoomEndTime, out value))
+                    if (Parameter.Data.TryGetValue(ChartParameterType.ZoomEnd, out value))
                     {
                         _zoomEnd = (DateTime)value;
                         _isZoomed = true;

@@ -71,13 +71,13 @@ namespace Welnodex.V16.Core.Base.Helper
         {
             // Templates never count as having extensions, even when their list is filled.
             return !timer.IsTimerTemplate &&
-                   timer.TimerProperties.TimerType == TimerType.DigitalWeek &&
+                   timer.TimerProperties.TimerType == TimerType.S25 &&
                    timer.TimerSettings.Extensions.Count > 0;
         }
 
         public static async Task UpdateChannelsData(IConnectionManager connection, string bluetoothAddress, ObservableCollection<IChannel> channels)
         {
-            Logger.Write(Level.Debug, "GetChannelData start");
+            Logger.Write(Level.Dev, "GetChannelData start");
             try
             {
                 // Null channels do nothing. An exception stops the remaining channels and is only
@@ -95,12 +95,12 @@ namespace Welnodex.V16.Core.Base.Helper
                 Logger.Write(Level.Fatal, "GetChannelData Exception" + e.Message);
             }
 
-            Logger.Write(Level.Debug, "GetChannelData end");
+            Logger.Write(Level.Dev, "GetChannelData end");
         }
 
         public static async Task UpdateChannelsData(IConnectionManagerNew connection, Guid id, ObservableCollection<IChannel> channels)
         {
-            Logger.Write(Level.Debug, "GetChannelData start");
+            Logger.Write(Level.Dev, "GetChannelData start");
             try
             {
                 if (channels != null)
@@ -116,7 +116,7 @@ namespace Welnodex.V16.Core.Base.Helper
                 Logger.Write(Level.Fatal, "GetChannelData Exception" + e.Message);
             }
 
-            Logger.Write(Level.Debug, "GetChannelData end");
+            Logger.Write(Level.Dev, "GetChannelData end");
         }
 
         public static void UpdateChannelExtensions(ITimer timer, int channelCount)
@@ -156,7 +156,7 @@ namespace Welnodex.V16.Core.Base.Helper
 
             if (channelState != null)
             {
-                Logger.Write(Level.Debug, $"ChannelNrWithOffset {channel.ChannelNrWithOffset} State {channelState.Type} Relais {channelState.Relais}");
+                Logger.Write(Level.Dev, $"ChannelNrWithOffset {channel.ChannelNrWithOffset} State {channelState.Type} Relais {channelState.Relais}");
                 channel.IsAvailable = true;
                 channel.State = channelState.Type;
                 channel.RelaisStatus = channelState.Relais;
@@ -175,7 +175,7 @@ namespace Welnodex.V16.Core.Base.Helper
 
             if (channelState != null)
             {
-                Logger.Write(Level.Debug, $"ChannelNrWithOffset {channel.ChannelNrWithOffset} State {channelState.Type} Relais {channelState.Relais}");
+                Logger.Write(Level.Dev, $"ChannelNrWithOffset {channel.ChannelNrWithOffset} State {channelState.Type} Relais {channelState.Relais}");
                 channel.IsAvailable = true;
                 channel.State = channelState.Type;
                 channel.RelaisStatus = channelState.Relais;
@@ -244,7 +244,7 @@ namespace Welnodex.V16.Core.Base.Helper
             // causes a rejection.
             if (!xml.StartsWith("<Timer>"))
             {
-                Logger.Write(Level.Warn, "Invalid file - could not import template");
+                Logger.Write(Level.Warning, "Invalid file - could not import template");
                 return null;
             }
 
@@ -257,7 +257,7 @@ namespace Welnodex.V16.Core.Base.Helper
             ITimer timer = ImportTemplateFile(xml);
             // The template is rejected only when both the generic type and the OEM type are
             // unknown.
-            if (timer.TimerProperties.TimerType == TimerType.Undefined && timer.TimerProperties.OemTimerType == OemTimerType.Unknown)
+            if (timer.TimerProperties.TimerType == TimerType.Unknown && timer.TimerProperties.OemTimerType == OemTimerType.Unknown)
             {
                 Logger.Write(Level.Fatal, "Invalid timer type - could not import template");
                 return null;
@@ -289,11 +289,11 @@ namespace Welnodex.V16.Core.Base.Helper
         public static ITimer ImportTemplateFile(string content)
         {
             ITimer device = new Timer().FromXml(content);
-            Logger.Write(Level.Debug, $"Timer {device.TimerID} created");
+            Logger.Write(Level.Dev, $"Timer {device.TimerID} created");
             // The clone gives the imported timer a new id, so repeated imports do not collide.
             device = device.Clone();
             device.IsTimerTemplate = true;
-            Logger.Write(Level.Debug, $"Timer recieved new id {device.TimerID}");
+            Logger.Write(Level.Dev, $"Timer recieved new id {device.TimerID}");
             return device;
         }
 
@@ -312,8 +312,8 @@ namespace Welnodex.V16.Core.Base.Helper
                 MemorySpaces = 0,
                 Manufacturer = "Unknown",
                 OemTimerType = OemTimerType.Unknown,
-                TimerType = TimerType.Undefined,
-                TimerTypeName = TimerType.Undefined.ToString()
+                TimerType = TimerType.Unknown,
+                TimerTypeName = TimerType.Unknown.ToString()
             };
 
             return props;

@@ -73,7 +73,7 @@ namespace Welnodex.V16.Core.Base.Helper
             }
             timer.Name = sendingString;
 
-            if (timer.TimerProperties?.OemTimerType == OemTimerType.Topica && timer.Name.Contains("Tasu"))
+            if (timer.TimerProperties?.OemTimerType == OemTimerType.topicaC15 && timer.Name.Contains("Tasu"))
             {
                 var suffix = String.IsNullOrEmpty(timer.SerialNumber) ? "" : timer.SerialNumber.Substring(timer.SerialNumber.Length - 4, 4);
                 timer.Name = "Topica" + timer.TimerProperties.TimerTypeName + " " + suffix;

@@ -42,5 +42,10 @@ namespace Welnodex.V16.Core.Interfaces.Common
     /// True, if the month of the end date matches every month
     /// </summary>
     public bool EndMonthIsWildcard { get; set; }
+
+    /// <summary>
+    /// True, if the range recurs: a year or month of its start or end is a wildcard
+    /// </summary>
+    public bool HasWildcard => StartYearIsWildcard || StartMonthIsWildcard || EndYearIsWildcard || EndMonthIsWildcard;
   }
 }

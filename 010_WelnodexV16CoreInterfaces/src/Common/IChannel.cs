@@ -73,6 +73,11 @@ namespace Welnodex.V16.Core.Interfaces.Common
     bool IsAvailable { get; set; }
 
     /// <summary>
+    /// Local time text of the last channel state read
+    /// </summary>
+    string LastStateUpdate { get; set; }
+
+    /// <summary>
     /// Clones the channel
     /// </summary>
     IChannel Clone();

@@ -11,6 +11,11 @@ namespace Welnodex.V16.Core.Interfaces.Devices
   public interface ITimer : ITalentoDevice
   {
     /// <summary>
+    /// Device id derived from the Bluetooth connection (on Android from the MAC address)
+    /// </summary>
+    Guid Id { get; set; }
+
+    /// <summary>
     /// Name of timer
     /// </summary>
     string Name { get; set; }

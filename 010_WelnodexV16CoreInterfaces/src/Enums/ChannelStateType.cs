@@ -12,6 +12,13 @@ namespace Welnodex.V16.Core.Interfaces.Enums
     OVR = 1,
     FixON = 2,
     FixOFF = 3,
-    Unknown = 4
+    Unknown = 4,
+    /// <summary>
+    /// What a timer reports driving the channel when its state is read: the time program, the
+    /// load (manual) or the astro program.
+    /// </summary>
+    Time = 5,
+    Load = 6,
+    Astro = 7
   }
 }

@@ -489,7 +489,7 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
             {
                 if (commands[i].Type == CommandType.On || commands[i].Type == CommandType.Off)
                 {
-                    if (commands[i].TimeType == TimeType.Normal)
+                    if (commands[i].TimeType == TimeType.Time)
                     {
                         if (commands[i].AstroCorrection == 1 || commands[i].AstroCorrection == 2)
                         {
@@ -556,7 +556,7 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
             {
                 if (commands[i].Type == CommandType.On || commands[i].Type == CommandType.Off)
                 {
-                    if (commands[i].TimeType == TimeType.Normal)
+                    if (commands[i].TimeType == TimeType.Time)
                     {
                         if (commands[i].AstroCorrection == 3 || commands[i].AstroCorrection == 4)
                         {
@@ -675,7 +675,7 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
                 {
                     if (timeCommand.Type == CommandType.RandomOn || timeCommand.Type == CommandType.RandomOff)
                     {
-                        if (timeCommand.TimeType == TimeType.Normal)
+                        if (timeCommand.TimeType == TimeType.Time)
                         {
                             if (timeCommand.Offset < 0)
                             {
@@ -733,7 +733,7 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
                 if (midOffsetMin < 0)
                 {
                     command.Offset = -midOffsetMin;
-                    if (timeCommand.TimeType == TimeType.Normal)
+                    if (timeCommand.TimeType == TimeType.Time)
                     {
                         long timeOfDay = command.Time.Ticks % TICKS_PER_DAY;
                         if (timeOfDay / TICKS_PER_SECOND < command.Offset * 60)
@@ -779,7 +779,7 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
         {
             daylightSavingTime = daylightSavingTime ?? _timerSettings.DaylightSavingTime;
             bool isDaylightSavingDate = false;
-            if (daylightSavingTime.Mode != DaylightSavingTimeMode.NONE)
+            if (daylightSavingTime.Mode != DaylightSavingTimeMode.None)
             {
                 if (_daylightSavingTimeStart.Year != date.Year) // Cache
                 {
@@ -807,17 +807,17 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
 
             switch (daylightSavingTime.Mode)
             {
-                case DaylightSavingTimeMode.EU:
+                case DaylightSavingTimeMode.AutoEurope:
                     day = GetPrevSunday(new DateTime(year, 3, 31)).Day;
                     break;
-                case DaylightSavingTimeMode.US:
+                case DaylightSavingTimeMode.AutoUSA:
                     day = GetNextSunday(new DateTime(year, 3, 8)).Day;
                     break;
-                case DaylightSavingTimeMode.FIXED_DATE:
+                case DaylightSavingTimeMode.Kalib1:
                     day = GetSundayForDate(new DateTime(year, daylightSavingTime.FixedDateSummer.Month, daylightSavingTime.FixedDateSummer.Day)).Day;
                     month = daylightSavingTime.FixedDateSummer.Month;
                     break;
-                case DaylightSavingTimeMode.TIME_WINTER_END:
+                case DaylightSavingTimeMode.Kalib2:
                     day = daylightSavingTime.FixedDateSummer.Day;
                     month = daylightSavingTime.FixedDateSummer.Month;
                     break;
@@ -831,18 +831,18 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
 
             switch (daylightSavingTime.Mode)
             {
-                case DaylightSavingTimeMode.EU:
+                case DaylightSavingTimeMode.AutoEurope:
                     day = GetPrevSunday(new DateTime(year, 10, 31)).Day;
                     month = 10;
                     break;
-                case DaylightSavingTimeMode.US:
+                case DaylightSavingTimeMode.AutoUSA:
                     day = GetNextSunday(new DateTime(year, 11, 1)).Day;
                     break;
-                case DaylightSavingTimeMode.FIXED_DATE:
+                case DaylightSavingTimeMode.Kalib1:
                     day = GetSundayForDate(new DateTime(year, daylightSavingTime.FixedDateWinter.Month, daylightSavingTime.FixedDateWinter.Day)).Day;
                     month = daylightSavingTime.FixedDateWinter.Month;
                     break;
-                case DaylightSavingTimeMode.TIME_WINTER_END:
+                case DaylightSavingTimeMode.Kalib2:
                     day = daylightSavingTime.FixedDateWinter.Day;
                     month = daylightSavingTime.FixedDateWinter.Month;
                     break;

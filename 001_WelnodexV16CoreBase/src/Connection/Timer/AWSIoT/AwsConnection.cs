@@ -109,7 +109,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(AwsConnection)}: {ex}");
+                Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(AwsConnection)}: {ex}");
 
                 if (_mqttClient != null &&
                     _mqttClient.IsConnected)
@@ -151,7 +151,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
 
                     if (response.HttpStatusCode.Equals(System.Net.HttpStatusCode.OK))
                     {
-                        Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(SignUp)}: SignUp successful");
+                        Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(SignUp)}: SignUp successful");
                         return new ConnectionResult(true);
                     }
                     else
@@ -162,7 +162,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(SignUp)}: {ex}");
+                Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(SignUp)}: {ex}");
                 return new ConnectionResult(false, ex.Message);
             }
         }
@@ -183,7 +183,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
 
                     if (response.HttpStatusCode.Equals(System.Net.HttpStatusCode.OK))
                     {
-                        Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(ConfirmSignUp)}: Confirmation successful");
+                        Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(ConfirmSignUp)}: Confirmation successful");
                         return new ConnectionResult(true);
                     }
                     else
@@ -194,7 +194,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(ConfirmSignUp)}: {ex}");
+                Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(ConfirmSignUp)}: {ex}");
                 return new ConnectionResult(false, ex.Message);
             }
         }
@@ -214,7 +214,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
 
                     if (response.HttpStatusCode.Equals(System.Net.HttpStatusCode.OK))
                     {
-                        Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(ResendConfirmationCode)}: Resend confirmation code successful");
+                        Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(ResendConfirmationCode)}: Resend confirmation code successful");
                         return new ConnectionResult(true);
                     }
                     else
@@ -225,7 +225,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(ResendConfirmationCode)}: {ex}");
+                Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(ResendConfirmationCode)}: {ex}");
                 return new ConnectionResult(false, ex.Message);
             }
         }
@@ -245,7 +245,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
 
                     if (response.HttpStatusCode.Equals(System.Net.HttpStatusCode.OK))
                     {
-                        Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(ForgotPassword)}: Forgot password successful");
+                        Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(ForgotPassword)}: Forgot password successful");
                         return new ConnectionResult(true);
                     }
                     else
@@ -256,7 +256,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(ForgotPassword)}: {ex}");
+                Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(ForgotPassword)}: {ex}");
                 return new ConnectionResult(false, ex.Message);
             }
         }
@@ -278,7 +278,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
 
                     if (response.HttpStatusCode.Equals(System.Net.HttpStatusCode.OK))
                     {
-                        Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(ConfirmForgotPassword)}: Confirm forgot password successful");
+                        Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(ConfirmForgotPassword)}: Confirm forgot password successful");
                         return new ConnectionResult(true);
                     }
                     else
@@ -289,7 +289,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(ConfirmForgotPassword)}: {ex}");
+                Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(ConfirmForgotPassword)}: {ex}");
                 return new ConnectionResult(false, ex.Message);
             }
         }
@@ -340,7 +340,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(AuthenticateLogin)}: {ex}");
+                Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(AuthenticateLogin)}: {ex}");
                 return new ConnectionResult(false, ex.Message);
             }
         }
@@ -405,7 +405,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(ScanAwsForThings)}: {ex}");
+                Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(ScanAwsForThings)}: {ex}");
                 return new ConnectionResult(false, ex.Message);
             }
         }
@@ -446,7 +446,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
 
                     if (attachResponse.HttpStatusCode.Equals(System.Net.HttpStatusCode.OK))
                     {
-                        Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(TryAddThingByGuid)}: Thing {thingName} attached to Principal {_login.IdentityId}");
+                        Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(TryAddThingByGuid)}: Thing {thingName} attached to Principal {_login.IdentityId}");
                         return await AddThingAsLanGateway(guid);
                     }
                     else
@@ -457,7 +457,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(TryAddThingByGuid)}: {ex}");
+                Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(TryAddThingByGuid)}: {ex}");
                 return new ConnectionResult(false, ex.Message);
             }
         }
@@ -523,9 +523,9 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
                     // after the publish always finds the source belonging to this request rather
                     // than an older, finished one.
                     _taskCompletionSource = new TaskCompletionSource<bool>();
-                    Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(MqttWithResponse)}: MqttClient successfully connected.");
+                    Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(MqttWithResponse)}: MqttClient successfully connected.");
                     ushort packetId = _mqttClient.Publish(topic, msg);
-                    Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(MqttWithResponse)}: Publish on {topic} with result {packetId}.");
+                    Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(MqttWithResponse)}: Publish on {topic} with result {packetId}.");
 
                     // The call succeeds only if the reply wins the race against the 10-second
                     // delay and its result is true. A timeout and an error-topic reply both fall
@@ -545,12 +545,12 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(MqttWithResponse)}: {ex}");
+                Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(MqttWithResponse)}: {ex}");
 
-                Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(MqttWithResponse)}: {ex.InnerException}");
-                Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(MqttWithResponse)}: {ex.Message}");
-                Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(MqttWithResponse)}: {ex.InnerException?.Message}");
-                Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(MqttWithResponse)}: {ex.StackTrace}");
+                Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(MqttWithResponse)}: {ex.InnerException}");
+                Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(MqttWithResponse)}: {ex.Message}");
+                Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(MqttWithResponse)}: {ex.InnerException?.Message}");
+                Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(MqttWithResponse)}: {ex.StackTrace}");
                 return new ConnectionResult(false, ex.Message);
             }
         }
@@ -591,7 +591,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
                     if (detachResponse.HttpStatusCode.Equals(System.Net.HttpStatusCode.OK))
                     {
                         var mqttResponse = await MqttWithResponse(AWS_DELETE_THING_TOPIC, thingName);
-                        Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(TryRemoveThingByGuid)}: Thing {thingName} detached from Principal {_login.IdentityId}");
+                        Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(TryRemoveThingByGuid)}: Thing {thingName} detached from Principal {_login.IdentityId}");
 
                         // The one-second pause runs before success is returned, so the caller
                         // waits briefly after the detach.
@@ -606,7 +606,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(TryRemoveThingByGuid)}: {ex}");
+                Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(TryRemoveThingByGuid)}: {ex}");
                 return new ConnectionResult(false, ex.Message);
             }
         }
@@ -668,7 +668,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
                     // lag. Any other exception is returned at once.
                     if (!ex.Message.Contains("ForbiddenException"))
                     {
-                        Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(AddThingAsLanGateway)}: {ex}");
+                        Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(AddThingAsLanGateway)}: {ex}");
 
                         return new ConnectionResult(false, ex.Message);
                     }
@@ -692,7 +692,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(SendSettings)}: {ex}");
+                Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(SendSettings)}: {ex}");
                 return new ConnectionResult(false, ex.Message);
             }
         }
@@ -707,14 +707,14 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
             {
                 _topic = string.Format(AWS_PROG_READ_TOPIC, thingName, sysId);
 
-                Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(ReceiveProgram)}: Receive program from {thingName} sys {sysId}.");
+                Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(ReceiveProgram)}: Receive program from {thingName} sys {sysId}.");
 
                 var result = await MqttWithResponse(_topic, thingName);
                 return result;
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(ReceiveProgram)}: {ex}");
+                Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(ReceiveProgram)}: {ex}");
                 return new ConnectionResult(false, ex.Message);
             }
         }
@@ -742,7 +742,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
 
             byte[] command = QueueGenerator.TimerProgramToByte(program);
 
-            Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(SendProgram)}: Send program to {thingName} sys {sysId}.");
+            Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(SendProgram)}: Send program to {thingName} sys {sysId}.");
 
             using (AmazonIotDataClient iotDataClient = new AmazonIotDataClient(_awsSettings.IotEndpoint, _login.Credentials))
             using (MemoryStream memStream = new MemoryStream(command))
@@ -756,7 +756,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
 
                 var response = await iotDataClient.PublishAsync(publishRequest);
 
-                Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(SendProgram)}: Program sent with responce {response.HttpStatusCode}.");
+                Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(SendProgram)}: Program sent with responce {response.HttpStatusCode}.");
 
                 if (response.HttpStatusCode == HttpStatusCode.OK)
                 {
@@ -804,7 +804,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
 
                     if (response.HttpStatusCode.Equals(System.Net.HttpStatusCode.OK))
                     {
-                        Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(DeleteUser)}: Delete user successful");
+                        Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(DeleteUser)}: Delete user successful");
                         return new ConnectionResult(true);
                     }
                     else
@@ -815,7 +815,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(DeleteUser)}: {ex}");
+                Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(DeleteUser)}: {ex}");
                 return new ConnectionResult(false, ex.Message);
             }
         }
@@ -883,7 +883,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(AwsConnection)}->{nameof(AuthenticateLogin)}: {ex}");
+                Logger.Write(Level.Error, $"{nameof(AwsConnection)}->{nameof(AuthenticateLogin)}: {ex}");
                 return new ConnectionResult(false, ex.Message);
             }
         }
@@ -898,7 +898,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
         /// </summary>
         private async Task<JObject> ReceiveShadow(string thingName)
         {
-            Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(ReceiveShadow)}: Try read shadow of {thingName}.");
+            Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(ReceiveShadow)}: Try read shadow of {thingName}.");
 
             if (_login == null)
             {
@@ -930,10 +930,10 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
                 }
             }
 
-            Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(ReceiveShadow)}: Shadow of {thingName} successfully read.");
+            Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(ReceiveShadow)}: Shadow of {thingName} successfully read.");
 
             JObject jSettings = JObject.Parse(responseText);
-            Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(ReceiveShadow)}: Shadow: {jSettings}");
+            Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(ReceiveShadow)}: Shadow: {jSettings}");
 
             // The lookup on "metadata" throws if the shadow has no metadata section at all. Only a
             // missing "reported" entry inside it is tolerated.
@@ -1051,7 +1051,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
 
                 if (thingShadow.HttpStatusCode.Equals(System.Net.HttpStatusCode.OK))
                 {
-                    Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(SendShadow)}: Shadow of {thingName} successfully sent");
+                    Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(SendShadow)}: Shadow of {thingName} successfully sent");
                     return new ConnectionResult(true);
                 }
                 else
@@ -1063,7 +1063,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
 
         private void OnPublishReceived(object sender, MqttMsgPublishEventArgs e)
         {
-            Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(OnPublishReceived)}: Received publish {e.Topic}.");
+            Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(OnPublishReceived)}: Received publish {e.Topic}.");
 
             // The program request is a single byte published on the same topic this client
             // subscribes to, so that request comes back here. The length check over one byte
@@ -1075,7 +1075,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
                 // after a timeout. A late reply then does nothing instead of throwing.
                 _taskCompletionSource?.TrySetResult(true);
 
-                Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(OnPublishReceived)}: Received program from {e.Topic}.");
+                Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(OnPublishReceived)}: Received program from {e.Topic}.");
 
                 var program = QueueGenerator.TimerProgramFromByte(e.Message);
 
@@ -1087,14 +1087,14 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
             else if (e.Topic.Contains(AWS_THING_RESPONSE_TOPIC))
             {
                 _taskCompletionSource?.TrySetResult(true);
-                Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(OnPublishReceived)}: Received response for MQTT Request.");
+                Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(OnPublishReceived)}: Received response for MQTT Request.");
                 // Both reply topics are dropped together, because either one ends the request.
                 _mqttClient.Unsubscribe(new string[] { AWS_THING_RESPONSE_TOPIC, AWS_THING_ERROR_TOPIC });
             }
             else if (e.Topic.Contains(AWS_THING_ERROR_TOPIC))
             {
                 _taskCompletionSource?.TrySetResult(false);
-                Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(OnPublishReceived)}: Received ERROR response for MQTT Request.");
+                Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(OnPublishReceived)}: Received ERROR response for MQTT Request.");
                 _mqttClient.Unsubscribe(new string[] { AWS_THING_RESPONSE_TOPIC, AWS_THING_ERROR_TOPIC });
             }
         }
@@ -1117,13 +1117,13 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
         /// </summary>
         private void OnUnsubscribed(object sender, MqttMsgUnsubscribedEventArgs e)
         {
-            Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(OnUnsubscribed)}: UnSubscribed.");
+            Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(OnUnsubscribed)}: UnSubscribed.");
             _mqttClient.Disconnect();
         }
 
         private void OnSubscribed(object sender, MqttMsgSubscribedEventArgs e)
         {
-            Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(OnSubscribed)}: Subscribed.");
+            Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(OnSubscribed)}: Subscribed.");
         }
 
         /// <summary>
@@ -1133,7 +1133,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
         public void ContinueToPublish()
         {
             ushort packetId = _mqttClient.Publish(_topic, new byte[] { READ_PROGRAM });
-            Logger.Write(Level.INFORMATION, $"{nameof(AwsConnection)}->{nameof(ReceiveProgram)}: Publish on {AWS_PROG_READ_TOPIC} with result {packetId}.");
+            Logger.Write(Level.Info, $"{nameof(AwsConnection)}->{nameof(ReceiveProgram)}: Publish on {AWS_PROG_READ_TOPIC} with result {packetId}.");
         }
 
         #endregion Private Methods

@@ -15,6 +15,7 @@ using Welnodex.V16.Core.Interfaces.Utils.Connection;
 using Welnodex.V16.Core.Interfaces.Utils.Connection.Events;
 using Welnodex.V16.Core.Interfaces.Utils.Connection.Protocols;
 using Welnodex.V16.Core.Interfaces.Utils.Logging;
+using ITimer = Welnodex.V16.Core.Interfaces.Devices.ITimer;
 
 namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
 {
@@ -99,7 +100,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             _bluetoothService = service as IBluetoothLEService;
             if (_bluetoothService != null)
             {
-                Logger.Write(Level.Verbose,"BluetoothConnection - Initialze bluetooth service");
+                Logger.Write(Level.Dev,"BluetoothConnection - Initialze bluetooth service");
                 RemoveDeviceConnectionEvents();
                 AddDeviceConnectionEvents();
                 _firmwareUpdateservice = new FirmwareUpdateService(_bluetoothService);
@@ -136,7 +137,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         public async Task<bool> IsConnectionEnabled()
         {
             var connectionEnabled = await _bluetoothService.IsBluetoothEnabled(); 
-            Logger.Write(Level.Debug, string.Format("{0}->{1}: Connection enabled: {2}", nameof(BluetoothConnection), nameof(IsConnectionEnabled), connectionEnabled));
+            Logger.Write(Level.Dev, string.Format("{0}->{1}: Connection enabled: {2}", nameof(BluetoothConnection), nameof(IsConnectionEnabled), connectionEnabled));
             return connectionEnabled;
         }
 
@@ -161,7 +162,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 support = false;
             }
-            Logger.Write(Level.Debug, string.Format("{0}->{1}: Connection suported: {2}", nameof(BluetoothConnection), nameof(CheckConnectionSupport), support));
+            Logger.Write(Level.Dev, string.Format("{0}->{1}: Connection suported: {2}", nameof(BluetoothConnection), nameof(CheckConnectionSupport), support));
             return support;
         }
 
@@ -177,7 +178,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 connected = _bluetoothService.IsConnectedTo(bluetoothAddress);
             }
-            Logger.Write(Level.Verbose, string.Format("{0}->{1}: {2} - {3}", nameof(BluetoothConnection),nameof(IsConnectedToDevice), bluetoothAddress,connected));
+            Logger.Write(Level.Dev, string.Format("{0}->{1}: {2} - {3}", nameof(BluetoothConnection),nameof(IsConnectedToDevice), bluetoothAddress,connected));
             return connected;
         }
 
@@ -208,7 +209,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                     ReleaseSemaphore(nameof(ConnectToDevice));
                     return;
                 }
-                Logger.Write(Level.Debug, "BluetoothConnection->ConnectToDevice: " + bluetoothAddress);
+                Logger.Write(Level.Dev, "BluetoothConnection->ConnectToDevice: " + bluetoothAddress);
                 _bluetoothService.ConnectToDevice(bluetoothAddress);
                 _isConnecting = true;
                 // The handler is kept in a field so that it can be detached exactly, both by the
@@ -245,11 +246,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 {
                     extensions = PackageReader.DisassembleTimerExtensions(await _bluetoothService.ReadSettingsCharacteristic(GetConnectionProtocol(bluetoothAddress), bluetoothAddress, CharacteristicType.AvailableChannels));
                     // Logs twice the number of extensions as the channel count.
-                    Logger.Write(Level.Debug, string.Format("{0}->{1}: Available channels {2}", nameof(BluetoothConnection), nameof(ReadTimerExtensions), extensions.Count * 2));
+                    Logger.Write(Level.Dev, string.Format("{0}->{1}: Available channels {2}", nameof(BluetoothConnection), nameof(ReadTimerExtensions), extensions.Count * 2));
                 }
                 catch (Exception exception)
                 {
-                    Logger.Write(Level.Debug, string.Format("{0}->{1}: Available channels error {2}", nameof(BluetoothConnection), nameof(ReadTimerExtensions), exception));
+                    Logger.Write(Level.Dev, string.Format("{0}->{1}: Available channels error {2}", nameof(BluetoothConnection), nameof(ReadTimerExtensions), exception));
                     return new List<IExtension>();
                 }
                 return extensions;
@@ -327,11 +328,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                     // subscribed twice, which would raise the PIN events twice.
                     _bluetoothService.CharacteristicValueChanged -= OnPinValueChanged;
                     _bluetoothService.CharacteristicValueChanged += OnPinValueChanged;
-                    Logger.Write(Level.Debug, "BluetoothConnection->ConfirmPin: Confirm pin");
+                    Logger.Write(Level.Dev, "BluetoothConnection->ConfirmPin: Confirm pin");
                     var valueChangedSet = await _bluetoothService.EnableValueChanged(
                         bluetoothAddress,
                         GetConnectionProtocol(bluetoothAddress).ConfigService,
-                        GetConnectionProtocol(bluetoothAddress).GetCharacteristic(CharacteristicType.Device)
+                        GetConnectionProtocol(bluetoothAddress).GetCharacteristic(CharacteristicType.Pin)
                             .UUID);
                     if (valueChangedSet)
                     {
@@ -344,7 +345,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                     else
                     {
                         _bluetoothService.CharacteristicValueChanged -= OnPinValueChanged;
-                        Logger.Write(Level.Debug, "BluetoothConnection->ConfirmPin: Notify failed");
+                        Logger.Write(Level.Dev, "BluetoothConnection->ConfirmPin: Notify failed");
                     }
                 }
                 finally
@@ -381,11 +382,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                     }
                     _bluetoothService.CharacteristicValueChanged -= OnPinValueChanged;
                     _bluetoothService.CharacteristicValueChanged += OnPinValueChanged;
-                    Logger.Write(Level.Debug, "BluetoothConnection->ChangePin: Change pin");
+                    Logger.Write(Level.Dev, "BluetoothConnection->ChangePin: Change pin");
                     var valueChangedSet = await _bluetoothService.EnableValueChanged(
                         bluetoothAddress,
                         GetConnectionProtocol(bluetoothAddress).ConfigService,
-                        GetConnectionProtocol(bluetoothAddress).GetCharacteristic(CharacteristicType.Device).UUID);
+                        GetConnectionProtocol(bluetoothAddress).GetCharacteristic(CharacteristicType.Pin).UUID);
                     if (valueChangedSet)
                     {
                         _notifyAddress = bluetoothAddress;
@@ -395,7 +396,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                     else
                     {
                         _bluetoothService.CharacteristicValueChanged -= OnPinValueChanged;
-                        Logger.Write(Level.Debug, "BluetoothConnection->ChangePin: Notify failed");
+                        Logger.Write(Level.Dev, "BluetoothConnection->ChangePin: Notify failed");
                     }
                 }
                 finally
@@ -430,11 +431,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                     }
                     _bluetoothService.CharacteristicValueChanged -= OnPinValueChanged;
                     _bluetoothService.CharacteristicValueChanged += OnPinValueChanged;
-                    Logger.Write(Level.Debug, "BluetoothConnection->ConfirmPin: Remove pin");
+                    Logger.Write(Level.Dev, "BluetoothConnection->ConfirmPin: Remove pin");
                     var valueChangedSet = await _bluetoothService.EnableValueChanged(
                         bluetoothAddress,
                         GetConnectionProtocol(bluetoothAddress).ConfigService,
-                        GetConnectionProtocol(bluetoothAddress).GetCharacteristic(CharacteristicType.Device)
+                        GetConnectionProtocol(bluetoothAddress).GetCharacteristic(CharacteristicType.Pin)
                             .UUID);
                     if (valueChangedSet)
                     {
@@ -445,7 +446,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                     else
                     {
                         _bluetoothService.CharacteristicValueChanged -= OnPinValueChanged;
-                        Logger.Write(Level.Debug, "BluetoothConnection->ConfirmPin: Notify failed");
+                        Logger.Write(Level.Dev, "BluetoothConnection->ConfirmPin: Notify failed");
                     }
                 }
                 finally
@@ -489,11 +490,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 }
                 try
                 {
-                    Logger.Write(Level.Debug, "BluetoothConnection - Read serial number");
+                    Logger.Write(Level.Dev, "BluetoothConnection - Read serial number");
                     var serialNumber =
                         PackageReader.DisassembleSerialNumber(await _bluetoothService.ReadSettingsCharacteristic(
                             GetConnectionProtocol(bluetoothAddress), bluetoothAddress, CharacteristicType.SerialNumber));
-                    Logger.Write(Level.Debug, "BluetoothConnection - Serial number: " + serialNumber);
+                    Logger.Write(Level.Dev, "BluetoothConnection - Serial number: " + serialNumber);
                     return serialNumber;
                 }
                 catch (Exception)
@@ -517,8 +518,8 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                     return null;
                 }
                 var deviceInfo = PackageReader.DisassembleTimerInfo(await _bluetoothService.ReadSettingsCharacteristic(
-                    GetConnectionProtocol(bluetoothAddress), bluetoothAddress, CharacteristicType.BuildDate));
-                Logger.Write(Level.Debug, string.Format("{0}->{1}: Timer type: {2}", nameof(BluetoothConnection), nameof(ReadTimerType), deviceInfo));
+                    GetConnectionProtocol(bluetoothAddress), bluetoothAddress, CharacteristicType.VersionEEPROMType));
+                Logger.Write(Level.Dev, string.Format("{0}->{1}: Timer type: {2}", nameof(BluetoothConnection), nameof(ReadTimerType), deviceInfo));
                 return deviceInfo;
             }
             finally
@@ -536,11 +537,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 {
                     return "";
                 }
-                Logger.Write(Level.Debug, "BluetoothConnection->ReadFirmwareVersion: Read firmware version");
+                Logger.Write(Level.Dev, "BluetoothConnection->ReadFirmwareVersion: Read firmware version");
                 var firmwareVersion =
                     PackageReader.DissassembleFirmwareVersion(await _bluetoothService.ReadSettingsCharacteristic(
-                        GetConnectionProtocol(bluetoothAddress), bluetoothAddress, CharacteristicType.BuildDate));
-                Logger.Write(Level.Debug, "BluetoothConnection->ReadFirmwareVersion: Firmware version: " + firmwareVersion);
+                        GetConnectionProtocol(bluetoothAddress), bluetoothAddress, CharacteristicType.VersionEEPROMType));
+                Logger.Write(Level.Dev, "BluetoothConnection->ReadFirmwareVersion: Firmware version: " + firmwareVersion);
                 return firmwareVersion;
             }
             finally
@@ -558,11 +559,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 {
                     return "";
                 }
-                Logger.Write(Level.Debug, "BluetoothConnection->ReadEEPROMVersion: Read EEPROM version");
+                Logger.Write(Level.Dev, "BluetoothConnection->ReadEEPROMVersion: Read EEPROM version");
                 var eepromVersion =
                     PackageReader.DissassembleEEPROMVersion(await _bluetoothService.ReadSettingsCharacteristic(
-                        GetConnectionProtocol(bluetoothAddress), bluetoothAddress, CharacteristicType.BuildDate));
-                Logger.Write(Level.Debug, "BluetoothConnection->ReadEEPROMVersion: EEPROM version: " + eepromVersion);
+                        GetConnectionProtocol(bluetoothAddress), bluetoothAddress, CharacteristicType.VersionEEPROMType));
+                Logger.Write(Level.Dev, "BluetoothConnection->ReadEEPROMVersion: EEPROM version: " + eepromVersion);
                 return eepromVersion;
             }
             finally
@@ -581,7 +582,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 {
                     return false;
                 }
-                Logger.Write(Level.Verbose, "BluetoothConnection->SendTime: Send time: " + time.ToString());
+                Logger.Write(Level.Dev, "BluetoothConnection->SendTime: Send time: " + time.ToString());
                 return
                     await _bluetoothService.WriteCharacteristic(WriteCommandCreator.Time(
                         GetConnectionProtocol(bluetoothAddress), bluetoothAddress, time));
@@ -598,11 +599,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             await AddSemaphore(nameof(ReadTime));
             try
             {
-                Logger.Write(Level.Verbose, "BluetoothConnection->ReadTime: Read time");
+                Logger.Write(Level.Dev, "BluetoothConnection->ReadTime: Read time");
                 var time =
                     PackageReader.DisassembleTime(await _bluetoothService.ReadSettingsCharacteristic(
                         GetConnectionProtocol(bluetoothAddress), bluetoothAddress, CharacteristicType.Time));
-                Logger.Write(Level.Verbose, "BluetoothConnection->ReadTime: Time: " + time.ToString());
+                Logger.Write(Level.Dev, "BluetoothConnection->ReadTime: Time: " + time.ToString());
                 return time;
             }
             finally
@@ -624,7 +625,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 {
                     return false;
                 }
-                Logger.Write(Level.Verbose, "BluetoothConnection->ResetServiceHourCounterActual: Reset service hour counter actual value");
+                Logger.Write(Level.Dev, "BluetoothConnection->ResetServiceHourCounterActual: Reset service hour counter actual value");
                 return
                     await _bluetoothService.WriteCharacteristic(
                         WriteCommandCreator.ChannelId(GetConnectionProtocol(bluetoothAddress), bluetoothAddress,
@@ -653,7 +654,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 {
                     return false;
                 }
-                Logger.Write(Level.Verbose, "BluetoothConnection->ResetServiceHourCounterTotal: Reset service hour counter total value");
+                Logger.Write(Level.Dev, "BluetoothConnection->ResetServiceHourCounterTotal: Reset service hour counter total value");
                 await _bluetoothService.WriteCharacteristic(WriteCommandCreator.ChannelId(GetConnectionProtocol(bluetoothAddress), bluetoothAddress,
                                 channelId));
                 return
@@ -682,11 +683,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 {
                     return false;
                 }
-                Logger.Write(Level.Verbose, string.Format("{0}->{1}: {2} - {3}", nameof(BluetoothConnection), nameof(WriteChannelState), bluetoothAddress, channelNr));
-                Logger.Write(Level.Verbose, string.Format("{0}->{1}: write channel number {2}", nameof(BluetoothConnection), nameof(WriteChannelState), channelNr));
+                Logger.Write(Level.Dev, string.Format("{0}->{1}: {2} - {3}", nameof(BluetoothConnection), nameof(WriteChannelState), bluetoothAddress, channelNr));
+                Logger.Write(Level.Dev, string.Format("{0}->{1}: write channel number {2}", nameof(BluetoothConnection), nameof(WriteChannelState), channelNr));
                 if (!await _bluetoothService.WriteCharacteristic(WriteCommandCreator.ChannelId(GetConnectionProtocol(bluetoothAddress), bluetoothAddress,channelNr)))
                 {
-                    Logger.Write(Level.Verbose, string.Format("{0}->{1}: writing channel state {2:G} failed", nameof(BluetoothConnection), nameof(WriteChannelState), channelState));
+                    Logger.Write(Level.Dev, string.Format("{0}->{1}: writing channel state {2:G} failed", nameof(BluetoothConnection), nameof(WriteChannelState), channelState));
                     return false;
                 }
                 if (IsConnectionCancelled)
@@ -698,7 +699,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 {
                     return false;
                 }
-                Logger.Write(Level.Verbose, string.Format("{0}->{1}: write channel state {2:G}", nameof(BluetoothConnection),nameof(WriteChannelState), channelState));
+                Logger.Write(Level.Dev, string.Format("{0}->{1}: write channel state {2:G}", nameof(BluetoothConnection),nameof(WriteChannelState), channelState));
                 return
                     await _bluetoothService.WriteCharacteristic(
                         WriteCommandCreator.ChannelState(GetConnectionProtocol(bluetoothAddress), bluetoothAddress,
@@ -724,8 +725,8 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 {
                     return null;
                 }
-                Logger.Write(Level.Verbose, string.Format("{0}->{1}: {2} - {3}", nameof(BluetoothConnection), nameof(ReadChannelState), bluetoothAddress, channelNr));
-                Logger.Write(Level.Verbose, string.Format("{0}->{1}: write channel number {2}", nameof(BluetoothConnection), nameof(ReadChannelState), channelNr));
+                Logger.Write(Level.Dev, string.Format("{0}->{1}: {2} - {3}", nameof(BluetoothConnection), nameof(ReadChannelState), bluetoothAddress, channelNr));
+                Logger.Write(Level.Dev, string.Format("{0}->{1}: write channel number {2}", nameof(BluetoothConnection), nameof(ReadChannelState), channelNr));
                 await
                     _bluetoothService.WriteCharacteristic(WriteCommandCreator.ChannelId(
                         GetConnectionProtocol(bluetoothAddress), bluetoothAddress, channelNr));
@@ -733,13 +734,13 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 {
                     return null;
                 }
-                Logger.Write(Level.Verbose, "BluetoothConnection->ReadChannelState: Wait for channel to load data");
+                Logger.Write(Level.Dev, "BluetoothConnection->ReadChannelState: Wait for channel to load data");
                 await Task.Delay(1000);
                 if (IsConnectionCancelled)
                 {
                     return null;
                 }
-                Logger.Write(Level.Verbose, "BluetoothConnection->ReadChannelState: Enough" );
+                Logger.Write(Level.Dev, "BluetoothConnection->ReadChannelState: Enough" );
                 ChannelState channelState = null;
                 var packageArray =
                     await
@@ -748,13 +749,13 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 if (packageArray != null)
                 {
                     channelState = PackageReader.DisassembleChannelState(packageArray);
-                    Logger.Write(Level.Verbose,
+                    Logger.Write(Level.Dev,
                         string.Format("{0}->{1}: read channel state {2} = {3}, relais = {4}", nameof(BluetoothConnection), nameof(ReadChannelState), channelNr,
                             channelState.Type.ToString(), channelState.Relais));
                 }
                 else
                 {
-                    Logger.Write(Level.Verbose, "BluetoothConnection->ReadChannelState: channel state is null");
+                    Logger.Write(Level.Dev, "BluetoothConnection->ReadChannelState: channel state is null");
                 }
                 return channelState;
             }
@@ -773,11 +774,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 {
                     return "";
                 }
-                Logger.Write(Level.Verbose, "BluetoothConnection->ReadBootloaderVersion: " + bluetoothAddress);
+                Logger.Write(Level.Dev, "BluetoothConnection->ReadBootloaderVersion: " + bluetoothAddress);
                 var bootloaderVersion =
                     PackageReader.DisassembleBootloaderVersion(
                         await _bluetoothService.ReadBootloaderVersionCharacteristic(bluetoothAddress));
-                Logger.Write(Level.Verbose, "BluetoothConnection - Bootloader version: " + bootloaderVersion);
+                Logger.Write(Level.Dev, "BluetoothConnection - Bootloader version: " + bootloaderVersion);
                 return bootloaderVersion;
             }
             finally
@@ -799,13 +800,13 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             await AddSemaphore(nameof(SendTimerProgram));
             try
             {
-                Logger.Write(Level.Verbose, "BluetoothConnection->SendTimerProgram: " + bluetoothAddress);
+                Logger.Write(Level.Dev, "BluetoothConnection->SendTimerProgram: " + bluetoothAddress);
                 _notifyAddress = bluetoothAddress;
                 _queue = QueueGenerator.GenerateQueueTimerProgram(bluetoothAddress, GetConnectionProtocol(bluetoothAddress),
                     timerProgram);
                 if (_queue != null && _queue.Count > 0)
                 {
-                    Logger.Write(Level.Verbose, "BluetoothConnection - Write direction byte.");
+                    Logger.Write(Level.Dev, "BluetoothConnection - Write direction byte.");
                     var success = false;
                     var directionCommand = _queue.Dequeue();
                     do
@@ -813,7 +814,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                         success = await _bluetoothService.WriteCharacteristic(directionCommand);
                     } while (!success);
 
-                    Logger.Write(Level.Verbose, "BluetoothConnection - Write packet count.");
+                    Logger.Write(Level.Dev, "BluetoothConnection - Write packet count.");
                     await _bluetoothService.WriteCharacteristic(_queue.Dequeue());
                     // The total excludes the direction and packet count commands, which were
                     // already dequeued, so progress counts only content packages.
@@ -828,7 +829,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                                 _bluetoothService.EnableValueChanged(bluetoothAddress,
                                     GetConnectionProtocol(bluetoothAddress).MemoryService,
                                     GetConnectionProtocol(bluetoothAddress)
-                                        .GetCharacteristic(CharacteristicType.PacketCount)
+                                        .GetCharacteristic(CharacteristicType.PackageCounter)
                                         .UUID))
                         {
                             // Gives the notification subscription time to settle before the first
@@ -862,8 +863,8 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             await AddSemaphore(nameof(ReceiveTimerProgram));
             try
             {
-                Logger.Write(Level.Verbose, "BluetoothConnection->ReceiveTimerProgram: " + bluetoothAddress);
-                Logger.Write(Level.Verbose, "BluetoothConnection - Write direction byte to 'Read'.");
+                Logger.Write(Level.Dev, "BluetoothConnection->ReceiveTimerProgram: " + bluetoothAddress);
+                Logger.Write(Level.Dev, "BluetoothConnection - Write direction byte to 'Read'.");
                 await
                     _bluetoothService.WriteCharacteristic(WriteCommandCreator.Direction(
                         GetConnectionProtocol(bluetoothAddress), bluetoothAddress, AConnectionProtocol.DirectionRead,
@@ -872,8 +873,8 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 var timerProgram = await ReadTimerProgramAsync(bluetoothAddress);
                 if (timerProgram != null)
                 {
-                    Logger.Write(Level.Verbose, "BluetoothConnection - Successfully received timer program");
-                    Logger.Write(Level.Verbose,
+                    Logger.Write(Level.Dev, "BluetoothConnection - Successfully received timer program");
+                    Logger.Write(Level.Dev,
                         "BluetoothConnection - SwitchingPrograms: " + timerProgram.SwitchingPrograms.Count);
                 }
                 else
@@ -883,7 +884,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 }
                 if (TimerProgramReceived != null)
                 {
-                    Logger.Write(Level.Verbose, "BluetoothConnection - Raise timer program received event");
+                    Logger.Write(Level.Dev, "BluetoothConnection - Raise timer program received event");
                     TimerProgramReceived(this, new TimerProgramReceivedEventArgs(timerProgram));
                 }
             }
@@ -900,7 +901,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 _bluetoothService.WriteProgress -= OnWriteProgress;
                 _bluetoothService.WriteProgress += OnWriteProgress;
-                Logger.Write(Level.Verbose, "BluetoothConnection->SendTimerSettings: " + bluetoothAddress);
+                Logger.Write(Level.Dev, "BluetoothConnection->SendTimerSettings: " + bluetoothAddress);
                 await
                     _bluetoothService.WriteCharacteristicQueue(
                         QueueGenerator.GenerateQueueTimerSettings(bluetoothAddress,
@@ -931,7 +932,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                        _bluetoothService.EnableValueChanged(bluetoothAddress,
                            GetConnectionProtocol(bluetoothAddress).MemoryService,
                            GetConnectionProtocol(bluetoothAddress)
-                               .GetCharacteristic(CharacteristicType.PacketCount)
+                               .GetCharacteristic(CharacteristicType.PackageCounter)
                                .UUID))
                 {
                     await Task.Delay(500);
@@ -940,7 +941,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
 
                 _bluetoothService.WriteProgress -= OnWriteProgress;
                 _bluetoothService.WriteProgress += OnWriteProgress;
-                Logger.Write(Level.Verbose, "BluetoothConnection->SendTimerData: " + bluetoothAddress);
+                Logger.Write(Level.Dev, "BluetoothConnection->SendTimerData: " + bluetoothAddress);
                 var timerSettingsCount = timer.TimerProperties.Astro ? 25 : 14;
                 return await
                 _bluetoothService.WriteCharacteristicQueue(
@@ -956,7 +957,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
 
         public async Task ReceiveTimerSettings(ITimer timer)
         {
-            Logger.Write(Level.Verbose, "BluetoothConnection->ReceiveTimerSettings: " + timer.BluetoothAddress);
+            Logger.Write(Level.Dev, "BluetoothConnection->ReceiveTimerSettings: " + timer.BluetoothAddress);
 
             await ReadTimerSettingsAsync(timer);
         }
@@ -1006,7 +1007,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 // failure handler more than once. It detaches itself only once when it fires.
                 _firmwareUpdateservice.FirmwareUpdateFailed +=
                 OnFirmwareUpdateFailed;
-                Logger.Write(Level.Verbose, "BluetoothConnection->StartDeviceFirmwareUpdate: Start firmware update");
+                Logger.Write(Level.Dev, "BluetoothConnection->StartDeviceFirmwareUpdate: Start firmware update");
                 _firmwareUpdateservice.StartDeviceFirmwareUpdate(bleMacAddress, suspendProgress);
             }
             catch (Exception)
@@ -1033,7 +1034,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 OnPacketReceiptConfirmed;
                 _firmwareUpdateservice.PacketReceiptConfirmed +=
                 OnPacketReceiptConfirmed;
-                Logger.Write(Level.Verbose, "BluetoothConnection->StartDeviceFirmwareUpdate: Start firmware update");
+                Logger.Write(Level.Dev, "BluetoothConnection->StartDeviceFirmwareUpdate: Start firmware update");
                 if (await _firmwareUpdateservice.InitializeUpdateFiles(dfuFilePath, fromServer))
                 {
                     _firmwareUpdateservice.FirmwareUpdateComplete -=
@@ -1059,7 +1060,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
 
         public void CleanUpFirmwareUpdate()
         {
-            Logger.Write(Level.Verbose, "BluetoothConnection->CleanUpFirmwareUpdate: Clean firmware update");
+            Logger.Write(Level.Dev, "BluetoothConnection->CleanUpFirmwareUpdate: Clean firmware update");
             _firmwareUpdateservice.PacketReceiptConfirmed -=
                 OnPacketReceiptConfirmed;
             _firmwareUpdateservice.FirmwareUpdateComplete -=
@@ -1071,7 +1072,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
 
         public void CancelUpdate()
         {
-            Logger.Write(Level.Verbose, "BluetoothConnection->CancelUpdate: Cancel firmware update");
+            Logger.Write(Level.Dev, "BluetoothConnection->CancelUpdate: Cancel firmware update");
             _firmwareUpdateservice.Cancel();
             CleanUpFirmwareUpdate();
         }
@@ -1089,7 +1090,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         {
             if (GetConnectionProtocol(bluetoothAddress).GetCharacteristic(CharacteristicType.Time) != null)
             {
-                Logger.Write(Level.Verbose, "BluetoothConnection->SynchronizeTime: Send current time - " + DateTime.Now);
+                Logger.Write(Level.Dev, "BluetoothConnection->SynchronizeTime: Send current time - " + DateTime.Now);
                 await SendTime(bluetoothAddress, DateTime.Now);
             }
         }
@@ -1106,11 +1107,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 {
                     return bluetoothAddress;
                 }
-                Logger.Write(Level.Verbose, "BluetoothConnection->ReadTimerName: " + bluetoothAddress);
+                Logger.Write(Level.Dev, "BluetoothConnection->ReadTimerName: " + bluetoothAddress);
                 var timerName =
                     PackageReader.DisassembleDeviceName(await _bluetoothService.ReadSettingsCharacteristic(
                         GetConnectionProtocol(bluetoothAddress), bluetoothAddress, CharacteristicType.DeviceName));
-                Logger.Write(Level.Verbose, "BluetoothConnection->ReadTimerName: Timer name: " + timerName);
+                Logger.Write(Level.Dev, "BluetoothConnection->ReadTimerName: Timer name: " + timerName);
                 return timerName;
             }
             finally
@@ -1173,7 +1174,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             _stopWatch.Stop();
             if (!_connectedTimer.Contains(bluetoothAddress))
             {
-                Logger.Write(Level.Verbose, "BluetoothConnection->ConnectToDevice: Connection took more then 10 sec - " + bluetoothAddress);
+                Logger.Write(Level.Dev, "BluetoothConnection->ConnectToDevice: Connection took more then 10 sec - " + bluetoothAddress);
                 TimerConnectionFailed?.Invoke(this, new DeviceConnectionEventArgs("", bluetoothAddress, 0));
             }
         }
@@ -1327,13 +1328,13 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         {
             _isConnecting = false;
             _connectedTimer.Add(e.BluetoothAddress);
-            Logger.Write(Level.Verbose, "BluetoothConnection->OnExtensionConnected: " + e.BluetoothAddress);
+            Logger.Write(Level.Dev, "BluetoothConnection->OnExtensionConnected: " + e.BluetoothAddress);
             _taskCompletionSource?.TrySetResult(true);
         }
 
         private void OnExtensionConnectionFailed(object sender, DeviceConnectionEventArgs e)
         {
-            Logger.Write(Level.Verbose, "BluetoothConnection->OnExtensionConnectionFailed: " + e.BluetoothAddress);
+            Logger.Write(Level.Dev, "BluetoothConnection->OnExtensionConnectionFailed: " + e.BluetoothAddress);
             _taskCompletionSource?.TrySetResult(false);
         }
      
@@ -1354,7 +1355,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 return false;
             }
             extension.DeviceID = PackageReader.DisassembleDeviceId(packageArray);
-            Logger.Write(Level.Verbose, "BluetoothConnection->UpdateExtensionBluetoothAddress: DeviceId " + extension.DeviceID);
+            Logger.Write(Level.Dev, "BluetoothConnection->UpdateExtensionBluetoothAddress: DeviceId " + extension.DeviceID);
             var extensionMatched = extensions.FirstOrDefault(x => x.DeviceID.Equals(extension.DeviceID));
             if (extensionMatched != null && !extensionMatched.BluetoothAddress.Equals(extension.BluetoothAddress))
             {
@@ -1382,13 +1383,13 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                     _writtenCommandsCount++;
                     if (WriteProgress != null)
                     {
-                        Logger.Write(Level.Verbose, "BluetoothConnection - Write progress: " + _writtenCommandsCount + "/" + _totalWriteCommandsCount);
+                        Logger.Write(Level.Dev, "BluetoothConnection - Write progress: " + _writtenCommandsCount + "/" + _totalWriteCommandsCount);
                         WriteProgress(this, new ProgressEventArgs(_totalWriteCommandsCount, _writtenCommandsCount));
                     }
                 }
                 else if (_writtenCommandsCount == _totalWriteCommandsCount)
                 {
-                    Logger.Write(Level.Verbose, "BluetoothConnection - Finished writing.");
+                    Logger.Write(Level.Dev, "BluetoothConnection - Finished writing.");
                     break;
                 }
             }
@@ -1410,7 +1411,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 var totalPackageCount = 9 + (3 * timer.TimerSettings.Channels.Count);
                 UpdateReadProgress(totalPackageCount, 0);
                 var packageCount = 0;
-                Logger.Write(Level.Verbose, "BluetoothConnection->ReadTimerSettingsAsync: Read settings from device.");
+                Logger.Write(Level.Dev, "BluetoothConnection->ReadTimerSettingsAsync: Read settings from device.");
 
                 var packageArray = await
                     _bluetoothService.ReadSettingsCharacteristic(GetConnectionProtocol(timer.BluetoothAddress),
@@ -1419,14 +1420,14 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 // A device that reports "Unknown Name" gets a name built from the type name and
                 // the serial number.
                 timer.Name = defaultName == "Unknown Name" ? "Talento" + timer.TimerProperties.TimerTypeName + " " + timer.SerialNumber : defaultName;
-                if (timer.TimerProperties.OemTimerType == OemTimerType.Tasu_MZ && timer.Name.Contains("Tasu"))
+                if (timer.TimerProperties.OemTimerType == OemTimerType.tasuB25 && timer.Name.Contains("Tasu"))
                 {
                     // The last 4 characters of the serial number are used, so a serial number that
                     // is shorter than 4 characters makes Substring throw.
                     var subSerialnr = string.IsNullOrEmpty(timer.SerialNumber) ? "" : timer.SerialNumber.Substring(timer.SerialNumber.Length - 4, 4) ;
                     timer.Name = "Topica" + timer.TimerProperties.TimerTypeName + " " + subSerialnr;
                 } 
-                Logger.Write(Level.Verbose, "BluetoothConnection->ReadTimerSettingsAsync: Name: " + timer.Name);
+                Logger.Write(Level.Dev, "BluetoothConnection->ReadTimerSettingsAsync: Name: " + timer.Name);
 
                 UpdateReadProgress(totalPackageCount, ++packageCount);
 
@@ -1435,15 +1436,15 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                         _bluetoothService.ReadSettingsCharacteristic(GetConnectionProtocol(timer.BluetoothAddress),
                             timer.BluetoothAddress, CharacteristicType.Language);
                 timer.TimerSettings.Language = PackageReader.DisassembleLanguage(packageArray);
-                Logger.Write(Level.Verbose, "BluetoothConnection->ReadTimerSettingsAsync: Language: " + timer.TimerSettings.Language.EnglishName);
+                Logger.Write(Level.Dev, "BluetoothConnection->ReadTimerSettingsAsync: Language: " + timer.TimerSettings.Language.EnglishName);
 
                 UpdateReadProgress(totalPackageCount, ++packageCount);
                 packageArray =
                     await
                         _bluetoothService.ReadSettingsCharacteristic(GetConnectionProtocol(timer.BluetoothAddress),
-                            timer.BluetoothAddress, CharacteristicType.Displaylight);
+                            timer.BluetoothAddress, CharacteristicType.DisplaylightTime);
                 timer.TimerSettings.DisplayLight = PackageReader.DisassembleDisplaylight(packageArray);
-                Logger.Write(Level.Verbose, string.Format("{0}->{1}: DisplayLight: {2}",nameof(BluetoothConnection),nameof(ReadTimerSettingsAsync), timer.TimerSettings.DisplayLight));
+                Logger.Write(Level.Dev, string.Format("{0}->{1}: DisplayLight: {2}",nameof(BluetoothConnection),nameof(ReadTimerSettingsAsync), timer.TimerSettings.DisplayLight));
 
                 UpdateReadProgress(totalPackageCount, ++packageCount);
                 packageArray =
@@ -1451,22 +1452,22 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                         _bluetoothService.ReadSettingsCharacteristic(GetConnectionProtocol(timer.BluetoothAddress),
                             timer.BluetoothAddress, CharacteristicType.DaylightSavingTime);
                 timer.TimerSettings.DaylightSavingTime = PackageReader.DisassembleDaylightSavingTime(packageArray);
-                Logger.Write(Level.Verbose, string.Format("{0}->{1}: DaylightSavingTime: {2}",nameof(BluetoothConnection),nameof(ReadTimerSettingsAsync),timer.TimerSettings.DaylightSavingTime));
+                Logger.Write(Level.Dev, string.Format("{0}->{1}: DaylightSavingTime: {2}",nameof(BluetoothConnection),nameof(ReadTimerSettingsAsync),timer.TimerSettings.DaylightSavingTime));
 
                 UpdateReadProgress(totalPackageCount, ++packageCount);
                 packageArray =
                     await
                         _bluetoothService.ReadSettingsCharacteristic(GetConnectionProtocol(timer.BluetoothAddress),
-                            timer.BluetoothAddress, CharacteristicType.Timezone);
+                            timer.BluetoothAddress, CharacteristicType.TimeZoneOffset);
                 timer.TimerSettings.TimeZone = PackageReader.DisassembleTimeZone(packageArray);
-                Logger.Write(Level.Verbose, string.Format("{0}->{1}: TimeZone: {2}",nameof(BluetoothConnection),nameof(ReadTimerSettingsAsync),timer.TimerSettings.TimeZone));
+                Logger.Write(Level.Dev, string.Format("{0}->{1}: TimeZone: {2}",nameof(BluetoothConnection),nameof(ReadTimerSettingsAsync),timer.TimerSettings.TimeZone));
 
                 UpdateReadProgress(totalPackageCount, ++packageCount);
                 packageArray =
                     await _bluetoothService.ReadSettingsCharacteristic(GetConnectionProtocol(timer.BluetoothAddress),
                         timer.BluetoothAddress, CharacteristicType.TimeFormat);
                 timer.TimerSettings.Time24hMode = PackageReader.DisassembleTimeFormat(packageArray);
-                Logger.Write(Level.Verbose, string.Format("{0}->{1}: Time24hMode: {2}",nameof(BluetoothConnection),nameof(ReadTimerSettingsAsync),timer.TimerSettings.Time24hMode));
+                Logger.Write(Level.Dev, string.Format("{0}->{1}: Time24hMode: {2}",nameof(BluetoothConnection),nameof(ReadTimerSettingsAsync),timer.TimerSettings.Time24hMode));
 
                 UpdateReadProgress(totalPackageCount, ++packageCount);
                 packageArray =
@@ -1474,15 +1475,15 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                         _bluetoothService.ReadSettingsCharacteristic(GetConnectionProtocol(timer.BluetoothAddress),
                             timer.BluetoothAddress, CharacteristicType.FirstDayOfWeek);
                 timer.TimerSettings.FirstDayOfWeek = PackageReader.DisassembleFirstDayOfWeek(packageArray);
-                Logger.Write(Level.Verbose, string.Format("{0}->{1}: FirstDayOfWeek: {2}",nameof(BluetoothConnection),nameof(ReadTimerSettingsAsync),timer.TimerSettings.FirstDayOfWeek));
+                Logger.Write(Level.Dev, string.Format("{0}->{1}: FirstDayOfWeek: {2}",nameof(BluetoothConnection),nameof(ReadTimerSettingsAsync),timer.TimerSettings.FirstDayOfWeek));
 
                 UpdateReadProgress(totalPackageCount, ++packageCount);
                 packageArray =
                     await
                         _bluetoothService.ReadSettingsCharacteristic(GetConnectionProtocol(timer.BluetoothAddress),
-                            timer.BluetoothAddress, CharacteristicType.GpsLocation);
+                            timer.BluetoothAddress, CharacteristicType.Gps);
                 timer.TimerSettings.Gps = PackageReader.DisassembleGps(packageArray);
-                Logger.Write(Level.Verbose,
+                Logger.Write(Level.Dev,
                     string.Format("{0}->{1}: Gps: Lat {2} - Long {3}", nameof(BluetoothConnection),nameof(ReadTimerSettingsAsync),timer.TimerSettings.Gps.Latitude,
                         timer.TimerSettings.Gps.Longitude));
 
@@ -1491,13 +1492,13 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                     await _bluetoothService.ReadSettingsCharacteristic(GetConnectionProtocol(timer.BluetoothAddress),
                         timer.BluetoothAddress, CharacteristicType.AstroCorrection);
                 timer.TimerSettings.IsAstroActive = PackageReader.DisassembleAstroCorrection(packageArray);
-                Logger.Write(Level.Verbose, string.Format("{0}->{1}: AstroCorrection active: {2}", nameof(BluetoothConnection), nameof(ReadTimerSettingsAsync),
+                Logger.Write(Level.Dev, string.Format("{0}->{1}: AstroCorrection active: {2}", nameof(BluetoothConnection), nameof(ReadTimerSettingsAsync),
                     timer.TimerSettings.IsAstroActive));
                 UpdateReadProgress(totalPackageCount, ++packageCount);
 
                 await ReadChannelData(timer, totalPackageCount, packageCount);
 
-                Logger.Write(Level.Verbose, "BluetoothConnection->ReadTimerSettingsAsync: Successfully read settings");
+                Logger.Write(Level.Dev, "BluetoothConnection->ReadTimerSettingsAsync: Successfully read settings");
                 TimerSettingsReceived?.Invoke(this, new TimerSettingsReceivedEventArgs(timer));
             }
             finally
@@ -1513,10 +1514,10 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         private async Task ReadChannelData(ITimer timer, int totalPackageCount, int packageCount)
         {
             var bluetoothAddress = timer.BluetoothAddress;
-            Logger.Write(Level.Verbose, "BluetoothConnection->ReadChannelData: " + bluetoothAddress);
+            Logger.Write(Level.Dev, "BluetoothConnection->ReadChannelData: " + bluetoothAddress);
             foreach (var channel in timer.TimerSettings.Channels)
             {
-                Logger.Write(Level.Verbose, "BluetoothConnection - Write channel id: " + channel.ChannelNrWithOffset);
+                Logger.Write(Level.Dev, "BluetoothConnection - Write channel id: " + channel.ChannelNrWithOffset);
                 await
                     _bluetoothService.WriteCharacteristic(WriteCommandCreator.ChannelId(
                         GetConnectionProtocol(bluetoothAddress), bluetoothAddress,
@@ -1530,7 +1531,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                             bluetoothAddress, CharacteristicType.ChannelName);
                 channel.Name =
                     PackageReader.DisassembleChannelName(packageArray);
-                Logger.Write(Level.Verbose, string.Format("BluetoothConnection - Channel: {0} - ChannelName: {1}",channel.ChannelNrWithOffset, channel.Name));
+                Logger.Write(Level.Dev, string.Format("BluetoothConnection - Channel: {0} - ChannelName: {1}",channel.ChannelNrWithOffset, channel.Name));
 
                 UpdateReadProgress(totalPackageCount, ++packageCount);
 
@@ -1540,17 +1541,17 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                             bluetoothAddress, CharacteristicType.ServiceHourCounterDesiredValue);
                 channel.ServiceHourCounter =
                     PackageReader.DisassembleServiceHourCounterValue(packageArray);
-                Logger.Write(Level.Verbose, string.Format("BluetoothConnection - Channel: {0} - ServiceHourCounterDesiredValue: {1}", channel.ChannelNrWithOffset, channel.ServiceHourCounter));
+                Logger.Write(Level.Dev, string.Format("BluetoothConnection - Channel: {0} - ServiceHourCounterDesiredValue: {1}", channel.ChannelNrWithOffset, channel.ServiceHourCounter));
 
                 UpdateReadProgress(totalPackageCount, ++packageCount);
 
                 packageArray =
                     await
                         _bluetoothService.ReadSettingsCharacteristic(GetConnectionProtocol(bluetoothAddress),
-                            bluetoothAddress, CharacteristicType.ServiceHourCounterActualValue);
+                            bluetoothAddress, CharacteristicType.ServiceHourCounterActual);
                 channel.ServiceHourCounterActual =
                     PackageReader.DisassembleServiceHourCounterValue(packageArray);
-                Logger.Write(Level.Verbose, string.Format("BluetoothConnection - Channel: {0} - ServiceHourCounterActual: {1}", channel.ChannelNrWithOffset, channel.ServiceHourCounterActual));
+                Logger.Write(Level.Dev, string.Format("BluetoothConnection - Channel: {0} - ServiceHourCounterActual: {1}", channel.ChannelNrWithOffset, channel.ServiceHourCounterActual));
                 UpdateReadProgress(totalPackageCount, ++packageCount);
             }
         }
@@ -1565,7 +1566,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             var packageArray =
                 await
                     _bluetoothService.ReadMemoryCharacteristic(GetConnectionProtocol(bluetoothAddress), bluetoothAddress,
-                        CharacteristicType.ContentToWriteLength);
+                        CharacteristicType.PackageCount);
             var packageCount = packageReader.DisassemblePackageCount(packageArray);
             UpdateReadProgress(packageCount, 0);
             var packageQueue = new Queue<ContentBufferReadPackage>();
@@ -1574,7 +1575,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 packageArray =
                     await
                         _bluetoothService.ReadMemoryCharacteristic(GetConnectionProtocol(bluetoothAddress), bluetoothAddress,
-                            CharacteristicType.ContentToWrite);
+                            CharacteristicType.ContentBuffer);
                 packageQueue.Enqueue(packageReader.DisassembleContentBufferPackage(packageArray));
                 UpdateReadProgress(packageCount, i + 1);
             }
@@ -1586,7 +1587,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         {
             if (ReadProgress != null)
             {
-                Logger.Write(Level.Verbose , string.Format("{0}->{1}:  {2} / {3}",nameof(BluetoothConnection),nameof(UpdateReadProgress),packageCount,totalPackageCount) );
+                Logger.Write(Level.Dev , string.Format("{0}->{1}:  {2} / {3}",nameof(BluetoothConnection),nameof(UpdateReadProgress),packageCount,totalPackageCount) );
                 ReadProgress(this, new ProgressEventArgs(totalPackageCount, packageCount));
             }
         }
@@ -1634,7 +1635,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         private async Task AddSemaphore(string callingMethod)
         {
             _semaphoreCount++;
-            Logger.Write(Level.Verbose, string.Format("{0}->{1}: Wait Semaphore | Waiting: {2}", nameof(BluetoothConnection), callingMethod, _semaphoreCount));
+            Logger.Write(Level.Dev, string.Format("{0}->{1}: Wait Semaphore | Waiting: {2}", nameof(BluetoothConnection), callingMethod, _semaphoreCount));
             await _semaphore.WaitAsync();
         }
 
@@ -1654,7 +1655,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                     {
                         _semaphore.Release();
                     }
-                    Logger.Write(Level.Verbose, string.Format("{0}->{1}: Release Semaphore | Waiting: {2}", nameof(BluetoothConnection), callingMethod, _semaphoreCount));
+                    Logger.Write(Level.Dev, string.Format("{0}->{1}: Release Semaphore | Waiting: {2}", nameof(BluetoothConnection), callingMethod, _semaphoreCount));
                     _semaphoreCount--;
                 }
                 catch (Exception)
@@ -1674,7 +1675,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 await
                     _bluetoothService.ReadSettingsCharacteristic(GetConnectionProtocol(bluetoothAddress),
                         bluetoothAddress,
-                        CharacteristicType.Device);
+                        CharacteristicType.Pin);
             if (value != null)
             {
                 rotationCount = value[1];
@@ -1690,7 +1691,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         /// </summary>
         private void OnDeviceDiscovered(object sender, DeviceDiscoveredEventArgs e)
         {
-            Logger.Write(Level.Verbose, "BluetoothConnection->OnDeviceDiscovered: [Name: " + e.DeviceName + ", Address: " + e.Address + ", Service: " + e.Service + "]");
+            Logger.Write(Level.Dev, "BluetoothConnection->OnDeviceDiscovered: [Name: " + e.DeviceName + ", Address: " + e.Address + ", Service: " + e.Service + "]");
             if (IsExtensionByServiceUUID(e.Service))
             {
                 if (!_discoveredExtensions.Any(x => x.BluetoothAddress.Equals(e.Address)))
@@ -1725,7 +1726,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             // The address is added on every connect, duplicates included. The watchdog only checks
             // that the address is contained.
             _connectedTimer.Add(e.BluetoothAddress);
-            Logger.Write(Level.Debug, "BluetoothConnection->OnDeviceConnected: " + e.BluetoothAddress + " | " + e.DeviceName);
+            Logger.Write(Level.Dev, "BluetoothConnection->OnDeviceConnected: " + e.BluetoothAddress + " | " + e.DeviceName);
             ReleaseSemaphore(nameof(OnDeviceConnected));
             _stopWatch.Elapsed -= _stopWatchElapsedHandler;
             _stopWatch.Stop();
@@ -1737,14 +1738,14 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 if (IsExtensionByAddress(e.BluetoothAddress))
                 {
-                    Logger.Write(Level.Debug, "BluetoothConnection->OnDeviceConnected: " + e.BluetoothAddress + " | " + e.DeviceName + " extension connected");
+                    Logger.Write(Level.Dev, "BluetoothConnection->OnDeviceConnected: " + e.BluetoothAddress + " | " + e.DeviceName + " extension connected");
                     ExtensionConnected?.Invoke(this, new DeviceConnectionEventArgs(e.DeviceName, e.BluetoothAddress, 0));
                 }
                 else
                 {
                     var packageArray =
                         await _bluetoothService.ReadSettingsCharacteristic(GetConnectionProtocol(e.BluetoothAddress),
-                            e.BluetoothAddress, CharacteristicType.Device);
+                            e.BluetoothAddress, CharacteristicType.Pin);
                     if (IsConnectionCancelled)
                     {
                         return;
@@ -1761,10 +1762,10 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                             rotationCount = packageArray[1];
                             isPinEncrypted = true;
                         }
-                        Logger.Write(Level.Debug, "BluetoothConnection->OnDeviceConnected: Pin data " + BitConverter.ToString(packageArray));
+                        Logger.Write(Level.Dev, "BluetoothConnection->OnDeviceConnected: Pin data " + BitConverter.ToString(packageArray));
                         if (packageArray[0] == AConnectionProtocol.PinRequired)
                         {
-                            Logger.Write(Level.Debug,
+                            Logger.Write(Level.Dev,
                                 "BluetoothConnection->OnDeviceConnected: Raise encrypted pin required event.");
                             PinRequired?.Invoke(this, new DeviceConnectionEventArgs(e.DeviceName, e.BluetoothAddress,
                                 rotationCount, null, isPinEncrypted));
@@ -1775,7 +1776,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                             {
                                 return;
                             }
-                            Logger.Write(Level.Debug, "BluetoothConnection->OnDeviceConnected: " + e.BluetoothAddress + " | " + e.DeviceName + " timer connected");
+                            Logger.Write(Level.Dev, "BluetoothConnection->OnDeviceConnected: " + e.BluetoothAddress + " | " + e.DeviceName + " timer connected");
                             TimerConnected?.Invoke(this,
                                 new DeviceConnectionEventArgs(e.DeviceName, e.BluetoothAddress, rotationCount, null,
                                     isPinEncrypted));
@@ -1783,7 +1784,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                     }
                     else
                     {
-                        Logger.Write(Level.Debug, "BluetoothConnection->OnDeviceConnected: " + e.BluetoothAddress + " | " + e.DeviceName + " data is null");
+                        Logger.Write(Level.Dev, "BluetoothConnection->OnDeviceConnected: " + e.BluetoothAddress + " | " + e.DeviceName + " data is null");
                         TimerConnectionFailed?.Invoke(this, new DeviceConnectionEventArgs(e.DeviceName, e.BluetoothAddress, 0));
                         StopBluetoothScan();
                     }
@@ -1793,7 +1794,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 if (TimerConnected != null)
                 {
-                    Logger.Write(Level.Debug, "BluetoothConnection->OnDeviceConnected: " + e.BluetoothAddress + " | " + e.DeviceName + " device connected");
+                    Logger.Write(Level.Dev, "BluetoothConnection->OnDeviceConnected: " + e.BluetoothAddress + " | " + e.DeviceName + " device connected");
                     TimerConnected(this, new DeviceConnectionEventArgs(e.DeviceName, e.BluetoothAddress, 0));
                 }
             }
@@ -1801,7 +1802,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
 
         private void OnDeviceOffline(object sender, DeviceDisconnectedEventArgs e)
         {
-            Logger.Write(Level.Debug, "BluetoothConnection->OnDeviceOffline: " + e.Address +" | " + e.DeviceName + " device offline");
+            Logger.Write(Level.Dev, "BluetoothConnection->OnDeviceOffline: " + e.Address +" | " + e.DeviceName + " device offline");
             TimerOffline?.Invoke(this, e);
         }
 
@@ -1810,7 +1811,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         /// </summary>
         private void OnDeviceConnectionFailed(object sender, DeviceConnectionEventArgs e)
         {
-            Logger.Write(Level.Verbose, "BluetoothConnection->OnDeviceOffline: " + e.BluetoothAddress + " | " + e.TimerName + " connection failed");
+            Logger.Write(Level.Dev, "BluetoothConnection->OnDeviceOffline: " + e.BluetoothAddress + " | " + e.TimerName + " connection failed");
             if (IsExtensionByAddress(e.BluetoothAddress))
             { 
                 ExtensionConnectionFailed?.Invoke(this, e);
@@ -1853,7 +1854,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         /// </summary>
         private async void OnWriteProgress(object sender, ProgressEventArgs e)
         {
-            Logger.Write(Level.Debug, string.Format("{0}->{1}: {2} / {3}",nameof(BluetoothConnection),nameof(OnWriteProgress), e.WrittenCommandsCount, e.TotalWriteCommandCount));
+            Logger.Write(Level.Dev, string.Format("{0}->{1}: {2} / {3}",nameof(BluetoothConnection),nameof(OnWriteProgress), e.WrittenCommandsCount, e.TotalWriteCommandCount));
             WriteProgress?.Invoke(this, e);
             var _counterLoop = 0;
             while (e.WrittenCommandsCount > (_confirmedWrittenPackages + PROGRAMOVERHEAD) && _counterLoop < 1000)
@@ -1864,7 +1865,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
 
             if (e.TotalWriteCommandCount == e.WrittenCommandsCount)
             {
-                Logger.Write(Level.Debug, "BluetoothConnection->OnWriteProgress: Done writing");
+                Logger.Write(Level.Dev, "BluetoothConnection->OnWriteProgress: Done writing");
                 _bluetoothService.WriteProgress -= OnWriteProgress; 
             }
         }
@@ -1874,7 +1875,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         {
             if (message != null && message != string.Empty)
             {
-                Logger.Write(Level.Debug, "BluetoothConnection->OnPacketReceiptConfirmed: Packet receipt confirmed: " + message);
+                Logger.Write(Level.Dev, "BluetoothConnection->OnPacketReceiptConfirmed: Packet receipt confirmed: " + message);
             }
             FirmwareUpdateProgress?.Invoke(this,
                 new FirmwareUpdateProgressEventArgs(sizeOfBytesSent, totalFirmwareLength, message, updateStopped));
@@ -1916,12 +1917,12 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         /// </summary>
         private async void OnPacketCountValueChanged(object sender, GattValueUpdatedEventArgs e)
         {
-            Logger.Write(Level.Verbose, "BluetoothConnection->OnPacketCountValueChanged: Value changed: " + e.CharacteristicUUID);
-            Logger.Write(Level.Verbose, "BluetoothConnection->OnPacketCountValueChanged: Value: " + e.Value[0]);
+            Logger.Write(Level.Dev, "BluetoothConnection->OnPacketCountValueChanged: Value changed: " + e.CharacteristicUUID);
+            Logger.Write(Level.Dev, "BluetoothConnection->OnPacketCountValueChanged: Value: " + e.Value[0]);
             _confirmedWrittenPackages = e.Value[0];
             if (
                 e.CharacteristicUUID.Equals(
-                    _timerProtocol.GetCharacteristic(CharacteristicType.PacketCount).UUID))
+                    _timerProtocol.GetCharacteristic(CharacteristicType.PackageCounter).UUID))
             {
                 while (_isWriting)
                 {
@@ -1944,10 +1945,10 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         /// </summary>
         private void OnPinValueChanged(object sender, GattValueUpdatedEventArgs e)
         {
-            Logger.Write(Level.Verbose, "BluetoothConnection->OnPinValueChanged: Value changed: " + e.CharacteristicUUID);
+            Logger.Write(Level.Dev, "BluetoothConnection->OnPinValueChanged: Value changed: " + e.CharacteristicUUID);
             if (
                 e.CharacteristicUUID.Equals(
-                    _timerProtocol.GetCharacteristic(CharacteristicType.Device).UUID))
+                    _timerProtocol.GetCharacteristic(CharacteristicType.Pin).UUID))
             {
                 if (e.Value[0] == AConnectionProtocol.PinSuccessful)
                 {
@@ -1958,7 +1959,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                     if (_confirmPin)
                     {
                         _confirmPin = false;
-                        Logger.Write(Level.Debug, "BluetoothConnection->OnPinValueChanged: Raise connected event.");
+                        Logger.Write(Level.Dev, "BluetoothConnection->OnPinValueChanged: Raise connected event.");
                         TimerConnected?.Invoke(this, new DeviceConnectionEventArgs(null,
                                         _notifyAddress, 0, null, true));
                     }
@@ -1966,7 +1967,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 else if (e.Value[0] == AConnectionProtocol.PinFailed)
                 {
                     _tryPinHandlingAgain = false;
-                    Logger.Write(Level.Debug, "BluetoothConnection->OnPinValueChanged: Raise pin failed event.");
+                    Logger.Write(Level.Dev, "BluetoothConnection->OnPinValueChanged: Raise pin failed event.");
                     PinFailed?.Invoke(this, new DeviceConnectionEventArgs(null,
                                     _notifyAddress, 0, null, false));
                 }

@@ -141,7 +141,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 BluetoothAddress = bluetoothAddress,
                 ServiceUUID = protocol.ConfigService,
-                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.TimerName).UUID,
+                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.DeviceName).UUID,
                 Data = data
             };
         }
@@ -172,7 +172,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 BluetoothAddress = bluetoothAddress,
                 ServiceUUID = protocol.ConfigService,
-                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.DisplayLight).UUID,
+                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.DisplaylightTime).UUID,
                 Data = data
             };
         }
@@ -188,7 +188,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 BluetoothAddress = bluetoothAddress,
                 ServiceUUID = protocol.ConfigService,
-                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.TimeZone).UUID,
+                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.TimeZoneOffset).UUID,
                 Data = data
             };
         }
@@ -204,7 +204,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 BluetoothAddress = bluetoothAddress,
                 ServiceUUID = protocol.ConfigService,
-                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.DateTimeFormat).UUID,
+                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.TimeFormat).UUID,
                 Data = data
             };
         }
@@ -218,7 +218,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 BluetoothAddress = bluetoothAddress,
                 ServiceUUID = protocol.ConfigService,
-                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.DayOfWeek).UUID,
+                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.FirstDayOfWeek).UUID,
                 Data = data
             };
         }
@@ -236,7 +236,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 BluetoothAddress = bluetoothAddress,
                 ServiceUUID = protocol.ConfigService,
-                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.DSTOffset).UUID,
+                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.DaylightSavingTime).UUID,
                 Data = data
             };
         }
@@ -252,7 +252,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 BluetoothAddress = bluetoothAddress,
                 ServiceUUID = protocol.ConfigService,
-                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.Location).UUID,
+                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.Gps).UUID,
                 Data = data
             };
         }
@@ -282,7 +282,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 BluetoothAddress = bluetoothAddress,
                 ServiceUUID = protocol.ConfigService,
-                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.HourCounterDesiredValue).UUID,
+                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.ServiceHourCounterDesiredValue).UUID,
                 Data = data
             };
         }
@@ -296,7 +296,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 BluetoothAddress = bluetoothAddress,
                 ServiceUUID = protocol.ConfigService,
-                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.HourCounterValue).UUID,
+                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.ServiceHourCounterActual).UUID,
                 Data = data
             };
         }
@@ -312,7 +312,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 BluetoothAddress = bluetoothAddress,
                 ServiceUUID = protocol.ConfigService,
-                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.HourCounterTotal).UUID,
+                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.TotalHourCounter).UUID,
                 Data = data
             };
         }
@@ -341,7 +341,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 BluetoothAddress = bluetoothAddress,
                 ServiceUUID = protocol.ConfigService,
-                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.CustomChannelName).UUID,
+                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.ChannelName).UUID,
                 Data = data
             };
         }
@@ -364,7 +364,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 BluetoothAddress = bluetoothAddress,
                 ServiceUUID = protocol.ConfigService,
-                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.PinSetting).UUID,
+                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.Pin).UUID,
                 Data = data
             };
         }
@@ -380,7 +380,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 BluetoothAddress = bluetoothAddress,
                 ServiceUUID = protocol.ConfigService,
-                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.PinSetting).UUID,
+                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.Pin).UUID,
                 Data = data
             };
         }
@@ -395,7 +395,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 BluetoothAddress = bluetoothAddress,
                 ServiceUUID = protocol.ConfigService,
-                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.PinSetting).UUID,
+                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.Pin).UUID,
                 Data = data
             };
         }
@@ -412,7 +412,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             {
                 BluetoothAddress = bluetoothAddress,
                 ServiceUUID = protocol.ConfigService,
-                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.AstroCorrectionSetting).UUID,
+                CharacteristicUUID = protocol.GetCharacteristic(CharacteristicType.AstroCorrection).UUID,
                 Data = data
             };
         }

@@ -39,7 +39,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
             // only marked as coming from the status.
             if (string.IsNullOrEmpty((string)jObject["serial"]))
             {
-                timer = DataManager.Instance.TemplateTimerList.FirstOrDefault(x => x.TimerProperties.OemTimerType == OemTimerType.unknown).Clone();
+                timer = DataManager.Instance.TemplateTimerList.FirstOrDefault(x => x.TimerProperties.OemTimerType == OemTimerType.Unknown).Clone();
                 timer.IsTimerTemplate = false;
                 timer.IsFromStatus = true;
                 

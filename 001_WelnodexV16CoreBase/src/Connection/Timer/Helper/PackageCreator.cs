@@ -37,7 +37,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         internal byte[] AssembleDirectionPackage(byte directionByte)
         {
-            var data = GetByteArrayByCharactertic(CharacteristicType.CommandReadResult_11);
+            var data = GetByteArrayByCharactertic(CharacteristicType.Direction);
             data[0] = directionByte;
 
             return data;
@@ -45,7 +45,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         internal byte[] AssemblePackageCountPackage(int packageCount)
         {
-            var data = GetByteArrayByCharactertic(CharacteristicType.CommandCount_12);
+            var data = GetByteArrayByCharactertic(CharacteristicType.PackageCount);
             data[0] = (byte)packageCount;
             // Little endian, 16 bits. Counts above 65535 lose their upper bits.
             data[1] = (byte)(packageCount >> 8);
@@ -55,7 +55,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         internal byte[] AssembleTimePackage(DateTime time)
         {
-            var data = GetByteArrayByCharactertic(CharacteristicType.CurrentUnixTime_16);
+            var data = GetByteArrayByCharactertic(CharacteristicType.Time);
             Array.Copy(IntTo4Byte(ConvertToUnixTimeInSeconds(time)), 0, data, 0, 4);
 
             return data;
@@ -63,7 +63,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         internal byte[] AssembleTimeZoneOffsetPackage(double timezoneOffset)
         {
-            var data = GetByteArrayByCharactertic(CharacteristicType.LocalTimeOffset_19);
+            var data = GetByteArrayByCharactertic(CharacteristicType.TimeZoneOffset);
             // Hours are turned into whole minutes. For example, 5.5 becomes 330. Convert.ToInt32
             // rounds halves to even, and the result is stored little endian.
             Array.Copy(IntTo4Byte(Convert.ToInt32(timezoneOffset * 60)), 0, data, 0, 4);
@@ -73,7 +73,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         internal byte[] AssembleTimeFormatPackage(bool time24hMode)
         {
-            var data = GetByteArrayByCharactertic(CharacteristicType.TimeFormat_20);
+            var data = GetByteArrayByCharactertic(CharacteristicType.TimeFormat);
             // 0 means 24-hour mode and 1 means 12-hour mode.
             data[0] = (byte)(time24hMode ? 0 : 1);
 
@@ -82,7 +82,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         internal byte[] AssembleFirstDayOfWeekPackage(int firstDayOfWeek)
         {
-            var data = GetByteArrayByCharactertic(CharacteristicType.StartDayOfWeekTimer_21);
+            var data = GetByteArrayByCharactertic(CharacteristicType.FirstDayOfWeek);
             // One-hot encoding. For example, 0 gives 0x01 and 6 gives 0x40. The input must be 0 to
             // 7 to stay inside the byte.
             data[0] = (byte)(1 << firstDayOfWeek);
@@ -92,7 +92,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         internal byte[] AssembleProgramHeaderPackage(string programName, int priority, int dateRangeCount)
         {
-            var data = GetByteArrayByCharactertic(CharacteristicType.CommandPacket_14);
+            var data = GetByteArrayByCharactertic(CharacteristicType.ContentBuffer);
             // Bit 0 is bit 8 of the package id. Bit 1 is set below only when the program has at
             // least one date range.
             data[0] = (byte)(ProgramHeaderType | _highByte);
@@ -113,7 +113,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         internal byte[] AssembleDateRangePackage(DateRange range)
         {
-            var data = GetByteArrayByCharactertic(CharacteristicType.CommandPacket_14);
+            var data = GetByteArrayByCharactertic(CharacteristicType.ContentBuffer);
             data[0] = (byte)(DateRangeType | _highByte);
             data[1] = _lowByte;
 
@@ -134,7 +134,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         internal byte[] AssembleTimeCommandPackage(ITimeCommand timeCommand)
         {
-            var data = GetByteArrayByCharactertic(CharacteristicType.CommandPacket_14);
+            var data = GetByteArrayByCharactertic(CharacteristicType.ContentBuffer);
 
             // Own Packet ID and Packet Type Low Byte
 
@@ -163,9 +163,9 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
             data[3] = ChannelsToByte(timeCommand.Channels);
 
             // On - Off Astro Time / On Off  Time - Bit 16 - 31 Offset (-64 to 60) in 5 Min
-            if (timeCommand.TimeType != TimeType.Absolute ||
-                timeCommand.Type == CommandType.OnAt ||
-                timeCommand.Type == CommandType.OffAt)
+            if (timeCommand.TimeType != TimeType.Time ||
+                timeCommand.Type == CommandType.RandomOn ||
+                timeCommand.Type == CommandType.RandomOff)
             {
                 data[4] = OffsetToByte(timeCommand.Offset);
             }
@@ -174,15 +174,15 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
             data[5] = WeekDaysToByte(timeCommand.WeekDays);
 
             // On - Off Time - Time Time - Bit 24 - 29 Hour Offset - Bit 30 - 31 empty
-            if (timeCommand.TimeType == TimeType.Absolute)
+            if (timeCommand.TimeType == TimeType.Time)
             {
                 data[6] = IntTo5Bit(timeCommand.Time.Hours);
                 data[7] = IntTo6Bit(timeCommand.Time.Minutes);
             }
 
             // Duration - Pause - Duration and Pause - Bit 24 - 31 - Bit 27 - 29 Day / Bit 24 - 26 Hour
-            if (timeCommand.Type == CommandType.Duration ||
-                timeCommand.Type == CommandType.Off)
+            if (timeCommand.Type == CommandType.Cycle ||
+                timeCommand.Type == CommandType.Impulse)
             {
                 data[8] = DayAndHourToByte(timeCommand.Duration.Days, timeCommand.Duration.Hours);
                 data[9] = IntTo6Bit(timeCommand.Duration.Minutes);
@@ -202,10 +202,10 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
             AstroCorrection AstroTimeOffset = (AstroCorrection)astroCorrection - 1;
             byte correction = 0;
 
-            if (AstroTimeOffset != AstroCorrection.OffNoCorrection)
+            if (AstroTimeOffset != AstroCorrection.None)
             {
                 int offset = 0;
-                if (command.TimeType == TimeType.Absolute)
+                if (command.TimeType == TimeType.Time)
                 {
                     // A correction is encoded only for absolute times. For example, an enum value
                     // of 1 gives 1 * 32 + 128 = 160. Convert.ToByte throws OverflowException once
@@ -224,7 +224,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         internal byte[] AssembleChannelNameToContentBufferPackage(int channelId, string channelName)
         {
-            var data = GetByteArrayByCharactertic(CharacteristicType.CommandPacket_14);
+            var data = GetByteArrayByCharactertic(CharacteristicType.ContentBuffer);
             // Byte 0 holds the packet type. Byte 1 holds the channel id, truncated to 8 bits.
             data[0] = ChannelNameType;
             data[1] = (byte)channelId;
@@ -235,7 +235,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         internal byte[] AssembleTimerNamePackage(string timerName)
         {
-            var data = GetByteArrayByCharactertic(CharacteristicType.DeviceName_22);
+            var data = GetByteArrayByCharactertic(CharacteristicType.DeviceName);
             Array.Copy(NameToByteArray(timerName, DeviceNameLength), 0, data, 0, DeviceNameLength);
 
             return data;
@@ -243,7 +243,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         internal byte[] AssembleLanguagePackage(string cultureInfoName)
         {
-            var data = GetByteArrayByCharactertic(CharacteristicType.Language_25);
+            var data = GetByteArrayByCharactertic(CharacteristicType.Language);
             data[0] = CultureInfoNameToByte(cultureInfoName);
 
             return data;
@@ -251,7 +251,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         internal byte[] AssembleDisplayLightPackage(int displayLight)
         {
-            var data = GetByteArrayByCharactertic(CharacteristicType.LcdBrightness_2);
+            var data = GetByteArrayByCharactertic(CharacteristicType.DisplaylightTime);
             // Convert.ToByte throws OverflowException for values outside 0 to 255.
             data[0] = Convert.ToByte(displayLight);
 
@@ -260,13 +260,13 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         internal byte[] AssembleDaylightSavingTimePackage(DaylightSavingTime daylightSavingTime)
         {
-            var data = GetByteArrayByCharactertic(CharacteristicType.SummerwintertimeDateTime_9);
+            var data = GetByteArrayByCharactertic(CharacteristicType.DaylightSavingTime);
             data[0] = DaylightSavingTimeModeToByte(daylightSavingTime.Mode);
 
             // Month and day are filled only for the fixed-date modes. For all other modes, bytes 1
             // to 4 stay zero.
-            if (daylightSavingTime.Mode == DaylightSavingTimeMode.FixedDate ||
-                daylightSavingTime.Mode == DaylightSavingTimeMode.FixedDateNoCorrection)
+            if (daylightSavingTime.Mode == DaylightSavingTimeMode.Kalib1 ||
+                daylightSavingTime.Mode == DaylightSavingTimeMode.Kalib2)
             {
                 data[1] = (byte)daylightSavingTime.FixedDateSummer.Month;
                 data[2] = (byte)daylightSavingTime.FixedDateSummer.Day;
@@ -280,7 +280,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         internal byte[] AssembleGpsPackage(GeoPoint gps)
         {
-            var data = GetByteArrayByCharactertic(CharacteristicType.GpsCoordinates_15);
+            var data = GetByteArrayByCharactertic(CharacteristicType.Gps);
 
             // Coordinates are rounded to whole degrees before conversion. The bytes are reversed
             // from BitConverter's order, so on a little endian host they are sent big endian.
@@ -299,7 +299,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         internal byte[] AssembleChannelIdPackage(int channelId)
         {
-            var data = GetByteArrayByCharactertic(CharacteristicType.ChannelId_4);
+            var data = GetByteArrayByCharactertic(CharacteristicType.ChannelId);
             data[0] = (byte)channelId;
 
             return data;
@@ -319,7 +319,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         internal byte[] AssembleChannelStatePackage(ChannelStateType channelState)
         {
-            var data = GetByteArrayByCharactertic(CharacteristicType.ChannelState_8);
+            var data = GetByteArrayByCharactertic(CharacteristicType.ChannelState);
             data[0] = ChannelStateToByte(channelState);
 
             return data;
@@ -327,7 +327,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         internal byte[] AssembleChannelNamePackage(string channelName)
         {
-            var data = GetByteArrayByCharactertic(CharacteristicType.DeviceChannelName_18);
+            var data = GetByteArrayByCharactertic(CharacteristicType.ChannelName);
             Array.Copy(NameToByteArray(channelName, ChannelNameLength), 0, data, 0, ChannelNameLength);
 
             return data;
@@ -399,7 +399,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         internal byte[] AssembleAstroCorrectionPackage(bool isAstroActive)
         {
-            var data = GetByteArrayByCharactertic(CharacteristicType.UseAstronomicCorrection_34);
+            var data = GetByteArrayByCharactertic(CharacteristicType.AstroCorrection);
             data[0] = (byte)(isAstroActive ? 1 : 0);
 
             return data;
@@ -497,20 +497,20 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
                 case CommandType.On: type = 0x10; //16 = bit 4
                     break;
 
-                case CommandType.Pause: type = 0x8; //8 = bit 5
+                case CommandType.Off: type = 0x8; //8 = bit 5
                     break;
 
-                case CommandType.Off: type = 0x4; //4 = bit 6
+                case CommandType.Impulse: type = 0x4; //4 = bit 6
                     break;
 
-                case CommandType.Duration: type = 0x2; //2 = bit 7
+                case CommandType.Cycle: type = 0x2; //2 = bit 7
                     break;
 
-                // OnAt and OffAt share the base bit with On and Pause, plus bit 0.
-                case CommandType.OnAt: type = 0x11; //16 + 1 = bit 11
+                // RandomOn and RandomOff share the base bit with On and Off, plus bit 0.
+                case CommandType.RandomOn: type = 0x11; //16 + 1 = bit 11
                     break;
 
-                case CommandType.OffAt: type = 0x9; //8 + 1 = bit 10
+                case CommandType.RandomOff: type = 0x9; //8 + 1 = bit 10
                     break;
             }
 
@@ -596,22 +596,22 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
         {
             byte channelStateByte = 0x00;
 
-            // A state not listed in the switch is sent as 0, the same as AtTime.
+            // A state not listed in the switch is sent as 0, the same as AUTO.
             switch (channelState)
             {
-                case ChannelStateType.AtTime:
+                case ChannelStateType.AUTO:
                     channelStateByte = 0x00;
                     break;
 
-                case ChannelStateType.AtTimeNoCorrection:
+                case ChannelStateType.OVR:
                     channelStateByte = 0x1;
                     break;
 
-                case ChannelStateType.Friendly:
+                case ChannelStateType.FixON:
                     channelStateByte = 0x2;
                     break;
 
-                case ChannelStateType.OffNoCorrection:
+                case ChannelStateType.FixOFF:
                     channelStateByte = 0x3;
                     break;
             }
@@ -626,19 +626,19 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
             // A mode not listed in the switch is sent as 0.
             switch (dayligthSavingTimeMode)
             {
-                case DaylightSavingTimeMode.EuropeAutomatic:
+                case DaylightSavingTimeMode.AutoEurope:
                     daylightSavingTimeModeByte = 0x1;
                     break;
 
-                case DaylightSavingTimeMode.EuropeNoCorrection:
+                case DaylightSavingTimeMode.AutoUSA:
                     daylightSavingTimeModeByte = 0x2;
                     break;
 
-                case DaylightSavingTimeMode.FixedDate:
+                case DaylightSavingTimeMode.Kalib1:
                     daylightSavingTimeModeByte = 0x3;
                     break;
 
-                case DaylightSavingTimeMode.FixedDateNoCorrection:
+                case DaylightSavingTimeMode.Kalib2:
                     daylightSavingTimeModeByte = 0x4;
                     break;
             }

@@ -161,7 +161,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
             };
             // Summer and winter dates are stored as month/day pairs only; the current year is
             // filled in, so the dates move with the calendar year they are read in.
-            if (daylightSavingTime.Mode == DaylightSavingTimeMode.FIXED_DATES || daylightSavingTime.Mode == DaylightSavingTimeMode.INPUT)
+            if (daylightSavingTime.Mode == DaylightSavingTimeMode.Kalib2 || daylightSavingTime.Mode == DaylightSavingTimeMode.Kalib1)
             {
                 daylightSavingTime.FixedDateSummer = new DateTime(DateTime.Now.Year, (int)data[1], (int)data[2]);
                 daylightSavingTime.FixedDateWinter = new DateTime(DateTime.Now.Year, (int)data[3], (int)data[4]);
@@ -299,7 +299,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
             catch (Exception e)
             {
-                Logger.Write(Level.ERROR, String.Format("{0}->{1}: {2}", "PackageReader", "DisassembleContentBufferPackage", e));
+                Logger.Write(Level.Error, String.Format("{0}->{1}: {2}", "PackageReader", "DisassembleContentBufferPackage", e));
             }
             return package;
         }
@@ -342,7 +342,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
                 channelOffset += Const.CHANNEL_EXTENSION_NUMBER_OF_CHANNELS;
             }
 
-            Logger.Write(Level.INFORM, String.Format("{0}->{1}: {2}", "PackageReader", "DisassembleTimerExtensions", logContent));
+            Logger.Write(Level.Info, String.Format("{0}->{1}: {2}", "PackageReader", "DisassembleTimerExtensions", logContent));
 
             // Slots with an all-zero address count as empty. They are removed only after the
             // channel offsets are assigned, so the remaining extensions keep their slot positions.
@@ -448,28 +448,28 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
                 case 0x01:
                 case 0x08:
                 case 0x09:
-                    channeltype = ChannelStateType.TYPE_UNUSED;
+                    channeltype = ChannelStateType.Unknown;
                     break;
 
                 case 0x02:
                 case 0x0a:
-                    channeltype = ChannelStateType.TYPE_TIME;
+                    channeltype = ChannelStateType.Time;
                     break;
 
                 case 0x03:
                 case 0x0b:
-                    channeltype = ChannelStateType.TYPE_LOAD;
+                    channeltype = ChannelStateType.Load;
                     break;
 
                 case 0x04:
                 case 0x05:
                 case 0x0c:
                 case 0x0d:
-                    channeltype = ChannelStateType.TYPE_ASTRO;
+                    channeltype = ChannelStateType.Astro;
                     break;
 
                 default:
-                    channeltype = ChannelStateType.TYPE_UNUSED;
+                    channeltype = ChannelStateType.Unknown;
                     break;
             }
             return channeltype;
@@ -537,7 +537,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
             catch (Exception e)
             {
-                Logger.Write(Level.ERROR, e.ToString());
+                Logger.Write(Level.Error, e.ToString());
             }
 
             return dateRange;
@@ -560,14 +560,14 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
                 WeekDays = WeekdaysFromByte(data[5])
             };
 
-            if (timeCommand.TimeType == TimeType.NONE)
+            if (timeCommand.TimeType == TimeType.Time)
             {
-                // The time is present only when the time type is NONE; for REAL or ASTRO it is
+                // The time is present only when the time type is Time; for Sunset or Sunrise it is
                 // left unset.
                 timeCommand.Time = TimeSpanFromByte(SubArray(data, 6, 2));
             }
 
-            if (timeCommand.Type == CommandType.PULSE || timeCommand.Type == CommandType.STEP)
+            if (timeCommand.Type == CommandType.Impulse || timeCommand.Type == CommandType.Cycle)
             {
                 timeCommand.Duration = TimeSpanFromByte(SubArray(data, 8, 3));
                 timeCommand.Pause = TimeSpanFromByte(SubArray(data, 11, 3));
@@ -593,7 +593,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
         /// </summary>
         private int AstroCorrectionFromByte(byte data)
         {
-            int astroType = (int)AstroCorrection.UNKNOWN;
+            int astroType = (int)AstroCorrection.None;
             if (IsAstroCorrectionActive(data))
             {
                 var astroOffsetTime = 0;
@@ -608,7 +608,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
                 astroType = astroOffsetTime;
             }
 
-            // The +1 applies in both branches, so the inactive result is UNKNOWN + 1.
+            // The +1 applies in both branches, so the inactive result is None + 1.
             return astroType + 1;
         }
 
@@ -623,23 +623,26 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
             switch ((byte)(data & 0x1F))
             {
+                case 0x10:
+                    commandType = CommandType.On;
+                    break;
                 case 0x04:
-                    commandType = CommandType.PULSE;
+                    commandType = CommandType.Impulse;
                     break;
                 case 0x08:
-                    commandType = CommandType.TIMER;
+                    commandType = CommandType.Off;
                     break;
                 case 0x02:
-                    commandType = CommandType.STEP;
+                    commandType = CommandType.Cycle;
                     break;
                 case 0x11:
-                    commandType = CommandType.RANDOM;
+                    commandType = CommandType.RandomOn;
                     break;
                 case 0x09:
-                    commandType = CommandType.PROGRESSIVE;
+                    commandType = CommandType.RandomOff;
                     break;
                 default:
-                    commandType = CommandType.NONE;
+                    commandType = CommandType.None;
                     break;
             }
 
@@ -652,13 +655,13 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
             switch ((byte)(data & 0x60))
             {
                 case 0x40:
-                    timeType = TimeType.ASTRO;
+                    timeType = TimeType.Sunrise;
                     break;
                 case 0x20:
-                    timeType = TimeType.REAL;
+                    timeType = TimeType.Sunset;
                     break;
                 default:
-                    timeType = TimeType.NONE;
+                    timeType = TimeType.Time;
                     break;
             }
 
@@ -736,11 +739,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
         {
             switch (modeByte)
             {
-                case 0x01: return DaylightSavingTimeMode.UTC;
-                case 0x02: return DaylightSavingTimeMode.LOCATION_REGIONAL_RULE_SET;
-                case 0x03: return DaylightSavingTimeMode.INPUT;
-                case 0x04: return DaylightSavingTimeMode.FIXED_DATES;
-                default: return DaylightSavingTimeMode.NONE;
+                case 0x01: return DaylightSavingTimeMode.AutoEurope;
+                case 0x02: return DaylightSavingTimeMode.AutoUSA;
+                case 0x03: return DaylightSavingTimeMode.Kalib1;
+                case 0x04: return DaylightSavingTimeMode.Kalib2;
+                default: return DaylightSavingTimeMode.None;
             }
         }
 
@@ -788,7 +791,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
                 // Runs after the byte-aligned replacement so removing characters cannot shift the
                 // indices it used.
                 resultString = new string(resultString.Where(c => !char.IsControl(c)).ToArray());
-                Logger.Write(Level.DEBUG, "PackageReader->ByteArrayToString Byte to string: "+ resultString);
+                Logger.Write(Level.Dev, "PackageReader->ByteArrayToString Byte to string: "+ resultString);
                 return resultString;
             }
             return "";
@@ -801,7 +804,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
                 sb.Append(b);
             }
 
-            Logger.Write(Level.DEBUG, String.Format("{0}->{1}: ByteStream {2}", "PackageReader", "DisassembleTimerExtension", sb));
+            Logger.Write(Level.Dev, String.Format("{0}->{1}: ByteStream {2}", "PackageReader", "DisassembleTimerExtension", sb));
 
             var extension = new ChannelExtension(Const.CHANNEL_EXTENSION_NUMBER_OF_CHANNELS, channelOffset)
             {
@@ -810,7 +813,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
             
             extension.NativeMac = extension.BluetoothAddress;
             
-            Logger.Write(Level.DEBUG, "PackageReader->DisassembleTimerExtension: ExtensionAddress: " + extension.BluetoothAddress);
+            Logger.Write(Level.Dev, "PackageReader->DisassembleTimerExtension: ExtensionAddress: " + extension.BluetoothAddress);
             
             return extension;
         }

@@ -21,9 +21,9 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
         /// </summary>
         internal static async Task<object> UnzipFile(IFile zipFile)
         {
-            Logger.Write(Interfaces.Common.Level.Debug, "Get folder path");
+            Logger.Write(Interfaces.Common.Level.Dev, "Get folder path");
             var unzipFolder = await FileSystem.Current.GetFolderFromPathAsync(Path.GetDirectoryName(zipFile.Path));
-            Logger.Write(Interfaces.Common.Level.Debug, "Path: " + unzipFolder.Path);
+            Logger.Write(Interfaces.Common.Level.Dev, "Path: " + unzipFolder.Path);
 
             // Any path not ending in ".zip" is rejected with ArgumentException. The comparison is
             // case-sensitive, so ".ZIP" is rejected too.
@@ -38,26 +38,26 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
             {
                 try
                 {
-                    Logger.Write(Interfaces.Common.Level.Debug, "Opened zip file");
+                    Logger.Write(Interfaces.Common.Level.Dev, "Opened zip file");
                     // Read mode streams the entries from the open file stream without copying the
                     // whole archive into memory first.
                     using (var archive = new ZipArchive(stream, ZipArchiveMode.Read))
                     {
-                        Logger.Write(Interfaces.Common.Level.Debug, "ZipAchive created");
+                        Logger.Write(Interfaces.Common.Level.Dev, "ZipAchive created");
                         foreach (var zipEntry in archive.Entries)
                         {
-                            Logger.Write(Interfaces.Common.Level.Debug, "Zip entry: " + zipEntry.Name);
+                            Logger.Write(Interfaces.Common.Level.Dev, "Zip entry: " + zipEntry.Name);
 
                             using (var writer = new BinaryReader(zipEntry.Open()))
                             {
-                                Logger.Write(Interfaces.Common.Level.Debug, "Read file in zip folder");
+                                Logger.Write(Interfaces.Common.Level.Dev, "Read file in zip folder");
 
                                 // checked makes an entry larger than int.MaxValue bytes throw
                                 // OverflowException, which the catch below logs, instead of
                                 // wrapping to a negative length.
                                 var length = checked((int) zipEntry.Length);
                                 var contents = writer.ReadBytes(length);
-                                Logger.Write(Interfaces.Common.Level.Debug, "Read bytes");
+                                Logger.Write(Interfaces.Common.Level.Dev, "Read bytes");
 
                                 var filePath = await UnzipFile(zipEntry, contents, unzipFolder);
                                 // Add throws on a duplicate full name; that exception is caught
@@ -82,7 +82,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
         /// </summary>
         private static async Task<string> UnzipFile(ZipArchiveEntry zipEntries, byte[] contents, IFolder target)
         {
-            Logger.Write(Interfaces.Common.Level.Debug, "Create file to write bytes");
+            Logger.Write(Interfaces.Common.Level.Dev, "Create file to write bytes");
             // Refuses entry names that would resolve outside target, such as "../x" or a rooted
             // path, before any file is created.
             if (!IsInsideFolder(target.Path, zipEntries.FullName))
@@ -93,14 +93,14 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
             var unZippedFile = await
                 target.CreateFileAsync(zipEntries.FullName,
                     CreationCollisionOption.ReplaceExisting);
-            Logger.Write(Interfaces.Common.Level.Debug, "Open file to write bytes");
+            Logger.Write(Interfaces.Common.Level.Dev, "Open file to write bytes");
             using (var unZippedFileStream =
                 await unZippedFile.OpenAsync(PCLStorage.FileAccess.ReadAndWrite))
             {
                 unZippedFileStream.Write(contents, 0, contents.Length);
             }
 
-            Logger.Write(Interfaces.Common.Level.Debug, "Bytes written");
+            Logger.Write(Interfaces.Common.Level.Dev, "Bytes written");
             return unZippedFile.Path;
         }
 
@@ -139,7 +139,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
             }
             catch (Exception ex)
             {
-                Logger.Write(Interfaces.Common.Level.Debug,
+                Logger.Write(Interfaces.Common.Level.Dev,
                     $"{nameof(PackageZipFile)}->{nameof(DeleteFile)}: {ex}");
             }
         }
@@ -154,11 +154,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
             try
             {
                 var folder = await FileSystem.Current.GetFolderFromPathAsync(Path.GetDirectoryName(filePath));
-                Logger.Write(Interfaces.Common.Level.Debug,
+                Logger.Write(Interfaces.Common.Level.Dev,
                     $"{nameof(PackageZipFile)}->{nameof(WriteFile)}: Create file {filePath} to write bytes");
 
                 var unZippedFile = await folder.CreateFileAsync(filePath, CreationCollisionOption.ReplaceExisting);
-                Logger.Write(Interfaces.Common.Level.Debug,
+                Logger.Write(Interfaces.Common.Level.Dev,
                     $"{nameof(PackageZipFile)}->{nameof(WriteFile)}: Open file {filePath} to write bytes");
                 using (var unZippedFileStream =
                     await unZippedFile.OpenAsync(PCLStorage.FileAccess.ReadAndWrite))

@@ -65,19 +65,19 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
                     {
                         if (type == AConnectionProtocol.DateRangeType)
                         {
-                            Logger.Write(Interfaces.Common.Level.Debug, $"Adding date range {data}");
+                            Logger.Write(Interfaces.Common.Level.Dev, $"Adding date range {data}");
                             // The as cast adds null if the content is not a DateRange.
                             switchingProgramDictionary[number].DateRanges.Add(data as DateRange);
                         }
                         else if (type == AConnectionProtocol.TimeCommandType)
                         {
-                            Logger.Write(Interfaces.Common.Level.Debug, $"Adding time command {data}");
+                            Logger.Write(Interfaces.Common.Level.Dev, $"Adding time command {data}");
                             switchingProgramDictionary[number].TimeCommands.Add(data as ITimeCommand);
                         }
                     }
                     else if (type == AConnectionProtocol.ProgramHeaderType)
                     {
-                        Logger.Write(Interfaces.Common.Level.Debug, $"Adding switching program {data}");
+                        Logger.Write(Interfaces.Common.Level.Dev, $"Adding switching program {data}");
                         switchingProgramDictionary.Add(number, data as ISwitchingProgram);
                     }
                     else

@@ -88,13 +88,13 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
             }
             catch (Exception ex)
             {
-                Logger.WriteWithDetails(Level.ERROR, ex.Message);
+                Logger.WriteWithDetails(Level.Error, ex.Message);
             }
         }
 
         public async Task<bool> PingDevice(string ipAddress)
         {
-            Logger.Write(Level.DEBUG, "LanConnection->PingDevice: begin ping");
+            Logger.Write(Level.Dev, "LanConnection->PingDevice: begin ping");
             if (string.IsNullOrEmpty(ipAddress))
             {
                 return false;
@@ -102,14 +102,14 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
 
             try
             {
-                Logger.Write(Level.DEBUG, "LanConnection->PingDevice: get ipAddress");
+                Logger.Write(Level.Dev, "LanConnection->PingDevice: get ipAddress");
                 ipAddress = GetIpAddress(ipAddress);
-                Logger.Write(Level.DEBUG, "LanConnection->PingDevice: IpAddress " + ipAddress);
+                Logger.Write(Level.Dev, "LanConnection->PingDevice: IpAddress " + ipAddress);
                 return await _udpConnection.PingDevice(ipAddress);
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(LanConnection)}->{nameof(PingDevice)}: {ex}");
+                Logger.Write(Level.Error, $"{nameof(LanConnection)}->{nameof(PingDevice)}: {ex}");
                 return false;
             }
         }
@@ -209,7 +209,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(LanConnection)}->{nameof(SendNetConfig)}:[{lanGateway.NetConfig.Address}] {ex}");
+                Logger.Write(Level.Error, $"{nameof(LanConnection)}->{nameof(SendNetConfig)}:[{lanGateway.NetConfig.Address}] {ex}");
                 ConnectionError?.Invoke(this, new ConnectionErrorEventArgs(ex.Message));
                 return new ConnectionResult(false);
             }
@@ -249,7 +249,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(LanConnection)}->{nameof(SendSettings)}:[{lanGateway.NetConfig.Address}] {ex}");
+                Logger.Write(Level.Error, $"{nameof(LanConnection)}->{nameof(SendSettings)}:[{lanGateway.NetConfig.Address}] {ex}");
                 ConnectionError?.Invoke(this, new ConnectionErrorEventArgs(ex.Message));
                 return new ConnectionResult(false);
             }
@@ -279,7 +279,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(LanConnection)}->{nameof(SendProgram)}:[{lanGateway.NetConfig.Address}] {ex}");
+                Logger.Write(Level.Error, $"{nameof(LanConnection)}->{nameof(SendProgram)}:[{lanGateway.NetConfig.Address}] {ex}");
                 ConnectionError?.Invoke(this, new ConnectionErrorEventArgs(ex.Message));
                 return new ConnectionResult(false);
             }
@@ -316,7 +316,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(LanConnection)}->{nameof(SetPin)}:[{ipAddress}] {ex}");
+                Logger.Write(Level.Error, $"{nameof(LanConnection)}->{nameof(SetPin)}:[{ipAddress}] {ex}");
                 ConnectionError?.Invoke(this, new ConnectionErrorEventArgs(ex.Message));
                 return new ConnectionResult(false);
             }
@@ -355,7 +355,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(LanConnection)}->{nameof(ChangePin)}:[{ipAddress}] {ex}");
+                Logger.Write(Level.Error, $"{nameof(LanConnection)}->{nameof(ChangePin)}:[{ipAddress}] {ex}");
                 ConnectionError?.Invoke(this, new ConnectionErrorEventArgs(ex.Message));
                 return new ConnectionResult(false);
             }
@@ -390,7 +390,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(LanConnection)}->{nameof(RemovePin)}:[{ipAddress}] {ex}");
+                Logger.Write(Level.Error, $"{nameof(LanConnection)}->{nameof(RemovePin)}:[{ipAddress}] {ex}");
                 ConnectionError?.Invoke(this, new ConnectionErrorEventArgs(ex.Message));
                 return new ConnectionResult(false);
             }
@@ -421,7 +421,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(LanConnection)}->{nameof(SendChannelState)}:[{lanGateway.NetConfig.Address}] {ex}");
+                Logger.Write(Level.Error, $"{nameof(LanConnection)}->{nameof(SendChannelState)}:[{lanGateway.NetConfig.Address}] {ex}");
                 ConnectionError?.Invoke(this, new ConnectionErrorEventArgs(ex.Message));
                 return new ConnectionResult(false);
             }
@@ -460,7 +460,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(LanConnection)}->{nameof(ReceiveStatus)}:[{ipAddress}] {ex}");
+                Logger.Write(Level.Error, $"{nameof(LanConnection)}->{nameof(ReceiveStatus)}:[{ipAddress}] {ex}");
                 return new ConnectionResult(false);
             }
         }
@@ -496,7 +496,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(LanConnection)}->{nameof(ReceiveNetConfig)}:[{ipAddress}] {ex}");
+                Logger.Write(Level.Error, $"{nameof(LanConnection)}->{nameof(ReceiveNetConfig)}:[{ipAddress}] {ex}");
                 ConnectionError?.Invoke(this, new ConnectionErrorEventArgs(ex.Message));
                 return new ConnectionResult(false);
             }
@@ -543,7 +543,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(LanConnection)}->{nameof(ReceiveSettings)}:[{ipAddress}] {ex}");
+                Logger.Write(Level.Error, $"{nameof(LanConnection)}->{nameof(ReceiveSettings)}:[{ipAddress}] {ex}");
                 // The error event is raised only when there is a second-level inner exception, and
                 // it carries that exception's message. Any other failure only logs and returns
                 // false.
@@ -582,7 +582,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(LanConnection)}->{nameof(ReceiveProgram)}:[{ipAddress}] {ex}");
+                Logger.Write(Level.Error, $"{nameof(LanConnection)}->{nameof(ReceiveProgram)}:[{ipAddress}] {ex}");
                 ConnectionError?.Invoke(this, new ConnectionErrorEventArgs(ex.Message));
                 return new ConnectionResult(false);
             }
@@ -616,7 +616,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, $"{nameof(LanConnection)}->{nameof(ReceiveChannelState)}:[{ipAddress}] {ex}");
+                Logger.Write(Level.Error, $"{nameof(LanConnection)}->{nameof(ReceiveChannelState)}:[{ipAddress}] {ex}");
                 ConnectionError?.Invoke(this, new ConnectionErrorEventArgs(ex.Message));
                 return new ConnectionResult(false);
             }
@@ -683,7 +683,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
                 // attached.
                 _lanFirmwareUpdateservice.FirmwareUpdateComplete -= OnFirmwareUpdateComplete;
                 _lanFirmwareUpdateservice.FirmwareUpdateComplete += OnFirmwareUpdateComplete;
-                Logger.Write(Level.DEBUG, "LanConnection->StartFirmwareUpdate: Start firmware update");
+                Logger.Write(Level.Dev, "LanConnection->StartFirmwareUpdate: Start firmware update");
                 _lanFirmwareUpdateservice.StartDeviceFirmwareUpdate(address);
             }
             catch (Exception) 
@@ -696,7 +696,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
 
         public void CleanUpFirmwareUpdate()
         {
-            Logger.Write(Level.DEBUG, "LanConnection->CleanUpFirmwareUpdate: Clean firmware update");
+            Logger.Write(Level.Dev, "LanConnection->CleanUpFirmwareUpdate: Clean firmware update");
             _lanFirmwareUpdateservice.PacketReceiptConfirmed -= OnPacketReceiptConfirmed;
             _lanFirmwareUpdateservice.FirmwareUpdateComplete -= OnFirmwareUpdateComplete;
             _lanFirmwareUpdateservice.CleanUp();
@@ -709,7 +709,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
         /// </summary>
         public void CancelUpdate()
         {
-            Logger.Write(Level.DEBUG, "LanConnection->CancelUpdate: Cancel firmware update");
+            Logger.Write(Level.Dev, "LanConnection->CancelUpdate: Cancel firmware update");
             _lanFirmwareUpdateservice.Cancel();
             CleanUpFirmwareUpdate();
         }
@@ -729,7 +729,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
         {
             if (message != null && message != string.Empty)
             {
-                Logger.Write(Level.INFO, "LanConnection->OnPacketReceiptConfirmed: Packet receipt confirmed: " + message);
+                Logger.Write(Level.Info, "LanConnection->OnPacketReceiptConfirmed: Packet receipt confirmed: " + message);
             }
             FirmwareUpdateProgress?.Invoke(this, new FirmwareUpdateProgressEventArgs(linesSent, totalLinesLength, message, updateStopped));
         }

@@ -65,11 +65,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
         public static async Task<ConnectionResult> ReceiveStatus(ConnectionData connectionData)
         {
             JObject jObject = null;
-            Logger.Write(Level.Debug, $"RestFulApi->ReceiveStatus: GET status from {connectionData.IpAddress}:{connectionData.Port}");
+            Logger.Write(Level.Dev, $"RestFulApi->ReceiveStatus: GET status from {connectionData.IpAddress}:{connectionData.Port}");
             // Unlike the PIN-protected reads, this uses GetStringAsync, so a non-success status
             // throws instead of becoming a failed ConnectionResult.
             jObject = JObject.Parse(await _httpClient.GetStringAsync(new Uri(string.Format(STATUS_URL, connectionData.IpAddress, connectionData.Port))));
-            Logger.Write(Level.Debug, $"RestFulApi->ReceiveStatus: Received status from {connectionData.IpAddress}: {jObject}");
+            Logger.Write(Level.Dev, $"RestFulApi->ReceiveStatus: Received status from {connectionData.IpAddress}: {jObject}");
             return new ConnectionResult(true, jObject);
         }
 
@@ -81,11 +81,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
         public static async Task<ConnectionResult> ReceiveRotationCount(ConnectionData connectionData)
         {
             JObject jObject = null;
-            Logger.Write(Level.Debug, $"RestFulApi->ReceiveRotationCount: GET rotation count from {connectionData.IpAddress}:{connectionData.Port}");
+            Logger.Write(Level.Dev, $"RestFulApi->ReceiveRotationCount: GET rotation count from {connectionData.IpAddress}:{connectionData.Port}");
             // Same request as ReceiveStatus; the rotation count is read from the full status
             // object rather than a separate endpoint.
             jObject = JObject.Parse(await _httpClient.GetStringAsync(new Uri(string.Format(STATUS_URL, connectionData.IpAddress, connectionData.Port))));
-            Logger.Write(Level.Debug, $"RestFulApi->ReceiveRotationCount: Received rotation count from {connectionData.IpAddress}: {jObject}");
+            Logger.Write(Level.Dev, $"RestFulApi->ReceiveRotationCount: Received rotation count from {connectionData.IpAddress}: {jObject}");
             // The rotation count is the "shift" field of the status object; the cast throws if the
             // field is missing or not numeric, and that exception reaches the caller.
             int rotationCount = (int)jObject["shift"];            // status object
@@ -100,7 +100,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
         /// <returns>result</returns>
         public static async Task<ConnectionResult> ReceiveSettings(ConnectionData connectionData)
         {
-            Logger.Write(Level.Debug, $"RestFulApi->ReceiveSettings: GET settings from {connectionData.IpAddress}:{connectionData.Port}");
+            Logger.Write(Level.Dev, $"RestFulApi->ReceiveSettings: GET settings from {connectionData.IpAddress}:{connectionData.Port}");
             string url = string.Format(CONFIG_URL, connectionData.IpAddress, connectionData.Port);
             if (!string.IsNullOrEmpty(connectionData.Pin))              // with pin
             {
@@ -110,13 +110,13 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
             }
             // Only the part before '?' is logged, so the PIN passed as the data query value never
             // reaches the log.
-            Logger.Write(Level.Debug, "RestFulApi->ReceiveSettings: URL " + url.Split('?')[0]);
+            Logger.Write(Level.Dev, "RestFulApi->ReceiveSettings: URL " + url.Split('?')[0]);
             HttpResponseMessage response = await _httpClient.GetAsync(new Uri(url));
-            Logger.Write(Level.Debug, $"RestFulApi->ReceiveSettings: Received settings from {connectionData.IpAddress}: {response.StatusCode}");
+            Logger.Write(Level.Dev, $"RestFulApi->ReceiveSettings: Received settings from {connectionData.IpAddress}: {response.StatusCode}");
             if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {
                 JObject jObject = JObject.Parse(await response.Content.ReadAsStringAsync());
-                Logger.Write(Level.Debug, $"RestFulApi->ReceiveSettings: Received settings from {connectionData.IpAddress}: {jObject}");
+                Logger.Write(Level.Dev, $"RestFulApi->ReceiveSettings: Received settings from {connectionData.IpAddress}: {jObject}");
                 return new ConnectionResult(true, jObject);
             }
             else
@@ -134,19 +134,19 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
         /// <returns>result</returns>
         internal static async Task<ConnectionResult> ReceiveNetConfig(ConnectionData connectionData)
         {
-            Logger.Write(Level.Debug, $"RestFulApi->ReceiveNetConfig: GET netconfig from {connectionData.IpAddress}:{connectionData.Port}");
+            Logger.Write(Level.Dev, $"RestFulApi->ReceiveNetConfig: GET netconfig from {connectionData.IpAddress}:{connectionData.Port}");
             string url = string.Format(NETCONFIG_URL, connectionData.IpAddress, connectionData.Port);
             if (!string.IsNullOrEmpty(connectionData.Pin))              // with pin
             {
                 url += "?data=" + connectionData.Pin;
             }
-            Logger.Write(Level.Debug, "RestFulApi->ReceiveNetConfig: URL " + url.Split('?')[0]);
+            Logger.Write(Level.Dev, "RestFulApi->ReceiveNetConfig: URL " + url.Split('?')[0]);
             HttpResponseMessage response = await _httpClient.GetAsync(new Uri(url));
-            Logger.Write(Level.Debug, $"RestFulApi->ReceiveNetConfig: Received netconfig from {connectionData.IpAddress}: {response.StatusCode}");
+            Logger.Write(Level.Dev, $"RestFulApi->ReceiveNetConfig: Received netconfig from {connectionData.IpAddress}: {response.StatusCode}");
             if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {
                 JObject jObject = JObject.Parse(await response.Content.ReadAsStringAsync());
-                Logger.Write(Level.Debug, $"RestFulApi->ReceiveNetConfig: Received netconfig from {connectionData.IpAddress}: {jObject}");
+                Logger.Write(Level.Dev, $"RestFulApi->ReceiveNetConfig: Received netconfig from {connectionData.IpAddress}: {jObject}");
                 return new ConnectionResult(true, jObject);
             }
             else
@@ -166,19 +166,19 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
         /// <returns>result</returns>
         internal static async Task<ConnectionResult> ReceiveChannelState(string ipAddress, string port, int sysId, int channelId, string pin = null)
         {
-            Logger.Write(Level.Debug, $"RestFulApi->ReceiveChannelState: GET channel {channelId} system {sysId} from {ipAddress}:{port}");
+            Logger.Write(Level.Dev, $"RestFulApi->ReceiveChannelState: GET channel {channelId} system {sysId} from {ipAddress}:{port}");
             string url = string.Format(CHANNELSTATE_URL, ipAddress, port, sysId, channelId);
             if (!string.IsNullOrEmpty(pin))              // with pin
             {
                 url += "?data=" + pin;
             }
-            Logger.Write(Level.Debug, "RestFulApi->ReceiveChannelState: URL " + url.Split('?')[0]);
+            Logger.Write(Level.Dev, "RestFulApi->ReceiveChannelState: URL " + url.Split('?')[0]);
             HttpResponseMessage response = await _httpClient.GetAsync(new Uri(url));
-            Logger.Write(Level.Debug, $"RestFulApi->ReceiveChannelState: Received channel from {ipAddress}: {response.StatusCode}");
+            Logger.Write(Level.Dev, $"RestFulApi->ReceiveChannelState: Received channel from {ipAddress}: {response.StatusCode}");
             if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {
                 JObject jObject = JObject.Parse(await response.Content.ReadAsStringAsync());
-                Logger.Write(Level.Debug, $"RestFulApi->ReceiveChannelState: Received channel from {ipAddress}: {jObject}");
+                Logger.Write(Level.Dev, $"RestFulApi->ReceiveChannelState: Received channel from {ipAddress}: {jObject}");
                 return new ConnectionResult(true, jObject);
             }
             else
@@ -194,21 +194,21 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
         /// <returns>result</returns>
         internal static async Task<ConnectionResult> ReceiveTimerProgram(ConnectionData connectionData)
         {
-            Logger.Write(Level.Debug, $"RestFulApi->ReceiveTimerProgram: GET program {connectionData.SystemId} from {connectionData.IpAddress}:{connectionData.Port}");
+            Logger.Write(Level.Dev, $"RestFulApi->ReceiveTimerProgram: GET program {connectionData.SystemId} from {connectionData.IpAddress}:{connectionData.Port}");
             string url = string.Format(PROG_URL, connectionData.IpAddress, connectionData.Port, connectionData.SystemId);
             if (!string.IsNullOrEmpty(connectionData.Pin))              // with pin
             {
                 url += "?data=" + connectionData.Pin;
             }
-            Logger.Write(Level.Debug, "RestFulApi->ReceiveTimerProgram: URL " + url.Split('?')[0]);
+            Logger.Write(Level.Dev, "RestFulApi->ReceiveTimerProgram: URL " + url.Split('?')[0]);
             HttpResponseMessage response = await _httpClient.GetAsync(new Uri(url));
-            Logger.Write(Level.Debug, $"RestFulApi->ReceiveTimerProgram: Received program from {connectionData.IpAddress}: {response.StatusCode}");
+            Logger.Write(Level.Dev, $"RestFulApi->ReceiveTimerProgram: Received program from {connectionData.IpAddress}: {response.StatusCode}");
             if (response.StatusCode == System.Net.HttpStatusCode.OK)
             {
                 // Only the "data" array of the response is returned, not the whole object; the
                 // cast throws if "data" is missing or is not an array.
                 JArray jObject = (JArray)JObject.Parse(await response.Content.ReadAsStringAsync())["data"];
-                Logger.Write(Level.Debug, $"RestFulApi->ReceiveTimerProgram: Received program from {connectionData.IpAddress}: {jObject}");
+                Logger.Write(Level.Dev, $"RestFulApi->ReceiveTimerProgram: Received program from {connectionData.IpAddress}: {jObject}");
                 return new ConnectionResult(true, jObject);
             }
             else
@@ -228,10 +228,10 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
             // a NullReferenceException before anything is sent.
             using (HttpContent httpContent = new StringContent((connectionData.Content as JObject).ToString()))
             {
-                Logger.Write(Level.Debug, $"RestFulApi->SendNetConfig: POST netconfig to {connectionData.IpAddress}:{connectionData.Port}");
-                Logger.Write(Level.Debug, $"RestFulApi->SendNetConfig: POST netconfig: {(connectionData.Content as JObject)}");
+                Logger.Write(Level.Dev, $"RestFulApi->SendNetConfig: POST netconfig to {connectionData.IpAddress}:{connectionData.Port}");
+                Logger.Write(Level.Dev, $"RestFulApi->SendNetConfig: POST netconfig: {(connectionData.Content as JObject)}");
                 HttpResponseMessage response = await _httpClient.PostAsync(new Uri(string.Format(NETCONFIG_URL, connectionData.IpAddress, connectionData.Port)), httpContent);
-                Logger.Write(Level.Debug, $"RestFulApi->SendNetConfig: POST netconfig: {response}");
+                Logger.Write(Level.Dev, $"RestFulApi->SendNetConfig: POST netconfig: {response}");
                 // Only 200 OK counts as success; any other 2xx status, such as 204, is reported as
                 // a failure.
                 return new ConnectionResult(response.StatusCode == System.Net.HttpStatusCode.OK, response.StatusCode, response.ReasonPhrase);
@@ -247,10 +247,10 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
         {
             using (HttpContent httpContent = new StringContent((connectionData.Content as JObject).ToString()))
             {
-                Logger.Write(Level.Debug, $"RestFulApi->SendSntp: POST netconfig to {connectionData.IpAddress}:{connectionData.Port}");
-                Logger.Write(Level.Debug, $"RestFulApi->SendSntp: POST netconfig: {(connectionData.Content as JObject)}");
+                Logger.Write(Level.Dev, $"RestFulApi->SendSntp: POST netconfig to {connectionData.IpAddress}:{connectionData.Port}");
+                Logger.Write(Level.Dev, $"RestFulApi->SendSntp: POST netconfig: {(connectionData.Content as JObject)}");
                 HttpResponseMessage response = await _httpClient.PostAsync(new Uri(string.Format(SNTP_URL, connectionData.IpAddress, connectionData.Port)), httpContent);
-                Logger.Write(Level.Debug, $"RestFulApi->SendSntp: POST netconfig: {response}");
+                Logger.Write(Level.Dev, $"RestFulApi->SendSntp: POST netconfig: {response}");
                 return new ConnectionResult(response.StatusCode == System.Net.HttpStatusCode.OK, response.StatusCode, response.ReasonPhrase);
             }
         }
@@ -264,10 +264,10 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
         {
             using (HttpContent httpContent = new StringContent((connectionData.Content as JObject).ToString()))
             {
-                Logger.Write(Level.Debug, $"RestFulApi->SendSettings: POST settings to {connectionData.IpAddress}:{connectionData.Port}");
-                Logger.Write(Level.Debug, $"RestFulApi->SendSettings: POST settings: {(connectionData.Content as JObject)}");
+                Logger.Write(Level.Dev, $"RestFulApi->SendSettings: POST settings to {connectionData.IpAddress}:{connectionData.Port}");
+                Logger.Write(Level.Dev, $"RestFulApi->SendSettings: POST settings: {(connectionData.Content as JObject)}");
                 HttpResponseMessage response = await _httpClient.PostAsync(new Uri(string.Format(CONFIG_URL, connectionData.IpAddress, connectionData.Port)), httpContent);
-                Logger.Write(Level.Debug, $"RestFulApi->SendSettings: POST settings: {response}");
+                Logger.Write(Level.Dev, $"RestFulApi->SendSettings: POST settings: {response}");
                 return new ConnectionResult(response.StatusCode == System.Net.HttpStatusCode.OK, response.StatusCode, response.ReasonPhrase);
             }
         }
@@ -281,14 +281,14 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
         {
             using (HttpContent httpContent = new StringContent((connectionData.Content as JObject).ToString()))
             {
-                Logger.Write(Level.Debug, $"RestFulApi->SetPin: POST set pin to {connectionData.IpAddress}:{connectionData.Port} system {connectionData.SystemId}");
+                Logger.Write(Level.Dev, $"RestFulApi->SetPin: POST set pin to {connectionData.IpAddress}:{connectionData.Port} system {connectionData.SystemId}");
                 // The body holds the encrypted PIN, so it is left out of the log, while settings
                 // and program bodies are logged in full.
-                Logger.Write(Level.Debug, "RestFulApi->SetPin: POST set pin");
+                Logger.Write(Level.Dev, "RestFulApi->SetPin: POST set pin");
 
                 // The system id fills {2}, so the PIN is set per system rather than per device.
                 HttpResponseMessage response = await _httpClient.PostAsync(new Uri(string.Format(SETPIN_URL, connectionData.IpAddress, connectionData.Port, connectionData.SystemId)), httpContent);
-                Logger.Write(Level.Debug, $"RestFulApi->SetPin: POST set pin: {response}");
+                Logger.Write(Level.Dev, $"RestFulApi->SetPin: POST set pin: {response}");
                 return new ConnectionResult(response.StatusCode == System.Net.HttpStatusCode.OK, response.StatusCode, response.ReasonPhrase);
             }
         }
@@ -302,11 +302,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
         {
             using (HttpContent httpContent = new StringContent((connectionData.Content as JObject).ToString()))
             {
-                Logger.Write(Level.Debug, $"RestFulApi->ChangePin: POST change pin to {connectionData.IpAddress}:{connectionData.Port} system {connectionData.SystemId}");
-                Logger.Write(Level.Debug, "RestFulApi->ChangePin: POST change pin");
+                Logger.Write(Level.Dev, $"RestFulApi->ChangePin: POST change pin to {connectionData.IpAddress}:{connectionData.Port} system {connectionData.SystemId}");
+                Logger.Write(Level.Dev, "RestFulApi->ChangePin: POST change pin");
 
                 HttpResponseMessage response = await _httpClient.PostAsync(new Uri(string.Format(CHANGEPIN_URL, connectionData.IpAddress, connectionData.Port, connectionData.SystemId)), httpContent);
-                Logger.Write(Level.Debug, $"RestFulApi->ChangePin: POST change pin: {response}");
+                Logger.Write(Level.Dev, $"RestFulApi->ChangePin: POST change pin: {response}");
                 return new ConnectionResult(response.StatusCode == System.Net.HttpStatusCode.OK, response.StatusCode, response.ReasonPhrase);
             }
         }
@@ -320,13 +320,13 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
         {
             using (HttpContent httpContent = new StringContent((connectionData.Content as JObject).ToString()))
             {
-                Logger.Write(Level.Debug, $"RestFulApi->RemovePin: POST remove pin to {connectionData.IpAddress}:{connectionData.Port}  system {connectionData.SystemId}");
-                Logger.Write(Level.Debug, "RestFulApi->RemovePin: POST remove pin");
+                Logger.Write(Level.Dev, $"RestFulApi->RemovePin: POST remove pin to {connectionData.IpAddress}:{connectionData.Port}  system {connectionData.SystemId}");
+                Logger.Write(Level.Dev, "RestFulApi->RemovePin: POST remove pin");
 
                 // Clearing the PIN is a POST that sends a body, like setting and changing it, not
                 // a GET or DELETE.
                 HttpResponseMessage response = await _httpClient.PostAsync(new Uri(string.Format(REMOVEPIN_URL, connectionData.IpAddress, connectionData.Port, connectionData.SystemId)), httpContent);
-                Logger.Write(Level.Debug, $"RestFulApi->RemovePin: POST remove pin: {response}");
+                Logger.Write(Level.Dev, $"RestFulApi->RemovePin: POST remove pin: {response}");
                 return new ConnectionResult(response.StatusCode == System.Net.HttpStatusCode.OK, response.StatusCode, response.ReasonPhrase);
             }
         }
@@ -340,11 +340,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
         {
             using (HttpContent httpContent = new StringContent((connectionData.Content as JObject).ToString()))
             {
-                Logger.Write(Level.Debug, $"RestFulApi->SendProgram: POST program to  system {connectionData.SystemId} to {connectionData.IpAddress}:{connectionData.Port}");
-                Logger.Write(Level.Debug, $"RestFulApi->SendProgram: POST program: {(connectionData.Content as JObject)}");
+                Logger.Write(Level.Dev, $"RestFulApi->SendProgram: POST program to  system {connectionData.SystemId} to {connectionData.IpAddress}:{connectionData.Port}");
+                Logger.Write(Level.Dev, $"RestFulApi->SendProgram: POST program: {(connectionData.Content as JObject)}");
 
                 HttpResponseMessage response = await _httpClient.PostAsync(new Uri(string.Format(PROG_URL, connectionData.IpAddress, connectionData.Port, connectionData.SystemId)), httpContent);
-                Logger.Write(Level.Debug, $"RestFulApi->SendProgram: POST program: {response}");
+                Logger.Write(Level.Dev, $"RestFulApi->SendProgram: POST program: {response}");
                 return new ConnectionResult(response.StatusCode == System.Net.HttpStatusCode.OK, response.StatusCode, response.ReasonPhrase);
             }
         }
@@ -358,13 +358,13 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Lan
         {
             using (HttpContent httpContent = new StringContent((connectionData.Content as JObject).ToString()))
             {
-                Logger.Write(Level.Debug, $"RestFulApi->SendChannelState: POST channel state to channel {connectionData.ChannelId} to system {connectionData.SystemId} to {connectionData.IpAddress}:{connectionData.Port}");
-                Logger.Write(Level.Debug, $"RestFulApi->SendChannelState: POST channel state: {(connectionData.Content as JObject)}");
+                Logger.Write(Level.Dev, $"RestFulApi->SendChannelState: POST channel state to channel {connectionData.ChannelId} to system {connectionData.SystemId} to {connectionData.IpAddress}:{connectionData.Port}");
+                Logger.Write(Level.Dev, $"RestFulApi->SendChannelState: POST channel state: {(connectionData.Content as JObject)}");
 
                 // Both ids come from ConnectionData, so a null SystemId or ChannelId formats as an
                 // empty path segment.
                 HttpResponseMessage response = await _httpClient.PostAsync(new Uri(string.Format(CHANNELSTATE_URL, connectionData.IpAddress, connectionData.Port, connectionData.SystemId, connectionData.ChannelId)), httpContent);
-                Logger.Write(Level.Debug, $"RestFulApi->SendChannelState: POST channel state: {response}");
+                Logger.Write(Level.Dev, $"RestFulApi->SendChannelState: POST channel state: {response}");
                 return new ConnectionResult(response.StatusCode == System.Net.HttpStatusCode.OK, response.StatusCode, response.ReasonPhrase);
             }
         }

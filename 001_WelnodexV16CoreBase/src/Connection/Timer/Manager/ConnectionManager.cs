@@ -116,7 +116,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
             {
                 if (IsTimerConnected)
                 {
-                    Logger.Write(Level.Debug, "ConnectionManager->InitTimerChannels: initializing channels of connected device");
+                    Logger.Write(Level.Dev, "ConnectionManager->InitTimerChannels: initializing channels of connected device");
 
                     // Channels are read only when the timer is connected. A disconnected timer
                     // still returns true without any change.
@@ -140,7 +140,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
             }
             finally
             {
-                Logger.Write(Level.Debug, "InitTimerChannels end");
+                Logger.Write(Level.Dev, "InitTimerChannels end");
             }
         }
 
@@ -684,7 +684,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
             {
                 device.DeviceInfo = deviceInfo;
 
-                Logger.Write(Level.Debug, $"{nameof(ConnectionManager)}->{nameof(ReadTimerType)}: {device.BluetoothAddress} Name " +
+                Logger.Write(Level.Dev, $"{nameof(ConnectionManager)}->{nameof(ReadTimerType)}: {device.BluetoothAddress} Name " +
                                          $" {deviceInfo.TimerShortName} Type {deviceInfo.TimerType} Firmware/Release " +
                                          $"{deviceInfo.FirmwareVersion}/{deviceInfo.ReleaseVersion}");
 
@@ -703,7 +703,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
             if (extension != null)
             {
                 extension.DeviceInfo = deviceInfo;
-                Logger.Write(Level.Debug, $"{nameof(ConnectionManager)}->{nameof(ReadExtensionType)}: {extension.BluetoothAddress} Name {deviceInfo.TimerShortName} Type {deviceInfo.TimerType} Firmware/Release {deviceInfo.FirmwareVersion}/{deviceInfo.ReleaseVersion}");
+                Logger.Write(Level.Dev, $"{nameof(ConnectionManager)}->{nameof(ReadExtensionType)}: {extension.BluetoothAddress} Name {deviceInfo.TimerShortName} Type {deviceInfo.TimerType} Firmware/Release {deviceInfo.FirmwareVersion}/{deviceInfo.ReleaseVersion}");
                 CheckFirmwareVersion(extension);
             }
         }
@@ -723,7 +723,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
 
                     // Timers report against the B10 or timer firmware list depending on their
                     // type. Every other device type uses the channel extension list.
-                    firmwareInfos = device.DeviceInfo.TimerType == TimerType.GREEN
+                    firmwareInfos = device.DeviceInfo.TimerType == TimerType.B10
                         ? ApplicationContext.Instance.FirmwareB10
                         : ApplicationContext.Instance.FirmwareTimer;
                 }
@@ -756,14 +756,14 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
 
                 if (updateNeeded)
                 {
-                    Logger.Write(Level.Debug, $"ConnectionManager->CheckFirmwareVersion Firmware update needed.");
+                    Logger.Write(Level.Dev, $"ConnectionManager->CheckFirmwareVersion Firmware update needed.");
                     ConnectionStatus?.Invoke(this, new ConnectionStatusEventArgs(Level.Info, Timer.Name , new[] { Timer.TimerProperties.TimerTypeName }, false));
                     FirmwareUpdateAvailable?.Invoke(device, new FirmwareUpdateAvailableEventArgs(Timer.Name, device.DeviceInfo.FirmwareVersion.ToString(), serverFirmwareVersion.ToString()));
                 }
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.Debug, "ConnectionManager->CheckFirmwareVersion Error: " + ex.Message);
+                Logger.Write(Level.Dev, "ConnectionManager->CheckFirmwareVersion Error: " + ex.Message);
             }
         }
 
@@ -908,7 +908,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
         /// </summary>
         private void ConnectExtensionFroQueue(DeviceConnectionEventArgs e)
         {
-            Logger.Write(Level.Debug, $"{nameof(ConnectionManager)}->{nameof(ConnectExtensionFroQueue)}: {_extensionsToConnect.Count} Extensions to connect");
+            Logger.Write(Level.Dev, $"{nameof(ConnectionManager)}->{nameof(ConnectExtensionFroQueue)}: {_extensionsToConnect.Count} Extensions to connect");
             if (_extensionsToConnect.Count > 0)
             {
                 ConnectToExtension(_extensionsToConnect.Dequeue());
@@ -934,14 +934,14 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
 
         private void StopConnecting()
         {
-            Logger.Write(Level.Debug, $"ConnectionManager->StopConnecting: Stop connecting");
+            Logger.Write(Level.Dev, $"ConnectionManager->StopConnecting: Stop connecting");
             IsConnecting = false;
             ConnectingStopped?.Invoke(this, null);
         }
 
         private bool ConnectionStopped()
         {
-            Logger.Write(Level.Debug, $"{nameof(ConnectionManager)}->{nameof(ConnectionStopped)}: {BluetoothConnection.IsConnectionCancelled}");
+            Logger.Write(Level.Dev, $"{nameof(ConnectionManager)}->{nameof(ConnectionStopped)}: {BluetoothConnection.IsConnectionCancelled}");
             return BluetoothConnection.IsConnectionCancelled;
         }
 
@@ -1007,7 +1007,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
             // the cancellation check, so CleanUp is not held for the full five seconds.
             _taskConnecting?.TrySetResult(true);
 
-            Logger.Write(Level.Debug, $"ConnectionManager->OnTimerConnected: {e.BluetoothAddress} | {e.TimerName}");
+            Logger.Write(Level.Dev, $"ConnectionManager->OnTimerConnected: {e.BluetoothAddress} | {e.TimerName}");
 
             if (ConnectionStopped())
             {
@@ -1045,7 +1045,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
                 // name.
                 Timer.Name = ((ITalentoDevice)Timer).BluetoothName == "Unknown Name" ||
                              ((ITalentoDevice)Timer).BluetoothName == "Talento" ? $"Talento{Timer.TimerProperties.TimerTypeName} {trunQty}" : ((ITalentoDevice)Timer).BluetoothName;
-                if ((Timer.TimerProperties.OemTimerType == OemTimerType.TASU) && Timer.Name.Contains("Tasu"))
+                if ((Timer.TimerProperties.OemTimerType == OemTimerType.tasuB25) && Timer.Name.Contains("Tasu"))
                 {
                     Timer.Name = $"Topica{Timer.TimerProperties.TimerTypeName} {trunQty}";
                 }
@@ -1061,7 +1061,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
                     return;
                 }
 
-                if (DataHelper.CheckTimerType(Timer, TimerType.BWZE))
+                if (DataHelper.CheckTimerType(Timer, TimerType.B25))
                 {
                     await ReadTimerExtensions();
                     if (ConnectionStopped())
@@ -1093,7 +1093,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
                 // The top four bits of the bootloader's type value are compared with PURES; for
                 // example 0x35 >> 4 gives 3. A match only sets IsCE2, any other value is mapped to
                 // an OEM type using the full value.
-                if ((upDateFunctionTimerType >> 4) == (int)TimerType.PURES)
+                if ((upDateFunctionTimerType >> 4) == (int)TimerType.C15)
                 {
                     Timer.IsCE2 = true;
                 }
@@ -1124,7 +1124,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
                 return;
             }
 
-            Logger.Write(Level.Debug, $"ConnectionManager->OnTimerDisconnected: {e.Address} | {e.DeviceName}");
+            Logger.Write(Level.Dev, $"ConnectionManager->OnTimerDisconnected: {e.Address} | {e.DeviceName}");
 
             _tsc?.TrySetResult(true);
 
@@ -1168,7 +1168,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
                 return;
             }
 
-            Logger.Write(Level.Debug, $"ConnectionManager->OnExtensionConnected: {e.BluetoothAddress} | {e.TimerName}");
+            Logger.Write(Level.Dev, $"ConnectionManager->OnExtensionConnected: {e.BluetoothAddress} | {e.TimerName}");
 
             ConnectionStatus?.Invoke(this, new ConnectionStatusEventArgs(Level.Info,
                 e.TimerName, new[] { "connected" }, true));
@@ -1192,7 +1192,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
 
         private void OnExtensionDisconnected(object sender, DeviceDisconnectedEventArgs e)
         {
-            Logger.Write(Level.Debug, $"ConnectionManager->OnExtensionDisconnected: {e.Address} | {e.DeviceName}");
+            Logger.Write(Level.Dev, $"ConnectionManager->OnExtensionDisconnected: {e.Address} | {e.DeviceName}");
 
             _tsc?.TrySetResult(true);
 
@@ -1238,7 +1238,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
             // uses before subscribers are notified.
             Timer.IsPinProtected = true;
             Timer.UseNewPinHandling = e.NewPinHandling;
-            Logger.Write(Level.Debug, $"{nameof(ConnectionManager)}->{nameof(OnPinRequired)}: {e.BluetoothAddress} | {e.TimerName} | {e.Message}");
+            Logger.Write(Level.Dev, $"{nameof(ConnectionManager)}->{nameof(OnPinRequired)}: {e.BluetoothAddress} | {e.TimerName} | {e.Message}");
             PinRequired?.Invoke(sender, e);
         }
 
@@ -1249,7 +1249,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
                 return;
             }
 
-            Logger.Write(Level.Debug, $"{nameof(ConnectionManager)}->{nameof(OnPinSuccessful)}: {e.BluetoothAddress} | {e.TimerName}");
+            Logger.Write(Level.Dev, $"{nameof(ConnectionManager)}->{nameof(OnPinSuccessful)}: {e.BluetoothAddress} | {e.TimerName}");
             PinSuccessful?.Invoke(sender, e);
         }
 

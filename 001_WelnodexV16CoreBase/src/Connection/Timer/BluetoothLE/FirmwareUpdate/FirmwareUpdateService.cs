@@ -581,7 +581,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE.FirmwareUpdate
             _bluetoothService.Refresh();
             // This restores the log level that StartDeviceFirmwareUpdate lowered to Info for the
             // duration of the update.
-            Logger.SetLogLevel(Level.Debug);
+            Logger.SetLogLevel(Level.Dev);
         }
 
         public void Cancel()
