@@ -192,7 +192,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE.FirmwareUpdate
             var initialized = false;
             // Mask 3 means both soft device and bootloader bits are set. They are sent as one
             // combined image, so this check must come before the single-bit checks for 1 and 2.
-            if ((_dfuPackageHandler.FirmwareType & 3) > 0)
+            if ((_dfuPackageHandler.FirmwareType & 3) == 3)
             {
                 _firmwareType = FirmwareTypeEnum.Softdevice_Bootloader;
                 _initialPackage = await _dfuPackageHandler.ReadToBytes(_dfuPackageHandler.SystemInitFile);

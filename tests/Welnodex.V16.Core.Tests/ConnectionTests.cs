@@ -1,0 +1,339 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using Amazon;
+using DeviceStandIns;
+using Welnodex.V16.Core.Base;
+using Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE;
+using Welnodex.V16.Core.Base.Connection.Timer.Helper;
+using Welnodex.V16.Core.Base.Connection.Timer.Lan;
+using Welnodex.V16.Core.Interfaces.Common;
+using Welnodex.V16.Core.Interfaces.Devices;
+using Welnodex.V16.Core.Interfaces.Enums;
+using Welnodex.V16.Core.Interfaces.Utils.Connection;
+using Welnodex.V16.Core.Interfaces.Utils.Connection.Events;
+using Xunit;
+
+namespace Welnodex.V16.Core.Tests
+{
+    /// <summary>
+    /// The connection layer against the device stand-ins: a Bluetooth LE timer and a LAN gateway
+    /// on 127.0.0.1.
+    /// </summary>
+    public class ConnectionTests
+    {
+        private const string TimerAddress = "C0:FF:EE:00:00:10";
+        private const string GatewayMac = "00:1E:C0:11:22:33";
+
+        static ConnectionTests()
+        {
+            // Code page 1252 of the device names, registered as the program's start does
+            // (ApplicationContext.Initialize).
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
+        #region Bluetooth
+
+        [Fact]
+        public async Task TimerProgramSentOverBluetoothIsReceivedBackEqual()
+        {
+            var (connection, _) = await ConnectTimer();
+            var program = CreateProgram();
+            var written = new TaskCompletionSource<bool>();
+            connection.WriteProgress += (s, e) =>
+            {
+                if (e.WrittenCommandsCount == e.TotalWriteCommandCount) written.TrySetResult(true);
+            };
+            connection.SendTimerProgram(TimerAddress, program);
+            await Within(written.Task);
+
+            var received = new TaskCompletionSource<ITimerProgram>();
+            connection.TimerProgramReceived += (s, e) => received.TrySetResult(e.TimerProgram);
+            await connection.ReceiveTimerProgram(TimerAddress);
+
+            Assert.Equal(QueueGenerator.TimerProgramToByte(program), QueueGenerator.TimerProgramToByte(await Within(received.Task)));
+        }
+
+        [Fact]
+        public async Task ChangedBluetoothPinRefusesAWrongPin()
+        {
+            var (connection, _) = await ConnectTimer();
+
+            Assert.True(await PinAnswer(connection, () => connection.ChangePin(TimerAddress, "4711", null)));
+            Assert.False(await PinAnswer(connection, () => connection.ConfirmPin(TimerAddress, "1234", true)));
+            Assert.True(await PinAnswer(connection, () => connection.ConfirmPin(TimerAddress, "4711", true)));
+        }
+
+        [Fact]
+        public async Task DfuPackageUpdatesTheTimerThroughItsBootloader()
+        {
+            var (connection, timer) = await ConnectTimer();
+            var image = Enumerable.Range(0, 205).Select(x => (byte)(x * 7)).ToArray();
+            var zipPath = CreateDfuPackage(Path.Combine(NewFolder(), "timer.zip"), image);
+            var complete = new TaskCompletionSource<bool>();
+            connection.FirmwareUpdateComplete += (s, e) => complete.TrySetResult(e.IsComplete);
+            connection.FirmwareUpdateFailed += (s, e) => complete.TrySetResult(false);
+
+            connection.StartDeviceFirmwareUpdate(TimerAddress, zipPath, false, false);
+
+            Assert.True(await Within(complete.Task));
+            Assert.Equal(image, timer.InstalledFirmware);
+        }
+
+        #endregion
+
+        #region LAN gateway
+
+        [Fact]
+        public async Task TimerProgramSentOverLanIsReceivedBackEqual()
+        {
+            var ports = FreePorts();
+            using var gateway = new LanGatewayStandIn("Gateway", GatewayMac, ports[0], ports[1], ports[2], 0);
+            var lanGateway = CreateLanGateway(ports[0]);
+            var lan = new LanConnection();
+            var program = CreateProgram();
+
+            Assert.True((await lan.SendProgram(lanGateway, null, "0", program)).Successful);
+            var result = await lan.ReceiveProgram("127.0.0.1", ports[0].ToString(), GatewayMac, null, "0");
+
+            Assert.True(result.Successful);
+            Assert.Equal(QueueGenerator.TimerProgramToByte(program), QueueGenerator.TimerProgramToByte((ITimerProgram)result.Result));
+        }
+
+        [Fact]
+        public async Task ChangedLanPinRefusesAWrongPin()
+        {
+            var ports = FreePorts();
+            using var gateway = new LanGatewayStandIn("Gateway", GatewayMac, ports[0], ports[1], ports[2], 0);
+            var lan = new LanConnection();
+            var port = ports[0].ToString();
+            Assert.True((await lan.SendProgram(CreateLanGateway(ports[0]), null, "0", CreateProgram())).Successful);
+
+            Assert.True((await lan.SetPin("127.0.0.1", port, GatewayMac, "1111", "0")).Successful);
+            Assert.True((await lan.ChangePin("127.0.0.1", port, GatewayMac, "2222", "1111", "0")).Successful);
+
+            var refused = await lan.ReceiveProgram("127.0.0.1", port, GatewayMac, "1111", "0");
+            Assert.False(refused.Successful);
+            Assert.Contains("Forbidden", refused.Message);
+            Assert.True((await lan.ReceiveProgram("127.0.0.1", port, GatewayMac, "2222", "0")).Successful);
+        }
+
+        [Fact]
+        public async Task GatewayBootloaderUpdateCompletes()
+        {
+            var ports = FreePorts();
+            using var gateway = new LanGatewayStandIn("Gateway", GatewayMac, ports[0], ports[1], ports[2], 0);
+            UdpConnection.BootloaderPort = ports[2];
+            var folder = NewFolder();
+            var blePackage = CreateDfuPackage(Path.Combine(folder, "ble.zip"), new byte[] { 1, 2, 3 });
+            var hex = new[] { ":0400000001020304F2", ":04000400A1B2C3D40E", ":00000001FF" };
+            var zipPath = Path.Combine(folder, "gateway.zip");
+            using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
+            {
+                File.WriteAllLines(Path.Combine(folder, "gateway.hex"), hex);
+                zip.CreateEntryFromFile(Path.Combine(folder, "gateway.hex"), "gateway.hex");
+                zip.CreateEntryFromFile(blePackage, "ble_module.zip");
+            }
+            var lan = new LanConnection();
+            var complete = new TaskCompletionSource<bool>();
+            lan.FirmwareUpdateComplete += (s, e) => complete.TrySetResult(e.IsComplete);
+            lan.FirmwareUpdateProgress += (s, e) => { if (e.UpdateStopped) complete.TrySetResult(false); };
+
+            Assert.EndsWith("ble_module.zip", await lan.InitFirmwareUpdateFile(zipPath, false));
+            Assert.Equal("127.0.0.1", await lan.TryGetBootloader("127.0.0.1"));
+            lan.StartFirmwareUpdate("127.0.0.1");
+
+            Assert.True(await Within(complete.Task));
+            Assert.True(gateway.ApplicationStarted);
+            Assert.Equal(hex.Length, gateway.Flash.Count);
+        }
+
+        #endregion
+
+        #region Packages
+
+        [Fact]
+        public void TimeCommandAndDateRangeDecodeBackFromTheirPackageBytes()
+        {
+            var program = QueueGenerator.TimerProgramFromByte(QueueGenerator.TimerProgramToByte(CreateProgram()));
+
+            var switchingProgram = program.SwitchingPrograms.Single();
+            var range = switchingProgram.DateRanges.Single();
+            Assert.Equal(new DateTime(2024, 3, 1), range.StartDate);
+            Assert.Equal(new DateTime(2024, 10, 31), range.EndDate);
+            Assert.True(range.EndYearIsWildcard == false && range.StartMonthIsWildcard == false);
+            var on = switchingProgram.TimeCommands[0];
+            Assert.Equal(CommandType.On, on.Type);
+            Assert.Equal(TimeType.Time, on.TimeType);
+            Assert.Equal(new TimeSpan(6, 30, 0), on.Time);
+            Assert.Equal(new[] { 0, 1 }, on.Channels);
+            Assert.Equal(new[] { DayOfWeek.Monday, DayOfWeek.Friday }, on.WeekDays.OrderBy(x => x));
+            var impulse = switchingProgram.TimeCommands[1];
+            Assert.Equal(CommandType.Impulse, impulse.Type);
+            Assert.Equal(new TimeSpan(0, 0, 5, 10), impulse.Duration);
+        }
+
+        [Fact]
+        public void Crc16OfKnownBuffer()
+        {
+            Assert.Equal(new byte[] { 0x3D, 0xBB }, ChecksumCreator.ComputeCrc16Checksum(Encoding.ASCII.GetBytes("123456789")));
+        }
+
+        #endregion
+
+        #region Helpers
+
+        private static ITimerProgram CreateProgram()
+        {
+            var switchingProgram = new SwitchingProgram { Name = "Morning", Priority = 2 };
+            switchingProgram.DateRanges.Add(new DateRange { StartDate = new DateTime(2024, 3, 1), EndDate = new DateTime(2024, 10, 31) });
+            var on = new TimeCommand { Type = CommandType.On, TimeType = TimeType.Time, Time = new TimeSpan(6, 30, 0) };
+            on.Channels.Add(0);
+            on.Channels.Add(1);
+            on.WeekDays.Add(DayOfWeek.Monday);
+            on.WeekDays.Add(DayOfWeek.Friday);
+            var impulse = new TimeCommand { Type = CommandType.Impulse, TimeType = TimeType.Time, Time = new TimeSpan(18, 0, 0), Duration = new TimeSpan(0, 0, 5, 10) };
+            impulse.Channels.Add(0);
+            impulse.WeekDays.Add(DayOfWeek.Sunday);
+            switchingProgram.TimeCommands.Add(on);
+            switchingProgram.TimeCommands.Add(impulse);
+            var program = new TimerProgram();
+            program.SwitchingPrograms.Add(switchingProgram);
+            return program;
+        }
+
+        private static async Task<(BluetoothConnection, BluetoothTimerStandIn)> ConnectTimer()
+        {
+            var timer = new BluetoothTimerStandIn(ConnectionProtocolManager.TimerProtocol, TimerAddress, "Timer", "000123456");
+            var connection = new BluetoothConnection();
+            connection.Initialize(timer);
+            connection.InitCancellation();
+            var connected = new TaskCompletionSource<bool>();
+            connection.TimerConnected += (s, e) => connected.TrySetResult(true);
+            await connection.ConnectToDevice(TimerAddress);
+            await Within(connected.Task);
+            return (connection, timer);
+        }
+
+        /// <summary>
+        /// Runs a PIN command and returns the timer's answer once the command's retry window is over.
+        /// </summary>
+        private static async Task<bool> PinAnswer(BluetoothConnection connection, Action command)
+        {
+            var answer = new TaskCompletionSource<bool>();
+            EventHandler<DeviceConnectionEventArgs> successful = (s, e) => answer.TrySetResult(true);
+            EventHandler<DeviceConnectionEventArgs> failed = (s, e) => answer.TrySetResult(false);
+            connection.PinSuccessful += successful;
+            connection.PinFailed += failed;
+            command();
+            var result = await Within(answer.Task);
+            connection.PinSuccessful -= successful;
+            connection.PinFailed -= failed;
+            await Task.Delay(3200);
+            return result;
+        }
+
+        /// <summary>
+        /// A DFU package with one application image; the init packet ends with the image's CRC-16.
+        /// </summary>
+        private static string CreateDfuPackage(string zipPath, byte[] image)
+        {
+            using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
+            {
+                Write(zip, "manifest.json", Encoding.UTF8.GetBytes(
+                    "{\"manifest\":{\"application\":{\"bin_file\":\"app.bin\",\"dat_file\":\"app.dat\"}}}"));
+                Write(zip, "app.bin", image);
+                Write(zip, "app.dat", new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }.Concat(ChecksumCreator.ComputeCrc16Checksum(image)).ToArray());
+            }
+            return zipPath;
+        }
+
+        private static void Write(ZipArchive zip, string name, byte[] content)
+        {
+            using (var stream = zip.CreateEntry(name).Open())
+            {
+                stream.Write(content, 0, content.Length);
+            }
+        }
+
+        private static LanGateway CreateLanGateway(int port)
+        {
+            var lanGateway = new LanGateway { BluetoothAddress = GatewayMac };
+            lanGateway.NetConfig.Address = "127.0.0.1";
+            lanGateway.NetConfig.Port = port.ToString();
+            return lanGateway;
+        }
+
+        private static string NewFolder()
+        {
+            var folder = Path.Combine(Path.GetTempPath(), "ConnectionTests", Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            return folder;
+        }
+
+        /// <summary>
+        /// HTTP, discovery and bootloader ports, free on 127.0.0.1.
+        /// </summary>
+        private static int[] FreePorts()
+        {
+            var listeners = Enumerable.Range(0, 3).Select(x => new TcpListener(IPAddress.Loopback, 0)).ToList();
+            listeners.ForEach(x => x.Start());
+            var ports = listeners.Select(x => ((IPEndPoint)x.LocalEndpoint).Port).ToArray();
+            listeners.ForEach(x => x.Stop());
+            return ports;
+        }
+
+        private static async Task<T> Within<T>(Task<T> task, int milliseconds = 30000)
+        {
+            Assert.True(await Task.WhenAny(task, Task.Delay(milliseconds)) == task, "no answer in time");
+            return await task;
+        }
+
+        #endregion
+    }
+
+    /// <summary>
+    /// The cloud connection against the in-memory cloud stand-in (AWSSDK stub).
+    /// </summary>
+    [Collection(TempFileSystem.Collection)]
+    public class CloudConnectionTests
+    {
+        [Fact]
+        public async Task GatewaySettingsSentToTheCloudAreReceivedBack()
+        {
+            ApplicationContext.Instance.Initialize(OEMVersion.Welnodex, new TempFileSystem());
+            var user = Guid.NewGuid().ToString("N");
+            AwsCloudStandIn.SignUp(user, "Secret-1", "user@example.invalid");
+            AwsCloudStandIn.Confirm(user, AwsCloudStandIn.GetConfirmationCode(user));
+            ApplicationContext.Instance.Settings.Username = user;
+            ApplicationContext.Instance.Settings.Password = "Secret-1";
+            var thingId = Guid.NewGuid();
+            AwsCloudStandIn.CreateThing(thingId.ToString());
+            var aws = new Base.Connection.Timer.AWSIoT.AwsConnection();
+            aws.Initialize();
+            // The thing is attached; it has no shadow until the gateway reports.
+            Assert.False((await aws.TryAddThingByGuid(thingId)).Successful);
+            var lanGateway = new LanGateway { Name = "Cloud gateway", LanGatewayId = thingId };
+            lanGateway.LanGatewaySettings.DisplayLight = 7;
+            lanGateway.LanGatewaySettings.TimeZone = new Base.TimeZone();
+
+            Assert.True((await aws.SendSettings(lanGateway)).Successful);
+            // The gateway applies the desired settings and reports them with its system count.
+            var reported = Newtonsoft.Json.Linq.JObject.Parse(AwsCloudStandIn.GetDesired(thingId.ToString()));
+            reported["sys_cnt"] = 0;
+            AwsCloudStandIn.UpdateShadow(null, thingId.ToString(), "{\"state\":{\"reported\":" + reported + "}}");
+            var result = await aws.ReceiveSettings(thingId);
+
+            Assert.True(result.Successful);
+            var received = (ILanGateway)result.Result;
+            Assert.Equal("Cloud gateway", received.Name);
+            Assert.Equal(7, received.LanGatewaySettings.DisplayLight);
+        }
+    }
+}

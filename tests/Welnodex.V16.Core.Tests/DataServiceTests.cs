@@ -1,0 +1,252 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading.Tasks;
+using DeviceStandIns;
+using Welnodex.V16.Core.Base;
+using Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE;
+using Welnodex.V16.Core.Base.Connection.Timer.Helper;
+using Welnodex.V16.Core.Base.Helper;
+using Welnodex.V16.Core.Interfaces.Common;
+using Welnodex.V16.Core.Interfaces.Devices;
+using Welnodex.V16.Core.Interfaces.Enums;
+using Welnodex.V16.Core.Interfaces.Services;
+using Welnodex.V16.Core.Services;
+using Xunit;
+
+namespace Welnodex.V16.Core.Tests
+{
+    /// <summary>
+    /// The data service as the view models use it: started like the file system module does
+    /// (FileService, then DataService) over a file system in a temp folder.
+    /// </summary>
+    [Collection(TempFileSystem.Collection)]
+    public class DataServiceTests
+    {
+        private readonly TempFileSystem _fileSystem = new TempFileSystem();
+        private readonly IFileService _fileService = new FileService();
+        private readonly IDataService _dataService;
+
+        public DataServiceTests()
+        {
+            _fileService.Initialize(OEMVersion.Welnodex, _fileSystem, true);
+            _dataService = StartDataService();
+        }
+
+        [Fact]
+        public void ProgramWithTwoCommandsOnNewTimerFromTemplateIsSavedAndReloadedEqual()
+        {
+            var timerId = NewSelectedTimer();
+            var program = new SwitchingProgram { Name = _dataService.DefaultProgramName("Program", _dataService.SelectedTimer.TimerProgram.SwitchingPrograms) };
+            program.TimeCommands.Add(Command(CommandType.On, 6, 0, DayOfWeek.Monday));
+            program.TimeCommands.Add(Command(CommandType.Off, 22, 1, DayOfWeek.Friday));
+
+            Assert.True(_dataService.SaveSwitchingProgram(program, true));
+            Assert.True(_dataService.SaveSelectedTimer());
+
+            var reloaded = StartDataService();
+            var timer = reloaded.Templates.Single(x => x.TimerID == timerId);
+            Assert.Equal("B25", timer.Name);
+            Assert.Equal(QueueGenerator.TimerProgramToByte(_dataService.SelectedTimer.TimerProgram), QueueGenerator.TimerProgramToByte(timer.TimerProgram));
+            Assert.Equal("Program1", timer.TimerProgram.SwitchingPrograms.Single().Name);
+        }
+
+        [Fact]
+        public void TimeCommandAndDateRangeAreDeleted()
+        {
+            NewSelectedTimer();
+            var program = new SwitchingProgram { Name = "Summer" };
+            program.DateRanges.SortedAdd(new DateRange { StartDate = new DateTime(2024, 6, 1), EndDate = new DateTime(2024, 8, 31) });
+            program.TimeCommands.Add(Command(CommandType.On, 6, 0, DayOfWeek.Monday));
+            program.TimeCommands.Add(Command(CommandType.Off, 22, 0, DayOfWeek.Monday));
+            _dataService.SaveSwitchingProgram(program, true);
+            var deletedId = program.TimeCommands[0].Id;
+
+            Assert.True(_dataService.DeleteTimeCommand(deletedId));
+            // The editors hand in copies, so the date range is found by its values.
+            Assert.True(_dataService.DeleteDateRange(program.Id, program.Clone().DateRanges.Single()));
+
+            Assert.Null(_dataService.GetTimeCommandById(deletedId));
+            var stored = _dataService.GetSwitchingProgramById(program.Id);
+            Assert.Equal(new TimeSpan(22, 0, 0), stored.TimeCommands.Single().Time);
+            Assert.False(stored.WithDate);
+            Assert.False(_dataService.DeleteTimeCommand(deletedId));
+        }
+
+        [Fact]
+        public void ProgramIsCopiedToAnotherChannel()
+        {
+            NewSelectedTimer();
+            var program = new SwitchingProgram { Name = "Light" };
+            program.TimeCommands.Add(Command(CommandType.On, 7, 0, DayOfWeek.Monday));
+            program.TimeCommands.Add(Command(CommandType.Off, 8, 0, DayOfWeek.Monday));
+            _dataService.SaveSwitchingProgram(program, true);
+
+            Assert.True(_dataService.CopySwitchingProgramToChannel(program.Id, 1, "Light2"));
+
+            var programs = _dataService.SelectedTimer.TimerProgram.SwitchingPrograms;
+            var copy = programs.Single(x => x.Name == "Light2");
+            Assert.NotEqual(program.Id, copy.Id);
+            Assert.Equal(program.TimeCommands.Select(x => x.Time), copy.TimeCommands.Select(x => x.Time));
+            Assert.All(copy.TimeCommands, x => Assert.Equal(new[] { 1 }, x.Channels));
+            Assert.All(program.TimeCommands, x => Assert.Equal(new[] { 0 }, x.Channels));
+        }
+
+        [Fact]
+        public void MemoryLeftDropsWithEachCommandAndNewProgramsStopAtTheTypesLimits()
+        {
+            NewSelectedTimer();
+            var properties = _dataService.SelectedTimer.TimerProperties;
+            var program = new SwitchingProgram { Name = "Program1" };
+            _dataService.SaveSwitchingProgram(program, true);
+            Assert.Equal(properties.MemorySpaces - 1, _dataService.MemoryLeft);
+
+            _dataService.SaveTimeCommandToSwitchingProgram(Command(CommandType.On, 6, 0, DayOfWeek.Monday), program.Id);
+            _dataService.SaveTimeCommandToSwitchingProgram(Command(CommandType.Off, 7, 0, DayOfWeek.Monday), program.Id);
+            Assert.Equal(properties.MemorySpaces - 3, _dataService.MemoryLeft);
+
+            // Programs with dates reach their own limit first, then all programs reach the total one.
+            while (_dataService.IsNewSwitchingProgramWithDateAllowed)
+            {
+                var dated = new SwitchingProgram();
+                dated.DateRanges.SortedAdd(new DateRange { StartDate = new DateTime(2024, 1, 1), EndDate = new DateTime(2024, 1, 2) });
+                Assert.True(_dataService.SaveSwitchingProgram(dated, true));
+            }
+            Assert.Equal(properties.MaxNumberProgramsWithDate, _dataService.UsedProgramsWithDate);
+            Assert.True(_dataService.IsNewSwitchingProgramWithoutDateAllowed);
+            while (_dataService.SaveSwitchingProgram(new SwitchingProgram(), true))
+            {
+            }
+            Assert.Equal(properties.MaxTotalNumberOfPrograms, _dataService.UsedTotalPrograms);
+            Assert.False(_dataService.IsNewSwitchingProgramWithoutDateAllowed);
+
+            // With the memory full, neither a command nor a program is taken.
+            properties.MemorySpaces = _dataService.UsedMemorySpace;
+            Assert.False(_dataService.SaveTimeCommandToSwitchingProgram(Command(CommandType.On, 8, 0, DayOfWeek.Monday), program.Id));
+            properties.MaxTotalNumberOfPrograms++;
+            Assert.False(_dataService.SaveSwitchingProgram(new SwitchingProgram(), true));
+        }
+
+        [Fact]
+        public void GroupWithTwoTimersIsStoredAndFoundByTimer()
+        {
+            var first = _dataService.AddTimerCopy(TypeTemplate(OemTimerType.C25));
+            var second = _dataService.AddTimerCopy(TypeTemplate(OemTimerType.C25));
+            var group = _dataService.NewGroup("Garden");
+            group.TimerList.Add(first.TimerID);
+            group.TimerList.Add(second.TimerID);
+            _dataService.AddGroup(group);
+
+            var reloaded = StartDataService();
+            Assert.Equal(new[] { first.TimerID, second.TimerID }, reloaded.GetGroupByTimerId(second.TimerID).TimerList);
+            Assert.Equal("Garden", reloaded.GetGroupById(group.GroupId).Name);
+            Assert.Equal("C25(1)", second.Name);
+
+            reloaded.DeleteGroup(group.GroupId);
+            Assert.False(reloaded.IsTimerInGroup(first.TimerID));
+            Assert.Empty(StartDataService().Groups);
+        }
+
+        [Fact]
+        public void TemplateFileIsImportedAsSelectedTemplate()
+        {
+            var timer = TypeTemplate(OemTimerType.B25).Clone();
+            timer.Name = "Shop";
+            timer.TimerProgram.SwitchingPrograms.Add(new SwitchingProgram { Name = "Open" });
+            var path = Path.Combine(_fileSystem.LoggingFilePath, "shop.tsml");
+            File.WriteAllText(path, new XMLParser().TimerToXmlString(timer));
+
+            var imported = _dataService.ImportTemplate(_fileService.LoadFile(path));
+
+            Assert.Same(imported, _dataService.SelectedTimer);
+            Assert.Contains(imported, _dataService.Templates);
+            Assert.NotEqual(timer.TimerID, imported.TimerID);
+            Assert.Equal(("Shop", "Open"), (imported.Name, imported.TimerProgram.SwitchingPrograms.Single().Name));
+            Assert.True(File.Exists(DataHelper.GetTimerPathById(imported.TimerID)));
+            Assert.Null(_dataService.ImportTemplate("<Group/>"));
+        }
+
+        [Fact]
+        public async Task ProgramReceivedFromTheTimerLandsInTheSelectedTimer()
+        {
+            const string address = "C0:FF:EE:00:00:20";
+            var standIn = new BluetoothTimerStandIn(ConnectionProtocolManager.TimerProtocol, address, "Kitchen", "000123457");
+            var connection = new BluetoothConnection();
+            connection.Initialize(standIn);
+            connection.InitCancellation();
+            _dataService.SubscribeToBluetoothConnection(connection);
+
+            var discovered = new TaskCompletionSource<ITimer>();
+            _dataService.PropertyChanged += (s, e) =>
+            {
+                var found = _dataService.Devices.FirstOrDefault(x => ((ITalentoDevice)x).BluetoothAddress == address);
+                if (found != null) discovered.TrySetResult(found);
+            };
+            connection.StartBluetoothScan();
+            var timer = await Within(discovered.Task);
+            Assert.True(timer.OnlineState);
+            _dataService.SetSelectedTimer(timer.TimerID);
+
+            var connected = new TaskCompletionSource<bool>();
+            connection.TimerConnected += (s, e) => connected.TrySetResult(true);
+            await connection.ConnectToDevice(address);
+            await Within(connected.Task);
+            var program = new TimerProgram();
+            program.SwitchingPrograms.Add(new SwitchingProgram { Name = "Cook" });
+            program.SwitchingPrograms[0].TimeCommands.Add(Command(CommandType.On, 11, 0, DayOfWeek.Sunday));
+            var written = new TaskCompletionSource<bool>();
+            connection.WriteProgress += (s, e) =>
+            {
+                if (e.WrittenCommandsCount == e.TotalWriteCommandCount) written.TrySetResult(true);
+            };
+            connection.SendTimerProgram(address, program);
+            await Within(written.Task);
+
+            await connection.ReceiveTimerProgram(address);
+
+            Assert.Equal(QueueGenerator.TimerProgramToByte(program), QueueGenerator.TimerProgramToByte(_dataService.SelectedTimer.TimerProgram));
+            var saved = new Base.Timer().FromXml(File.ReadAllText(DataHelper.GetTimerPathById(timer.TimerID)));
+            Assert.Equal("Cook", saved.TimerProgram.SwitchingPrograms.Single().Name);
+        }
+
+        #region Helpers
+
+        private IDataService StartDataService()
+        {
+            var dataService = new DataService();
+            dataService.Initialize();
+            return dataService;
+        }
+
+        private ITimer TypeTemplate(OemTimerType type)
+        {
+            return _dataService.TemplateTimer.Single(x => x.TimerProperties.OemTimerType == type);
+        }
+
+        /// <summary>
+        /// A new timer of type B25 made from its template, selected, as the new timer dialog does.
+        /// </summary>
+        private Guid NewSelectedTimer()
+        {
+            var timerId = _dataService.CreateTimerTemplate(TypeTemplate(OemTimerType.B25));
+            _dataService.SetSelectedTimer(timerId);
+            return timerId;
+        }
+
+        private static ITimeCommand Command(CommandType type, int hour, int channel, DayOfWeek day)
+        {
+            var timeCommand = new TimeCommand { Type = type, TimeType = TimeType.Time, Time = new TimeSpan(hour, 0, 0) };
+            timeCommand.Channels.SortedAdd(channel);
+            timeCommand.WeekDays.Add(day);
+            return timeCommand;
+        }
+
+        private static async Task<T> Within<T>(Task<T> task)
+        {
+            Assert.True(await Task.WhenAny(task, Task.Delay(30000)) == task, "no answer in time");
+            return await task;
+        }
+
+        #endregion
+    }
+}
