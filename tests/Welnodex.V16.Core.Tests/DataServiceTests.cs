@@ -43,11 +43,11 @@ namespace Welnodex.V16.Core.Tests
 
             Assert.True(_dataService.SaveSwitchingProgram(program, true));
             Assert.True(_dataService.SaveSelectedTimer());
+            var saved = QueueGenerator.TimerProgramToByte(_dataService.SelectedTimer.TimerProgram);
 
-            var reloaded = StartDataService();
-            var timer = reloaded.Templates.Single(x => x.TimerID == timerId);
+            var timer = StartDataService().Templates.Single(x => x.TimerID == timerId);
             Assert.Equal("B25", timer.Name);
-            Assert.Equal(QueueGenerator.TimerProgramToByte(_dataService.SelectedTimer.TimerProgram), QueueGenerator.TimerProgramToByte(timer.TimerProgram));
+            Assert.Equal(saved, QueueGenerator.TimerProgramToByte(timer.TimerProgram));
             Assert.Equal("Program1", timer.TimerProgram.SwitchingPrograms.Single().Name);
         }
 
@@ -106,17 +106,11 @@ namespace Welnodex.V16.Core.Tests
             Assert.Equal(properties.MemorySpaces - 3, _dataService.MemoryLeft);
 
             // Programs with dates reach their own limit first, then all programs reach the total one.
-            while (_dataService.IsNewSwitchingProgramWithDateAllowed)
-            {
-                var dated = new SwitchingProgram();
-                dated.DateRanges.SortedAdd(new DateRange { StartDate = new DateTime(2024, 1, 1), EndDate = new DateTime(2024, 1, 2) });
-                Assert.True(_dataService.SaveSwitchingProgram(dated, true));
-            }
+            AddProgramsWhileTaken(true);
             Assert.Equal(properties.MaxNumberProgramsWithDate, _dataService.UsedProgramsWithDate);
+            Assert.False(_dataService.IsNewSwitchingProgramWithDateAllowed);
             Assert.True(_dataService.IsNewSwitchingProgramWithoutDateAllowed);
-            while (_dataService.SaveSwitchingProgram(new SwitchingProgram(), true))
-            {
-            }
+            AddProgramsWhileTaken(false);
             Assert.Equal(properties.MaxTotalNumberOfPrograms, _dataService.UsedTotalPrograms);
             Assert.False(_dataService.IsNewSwitchingProgramWithoutDateAllowed);
 
@@ -231,6 +225,22 @@ namespace Welnodex.V16.Core.Tests
             var timerId = _dataService.CreateTimerTemplate(TypeTemplate(OemTimerType.B25));
             _dataService.SetSelectedTimer(timerId);
             return timerId;
+        }
+
+        private void AddProgramsWhileTaken(bool withDate)
+        {
+            for (int i = 0; i < 100; i++)
+            {
+                var program = new SwitchingProgram();
+                if (withDate)
+                {
+                    program.DateRanges.SortedAdd(new DateRange { StartDate = new DateTime(2024, 1, 1), EndDate = new DateTime(2024, 1, 2) });
+                }
+                if (!_dataService.SaveSwitchingProgram(program, true))
+                {
+                    return;
+                }
+            }
         }
 
         private static ITimeCommand Command(CommandType type, int hour, int channel, DayOfWeek day)
