@@ -11,7 +11,7 @@ using Welnodex.V16.Core.Interfaces.Enums;
 
 namespace Welnodex.V16.Core.Base
 {
-    public class Timer : ITimer, ITalentoDevice
+    public class Timer : ITimer, ITalentoDevice, ILanTimer
     {
         #region Member fields
         private long _lastModified;

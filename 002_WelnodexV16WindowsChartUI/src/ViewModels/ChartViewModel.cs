@@ -231,6 +231,23 @@ namespace Welnodex.V16.Windows.ChartUI.ViewModels
         private BitmapImage GenerateImage()
         {
             BitmapImage image = null;
+            Stream stream = GeneratePng();
+            if (stream != null)
+            {
+                image = new BitmapImage();
+                image.BeginInit();
+                image.StreamSource = stream;
+                image.EndInit();
+            }
+            return image;
+        }
+
+        /// <summary>
+        /// Draws the chart at ChartWidth x ChartHeight and returns it as PNG, read from the start.
+        /// </summary>
+        internal Stream GeneratePng()
+        {
+            Stream stream = null;
             // Before layout the size is still zero, so null is returned and no canvas is created.
             if (ChartWidth > 0 && ChartHeight > 0)
             {
@@ -243,16 +260,12 @@ namespace Welnodex.V16.Windows.ChartUI.ViewModels
                     _chart.Parameter = parameter;
                     _chart.Draw(canvas, new Rect(new Size(ChartWidth, ChartHeight)));
 
-                    Stream stream = new MemoryStream();
+                    stream = new MemoryStream();
                     canvas.GetImage().SaveAsPng(stream);
-
-                    image = new BitmapImage();
-                    image.BeginInit();
-                    image.StreamSource = stream;
-                    image.EndInit();
+                    stream.Position = 0;
                 }
             }
-            return image;
+            return stream;
         }
 
         /// <summary>

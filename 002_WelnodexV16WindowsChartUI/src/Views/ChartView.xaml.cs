@@ -151,11 +151,11 @@ namespace Welnodex.V16.Windows.ChartUI.Views
                     {
                         // The selection shape follows ZoomMode: a free rectangle for both axes, a
                         // full-height band for X, and a full-width band for Y.
-                        if (zoomMode == ZoomMode.ZoomOnBoth)
+                        if (zoomMode == ZoomMode.Both)
                             GrowSelectionBoth(_mouseDownPos, mousePos);
-                        else if (zoomMode == ZoomMode.ZoomOnX)
+                        else if (zoomMode == ZoomMode.xAxis)
                             GrowSelectionX(_mouseDownPos, mousePos);
-                        else if (zoomMode == ZoomMode.ZoomOnY)
+                        else if (zoomMode == ZoomMode.yAxis)
                             GrowSelectionY(_mouseDownPos, mousePos);
 
                         ShowPosition(startPosBorder, mousePos);
@@ -310,11 +310,11 @@ namespace Welnodex.V16.Windows.ChartUI.Views
             // Each mode checks only the axes it zooms. The span must exceed MIN_ZOOM_SIZE
             // strictly, so a 3-pixel drag is refused and a 4-pixel drag is accepted. Distances are
             // measured from _mouseDownPos to the unclamped release point.
-            if (zoomMode == ZoomMode.ZoomOnBoth)
+            if (zoomMode == ZoomMode.Both)
                 isBigEnough = (Math.Abs(_mouseDownPos.X - mouseUpPos.X) > MIN_ZOOM_SIZE) && (Math.Abs(_mouseDownPos.Y - mouseUpPos.Y) > MIN_ZOOM_SIZE);
-            if (zoomMode == ZoomMode.ZoomOnX)
+            if (zoomMode == ZoomMode.xAxis)
                 isBigEnough = (Math.Abs(_mouseDownPos.X - mouseUpPos.X) > MIN_ZOOM_SIZE);
-            if (zoomMode == ZoomMode.ZoomOnY)
+            if (zoomMode == ZoomMode.yAxis)
                 isBigEnough = (Math.Abs(_mouseDownPos.Y - mouseUpPos.Y) > MIN_ZOOM_SIZE);
 
             return isBigEnough;
@@ -560,9 +560,9 @@ namespace Welnodex.V16.Windows.ChartUI.Views
             Cursor cursor;
             // The pan cursor follows the zoom axes, and every mode other than both or X gets the
             // vertical cursor.
-            if (zoomMode == ZoomMode.ZoomOnBoth)
+            if (zoomMode == ZoomMode.Both)
                 cursor = Cursors.SizeAll;
-            else if (zoomMode == ZoomMode.ZoomOnX)
+            else if (zoomMode == ZoomMode.xAxis)
                 cursor = Cursors.SizeWE;
             else
                 cursor = Cursors.SizeNS;

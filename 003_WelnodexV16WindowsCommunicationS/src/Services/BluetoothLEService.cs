@@ -180,7 +180,7 @@ namespace Welnodex.V16.Windows.CommunicationService.Services
                 {
                     Device d = dKeyValuePair.Value;
                     _newDevices.Add(dKeyValuePair.Key, d);
-                    DeviceDiscovered?.Invoke(this, new DeviceDiscoveredEventArgs(d.DeviceName, d.BluetoothAddress, d.ScanedServiceUuid.ToString()));
+                    DeviceDiscovered?.Invoke(this, new DeviceDiscoveredEventArgs(d.DeviceName, d.BluetoothAddress, d.ScanedServiceUuid.ToString(), null));
                 }
             }
         }
@@ -261,11 +261,11 @@ namespace Welnodex.V16.Windows.CommunicationService.Services
                             try
                             {
                                 _devices.Add(device.BluetoothAddress, device);
-                                Logger.Write(Level.INFO, "BluetoothLEService->OnReceiveBleAdvertisement: Device add to device list: " + bluetoothLeDevice.DeviceInformation.Name);
+                                Logger.Write(Level.Info, "BluetoothLEService->OnReceiveBleAdvertisement: Device add to device list: " + bluetoothLeDevice.DeviceInformation.Name);
                             }
                             catch (Exception ex)
                             {
-                                Logger.Write(Level.ERROR, "BluetoothLEService->OnReceiveBleAdvertisement: Error: " + ex.Message);
+                                Logger.Write(Level.Error, "BluetoothLEService->OnReceiveBleAdvertisement: Error: " + ex.Message);
                             }
                         }
                     }
@@ -394,7 +394,7 @@ namespace Welnodex.V16.Windows.CommunicationService.Services
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, "BluetoothLEService->RemoveBootloaderDevices: " + ex.ToString());
+                Logger.Write(Level.Error, "BluetoothLEService->RemoveBootloaderDevices: " + ex.ToString());
             }
         }
 
@@ -473,7 +473,7 @@ namespace Welnodex.V16.Windows.CommunicationService.Services
                     }
                     catch(Exception e)
                     {
-                        Logger.Write(Level.ERROR, "BluetoothLEService->WriteCharacteristicQueue: Error: " + e.Message);
+                        Logger.Write(Level.Error, "BluetoothLEService->WriteCharacteristicQueue: Error: " + e.Message);
                         return false;
                     }
                 }
@@ -552,7 +552,7 @@ namespace Welnodex.V16.Windows.CommunicationService.Services
             }
             catch (Exception e)
             {
-                Logger.Write(Level.ERROR, "BluetoothLEService->ReadCharacteristic: " + e.Message);
+                Logger.Write(Level.Error, "BluetoothLEService->ReadCharacteristic: " + e.Message);
                 // This wait outlasts the timeout that ReadCharacteristicWithTimeout started
                 // earlier, so an exception here surfaces there as a TimeoutException. A failed
                 // read without an exception returns null instead.
@@ -599,7 +599,7 @@ namespace Welnodex.V16.Windows.CommunicationService.Services
                 {
                     return;
                 }
-                Logger.Write(Level.INFO, "BluetoothLEService->OnReceiveBootloader: Bootloader found: " + bluetoothAddress);
+                Logger.Write(Level.Info, "BluetoothLEService->OnReceiveBootloader: Bootloader found: " + bluetoothAddress);
 
                 _alreadyAddedDevices.Add(bluetoothAddress);
 
@@ -617,7 +617,7 @@ namespace Welnodex.V16.Windows.CommunicationService.Services
             }
             catch (Exception e)
             {
-                Logger.Write(Level.ERROR, "BluetoothLEService->OnReceiveBleAdvertisement: Error: " + e.Message);
+                Logger.Write(Level.Error, "BluetoothLEService->OnReceiveBleAdvertisement: Error: " + e.Message);
             }
             finally
             {
@@ -674,7 +674,7 @@ namespace Welnodex.V16.Windows.CommunicationService.Services
                 }
                 else
                 {
-                    Logger.Write(Level.ERROR, "BluetoothLEService->WriteCharacteristicToDevice: Error: " + e.Message);
+                    Logger.Write(Level.Error, "BluetoothLEService->WriteCharacteristicToDevice: Error: " + e.Message);
                     return false;
                 }
             }
@@ -769,7 +769,7 @@ namespace Welnodex.V16.Windows.CommunicationService.Services
                 // A new completion source is needed so that the connect result is awaited
                 // separately from the finished discovery.
                 _deviceCompletionTask = new TaskCompletionSource<Device>();
-                Logger.Write(Level.INFO, "BluetoothLEService->WaitForUpdateService: Bootloader found: " + updateService.BluetoothAddress);
+                Logger.Write(Level.Info, "BluetoothLEService->WaitForUpdateService: Bootloader found: " + updateService.BluetoothAddress);
 
                 _devices.Add(updateService.BluetoothAddress, updateService);
                 ConnectToDevice(updateService.BluetoothAddress);

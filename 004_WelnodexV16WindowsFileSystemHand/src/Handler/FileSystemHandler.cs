@@ -196,7 +196,7 @@ namespace Welnodex.V16.Windows.FileSystemHandler.Handler
         /// <returns>List of path strings. If not found, an empty list is returned.</returns>
         public List<string> GetPathsOfLanGatewayFiles()
         {
-            string applicationFilePath = Path.Combine(_applicationFilesPath, "LanGateways");
+            string applicationFilePath = Path.Combine(_applicationFilesPath, "lanGateways");
             string userFilePath = Path.Combine(_userFilesPath, "LanGateways");
 
             //If the current user path do not exists, copy files from app path to user path and create user path.

@@ -92,7 +92,7 @@ namespace Welnodex.V16.Windows.Main.Views
 		private void OnOpenLogFolderClicked(object sender, RoutedEventArgs e)
 		{
 			// This opens %AppData%\Welnodex\V16\Log in the shell's default handler for folders.
-			Process.Start(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Welnodex", "V16", "Log"));
+			Process.Start(new ProcessStartInfo(Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Welnodex", "V16", "Log")) { UseShellExecute = true });
 		}
 	}
 }

@@ -261,7 +261,7 @@ namespace Welnodex.V16.Windows.LanGatewayListUI.ViewModels
             }
             catch (Exception ex)
             {
-                Logger.Write(Level.ERROR, "EditGroupViewModel->InitTimerList: " + ex.ToString());
+                Logger.Write(Level.Error, "EditGroupViewModel->InitTimerList: " + ex.ToString());
             }
         }
 

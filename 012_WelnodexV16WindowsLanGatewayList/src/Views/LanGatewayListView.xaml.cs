@@ -9,6 +9,7 @@ using Unity;
 using Welnodex.V16.Core.Interfaces.Utils;
 using Welnodex.V16.Core.Interfaces.Common;
 using Xceed.Wpf.AvalonDock.Controls;
+using Welnodex.V16.Windows.PresentationUtility.Helpers;
 
 namespace Welnodex.V16.Windows.LanGatewayListUI.Views
 {
@@ -60,6 +61,8 @@ namespace Welnodex.V16.Windows.LanGatewayListUI.Views
         private void OnLanGatewaySelectionChanged(object sender, MouseButtonEventArgs e)
         {
             FrameworkElement button = e.OriginalSource as FrameworkElement;
+            // A click lands on a part of the toggle button's template; the toggle button counts.
+            button = button as ToggleButton ?? button?.TryFindParent<ToggleButton>() ?? button;
             StackPanel stackPanel = sender as StackPanel;
 
             if (stackPanel != null && button is ToggleButton)

@@ -874,10 +874,10 @@ namespace Welnodex.V16.Windows.Printing.Handler
             string result;
             switch (timeCommandType)
             {
-                case CommandType.ManualOn:
+                case CommandType.On:
                     result = ResourceManagerService.GetLocalizedString("MainResource", "on");
                     break;
-                case CommandType.ManualOff:
+                case CommandType.Off:
                     result = ResourceManagerService.GetLocalizedString("MainResource", "off");
                     break;
                 case CommandType.Impulse:

@@ -51,7 +51,7 @@ namespace Welnodex.V16.Windows.Printing.Helper
 
             if (File.Exists(fileName))
             {
-                var logo = new Graphics::Imaging.BitmapImage(new Uri(fileName, UriKind.Relative));
+                var logo = new Graphics::Imaging.BitmapImage(new Uri(fileName, UriKind.Absolute));
                 // The logo is scaled to 150 wide: a 600 x 200 image gives factor 0.25, is drawn
                 // 150 x 50, moves currentY by 70 and puts the triangle at (int)(40 + 16.67) - 4 =
                 // 52.

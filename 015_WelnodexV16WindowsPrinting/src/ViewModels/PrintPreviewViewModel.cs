@@ -126,6 +126,8 @@ namespace Welnodex.V16.Windows.Printing.ViewModels
                     ShowPrintChartPreview(chartImage, parameters);
                 }
             }
+            // The view's DocumentViewer is bound to Document.
+            NotifyPropertyChanged(nameof(Document));
         }
 
         public bool IsNavigationTarget(NavigationContext navigationContext)

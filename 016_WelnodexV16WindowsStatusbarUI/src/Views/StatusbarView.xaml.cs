@@ -1,5 +1,6 @@
 using System.Windows.Input;
 using System.Windows.Media;
+using Welnodex.V16.Windows.StatusbarUI.ViewModels;
 
 namespace Welnodex.V16.Windows.StatusbarUI.Views
 {
@@ -8,9 +9,10 @@ namespace Welnodex.V16.Windows.StatusbarUI.Views
     /// </summary>
     public partial class StatusbarView
     {
-        public StatusbarView()
+        public StatusbarView(StatusbarViewModel viewModel)
         {
             InitializeComponent();
+            DataContext = viewModel;
         }
 
         /// <summary>

@@ -418,7 +418,19 @@ namespace Welnodex.V16.Windows.TimeCommandDialogUI.ViewModels
             _switchingProgram.TimeCommands = _timeCommandList;
             _dataService.SaveSwitchingProgram(_switchingProgram, _newProgram);
             _dataService.SaveSelectedTimer();
-            (obj as ChildWindow).IsOpen = false;
+            // Without a window (the view model used on its own) there is nothing to close.
+            if (obj != null)
+                CloseWindow(obj);
+        }
+
+        /// <summary>
+        /// Schließt das Popup. In einer eigenen Methode, damit der WPF-Typ ChildWindow nur geladen
+        /// wird, wenn es ein Fenster zu schließen gibt.
+        /// </summary>
+        /// <param name="window">ChildWindow des Popups</param>
+        private static void CloseWindow(object window)
+        {
+            ((ChildWindow) window).IsOpen = false;
         }
 
         /// <summary>

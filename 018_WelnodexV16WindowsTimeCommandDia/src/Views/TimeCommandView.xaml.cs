@@ -134,7 +134,7 @@ namespace Welnodex.V16.Windows.TimeCommandDialogUI.Views
         {
             // Reads AddedItems[0] without a count check, so it relies on a selection always being
             // added.
-            if ((TimeType) e.AddedItems[0] == TimeType.Fixed)
+            if ((TimeType) e.AddedItems[0] == TimeType.Time)
             {
                 grdTime.Visibility = Visibility.Visible;
 

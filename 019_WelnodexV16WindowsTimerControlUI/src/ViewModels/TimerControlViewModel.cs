@@ -365,6 +365,7 @@ namespace Welnodex.V16.Windows.TimerControlUI.ViewModels
             // The timer is taken again on every navigation, so reopening the view shows the timer
             // selected at that moment.
             _timer = _dataService.SelectedTimer;
+            NotifyPropertyChanged(nameof(SyncDateTime));
 
             InitializeTimerControl();
         }

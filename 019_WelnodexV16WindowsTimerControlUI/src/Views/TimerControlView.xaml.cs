@@ -1,5 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
+using Welnodex.V16.Core.Interfaces.Common;
 using Welnodex.V16.Windows.TimerControlUI.ViewModels;
 using Welnodex.V16.Windows.PresentationUtility.Helpers;
 using Welnodex.V16.Windows.PresentationUtility.Localization.Service;
@@ -27,6 +28,17 @@ namespace Welnodex.V16.Windows.TimerControlUI.Views
                 ChildWindowHelper.SetWindowTitle(this, ResourceManagerService.GetLocalizedString("MainResource", "control"));
                 ChildWindowHelper.ShowCloseButton(this, true);
             };
+        }
+
+        /// <summary>
+        /// Hands the channel's index within its device, that device's offset and the state in the
+        /// button's Tag to ChannelStateCommand, which takes them as one object array.
+        /// </summary>
+        private void ChannelStateClick(object sender, RoutedEventArgs e)
+        {
+            var button = (Button)sender;
+            var channel = (IChannel)button.DataContext;
+            ((TimerControlViewModel)DataContext).ChannelStateCommand.Execute(new object[] { channel.Id, channel.Offset, button.Tag });
         }
     }
 }

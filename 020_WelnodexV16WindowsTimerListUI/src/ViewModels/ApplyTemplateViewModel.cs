@@ -168,7 +168,7 @@ namespace Welnodex.V16.Windows.TimerListUI.ViewModels
             // The copy goes one way or the other: an unregistered selected timer is the template
             // source for the chosen timer, otherwise the chosen timer is applied to the selected
             // one. The timer that changed is the one saved.
-            if (_dataService.SelectedTimer.TimerStatus == TimerStatus.UnregisteredDevice)
+            if (_dataService.SelectedTimer.TimerStatus == TimerStatus.Template)
             {
                 selectedTimer.ApplyTimerTemplate(_dataService.SelectedTimer);
                 _dataService.SaveTimer(selectedTimer);
@@ -238,14 +238,14 @@ namespace Welnodex.V16.Windows.TimerListUI.ViewModels
                 // Unregistered timers may take their settings only from registered timers of the
                 // same TimerType; registered timers only from unregistered ones. Without a TimerId
                 // the list is left as it was.
-                if (timer.TimerStatus == TimerStatus.UnregisteredDevice)
+                if (timer.TimerStatus == TimerStatus.Template)
                 {
                     _timerTemplateList = _dataService.Timer
-                        .Where((x) => x.TimerStatus != TimerStatus.UnregisteredDevice)
+                        .Where((x) => x.TimerStatus != TimerStatus.Template)
                         .Where((x) => x.TimerProperties?.TimerType == timer.TimerProperties?.TimerType)
                         .ToList();
 
-                    if (timer.TimerProperties?.TimerType == TimerType.Channel)
+                    if (timer.TimerProperties?.TimerType == TimerType.S25)
                     {
                         // Channel timers can also use timers connected to LAN gateways; Distinct
                         // drops a timer reached through more than one gateway.
@@ -258,13 +258,15 @@ namespace Welnodex.V16.Windows.TimerListUI.ViewModels
                 {
                     IsDevice = true;
                     _timerTemplateList = _dataService.Timer
-                        .Where((x) => x.TimerStatus == TimerStatus.UnregisteredDevice)
+                        .Where((x) => x.TimerStatus == TimerStatus.Template)
                         .Where((x) => x.TimerProperties?.TimerType == timer.TimerProperties?.TimerType)
                         .ToList();
                 }
             }
             // Any SelectGroupTab value, whatever it holds, opens the groups tab (index 1).
             SelectedTabIndex = navigationContext.Parameters["SelectGroupTab"] == null ? 0 : 1;
+            NotifyPropertyChanged(nameof(TimerTemplateList));
+            NotifyPropertyChanged(nameof(ShowGroups));
         }
 
         public bool IsNavigationTarget(NavigationContext navigationContext)

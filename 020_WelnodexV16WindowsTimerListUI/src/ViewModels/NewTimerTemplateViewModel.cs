@@ -71,7 +71,7 @@ namespace Welnodex.V16.Windows.TimerListUI.ViewModels
             System.Guid id = _dataService.CreateTimerTemplate(selectedTimer);
             _dataService.SetSelectedTimer(id);
 
-            if (_dataService.CheckTimerType(selectedTimer, TimerType.Channel))
+            if (_dataService.CheckTimerType(selectedTimer, TimerType.S25))
             {
                 RegionController regionController = _container.Resolve<RegionController>();
                 // Only Channel timers get the channel-count dialog; every path then returns to the
@@ -92,6 +92,7 @@ namespace Welnodex.V16.Windows.TimerListUI.ViewModels
             _timerList = _dataService.TemplateTimer
                    .Where((x) => x.TimerProperties.OEMVersion == _container.Resolve<IApplicationContext>().OemVersion)
                    .ToList();
+            NotifyPropertyChanged(nameof(TimerList));
         }
 
         public bool IsNavigationTarget(NavigationContext navigationContext)

@@ -376,7 +376,7 @@ namespace Welnodex.V16.Windows.TimerListUI.ViewModels
             {
                 // LanMdl channel counts are synced from the actual channel list each time the view
                 // is shown.
-                if(item.TimerProperties.TimerType == TimerType.LanMdl)
+                if(item.TimerProperties.TimerType == TimerType.S25)
                 {
                     item.TimerProperties.ChannelCount = item.TimerSettings.Channels.Count;
                 }

@@ -44,6 +44,18 @@ namespace Welnodex.V16.Windows.TimerListUI.Views
             });
         }
         /// <summary>
+        /// A timer picked in the list is handed to the view model; a selection the binding makes
+        /// already follows the selected timer and is not handed on.
+        /// </summary>
+        private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
+        {
+            TimerListViewModel viewModel = (TimerListViewModel)DataContext;
+            if (lstTimer.SelectedItem != null && lstTimer.SelectedItem != viewModel.SelectedItem)
+            {
+                viewModel.SelectedTimerCommand.Execute(lstTimer);
+            }
+        }
+        /// <summary>
         /// Scrolls by a fixed 30 units per wheel notch, in either direction, whatever the size of
         /// Delta; a Delta of 0 leaves the offset unchanged.
         /// </summary>

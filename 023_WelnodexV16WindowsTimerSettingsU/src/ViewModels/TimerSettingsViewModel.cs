@@ -753,7 +753,7 @@ namespace Welnodex.V16.Windows.TimerSettingsUI.ViewModels
 
             _container.Resolve<IConnectionManager>().BluetoothConnection.PinFailed -= OnRemovePinFailed;
             _container.Resolve<IConnectionManager>().BluetoothConnection.PinFailed += OnRemovePinFailed;
-            _container.Resolve<IConnectionManager>().BluetoothConnection.RemovePin(((ITalentoDevice)SelectedTimer).BluetoothAddress, pin);
+            _container.Resolve<IConnectionManager>().BluetoothConnection.RemovePin(((ITalentoDevice)SelectedTimer).BluetoothAddress, pin, ((ITalentoDevice)SelectedTimer).NativeMac);
         }
 
         /// <summary>

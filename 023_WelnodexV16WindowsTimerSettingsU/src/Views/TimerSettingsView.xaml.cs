@@ -83,6 +83,16 @@ namespace Welnodex.V16.Windows.TimerSettingsUI.Views
             }
         }
 
+        /// <summary>
+        /// Hands the channel of the row and the state in the button's Tag to ChannelStateCommand,
+        /// which takes them as one object array.
+        /// </summary>
+        private void ChannelStateClick(object sender, RoutedEventArgs e)
+        {
+            var button = (Button)sender;
+            Model.ChannelStateCommand.Execute(new object[] { ((IChannel)button.DataContext).ChannelIdWithOffset, button.Tag });
+        }
+
         private void TextBox_TimerName_LostFocus(object sender, RoutedEventArgs e)
         {
             // An empty name is replaced with a default built from the timer type name, plus the

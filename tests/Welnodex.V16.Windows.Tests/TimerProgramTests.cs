@@ -1,0 +1,161 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Linq;
+using System.Runtime.CompilerServices;
+using Prism.Events;
+using Prism.Ioc;
+using Prism.Regions;
+using Unity;
+using Welnodex.V16.Core.Base;
+using Welnodex.V16.Core.Base.Helper;
+using Welnodex.V16.Core.Interfaces.Common;
+using Welnodex.V16.Core.Interfaces.Enums;
+using Welnodex.V16.Core.Interfaces.Services;
+using Welnodex.V16.Windows.PresentationUtility.BaseClass;
+using Welnodex.V16.Windows.PresentationUtility.Names;
+using Welnodex.V16.Windows.SwitchingProgramDialogUI.ViewModels;
+using Welnodex.V16.Windows.TimeCommandDialogUI.ViewModels;
+using Welnodex.V16.Windows.TimerProgramDataUI.ViewModels;
+using Xunit;
+
+namespace Welnodex.V16.Windows.Tests
+{
+    /// <summary>
+    /// Editing a timer's switching programs through the dialogs' view models over the real data
+    /// service, started by the core and file system modules (StartTests).
+    /// </summary>
+    public class TimerProgramTests
+    {
+        /// <summary>
+        /// Takes the place of the popup region (a WPF control): a navigation builds the target
+        /// view's view model and hands it the parameters, as the region does through the view.
+        /// </summary>
+        private class PopupRegion : IRegionManager
+        {
+            private readonly IUnityContainer _container;
+            private readonly Dictionary<Uri, Type> _viewModels = new Dictionary<Uri, Type>
+            {
+                [ViewNames.SwitchingProgramDateViewUri] = typeof(SwitchingProgramDateViewModel),
+                [ViewNames.TimeCommandViewUri] = typeof(TimeCommandViewModel)
+            };
+
+            public PopupRegion(IUnityContainer container)
+            {
+                _container = container;
+            }
+
+            public object ViewModel { get; private set; }
+
+            public IRegionCollection Regions => null;
+
+            public void AddToRegion(string regionName, object view)
+            {
+            }
+
+            public void RequestNavigate(string regionName, Uri source)
+            {
+                RequestNavigate(regionName, source, null);
+            }
+
+            public void RequestNavigate(string regionName, Uri source, NavigationParameters navigationParameters)
+            {
+                Assert.Equal("PopupRegion", regionName);
+                ViewModel = _container.Resolve(_viewModels[source]);
+                ((INavigationAware) ViewModel).OnNavigatedTo(new NavigationContext(null, source, navigationParameters));
+            }
+        }
+
+        private readonly IUnityContainer _container = new UnityContainer();
+        private readonly IDataService _dataService;
+        private readonly PopupRegion _popupRegion;
+
+        public TimerProgramTests()
+        {
+            StartTests.InstallDataFiles();
+            var container = new UnityContainerExtension(_container);
+            _container.RegisterInstance<IEventAggregator>(new EventAggregator());
+            StartTests.RunModule<Core.ServiceModule.ModuleDefinitions.Module>(container);
+            StartTests.RunModule<FileSystemHandler.ModuleDefinitions.Module>(container);
+            _dataService = _container.Resolve<IDataService>();
+
+            // The region controllers' constructors register the (WPF) views, so the controllers
+            // are taken without them; they only navigate the popup region.
+            _popupRegion = new PopupRegion(_container);
+            RegisterController<SwitchingProgramDialogUI.Controller.RegionController>();
+            RegisterController<TimerProgramDataUI.Controller.RegionController>();
+        }
+
+        private void RegisterController<T>() where T : RegionControllerBase
+        {
+            var controller = (T) RuntimeHelpers.GetUninitializedObject(typeof(T));
+            controller.RegionManager = _popupRegion;
+            _container.RegisterInstance(controller);
+        }
+
+        private T Dialog<T>()
+        {
+            return Assert.IsType<T>(_popupRegion.ViewModel);
+        }
+
+        private static void AddTimeCommand(TimeCommandViewModel viewModel, CommandType type, string time)
+        {
+            viewModel.TimeCommand.Type = type;
+            viewModel.ValidatingTime = time;
+            viewModel.Weekdays = new ObservableCollection<DayOfWeek> { DayOfWeek.Monday, DayOfWeek.Tuesday };
+            viewModel.AddTimeCommandCmd.Execute(viewModel.TimeCommand);
+        }
+
+        [Fact]
+        public void ProgramWithWildcardDateRangeAndEditedCommandIsSavedToTheTimerFile()
+        {
+            Guid timerId = _dataService.CreateTimerTemplate(_dataService.TemplateTimer.First(x => x.TimerProperties.OemTimerType == OemTimerType.B25));
+            _dataService.SetSelectedTimer(timerId);
+            try
+            {
+                var name = _container.Resolve<SwitchingProgramNameViewModel>();
+                name.OnNavigatedTo(new NavigationContext(null, ViewNames.SwitchingProgramNameViewUri, null));
+                name.Name = "Christmas";
+                name.WithDate = true;
+                name.SaveCommand.Execute(null);
+
+                var date = Dialog<SwitchingProgramDateViewModel>();
+                date.DateRange.StartDate = new DateTime(2024, 12, 24);
+                date.DateRange.EndDate = new DateTime(2024, 12, 26);
+                date.DateRange.StartYearIsWildcard = true;
+                date.DateRange.EndYearIsWildcard = true;
+                date.SaveCommand.Execute(null);
+
+                var commands = Dialog<TimeCommandViewModel>();
+                AddTimeCommand(commands, CommandType.On, "07:00");
+                AddTimeCommand(commands, CommandType.Off, "22:00");
+                commands.SaveCommand.Execute(null);
+
+                var data = _container.Resolve<TimerProgramDataViewModel>();
+                var program = Assert.Single(data.SwitchingPrograms);
+                data.EditTimeCommandCommand.Execute(program.TimeCommands.Single(x => x.Type == CommandType.On));
+                var edit = Dialog<TimeCommandViewModel>();
+                edit.ValidatingTime = "06:30";
+                edit.AddTimeCommandCmd.Execute(null);
+                edit.SaveCommand.Execute(null);
+                data.DeleteTimeCommandCommand.Execute(data.SwitchingPrograms.Single().TimeCommands.Single(x => x.Type == CommandType.Off));
+
+                var saved = new Timer().FromXml(ApplicationContext.Instance.FileSystem.LoadFile(DataHelper.GetTimerPathById(timerId)));
+                var savedProgram = Assert.Single(saved.TimerProgram.SwitchingPrograms);
+                Assert.Equal("Christmas", savedProgram.Name);
+                var range = Assert.Single(savedProgram.DateRanges);
+                Assert.Equal((24, 12, 26, 12), (range.StartDate.Day, range.StartDate.Month, range.EndDate.Day, range.EndDate.Month));
+                Assert.True(range.StartYearIsWildcard && range.EndYearIsWildcard);
+                Assert.False(range.StartMonthIsWildcard || range.EndMonthIsWildcard);
+                var command = Assert.Single(savedProgram.TimeCommands);
+                Assert.Equal(CommandType.On, command.Type);
+                Assert.Equal(new TimeSpan(6, 30, 0), command.Time);
+                Assert.Equal(new[] { DayOfWeek.Monday, DayOfWeek.Tuesday }, command.WeekDays);
+            }
+            finally
+            {
+                _dataService.DeleteTimer(timerId);
+            }
+        }
+    }
+}

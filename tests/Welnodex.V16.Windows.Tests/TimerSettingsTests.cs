@@ -1,0 +1,222 @@
+using System;
+using System.Globalization;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading.Tasks;
+using DeviceStandIns;
+using Prism.Events;
+using Prism.Ioc;
+using Prism.Regions;
+using Unity;
+using Welnodex.V16.Core.Base;
+using Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE;
+using Welnodex.V16.Core.Base.Connection.Timer.Helper;
+using Welnodex.V16.Core.Base.Helper;
+using Welnodex.V16.Core.Interfaces.Common;
+using Welnodex.V16.Core.Interfaces.Devices;
+using Welnodex.V16.Core.Interfaces.Enums;
+using Welnodex.V16.Core.Interfaces.Services;
+using Welnodex.V16.Windows.PresentationUtility.Names;
+using Welnodex.V16.Windows.StatusbarUI.ViewModels;
+using Welnodex.V16.Windows.TimerSettingsUI.ViewModels;
+using Xunit;
+
+namespace Welnodex.V16.Windows.Tests
+{
+    /// <summary>
+    /// Timer settings, the statusbar's send and receive and the group transmit, through their view
+    /// models over the services the core and file system modules start (StartTests) and the
+    /// device stand-ins.
+    /// </summary>
+    public class TimerSettingsTests
+    {
+        private const string TimerAddress = "C0:FF:EE:00:00:30";
+        private const string GatewayMac = "00:1E:C0:11:22:44";
+
+        private readonly IUnityContainer _container = new UnityContainer();
+        private readonly IDataService _dataService;
+        private readonly IConnectionManager _connectionManager;
+
+        static TimerSettingsTests()
+        {
+            // Code page 1252 of the device names, registered as the program's start does.
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+        }
+
+        public TimerSettingsTests()
+        {
+            StartTests.InstallDataFiles();
+            var container = new UnityContainerExtension(_container);
+            _container.RegisterInstance<IEventAggregator>(new EventAggregator());
+            StartTests.RunModule<Core.ServiceModule.ModuleDefinitions.Module>(container);
+            StartTests.RunModule<FileSystemHandler.ModuleDefinitions.Module>(container);
+            _dataService = _container.Resolve<IDataService>();
+            _connectionManager = _container.Resolve<IConnectionManager>();
+        }
+
+        [Fact]
+        public void SettingsChangedInTheViewModelAreSavedInTheTimerFile()
+        {
+            Guid timerId = _dataService.CreateTimerTemplate(_dataService.TemplateTimer.First(x => x.TimerProperties.OemTimerType == OemTimerType.B25));
+            _dataService.SetSelectedTimer(timerId);
+            try
+            {
+                var settings = _container.Resolve<TimerSettingsViewModel>();
+                settings.OnNavigatedTo(new NavigationContext(null, ViewNames.TimerSettingsViewUri, null));
+                settings.SelectedTimer.Name = "Garden";
+                settings.SelectedLanguage = new CultureInfo("fr-FR");
+                settings.TimeZoneOffset = 120;
+                settings.IsAstroActive = true;
+                settings.DisplaylightTime = false;
+                settings.Time24hMode = false;
+                settings.Channels[1].Name = "Pump";
+                settings.Channels[1].ServiceHourCounter = 500;
+                settings.SaveTimer();
+
+                var saved = new Timer().FromXml(ApplicationContext.Instance.FileSystem.LoadFile(DataHelper.GetTimerPathById(timerId)));
+                Assert.Equal("Garden", saved.Name);
+                Assert.Equal("fr-FR", saved.TimerSettings.Language.Name);
+                Assert.Equal(120, saved.TimerSettings.TimeZone.UTCOffset);
+                Assert.True(saved.TimerSettings.IsAstroActive);
+                Assert.Equal(120, saved.TimerSettings.DisplayLight);
+                Assert.False(saved.TimerSettings.Time24hMode);
+                Assert.Equal(("Pump", 500u), (saved.TimerSettings.Channels[1].Name, saved.TimerSettings.Channels[1].ServiceHourCounter));
+            }
+            finally
+            {
+                _dataService.DeleteTimer(timerId);
+            }
+        }
+
+        [Fact]
+        public async Task StatusbarSendsTheProgramToTheBluetoothTimerAndReadsItBack()
+        {
+            var standIn = new BluetoothTimerStandIn(ConnectionProtocolManager.TimerProtocol, TimerAddress, "Timer", "000123458");
+            standIn.SetValue(CharacteristicType.VersionEEPROMType, "010001B10");
+            // What the communication module (003) does with the Windows Bluetooth service.
+            _connectionManager.BluetoothConnection.Initialize(standIn);
+            _dataService.SubscribeToBluetoothConnection(_connectionManager.BluetoothConnection);
+            _connectionManager.BluetoothConnection.StartBluetoothScan();
+            ITimer timer = await Within(() => _dataService.Devices.FirstOrDefault(x => ((ITalentoDevice)x).BluetoothAddress == TimerAddress));
+            _dataService.SetSelectedTimer(timer.TimerID);
+            try
+            {
+                var program = new TimerProgram();
+                program.SwitchingPrograms.Add(new SwitchingProgram { Name = "Night" });
+                var command = new TimeCommand { Type = CommandType.On, TimeType = TimeType.Time, Time = new TimeSpan(22, 15, 0) };
+                command.Channels.Add(0);
+                command.WeekDays.Add(DayOfWeek.Friday);
+                program.SwitchingPrograms[0].TimeCommands.Add(command);
+                timer.TimerProgram = program;
+                var statusbar = _container.Resolve<StatusbarViewModel>();
+
+                await Transfer(() => statusbar.SendCommand.Execute(null));
+                Assert.True(_connectionManager.IsTimerConnected);
+                Assert.NotEmpty(standIn.ProgramPackages);
+
+                timer.TimerProgram = new TimerProgram();
+                await Transfer(() => statusbar.ReceiveCommand.Execute(null));
+
+                Assert.Equal(QueueGenerator.TimerProgramToByte(program), QueueGenerator.TimerProgramToByte(_dataService.SelectedTimer.TimerProgram));
+                var saved = new Timer().FromXml(ApplicationContext.Instance.FileSystem.LoadFile(DataHelper.GetTimerPathById(timer.TimerID)));
+                Assert.Equal("Night", saved.TimerProgram.SwitchingPrograms.Single().Name);
+            }
+            finally
+            {
+                await _connectionManager.CleanUp();
+                _dataService.DeleteTimer(timer.TimerID);
+            }
+        }
+
+        [Fact]
+        public async Task TransmitToAGroupOfTwoTimersReportsBothSentThroughTheGateway()
+        {
+            var ports = FreePorts();
+            using var gateway = new LanGatewayStandIn("Gateway", GatewayMac, ports[0], ports[1], ports[2], 0, 1);
+            var read = await _connectionManager.LanConnection.ReceiveSettings("127.0.0.1", ports[0].ToString(), GatewayMac, null);
+            var lanGateway = Assert.IsAssignableFrom<ILanGateway>(read.Result);
+            lanGateway.NetConfig.Address = "127.0.0.1";
+            lanGateway.NetConfig.Port = ports[0].ToString();
+            lanGateway.LanOnlineState = true;
+            _dataService.AddLanGateway(lanGateway);
+            var group = _dataService.NewGroup("Hall");
+            foreach (ITimer lanTimer in lanGateway.LanGatewaySettings.ConnectedTimers)
+            {
+                group.TimerList.Add(lanTimer.TimerID);
+            }
+            _dataService.AddGroup(group);
+            try
+            {
+                Assert.Equal(2, group.TimerList.Count);
+                _dataService.SetSelectedTimer(group.TimerList[0]);
+                var program = new TimerProgram();
+                program.SwitchingPrograms.Add(new SwitchingProgram { Name = "Hall lights" });
+                _dataService.SelectedTimer.TimerProgram = program;
+                var transmit = _container.Resolve<TransmitDialogViewModel>();
+                transmit.TransmitToGroup = true;
+
+                transmit.TransmitCommand.Execute(null);
+
+                await Within(() => transmit.TransmissonComplete ? transmit : null);
+                Assert.Equal("2/2", transmit.ProgressText);
+                Assert.Empty(transmit.FailedTransmissionList);
+                foreach (ITimer lanTimer in lanGateway.LanGatewaySettings.ConnectedTimers)
+                {
+                    var result = await _connectionManager.LanConnection.ReceiveProgram("127.0.0.1", ports[0].ToString(), GatewayMac, null, lanTimer.SystemCount.ToString());
+                    Assert.Equal("Hall lights", ((ITimerProgram)result.Result).SwitchingPrograms.Single().Name);
+                }
+            }
+            finally
+            {
+                _dataService.DeleteGroup(group.GroupId);
+                _dataService.DeleteLanGateway(lanGateway.LanGatewayId);
+            }
+        }
+
+        #region Helpers
+
+        /// <summary>
+        /// HTTP, discovery and bootloader ports, free on 127.0.0.1.
+        /// </summary>
+        private static int[] FreePorts()
+        {
+            var listeners = Enumerable.Range(0, 3).Select(x => new TcpListener(IPAddress.Loopback, 0)).ToList();
+            listeners.ForEach(x => x.Start());
+            var ports = listeners.Select(x => ((IPEndPoint)x.LocalEndpoint).Port).ToArray();
+            listeners.ForEach(x => x.Stop());
+            return ports;
+        }
+
+        /// <summary>
+        /// Runs a transfer and waits until the connection manager reports it completed.
+        /// </summary>
+        private async Task Transfer(Action start)
+        {
+            var stopped = new TaskCompletionSource<string>();
+            EventHandler<string> onStop = (s, e) => stopped.TrySetResult(e);
+            _connectionManager.StopProgress += onStop;
+            start();
+            Assert.Equal("transferCompleted", await Within(stopped.Task));
+            _connectionManager.StopProgress -= onStop;
+        }
+
+        private static async Task<T> Within<T>(Task<T> task, int milliseconds = 30000)
+        {
+            Assert.True(await Task.WhenAny(task, Task.Delay(milliseconds)) == task, "no answer in time");
+            return await task;
+        }
+
+        private static async Task<T> Within<T>(Func<T> found, int milliseconds = 30000) where T : class
+        {
+            for (int waited = 0; waited < milliseconds && found() == null; waited += 50)
+            {
+                await Task.Delay(50);
+            }
+            return Assert.IsAssignableFrom<T>(found());
+        }
+
+        #endregion
+    }
+}
