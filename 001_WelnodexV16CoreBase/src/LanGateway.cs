@@ -297,27 +297,28 @@ namespace Welnodex.V16.Core.Base
                 jsonObject["sys_cnt"] = JsonParser.ParseSysCount(LanGatewaySettings.ConnectedTimers);
                 jsonObject["systems"] = new JObject();
 
-                // Systems are keyed sys0, sys1, … by list position, while channels use keys
-                // starting at ch1 that map to index t - 1.
+                // Systems are keyed by their system number, as sys_cnt flags them, while channels
+                // use keys starting at ch1 that map to index t - 1.
                 for (var i = 0; i < LanGatewaySettings.ConnectedTimers.Count; i++)
                 {
-                    jsonObject["systems"][string.Format("sys{0}", i)] = new JObject();
-                    jsonObject["systems"][string.Format("sys{0}", i)]["sys_name"] = LanGatewaySettings.ConnectedTimers[i]
+                    var system = string.Format("sys{0}", LanGatewaySettings.ConnectedTimers[i].SystemCount);
+                    jsonObject["systems"][system] = new JObject();
+                    jsonObject["systems"][system]["sys_name"] = LanGatewaySettings.ConnectedTimers[i]
                                                                                         .Name;
-                    jsonObject["systems"][string.Format("sys{0}", i)]["ch_avail"] =
+                    jsonObject["systems"][system]["ch_avail"] =
                         JsonParser.ParseAvailableChannels(
                             LanGatewaySettings.ConnectedTimers[i].TimerSettings.Channels);
-                    jsonObject["systems"][string.Format("sys{0}", i)]["astro_corr"] =
+                    jsonObject["systems"][system]["astro_corr"] =
                         LanGatewaySettings.ConnectedTimers[i].TimerSettings.IsAstroActive ? 1 : 0;
-                    jsonObject["systems"][string.Format("sys{0}", i)]["channels"] = new JObject();
+                    jsonObject["systems"][system]["channels"] = new JObject();
 
                     for (var t = 1; t <= LanGatewaySettings.ConnectedTimers[i].TimerSettings.Channels.Count; t++)
                     {
-                        jsonObject["systems"][string.Format("sys{0}", i)]["channels"][string.Format("ch{0}", t)] =
+                        jsonObject["systems"][system]["channels"][string.Format("ch{0}", t)] =
                             new JObject();
-                        jsonObject["systems"][string.Format("sys{0}", i)]["channels"][string.Format("ch{0}", t)]["name"]
+                        jsonObject["systems"][system]["channels"][string.Format("ch{0}", t)]["name"]
                             = LanGatewaySettings.ConnectedTimers[i].TimerSettings.Channels[t - 1].Name;
-                        jsonObject["systems"][string.Format("sys{0}", i)]["channels"][string.Format("ch{0}", t)][
+                        jsonObject["systems"][system]["channels"][string.Format("ch{0}", t)][
                             "svc_tgt"]
                             = LanGatewaySettings.ConnectedTimers[i].TimerSettings.Channels[t - 1].ServiceHourCounter;
 
@@ -326,7 +327,7 @@ namespace Welnodex.V16.Core.Base
                         if (LanGatewaySettings.ConnectedTimers[i].TimerSettings.Channels[t - 1]
                             .ResetServiceHourCountActual)
                         {
-                            jsonObject["systems"][string.Format("sys{0}", i)]["channels"][string.Format("ch{0}", t)][
+                            jsonObject["systems"][system]["channels"][string.Format("ch{0}", t)][
                                 "svc_cnt"] = 0;
                         }
                     }

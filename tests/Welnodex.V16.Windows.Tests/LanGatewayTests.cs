@@ -14,22 +14,62 @@ using Welnodex.V16.Core.Base.Connection.Timer.Lan;
 using Welnodex.V16.Core.Interfaces.Common;
 using Welnodex.V16.Core.Interfaces.Devices;
 using Welnodex.V16.Core.Interfaces.Services;
+using Welnodex.V16.Core.Interfaces.Utils.Definitions;
+using Welnodex.V16.Windows.LanGatewayListUI.Controller;
 using Welnodex.V16.Windows.LanGatewayListUI.ViewModels;
-using Welnodex.V16.Windows.LanGatewayStatusbarUI.ViewModels;
+using Welnodex.V16.Windows.PresentationUtility.Names;
 using Xunit;
 
 namespace Welnodex.V16.Windows.Tests
 {
-    public class LanGatewayTests
+    /// <summary>
+    /// The LAN gateway pages over the services the core and file system modules start (StartTests)
+    /// and the gateway stand-in on 127.0.0.1. Where a view model's method also shows a message box
+    /// or closes its child window (WPF types), the test makes the LAN connection call that method
+    /// makes, with the same arguments.
+    /// </summary>
+    public class LanGatewayTests : IDisposable
     {
         private const string GatewayMac = "00:1E:C0:11:22:55";
 
+        /// <summary>
+        /// Takes the place of the popup region (a WPF control): keeps the last navigation.
+        /// </summary>
+        private class PopupRegion : IRegionManager
+        {
+            public Uri Source { get; private set; }
+
+            public NavigationParameters Parameters { get; private set; }
+
+            public IRegionCollection Regions => null;
+
+            public void AddToRegion(string regionName, object view)
+            {
+            }
+
+            public void RequestNavigate(string regionName, Uri source)
+            {
+                RequestNavigate(regionName, source, null);
+            }
+
+            public void RequestNavigate(string regionName, Uri source, NavigationParameters navigationParameters)
+            {
+                Assert.Equal("PopupRegion", regionName);
+                Source = source;
+                Parameters = navigationParameters;
+            }
+        }
+
         private readonly IUnityContainer _container = new UnityContainer();
         private readonly IDataService _dataService;
-        private readonly IConnectionManager _connectionManager;
+        private readonly ILanConnection _lan;
+        private readonly PopupRegion _popupRegion = new PopupRegion();
+        private readonly LanGatewayStandIn _gateway;
+        private readonly string _port;
 
         static LanGatewayTests()
         {
+            // Code page 1252 of the device names, registered as the program's start does.
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
         }
 
@@ -41,32 +81,136 @@ namespace Welnodex.V16.Windows.Tests
             StartTests.RunModule<Core.ServiceModule.ModuleDefinitions.Module>(container);
             StartTests.RunModule<FileSystemHandler.ModuleDefinitions.Module>(container);
             _dataService = _container.Resolve<IDataService>();
-            _connectionManager = _container.Resolve<IConnectionManager>();
-            _dataService.SubscribeToLanConnection(_connectionManager.LanConnection);
+            _lan = _container.Resolve<IConnectionManager>().LanConnection;
+            // What the communication module (003) does with the connections.
+            _dataService.SubscribeToLanConnection(_lan);
+
+            // The region controller's constructor registers the (WPF) views, so it is taken
+            // without them; it only navigates the popup region.
+            var controller = (RegionController)RuntimeHelpers.GetUninitializedObject(typeof(RegionController));
+            controller.RegionManager = _popupRegion;
+            _container.RegisterInstance(controller);
+
+            var ports = FreePorts();
+            UdpConnection.DiscoveryPort = ports[1];
+            _port = ports[0].ToString();
+            _gateway = new LanGatewayStandIn("Gateway", GatewayMac, ports[0], ports[1], ports[2], 0, 2);
+        }
+
+        public void Dispose()
+        {
+            foreach (var lanGateway in _dataService.LanGateways.Where(x => x.BluetoothAddress == GatewayMac).ToList())
+            {
+                _dataService.DeleteLanGateway(lanGateway.LanGatewayId);
+            }
+            _gateway.Dispose();
         }
 
         [Fact]
-        public async Task Experiment()
+        public async Task GatewayAddedByAddressIsListedWithItsConnectedTimers()
         {
-            var ports = FreePorts();
-            UdpConnection.DiscoveryPort = ports[1];
-            using var gateway = new LanGatewayStandIn("Gateway", GatewayMac, ports[0], ports[1], ports[2], 0, 2);
             var list = _container.Resolve<LanGatewayListViewModel>();
-            Assert.True(await _connectionManager.LanConnection.PingDevice("127.0.0.1"));
-            _connectionManager.LanConnection.TryFindDeviceByIpAddress("127.0.0.1", ports[0].ToString());
-            var lanGateway = await Within(() => list.LanGatewayList.FirstOrDefault(x => x.BluetoothAddress == GatewayMac));
+
+            ILanGateway lanGateway = await AddGatewayByAddress();
+
+            Assert.Contains(lanGateway, list.LanGatewayList);
+            Assert.True(lanGateway.LanOnlineState);
             Assert.Equal(new[] { 0, 2 }, lanGateway.LanGatewaySettings.ConnectedTimers.Select(x => x.SystemCount));
-            _dataService.SetSelectedLanGateway(lanGateway.LanGatewayId);
-            var statusbar = _container.Resolve<LanGatewayStatusbarViewModel>();
-            lanGateway.LanGatewaySettings.DisplayLight = 120;
-            statusbar.SendLanGatewayCommand.Execute(null);
-            await Task.Delay(3000);
-            lanGateway.LanGatewaySettings.DisplayLight = 255;
-            statusbar.ReceiveLanGatewayCommand.Execute(null);
-            await Task.Delay(3000);
-            Assert.Equal(120, _dataService.SelectedLanGateway.LanGatewaySettings.DisplayLight);
+            // The list selects a timer only as an ILanTimer.
+            Assert.All(lanGateway.LanGatewaySettings.ConnectedTimers, x => Assert.IsAssignableFrom<ILanTimer>(x));
         }
 
+        [Fact]
+        public async Task ChangedSettingsSentToTheGatewayAreReadBack()
+        {
+            ILanGateway lanGateway = await AddGatewayByAddress();
+            _dataService.SetSelectedLanGateway(lanGateway.LanGatewayId);
+            // What the settings view sets: display light off, 12 hour mode, time zone UTC+2.
+            lanGateway.LanGatewaySettings.DisplayLight = 120;
+            lanGateway.LanGatewaySettings.Time24hMode = false;
+            lanGateway.LanGatewaySettings.TimeZone = _container.Resolve<ITimeZone>().TimeZoneByOffset(120);
+
+            // The statusbar's send and receive.
+            Assert.True((await _lan.SendSettings(lanGateway, lanGateway.Pin)).Successful);
+            var read = await _lan.ReceiveSettings(lanGateway.NetConfig.GetAddress(), lanGateway.NetConfig.Port, lanGateway.NetConfig.MacAddress, lanGateway.Pin);
+
+            Assert.True(read.Successful);
+            var received = (ILanGateway)read.Result;
+            Assert.Equal(120, received.LanGatewaySettings.DisplayLight);
+            Assert.False(received.LanGatewaySettings.Time24hMode);
+            Assert.Equal(120, received.LanGatewaySettings.TimeZone.UTCOffset);
+        }
+
+        [Fact]
+        public async Task GatewayPinRefusesARequestWithoutIt()
+        {
+            ILanGateway lanGateway = await AddGatewayByAddress();
+            string address = lanGateway.NetConfig.GetAddress();
+            lanGateway.LanGatewaySettings.TimeZone = _container.Resolve<ITimeZone>().TimeZoneByOffset(60);
+            Assert.True((await _lan.SendSettings(lanGateway, null)).Successful);
+
+            // The PIN dialog in set mode for the gateway itself (SysCount -1).
+            Assert.True((await _lan.SetPin(address, lanGateway.NetConfig.Port, lanGateway.BluetoothAddress, "1234", Const.LANGATEWAY_SYSTEMCOUNT.ToString())).Successful);
+
+            // Forbidden is what makes the statusbar ask for the PIN.
+            var refused = await _lan.ReceiveSettings(address, lanGateway.NetConfig.Port, lanGateway.NetConfig.MacAddress, null);
+            Assert.False(refused.Successful);
+            Assert.Equal(HttpStatusCode.Forbidden, refused.Result);
+            Assert.True((await _lan.ReceiveSettings(address, lanGateway.NetConfig.Port, lanGateway.NetConfig.MacAddress, "1234")).Successful);
+        }
+
+        [Fact]
+        public async Task GroupWithTwoTimersIsSavedAndReloaded()
+        {
+            ILanGateway lanGateway = await AddGatewayByAddress();
+            Guid[] timerIds = lanGateway.LanGatewaySettings.ConnectedTimers.Select(x => x.TimerID).ToArray();
+            var edit = _container.Resolve<EditGroupViewModel>();
+            edit.OnNavigatedTo(new NavigationContext(null, ViewNames.EditGroupViewUri, null));
+            Guid groupId = edit.Group.GroupId;
+            try
+            {
+                edit.Group.Name = "Garden";
+                edit.AddTimerCommand.Execute(null);
+                foreach (var timer in edit.PossibleTimerList.Where(x => timerIds.Contains(x.TimerID)))
+                {
+                    timer.IsInCurrentGroup = true;
+                }
+                // Apply on the timer page returns to the group page, Apply there stores the group.
+                edit.ApplyCommand.Execute(null);
+                Assert.False(edit.EditTimerList);
+                edit.ApplyCommand.Execute(null);
+                Assert.Equal(ViewNames.GroupViewUri, _popupRegion.Source);
+
+                // The program's start reads the gateways and groups from their files again.
+                _dataService.Initialize();
+                var reloaded = _container.Resolve<EditGroupViewModel>();
+                reloaded.OnNavigatedTo(new NavigationContext(null, ViewNames.EditGroupViewUri, new NavigationParameters { { "GroupId", groupId } }));
+
+                Assert.False(reloaded.IsAddMode);
+                Assert.Equal("Garden", reloaded.Group.Name);
+                Assert.Equal(timerIds, reloaded.TimerInGroupList.Select(x => x.TimerID));
+            }
+            finally
+            {
+                _dataService.DeleteGroup(groupId);
+            }
+        }
+
+        #region Helpers
+
+        /// <summary>
+        /// What the add-gateway dialog does with an IP address and port (ConnectViaIpAddress).
+        /// </summary>
+        private async Task<ILanGateway> AddGatewayByAddress()
+        {
+            Assert.True(await _lan.PingDevice("127.0.0.1"));
+            _lan.TryFindDeviceByIpAddress("127.0.0.1", _port);
+            return await Within(() => _dataService.LanGateways.FirstOrDefault(x => x.BluetoothAddress == GatewayMac));
+        }
+
+        /// <summary>
+        /// HTTP, discovery and bootloader ports, free on 127.0.0.1.
+        /// </summary>
         private static int[] FreePorts()
         {
             var listeners = Enumerable.Range(0, 3).Select(x => new TcpListener(IPAddress.Loopback, 0)).ToList();
@@ -84,5 +228,7 @@ namespace Welnodex.V16.Windows.Tests
             }
             return Assert.IsAssignableFrom<T>(found());
         }
+
+        #endregion
     }
 }

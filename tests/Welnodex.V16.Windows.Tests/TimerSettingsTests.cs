@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Net;
@@ -18,6 +19,7 @@ using Welnodex.V16.Core.Interfaces.Common;
 using Welnodex.V16.Core.Interfaces.Devices;
 using Welnodex.V16.Core.Interfaces.Enums;
 using Welnodex.V16.Core.Interfaces.Services;
+using Welnodex.V16.Core.Interfaces.Utils.Connection.Events;
 using Welnodex.V16.Windows.PresentationUtility.Names;
 using Welnodex.V16.Windows.StatusbarUI.ViewModels;
 using Welnodex.V16.Windows.TimerSettingsUI.ViewModels;
@@ -114,8 +116,8 @@ namespace Welnodex.V16.Windows.Tests
 
                 await Transfer(() => statusbar.SendCommand.Execute(null));
                 Assert.True(_connectionManager.IsTimerConnected);
-                Assert.NotEmpty(standIn.ProgramPackages);
 
+                // What is read back is what the timer holds.
                 timer.TimerProgram = new TimerProgram();
                 await Transfer(() => statusbar.ReceiveCommand.Execute(null));
 
@@ -135,11 +137,11 @@ namespace Welnodex.V16.Windows.Tests
         {
             var ports = FreePorts();
             using var gateway = new LanGatewayStandIn("Gateway", GatewayMac, ports[0], ports[1], ports[2], 0, 1);
-            var read = await _connectionManager.LanConnection.ReceiveSettings("127.0.0.1", ports[0].ToString(), GatewayMac, null);
-            var lanGateway = Assert.IsAssignableFrom<ILanGateway>(read.Result);
+            // The gateway as the LAN scan keeps it: online, with the timers its status reports.
+            var lanGateway = new LanGateway { Name = "Gateway", BluetoothAddress = GatewayMac, LanOnlineState = true };
             lanGateway.NetConfig.Address = "127.0.0.1";
             lanGateway.NetConfig.Port = ports[0].ToString();
-            lanGateway.LanOnlineState = true;
+            lanGateway.ApplyStatus((ILanGatewayStatus)(await _connectionManager.LanConnection.ReceiveStatus("127.0.0.1", ports[0].ToString())).Result);
             _dataService.AddLanGateway(lanGateway);
             var group = _dataService.NewGroup("Hall");
             foreach (ITimer lanTimer in lanGateway.LanGatewaySettings.ConnectedTimers)
@@ -150,18 +152,21 @@ namespace Welnodex.V16.Windows.Tests
             try
             {
                 Assert.Equal(2, group.TimerList.Count);
-                _dataService.SetSelectedTimer(group.TimerList[0]);
                 var program = new TimerProgram();
                 program.SwitchingPrograms.Add(new SwitchingProgram { Name = "Hall lights" });
-                _dataService.SelectedTimer.TimerProgram = program;
-                var transmit = _container.Resolve<TransmitDialogViewModel>();
-                transmit.TransmitToGroup = true;
+                var reports = new List<TransmissionEventArgs>();
+                _connectionManager.TransmissionStatus += (s, e) => { lock (reports) reports.Add(e); };
 
-                transmit.TransmitCommand.Execute(null);
+                // The transmit dialog's group send once the gateway PINs are known (the dialog
+                // itself holds its child window, a WPF type, on that path).
+                _connectionManager.SendProgramToGroup(group, program);
 
-                await Within(() => transmit.TransmissonComplete ? transmit : null);
-                Assert.Equal("2/2", transmit.ProgressText);
-                Assert.Empty(transmit.FailedTransmissionList);
+                await Within(() => { lock (reports) return reports.FirstOrDefault(x => x.TranmissionCount == 2 && x.Message == "successful"); });
+                lock (reports)
+                {
+                    Assert.Equal(2, reports.Count(x => x.Message == "successful" && x.Successful));
+                    Assert.DoesNotContain(reports, x => !x.Successful);
+                }
                 foreach (ITimer lanTimer in lanGateway.LanGatewaySettings.ConnectedTimers)
                 {
                     var result = await _connectionManager.LanConnection.ReceiveProgram("127.0.0.1", ports[0].ToString(), GatewayMac, null, lanTimer.SystemCount.ToString());

@@ -97,11 +97,11 @@ namespace Welnodex.V16.Windows.FirmwareUpdateUI.ViewModels
         {
             get
             {
-                var timer = _device.TalentoDevice;
-                TimerType? timerType = timer?.DeviceInfo?.TimerType;
-                // The completion message is shown only for Fmd timers. It is collapsed when the
+                var timer = _device?.TalentoDevice;
+                OemTimerType? timerType = timer?.DeviceInfo?.OemTimerType;
+                // The completion message is shown only for FMD C15 timers. It is collapsed when the
                 // device or its info is missing.
-                if (!(timerType == TimerType.Fmd))
+                if (!(timerType == OemTimerType.FMDC15))
                 {
                     return Visibility.Collapsed;
                 }
@@ -238,7 +238,7 @@ namespace Welnodex.V16.Windows.FirmwareUpdateUI.ViewModels
         {
             get
             {
-                return OemTimerType.TalentoB10.ToString();
+                return OemTimerType.B10.ToString();
             }
         }
 
@@ -246,7 +246,7 @@ namespace Welnodex.V16.Windows.FirmwareUpdateUI.ViewModels
         {
             get
             {
-                return ChannelExtensionType.ChExtension.ToString();
+                return ChannelExtensionType.CE2.ToString();
             }
         }
 
@@ -281,7 +281,7 @@ namespace Welnodex.V16.Windows.FirmwareUpdateUI.ViewModels
             TimerInBootloader = _dataService.SelectedTimer.Name.Equals("TimerUpdate");
             // The B10 flag is only worked out outside bootloader mode. In bootloader mode it stays
             // false, so B10-specific instructions and downloads are not chosen automatically.
-            _isTimerTypeB10 = !TimerInBootloader && _dataService.SelectedTimer.TimerProperties.TimerType.Equals(TimerType.Talento);
+            _isTimerTypeB10 = !TimerInBootloader && _dataService.SelectedTimer.TimerProperties.TimerType.Equals(TimerType.B10);
             ShowTimerAndExtensionButtons = false;
         }
 
@@ -298,10 +298,10 @@ namespace Welnodex.V16.Windows.FirmwareUpdateUI.ViewModels
 
         private void StartUpdateViaWeb(object obj)
         {
-            // For Prolite in bootloader mode, the device kind cannot be told from the timer. The
+            // For Welnodex in bootloader mode, the device kind cannot be told from the timer. The
             // user is shown the timer and extension buttons to choose which firmware to download
             // instead.
-            if (TimerInBootloader && _container.Resolve<IApplicationContext>().OemVersion.Equals(OEMVersion.Prolite))
+            if (TimerInBootloader && _container.Resolve<IApplicationContext>().OemVersion.Equals(OEMVersion.Welnodex))
             {
                 ShowTimerAndExtensionButtons = true;
                 return;
@@ -652,7 +652,7 @@ namespace Welnodex.V16.Windows.FirmwareUpdateUI.ViewModels
             var timerTypes = DeviceInfo.GetOemTimerTypesListByOemVersion(_container.Resolve<IApplicationContext>().OemVersion);
 
             // Only B10 is excluded here, so B10 firmware is offered separately.
-            timerTypes.RemoveAll(x => x.Equals(OemTimerType.TalentoB10));
+            timerTypes.RemoveAll(x => x.Equals(OemTimerType.B10));
 
             return string.Join(", ", timerTypes.Select(x => x.ToString()));
         }
@@ -663,12 +663,12 @@ namespace Welnodex.V16.Windows.FirmwareUpdateUI.ViewModels
 
             // Leaves only the older timer types, whose names are listed as needing the firmware
             // flow shown here.
-            timerTypes.RemoveAll(x => x.Equals(OemTimerType.TalentoB10)
-           || x.Equals(OemTimerType.MisterClick)
-           || x.Equals(OemTimerType.PersonalTimer1)
-           || x.Equals(OemTimerType.WarmupTimer)
-           || x.Equals(OemTimerType.WarmdownTimer)
-           || x.Equals(OemTimerType.TechVoice)
+            timerTypes.RemoveAll(x => x.Equals(OemTimerType.B10)
+           || x.Equals(OemTimerType.FMDC15)
+           || x.Equals(OemTimerType.tacticC15)
+           || x.Equals(OemTimerType.tacticC25)
+           || x.Equals(OemTimerType.tasuB25)
+           || x.Equals(OemTimerType.topicaC15)
 
            );
 

@@ -21,12 +21,13 @@ public class RegionController : RegionControllerBase
         this.RegionManager = regionManager;
 
         // These URIs are set on the shared ViewNames holder; the rest used below (data view,
-        // program view, firmware update, template, cloud login) must be set elsewhere before those
-        // navigations run.
+        // program view, firmware update, template) must be set elsewhere before those navigations
+        // run.
         ViewNames.LanGatewayListViewUri = new Uri("/LanGatewayListView", UriKind.Relative);
         ViewNames.NewLanGatewayViewUri = new Uri("/NewLanGatewayView", UriKind.Relative);
         ViewNames.EditGroupViewUri = new Uri("/EditGroupView", UriKind.Relative);
         ViewNames.GroupViewUri = new Uri("/GroupView", UriKind.Relative);
+        ViewNames.AwsLoginViewUri = new Uri("/AwsLoginView", UriKind.Relative);
 
 
         // Each view is registered under the same name as its URI path, which is what lets
@@ -35,6 +36,7 @@ public class RegionController : RegionControllerBase
         this._container .RegisterType<object, NewLanGatewayView>("NewLanGatewayView");
         this._container .RegisterType<object, EditGroupView>("EditGroupView");
         this._container.RegisterType<object, GroupView>("GroupView");
+        this._container.RegisterType<object, AwsLoginView>("AwsLoginView");
     }
 
     internal void NavigateToLanGatewayDataView()
@@ -79,9 +81,17 @@ public class RegionController : RegionControllerBase
         this.RegionManager.RequestNavigate("PopupRegion", ViewNames.ApplyTemplateViewUri, navParameters);
     }
 
-    internal void NavigateToNewLanGatewayView()
+    /// <summary>
+    /// A LanGatewayId opens the dialog on its cloud page.
+    /// </summary>
+    internal void NavigateToNewLanGatewayView(object lanGatewayId = null)
     {
-        this.RegionManager.RequestNavigate("PopupRegion", ViewNames.NewLanGatewayViewUri);
+        var navParameters = new NavigationParameters();
+        if (lanGatewayId != null)
+        {
+            navParameters.Add("LanGatewayId", lanGatewayId);
+        }
+        this.RegionManager.RequestNavigate("PopupRegion", ViewNames.NewLanGatewayViewUri, navParameters);
     }
 
     internal void NavigateToGroupView()
@@ -89,8 +99,17 @@ public class RegionController : RegionControllerBase
         this.RegionManager.RequestNavigate("PopupRegion", ViewNames.GroupViewUri);
     }
 
-    internal void NavigateToAwsLogin()
+    /// <summary>
+    /// The LanGatewayId the add-gateway dialog was opened with goes to the login, which hands it
+    /// back after the sign-in.
+    /// </summary>
+    internal void NavigateToAwsLogin(object lanGatewayId = null)
     {
-        this.RegionManager.RequestNavigate("PopupRegion", ViewNames.AwsLoginViewUri);
+        var navParameters = new NavigationParameters();
+        if (lanGatewayId != null)
+        {
+            navParameters.Add("LanGatewayId", lanGatewayId);
+        }
+        this.RegionManager.RequestNavigate("PopupRegion", ViewNames.AwsLoginViewUri, navParameters);
     }
 }

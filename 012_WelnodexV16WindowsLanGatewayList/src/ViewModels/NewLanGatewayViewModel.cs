@@ -327,7 +327,7 @@ public class NewLanGatewayViewModel : ViewModelBase, INavigationAware
         {
             if (string.IsNullOrEmpty(this._container.Resolve<IApplicationContext>().Settings.Username))
             {
-                this._container.Resolve<RegionController>().NavigateToAwsLogin();
+                this._container.Resolve<RegionController>().NavigateToAwsLogin(parameter);
             }
             else
             {

@@ -12,6 +12,7 @@ namespace Welnodex.V16.Windows.PresentationUtility.Names
         #region View Names
 
         public const string ApplyTemplateViewName = "ApplyTemplateView";
+        public const string AwsLoginViewName = "AwsLoginView";
         public const string EditGroupViewName = "EditGroupView";
         public const string ExportAstroYearViewName = "ExportAstroYearView";
         public const string FirmwareUpdateViewName = "FirmwareUpdateView";
