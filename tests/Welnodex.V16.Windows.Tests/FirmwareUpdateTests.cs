@@ -68,7 +68,7 @@ namespace Welnodex.V16.Windows.Tests
             _connectionManager.BluetoothConnection.StartBluetoothScan();
             ITimer timer = await Within(() => _dataService.Devices.FirstOrDefault(x => ((ITalentoDevice)x).BluetoothAddress == TimerAddress));
             _dataService.SetSelectedTimer(timer.TimerID);
-            // Two receipts of ten 20-byte packets each: 50 and 100 percent.
+            // Twenty 20-byte packets; the timer confirms each ten with a receipt.
             var image = Enumerable.Range(0, 400).Select(x => (byte)(x * 3)).ToArray();
             var zipPath = CreateDfuPackage(Path.Combine(_folder, "timer.zip"), image);
             // The timer control (019) hands in the out-of-date devices; no firmware server is

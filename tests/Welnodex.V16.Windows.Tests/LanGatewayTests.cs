@@ -5,6 +5,7 @@ using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using System.Threading.Tasks;
+using Amazon;
 using DeviceStandIns;
 using Prism.Events;
 using Prism.Ioc;
@@ -193,6 +194,36 @@ namespace Welnodex.V16.Windows.Tests
             finally
             {
                 _dataService.DeleteGroup(groupId);
+            }
+        }
+
+        [Fact]
+        public async Task CloudSignInIsStoredAndReturnsToTheCloudPage()
+        {
+            var applicationContext = _container.Resolve<IApplicationContext>();
+            var (username, password) = (applicationContext.Settings.Username, applicationContext.Settings.Password);
+            var user = Guid.NewGuid().ToString("N");
+            AwsCloudStandIn.SignUp(user, "Secret-1", "user@example.invalid");
+            AwsCloudStandIn.Confirm(user, AwsCloudStandIn.GetConfirmationCode(user));
+            var lanGatewayId = Guid.NewGuid();
+            var login = _container.Resolve<AwsLoginViewModel>();
+            login.OnNavigatedTo(new NavigationContext(null, ViewNames.AwsLoginViewUri, new NavigationParameters { { "LanGatewayId", lanGatewayId } }));
+            try
+            {
+                login.Username = user;
+                login.Password = "Secret-1";
+                login.LoginCommand.Execute(null);
+
+                await Within(() => _popupRegion.Source);
+                Assert.Equal(ViewNames.NewLanGatewayViewUri, _popupRegion.Source);
+                Assert.Equal(lanGatewayId, _popupRegion.Parameters["LanGatewayId"]);
+                // What the cloud connection signs in with.
+                Assert.Equal((user, "Secret-1"), (applicationContext.Settings.Username, applicationContext.Settings.Password));
+            }
+            finally
+            {
+                (applicationContext.Settings.Username, applicationContext.Settings.Password) = (username, password);
+                applicationContext.SaveApplicationSettings();
             }
         }
 

@@ -25,11 +25,11 @@ namespace Welnodex.V16.Windows.Tests
             uc.RegisterInstance<IEventAggregator>(new EventAggregator());
             StartTests.RunModule<Core.ServiceModule.ModuleDefinitions.Module>(container);
             StartTests.RunModule<FileSystemHandler.ModuleDefinitions.Module>(container);
-            var ds = uc.Resolve<IDataService>();
-            var vm = uc.Resolve<TimerListViewModel>();
-            try { vm.DeleteTimerCommand.Execute(ds.Templates.FirstOrDefault()); } catch (Exception e) { _out.WriteLine("delete: " + e.GetType() + " " + e.Message); }
-            var cc = uc.Resolve<TemplateChannelCountViewModel>();
-            try { cc.SelectedChannelCountCommand.Execute(new object[] { "4", null }); } catch (Exception e) { _out.WriteLine("count: " + e.GetType() + " " + e.Message); }
-        }
+System.IO.File.AppendAllText("/tmp/I_exp/log","start\n");            var ds = uc.Resolve<IDataService>();
+            System.IO.File.AppendAllText("/tmp/I_exp/log","before vm\n");var vm = uc.Resolve<TimerListViewModel>();
+            System.IO.File.AppendAllText("/tmp/I_exp/log","before delete\n"); try { vm.DeleteTimerCommand.Execute(ds.Templates.FirstOrDefault()); } catch (Exception e) { System.IO.File.AppendAllText("/tmp/I_exp/log", "delete: " + e.GetType() + " " + e.Message+"\n"); }
+            System.IO.File.AppendAllText("/tmp/I_exp/log","after delete\n");var cc = uc.Resolve<TemplateChannelCountViewModel>();
+            try { cc.SelectedChannelCountCommand.Execute(new object[] { "4", null }); } catch (Exception e) { System.IO.File.AppendAllText("/tmp/I_exp/log", "count: " + e.GetType() + " " + e.Message+"\n"); }
+System.IO.File.AppendAllText("/tmp/I_exp/log","end\n");        }
     }
 }

@@ -106,11 +106,17 @@ namespace Welnodex.V16.Windows.Tests
             viewModel.AddTimeCommandCmd.Execute(viewModel.TimeCommand);
         }
 
-        [Fact]
-        public void ProgramWithWildcardDateRangeAndEditedCommandIsSavedToTheTimerFile()
+        private Guid NewSelectedTimer()
         {
             Guid timerId = _dataService.CreateTimerTemplate(_dataService.TemplateTimer.First(x => x.TimerProperties.OemTimerType == OemTimerType.B25));
             _dataService.SetSelectedTimer(timerId);
+            return timerId;
+        }
+
+        [Fact]
+        public void ProgramWithWildcardDateRangeAndEditedCommandIsSavedToTheTimerFile()
+        {
+            Guid timerId = NewSelectedTimer();
             try
             {
                 var name = _container.Resolve<SwitchingProgramNameViewModel>();
@@ -151,6 +157,32 @@ namespace Welnodex.V16.Windows.Tests
                 Assert.Equal(CommandType.On, command.Type);
                 Assert.Equal(new TimeSpan(6, 30, 0), command.Time);
                 Assert.Equal(new[] { DayOfWeek.Monday, DayOfWeek.Tuesday }, command.WeekDays);
+            }
+            finally
+            {
+                _dataService.DeleteTimer(timerId);
+            }
+        }
+
+        [Fact]
+        public void EditedDateRangeReplacesTheOldOne()
+        {
+            Guid timerId = NewSelectedTimer();
+            try
+            {
+                var program = new SwitchingProgram { Name = "Summer", YearProgramType = true };
+                program.DateRanges.SortedAdd(new DateRange { StartDate = new DateTime(2024, 6, 1), EndDate = new DateTime(2024, 8, 31) });
+                _dataService.SaveSwitchingProgram(program, true);
+
+                _container.Resolve<TimerProgramDataViewModel>().EditDateRangeCommand.Execute(program.DateRanges.Single());
+                var date = Dialog<SwitchingProgramDateViewModel>();
+                date.DateRange.EndDate = new DateTime(2024, 9, 15);
+                date.DateRange.EndMonthIsWildcard = true;
+                date.SaveCommand.Execute(null);
+
+                var range = Assert.Single(_dataService.GetSwitchingProgramById(program.Id).DateRanges);
+                Assert.Equal((new DateTime(2024, 6, 1), new DateTime(2024, 9, 15)), (range.StartDate, range.EndDate));
+                Assert.True(range.EndMonthIsWildcard);
             }
             finally
             {

@@ -835,6 +835,7 @@ namespace Welnodex.V16.Windows.TimerSettingsUI.ViewModels
             else
             {
                 TimeZones = new List<ITimeZone>(_container.Resolve<ITimeZone>().GetTimeZoneList());
+                NotifyPropertyChanged(nameof(TimeZones));
                 if (TimerSettings != null)
                 {
                     DisplaylightTime = !(TimerSettings.DisplayLight == 120);
