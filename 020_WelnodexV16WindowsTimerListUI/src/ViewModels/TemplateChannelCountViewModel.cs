@@ -80,7 +80,6 @@ namespace Welnodex.V16.Windows.TimerListUI.ViewModels
         {
             object[] o = (object[])arg;
             int number = int.Parse(o[0] as string);
-            ChildWindow childWindow = o[1] as ChildWindow;
 
             // Extensions are updated before ChannelCount is set, then everything is saved in one
             // call.
@@ -88,7 +87,8 @@ namespace Welnodex.V16.Windows.TimerListUI.ViewModels
             _dataService.SelectedTimer.TimerProperties.ChannelCount = number;
             _dataService.SaveSelectedTimer();
 
-            childWindow.IsOpen = false;
+            if (o[1] != null)
+                CloseWindow(o[1]);
         }
 
         /// <summary>
@@ -100,7 +100,17 @@ namespace Welnodex.V16.Windows.TimerListUI.ViewModels
             _dataService.DeleteTimer(_dataService.SelectedTimer.TimerID);
             _dataService.SetSelectedTimer(Guid.Empty);
 
-            ((ChildWindow)obj).IsOpen = false;
+            if (obj != null)
+                CloseWindow(obj);
+        }
+
+        /// <summary>
+        /// Closes the popup; kept apart so the WPF type ChildWindow is only loaded when there is a
+        /// window to close (the view model used on its own has none).
+        /// </summary>
+        private static void CloseWindow(object window)
+        {
+            ((ChildWindow)window).IsOpen = false;
         }
 
         #endregion
