@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Amazon;
@@ -19,6 +17,7 @@ using Welnodex.V16.Core.Interfaces.Enums;
 using Welnodex.V16.Core.Interfaces.Utils.Connection;
 using Welnodex.V16.Core.Interfaces.Utils.Connection.Events;
 using Xunit;
+using static Welnodex.V16.Core.Tests.TestSupport;
 
 namespace Welnodex.V16.Core.Tests
 {
@@ -239,29 +238,6 @@ namespace Welnodex.V16.Core.Tests
             return result;
         }
 
-        /// <summary>
-        /// A DFU package with one application image; the init packet ends with the image's CRC-16.
-        /// </summary>
-        private static string CreateDfuPackage(string zipPath, byte[] image)
-        {
-            using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
-            {
-                Write(zip, "manifest.json", Encoding.UTF8.GetBytes(
-                    "{\"manifest\":{\"application\":{\"bin_file\":\"app.bin\",\"dat_file\":\"app.dat\"}}}"));
-                Write(zip, "app.bin", image);
-                Write(zip, "app.dat", new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }.Concat(ChecksumCreator.ComputeCrc16Checksum(image)).ToArray());
-            }
-            return zipPath;
-        }
-
-        private static void Write(ZipArchive zip, string name, byte[] content)
-        {
-            using (var stream = zip.CreateEntry(name).Open())
-            {
-                stream.Write(content, 0, content.Length);
-            }
-        }
-
         private static LanGateway CreateLanGateway(int port)
         {
             var lanGateway = new LanGateway { BluetoothAddress = GatewayMac };
@@ -275,24 +251,6 @@ namespace Welnodex.V16.Core.Tests
             var folder = Path.Combine(Path.GetTempPath(), "ConnectionTests", Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(folder);
             return folder;
-        }
-
-        /// <summary>
-        /// HTTP, discovery and bootloader ports, free on 127.0.0.1.
-        /// </summary>
-        private static int[] FreePorts()
-        {
-            var listeners = Enumerable.Range(0, 3).Select(x => new TcpListener(IPAddress.Loopback, 0)).ToList();
-            listeners.ForEach(x => x.Start());
-            var ports = listeners.Select(x => ((IPEndPoint)x.LocalEndpoint).Port).ToArray();
-            listeners.ForEach(x => x.Stop());
-            return ports;
-        }
-
-        private static async Task<T> Within<T>(Task<T> task, int milliseconds = 30000)
-        {
-            Assert.True(await Task.WhenAny(task, Task.Delay(milliseconds)) == task, "no answer in time");
-            return await task;
         }
 
         #endregion

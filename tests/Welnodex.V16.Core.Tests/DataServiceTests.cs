@@ -13,6 +13,7 @@ using Welnodex.V16.Core.Interfaces.Enums;
 using Welnodex.V16.Core.Interfaces.Services;
 using Welnodex.V16.Core.Services;
 using Xunit;
+using static Welnodex.V16.Core.Tests.TestSupport;
 
 namespace Welnodex.V16.Core.Tests
 {
@@ -249,12 +250,6 @@ namespace Welnodex.V16.Core.Tests
             timeCommand.Channels.SortedAdd(channel);
             timeCommand.WeekDays.Add(day);
             return timeCommand;
-        }
-
-        private static async Task<T> Within<T>(Task<T> task)
-        {
-            Assert.True(await Task.WhenAny(task, Task.Delay(30000)) == task, "no answer in time");
-            return await task;
         }
 
         #endregion

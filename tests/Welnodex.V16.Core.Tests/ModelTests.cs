@@ -3,8 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using DeviceStandIns;
 using Welnodex.V16.Core.Base;
@@ -14,6 +12,7 @@ using Welnodex.V16.Core.Interfaces.Devices;
 using Welnodex.V16.Core.Interfaces.Enums;
 using Welnodex.V16.Core.Interfaces.Utils;
 using Xunit;
+using static Welnodex.V16.Core.Tests.TestSupport;
 
 namespace Welnodex.V16.Core.Tests
 {
@@ -167,10 +166,7 @@ namespace Welnodex.V16.Core.Tests
                 "<version><SVNnumber>120</SVNnumber><official_release>2</official_release></version>" +
                 "<version><SVNnumber>135</SVNnumber><official_release>1</official_release></version></softwarePartNumber>");
             File.WriteAllBytes(Path.Combine(root, "Welnodex", "T100_135.zip"), new byte[] { 1, 2, 3 });
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            var port = FreePorts()[0];
 
             using (var server = new FirmwareServerStandIn(root, port))
             {

@@ -4,19 +4,14 @@ using System.ComponentModel;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using System.Threading.Tasks;
 using DeviceStandIns;
-using Prism.Events;
 using Prism.Ioc;
 using Prism.Regions;
 using Unity;
 using Unity.Resolution;
 using Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE;
-using Welnodex.V16.Core.Base.Connection.Timer.Helper;
 using Welnodex.V16.Core.Base.Connection.Timer.Lan;
 using Welnodex.V16.Core.Interfaces.Common;
 using Welnodex.V16.Core.Interfaces.Devices;
@@ -25,6 +20,8 @@ using Welnodex.V16.Windows.FirmwareUpdateUI.ViewModels;
 using Welnodex.V16.Windows.PresentationUtility.Localization.Service;
 using Welnodex.V16.Windows.PresentationUtility.Names;
 using Xunit;
+using static Welnodex.V16.Windows.Tests.TestSupport;
+using static Welnodex.V16.Core.Tests.TestSupport;
 
 namespace Welnodex.V16.Windows.Tests
 {
@@ -37,24 +34,15 @@ namespace Welnodex.V16.Windows.Tests
         private const string TimerAddress = "C0:FF:EE:00:00:40";
         private const string GatewayMac = "00:1E:C0:11:22:66";
 
-        private readonly IUnityContainer _container = new UnityContainer();
+        private readonly IUnityContainer _container;
         private readonly IDataService _dataService;
         private readonly IConnectionManager _connectionManager;
         private readonly string _folder = Directory.CreateTempSubdirectory("firmware").FullName;
 
-        static FirmwareUpdateTests()
-        {
-            // Code page 1252 of the device names, registered as the program's start does.
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        }
-
         public FirmwareUpdateTests()
         {
             StartTests.InstallDataFiles();
-            var container = new UnityContainerExtension(_container);
-            _container.RegisterInstance<IEventAggregator>(new EventAggregator());
-            StartTests.RunModule<Core.ServiceModule.ModuleDefinitions.Module>(container);
-            StartTests.RunModule<FileSystemHandler.ModuleDefinitions.Module>(container);
+            _container = StartTests.Start();
             _dataService = _container.Resolve<IDataService>();
             _connectionManager = _container.Resolve<IConnectionManager>();
         }
@@ -66,7 +54,7 @@ namespace Welnodex.V16.Windows.Tests
             _connectionManager.BluetoothConnection.Initialize(standIn);
             _dataService.SubscribeToBluetoothConnection(_connectionManager.BluetoothConnection);
             _connectionManager.BluetoothConnection.StartBluetoothScan();
-            ITimer timer = await Within(() => _dataService.Devices.FirstOrDefault(x => ((ITalentoDevice)x).BluetoothAddress == TimerAddress));
+            ITimer timer = await Within(() => _dataService.Devices.FirstOrDefault(x => ((ITalentoDevice)x).BluetoothAddress == TimerAddress), 60000);
             _dataService.SetSelectedTimer(timer.TimerID);
             // Twenty 20-byte packets; the timer confirms each ten with a receipt.
             var image = Enumerable.Range(0, 400).Select(x => (byte)(x * 3)).ToArray();
@@ -84,7 +72,7 @@ namespace Welnodex.V16.Windows.Tests
 
             StartUpdateWithFile(viewModel, zipPath);
 
-            await Within(() => viewModel.UpdateComplete ? viewModel : null);
+            await Within(() => viewModel.UpdateComplete ? viewModel : null, 60000);
             Assert.False(viewModel.IsUpdating);
             // The last packets are answered by the image's validation, not by a receipt.
             Assert.Contains(50, percentages);
@@ -127,7 +115,7 @@ namespace Welnodex.V16.Windows.Tests
 
                 StartUpdateWithFile(viewModel, zipPath);
 
-                await Within(() => viewModel.UpdateComplete ? viewModel : null);
+                await Within(() => viewModel.UpdateComplete ? viewModel : null, 60000);
                 Assert.False(viewModel.IsLanUpdating || viewModel.IsBleUpdating);
                 Assert.Contains(100, lanPercentages);
                 Assert.Contains(50, blePercentages);
@@ -165,50 +153,6 @@ namespace Welnodex.V16.Windows.Tests
                 if (e.PropertyName == property) lock (values) values.Add(value());
             };
             return values;
-        }
-
-        /// <summary>
-        /// A DFU package with one application image; the init packet ends with the image's CRC-16.
-        /// </summary>
-        private static string CreateDfuPackage(string zipPath, byte[] image)
-        {
-            using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
-            {
-                Write(zip, "manifest.json", Encoding.UTF8.GetBytes(
-                    "{\"manifest\":{\"application\":{\"bin_file\":\"app.bin\",\"dat_file\":\"app.dat\"}}}"));
-                Write(zip, "app.bin", image);
-                Write(zip, "app.dat", new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }.Concat(ChecksumCreator.ComputeCrc16Checksum(image)).ToArray());
-            }
-            return zipPath;
-        }
-
-        private static void Write(ZipArchive zip, string name, byte[] content)
-        {
-            using (var stream = zip.CreateEntry(name).Open())
-            {
-                stream.Write(content, 0, content.Length);
-            }
-        }
-
-        /// <summary>
-        /// HTTP, discovery and bootloader ports, free on 127.0.0.1.
-        /// </summary>
-        private static int[] FreePorts()
-        {
-            var listeners = Enumerable.Range(0, 3).Select(x => new TcpListener(IPAddress.Loopback, 0)).ToList();
-            listeners.ForEach(x => x.Start());
-            var ports = listeners.Select(x => ((IPEndPoint)x.LocalEndpoint).Port).ToArray();
-            listeners.ForEach(x => x.Stop());
-            return ports;
-        }
-
-        private static async Task<T> Within<T>(Func<T> found, int milliseconds = 60000) where T : class
-        {
-            for (int waited = 0; waited < milliseconds && found() == null; waited += 50)
-            {
-                await Task.Delay(50);
-            }
-            return Assert.IsAssignableFrom<T>(found());
         }
 
         #endregion

@@ -1,13 +1,9 @@
 using System;
 using System.Linq;
 using System.Net;
-using System.Net.Sockets;
-using System.Runtime.CompilerServices;
-using System.Text;
 using System.Threading.Tasks;
 using Amazon;
 using DeviceStandIns;
-using Prism.Events;
 using Prism.Ioc;
 using Prism.Regions;
 using Unity;
@@ -20,6 +16,8 @@ using Welnodex.V16.Windows.LanGatewayListUI.Controller;
 using Welnodex.V16.Windows.LanGatewayListUI.ViewModels;
 using Welnodex.V16.Windows.PresentationUtility.Names;
 using Xunit;
+using static Welnodex.V16.Windows.Tests.TestSupport;
+using static Welnodex.V16.Core.Tests.TestSupport;
 
 namespace Welnodex.V16.Windows.Tests
 {
@@ -33,64 +31,24 @@ namespace Welnodex.V16.Windows.Tests
     {
         private const string GatewayMac = "00:1E:C0:11:22:55";
 
-        /// <summary>
-        /// Takes the place of the popup region (a WPF control): keeps the last navigation.
-        /// </summary>
-        private class PopupRegion : IRegionManager
-        {
-            public Uri Source { get; private set; }
-
-            public NavigationParameters Parameters { get; private set; }
-
-            public IRegionCollection Regions => null;
-
-            public void AddToRegion(string regionName, object view)
-            {
-            }
-
-            public void RequestNavigate(string regionName, Uri source)
-            {
-                RequestNavigate(regionName, source, null);
-            }
-
-            public void RequestNavigate(string regionName, Uri source, NavigationParameters navigationParameters)
-            {
-                Assert.Equal("PopupRegion", regionName);
-                Source = source;
-                Parameters = navigationParameters;
-            }
-        }
-
-        private readonly IUnityContainer _container = new UnityContainer();
+        private readonly IUnityContainer _container;
         private readonly IDataService _dataService;
         private readonly ILanConnection _lan;
-        private readonly PopupRegion _popupRegion = new PopupRegion();
+        private readonly RegionManagerStandIn _popupRegion = new RegionManagerStandIn();
         private readonly LanGatewayStandIn _gateway;
         private readonly string _port;
-
-        static LanGatewayTests()
-        {
-            // Code page 1252 of the device names, registered as the program's start does.
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        }
 
         public LanGatewayTests()
         {
             StartTests.InstallDataFiles();
-            var container = new UnityContainerExtension(_container);
-            _container.RegisterInstance<IEventAggregator>(new EventAggregator());
-            StartTests.RunModule<Core.ServiceModule.ModuleDefinitions.Module>(container);
-            StartTests.RunModule<FileSystemHandler.ModuleDefinitions.Module>(container);
+            _container = StartTests.Start();
             _dataService = _container.Resolve<IDataService>();
             _lan = _container.Resolve<IConnectionManager>().LanConnection;
             // What the communication module (003) does with the connections.
             _dataService.SubscribeToLanConnection(_lan);
 
-            // The region controller's constructor registers the (WPF) views, so it is taken
-            // without them; it only navigates the popup region.
-            var controller = (RegionController)RuntimeHelpers.GetUninitializedObject(typeof(RegionController));
-            controller.RegionManager = _popupRegion;
-            _container.RegisterInstance(controller);
+            // The region controller only navigates the popup region.
+            _popupRegion.RegisterController<RegionController>(_container);
 
             var ports = FreePorts();
             UdpConnection.DiscoveryPort = ports[1];
@@ -237,27 +195,6 @@ namespace Welnodex.V16.Windows.Tests
             Assert.True(await _lan.PingDevice("127.0.0.1"));
             _lan.TryFindDeviceByIpAddress("127.0.0.1", _port);
             return await Within(() => _dataService.LanGateways.FirstOrDefault(x => x.BluetoothAddress == GatewayMac));
-        }
-
-        /// <summary>
-        /// HTTP, discovery and bootloader ports, free on 127.0.0.1.
-        /// </summary>
-        private static int[] FreePorts()
-        {
-            var listeners = Enumerable.Range(0, 3).Select(x => new TcpListener(IPAddress.Loopback, 0)).ToList();
-            listeners.ForEach(x => x.Start());
-            var ports = listeners.Select(x => ((IPEndPoint)x.LocalEndpoint).Port).ToArray();
-            listeners.ForEach(x => x.Stop());
-            return ports;
-        }
-
-        private static async Task<T> Within<T>(Func<T> found, int milliseconds = 30000) where T : class
-        {
-            for (int waited = 0; waited < milliseconds && found() == null; waited += 50)
-            {
-                await Task.Delay(50);
-            }
-            return Assert.IsAssignableFrom<T>(found());
         }
 
         #endregion

@@ -2,7 +2,6 @@ using System;
 using System.Globalization;
 using System.IO;
 using System.Linq;
-using Prism.Events;
 using Prism.Ioc;
 using Prism.Regions;
 using Unity;
@@ -38,11 +37,7 @@ namespace Welnodex.V16.Windows.Tests
         /// </summary>
         private void Start()
         {
-            _container = new UnityContainer();
-            var container = new UnityContainerExtension(_container);
-            _container.RegisterInstance<IEventAggregator>(new EventAggregator());
-            StartTests.RunModule<Core.ServiceModule.ModuleDefinitions.Module>(container);
-            StartTests.RunModule<FileSystemHandler.ModuleDefinitions.Module>(container);
+            _container = StartTests.Start();
         }
 
         public void Dispose()

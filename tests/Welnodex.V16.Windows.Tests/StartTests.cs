@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
+using System.Text;
 using Prism.Events;
 using Prism.Ioc;
 using Prism.Modularity;
@@ -48,6 +49,21 @@ namespace Welnodex.V16.Windows.Tests
             IModule module = container.Instance.Resolve<TModule>();
             module.RegisterTypes(container);
             module.OnInitialized(container);
+        }
+
+        /// <summary>
+        /// The program's start over the data files in place: code page 1252 of the device names,
+        /// then the core services and file system modules.
+        /// </summary>
+        internal static IUnityContainer Start()
+        {
+            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+            var unityContainer = new UnityContainer();
+            var container = new UnityContainerExtension(unityContainer);
+            unityContainer.RegisterInstance<IEventAggregator>(new EventAggregator());
+            RunModule<CoreServiceModule>(container);
+            RunModule<FileSystemModule>(container);
+            return unityContainer;
         }
 
         [Fact]

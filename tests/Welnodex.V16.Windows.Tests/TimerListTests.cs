@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using Prism.Events;
 using Prism.Ioc;
 using Prism.Regions;
 using Unity;
@@ -27,66 +25,23 @@ namespace Welnodex.V16.Windows.Tests
     /// </summary>
     public class TimerListTests
     {
-        /// <summary>
-        /// Takes the place of the regions (WPF controls): keeps the navigations; one into the popup
-        /// region builds the dialog's view model and hands it the navigation, as the view does.
-        /// </summary>
-        private class RegionManager : IRegionManager
-        {
-            private readonly IUnityContainer _container;
-
-            public RegionManager(IUnityContainer container)
-            {
-                _container = container;
-            }
-
-            public List<(string Region, Uri Source)> Navigations { get; } = new List<(string, Uri)>();
-
-            public object Popup { get; private set; }
-
-            public IRegionCollection Regions => null;
-
-            public void AddToRegion(string regionName, object view)
-            {
-            }
-
-            public void RequestNavigate(string regionName, Uri source)
-            {
-                RequestNavigate(regionName, source, null);
-            }
-
-            public void RequestNavigate(string regionName, Uri source, NavigationParameters navigationParameters)
-            {
-                Navigations.Add((regionName, source));
-                if (regionName == "PopupRegion")
-                {
-                    Assert.Equal(ViewNames.TemplateChannelCountViewUri, source);
-                    Popup = _container.Resolve<TemplateChannelCountViewModel>();
-                    ((INavigationAware) Popup).OnNavigatedTo(new NavigationContext(null, source, navigationParameters));
-                }
-            }
-        }
-
-        private readonly IUnityContainer _container = new UnityContainer();
+        private readonly IUnityContainer _container;
         private readonly IDataService _dataService;
-        private readonly RegionManager _regions;
+        private readonly RegionManagerStandIn _regions;
         private readonly TimerListViewModel _templates;
 
         public TimerListTests()
         {
             StartTests.InstallDataFiles();
-            var container = new UnityContainerExtension(_container);
-            _container.RegisterInstance<IEventAggregator>(new EventAggregator());
-            StartTests.RunModule<Core.ServiceModule.ModuleDefinitions.Module>(container);
-            StartTests.RunModule<FileSystemHandler.ModuleDefinitions.Module>(container);
+            _container = StartTests.Start();
             _dataService = _container.Resolve<IDataService>();
 
-            // The region controller's constructor registers the (WPF) views, so it is taken
-            // without them; it only navigates.
-            _regions = new RegionManager(_container);
-            var controller = (RegionController) RuntimeHelpers.GetUninitializedObject(typeof(RegionController));
-            controller.RegionManager = _regions;
-            _container.RegisterInstance(controller);
+            // The region controller navigates the list and the channel count dialog.
+            _regions = new RegionManagerStandIn(_container, new Dictionary<Uri, Type>
+            {
+                [ViewNames.TemplateChannelCountViewUri] = typeof(TemplateChannelCountViewModel)
+            }, popupOnly: false);
+            _regions.RegisterController<RegionController>(_container);
 
             // The shell's "Templates" button shows the list with this parameter.
             _templates = _container.Resolve<TimerListViewModel>();
@@ -122,7 +77,7 @@ namespace Welnodex.V16.Windows.Tests
             try
             {
                 Assert.Equal(new[] { ("PopupRegion", ViewNames.TemplateChannelCountViewUri), ("TimerListRegion", ViewNames.TimerListViewUri) }, _regions.Navigations);
-                var dialog = Assert.IsType<TemplateChannelCountViewModel>(_regions.Popup);
+                var dialog = Assert.IsType<TemplateChannelCountViewModel>(_regions.ViewModel);
                 dialog.SelectedChannelCountCommand.Execute(new object[] { "6", null });
 
                 Assert.Contains(timer, _templates.TimerList);
@@ -158,7 +113,7 @@ namespace Welnodex.V16.Windows.Tests
             ITimer timer = NewTemplate(OemTimerType.S25);
             Assert.Contains(timer, _templates.TimerList);
 
-            ((TemplateChannelCountViewModel) _regions.Popup).CancelCommand.Execute(null);
+            ((TemplateChannelCountViewModel) _regions.ViewModel).CancelCommand.Execute(null);
 
             Assert.DoesNotContain(timer, _templates.TimerList);
             Assert.Null(_dataService.SelectedTimer);

@@ -2,8 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
-using System.Runtime.CompilerServices;
-using Prism.Events;
 using Prism.Ioc;
 using Prism.Regions;
 using Unity;
@@ -12,7 +10,6 @@ using Welnodex.V16.Core.Base.Helper;
 using Welnodex.V16.Core.Interfaces.Common;
 using Welnodex.V16.Core.Interfaces.Enums;
 using Welnodex.V16.Core.Interfaces.Services;
-using Welnodex.V16.Windows.PresentationUtility.BaseClass;
 using Welnodex.V16.Windows.PresentationUtility.Names;
 using Welnodex.V16.Windows.SwitchingProgramDialogUI.ViewModels;
 using Welnodex.V16.Windows.TimeCommandDialogUI.ViewModels;
@@ -27,70 +24,24 @@ namespace Welnodex.V16.Windows.Tests
     /// </summary>
     public class TimerProgramTests
     {
-        /// <summary>
-        /// Takes the place of the popup region (a WPF control): a navigation builds the target
-        /// view's view model and hands it the parameters, as the region does through the view.
-        /// </summary>
-        private class PopupRegion : IRegionManager
-        {
-            private readonly IUnityContainer _container;
-            private readonly Dictionary<Uri, Type> _viewModels = new Dictionary<Uri, Type>
-            {
-                [ViewNames.SwitchingProgramDateViewUri] = typeof(SwitchingProgramDateViewModel),
-                [ViewNames.TimeCommandViewUri] = typeof(TimeCommandViewModel)
-            };
-
-            public PopupRegion(IUnityContainer container)
-            {
-                _container = container;
-            }
-
-            public object ViewModel { get; private set; }
-
-            public IRegionCollection Regions => null;
-
-            public void AddToRegion(string regionName, object view)
-            {
-            }
-
-            public void RequestNavigate(string regionName, Uri source)
-            {
-                RequestNavigate(regionName, source, null);
-            }
-
-            public void RequestNavigate(string regionName, Uri source, NavigationParameters navigationParameters)
-            {
-                Assert.Equal("PopupRegion", regionName);
-                ViewModel = _container.Resolve(_viewModels[source]);
-                ((INavigationAware) ViewModel).OnNavigatedTo(new NavigationContext(null, source, navigationParameters));
-            }
-        }
-
-        private readonly IUnityContainer _container = new UnityContainer();
+        private readonly IUnityContainer _container;
         private readonly IDataService _dataService;
-        private readonly PopupRegion _popupRegion;
+        private readonly RegionManagerStandIn _popupRegion;
 
         public TimerProgramTests()
         {
             StartTests.InstallDataFiles();
-            var container = new UnityContainerExtension(_container);
-            _container.RegisterInstance<IEventAggregator>(new EventAggregator());
-            StartTests.RunModule<Core.ServiceModule.ModuleDefinitions.Module>(container);
-            StartTests.RunModule<FileSystemHandler.ModuleDefinitions.Module>(container);
+            _container = StartTests.Start();
             _dataService = _container.Resolve<IDataService>();
 
-            // The region controllers' constructors register the (WPF) views, so the controllers
-            // are taken without them; they only navigate the popup region.
-            _popupRegion = new PopupRegion(_container);
-            RegisterController<SwitchingProgramDialogUI.Controller.RegionController>();
-            RegisterController<TimerProgramDataUI.Controller.RegionController>();
-        }
-
-        private void RegisterController<T>() where T : RegionControllerBase
-        {
-            var controller = (T) RuntimeHelpers.GetUninitializedObject(typeof(T));
-            controller.RegionManager = _popupRegion;
-            _container.RegisterInstance(controller);
+            // The region controllers only navigate the popup region, to these dialogs.
+            _popupRegion = new RegionManagerStandIn(_container, new Dictionary<Uri, Type>
+            {
+                [ViewNames.SwitchingProgramDateViewUri] = typeof(SwitchingProgramDateViewModel),
+                [ViewNames.TimeCommandViewUri] = typeof(TimeCommandViewModel)
+            });
+            _popupRegion.RegisterController<SwitchingProgramDialogUI.Controller.RegionController>(_container);
+            _popupRegion.RegisterController<TimerProgramDataUI.Controller.RegionController>(_container);
         }
 
         private T Dialog<T>()

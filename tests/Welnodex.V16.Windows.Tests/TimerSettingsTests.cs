@@ -2,12 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Threading.Tasks;
 using DeviceStandIns;
-using Prism.Events;
 using Prism.Ioc;
 using Prism.Regions;
 using Unity;
@@ -24,6 +20,8 @@ using Welnodex.V16.Windows.PresentationUtility.Names;
 using Welnodex.V16.Windows.StatusbarUI.ViewModels;
 using Welnodex.V16.Windows.TimerSettingsUI.ViewModels;
 using Xunit;
+using static Welnodex.V16.Windows.Tests.TestSupport;
+using static Welnodex.V16.Core.Tests.TestSupport;
 
 namespace Welnodex.V16.Windows.Tests
 {
@@ -37,23 +35,14 @@ namespace Welnodex.V16.Windows.Tests
         private const string TimerAddress = "C0:FF:EE:00:00:30";
         private const string GatewayMac = "00:1E:C0:11:22:44";
 
-        private readonly IUnityContainer _container = new UnityContainer();
+        private readonly IUnityContainer _container;
         private readonly IDataService _dataService;
         private readonly IConnectionManager _connectionManager;
-
-        static TimerSettingsTests()
-        {
-            // Code page 1252 of the device names, registered as the program's start does.
-            Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
-        }
 
         public TimerSettingsTests()
         {
             StartTests.InstallDataFiles();
-            var container = new UnityContainerExtension(_container);
-            _container.RegisterInstance<IEventAggregator>(new EventAggregator());
-            StartTests.RunModule<Core.ServiceModule.ModuleDefinitions.Module>(container);
-            StartTests.RunModule<FileSystemHandler.ModuleDefinitions.Module>(container);
+            _container = StartTests.Start();
             _dataService = _container.Resolve<IDataService>();
             _connectionManager = _container.Resolve<IConnectionManager>();
         }
@@ -183,18 +172,6 @@ namespace Welnodex.V16.Windows.Tests
         #region Helpers
 
         /// <summary>
-        /// HTTP, discovery and bootloader ports, free on 127.0.0.1.
-        /// </summary>
-        private static int[] FreePorts()
-        {
-            var listeners = Enumerable.Range(0, 3).Select(x => new TcpListener(IPAddress.Loopback, 0)).ToList();
-            listeners.ForEach(x => x.Start());
-            var ports = listeners.Select(x => ((IPEndPoint)x.LocalEndpoint).Port).ToArray();
-            listeners.ForEach(x => x.Stop());
-            return ports;
-        }
-
-        /// <summary>
         /// Runs a transfer and waits until the connection manager reports it completed.
         /// </summary>
         private async Task Transfer(Action start)
@@ -205,21 +182,6 @@ namespace Welnodex.V16.Windows.Tests
             start();
             Assert.Equal("transferCompleted", await Within(stopped.Task));
             _connectionManager.StopProgress -= onStop;
-        }
-
-        private static async Task<T> Within<T>(Task<T> task, int milliseconds = 30000)
-        {
-            Assert.True(await Task.WhenAny(task, Task.Delay(milliseconds)) == task, "no answer in time");
-            return await task;
-        }
-
-        private static async Task<T> Within<T>(Func<T> found, int milliseconds = 30000) where T : class
-        {
-            for (int waited = 0; waited < milliseconds && found() == null; waited += 50)
-            {
-                await Task.Delay(50);
-            }
-            return Assert.IsAssignableFrom<T>(found());
         }
 
         #endregion

@@ -1,0 +1,95 @@
+using System;
+using System.Collections.Generic;
+using System.Runtime.CompilerServices;
+using System.Threading.Tasks;
+using Prism.Regions;
+using Unity;
+using Welnodex.V16.Windows.PresentationUtility.BaseClass;
+using Xunit;
+
+namespace Welnodex.V16.Windows.Tests
+{
+    /// <summary>
+    /// Takes the place of the regions (WPF controls): keeps the navigations; one into the popup
+    /// region builds the target view's view model (where one is given) and hands it the
+    /// parameters, as the region does through the view.
+    /// </summary>
+    internal class RegionManagerStandIn : IRegionManager
+    {
+        private readonly IUnityContainer _container;
+        private readonly Dictionary<Uri, Type> _viewModels;
+        private readonly bool _popupOnly;
+
+        public RegionManagerStandIn(IUnityContainer container = null, Dictionary<Uri, Type> viewModels = null, bool popupOnly = true)
+        {
+            _container = container;
+            _viewModels = viewModels;
+            _popupOnly = popupOnly;
+        }
+
+        public List<(string Region, Uri Source)> Navigations { get; } = new List<(string, Uri)>();
+
+        public Uri Source { get; private set; }
+
+        public NavigationParameters Parameters { get; private set; }
+
+        public object ViewModel { get; private set; }
+
+        public IRegionCollection Regions => null;
+
+        public void AddToRegion(string regionName, object view)
+        {
+        }
+
+        public void RequestNavigate(string regionName, Uri source)
+        {
+            RequestNavigate(regionName, source, null);
+        }
+
+        public void RequestNavigate(string regionName, Uri source, NavigationParameters navigationParameters)
+        {
+            Navigations.Add((regionName, source));
+            if (_popupOnly)
+            {
+                Assert.Equal("PopupRegion", regionName);
+            }
+            if (regionName == "PopupRegion")
+            {
+                Source = source;
+                Parameters = navigationParameters;
+                if (_viewModels != null)
+                {
+                    Assert.Contains(source, _viewModels.Keys);
+                    ViewModel = _container.Resolve(_viewModels[source]);
+                    ((INavigationAware) ViewModel).OnNavigatedTo(new NavigationContext(null, source, navigationParameters));
+                }
+            }
+        }
+
+        /// <summary>
+        /// A region controller's constructor registers the (WPF) views, so it is taken without
+        /// them and navigates here.
+        /// </summary>
+        public void RegisterController<T>(IUnityContainer container) where T : RegionControllerBase
+        {
+            var controller = (T) RuntimeHelpers.GetUninitializedObject(typeof(T));
+            controller.RegionManager = this;
+            container.RegisterInstance(controller);
+        }
+    }
+
+    internal static class TestSupport
+    {
+        /// <summary>
+        /// Waits until the value is there.
+        /// </summary>
+        internal static async Task<T> Within<T>(Func<T> found, int milliseconds = 30000) where T : class
+        {
+            for (int waited = 0; waited < milliseconds && found() == null; waited += 50)
+            {
+                await Task.Delay(50);
+            }
+            return Assert.IsAssignableFrom<T>(found());
+        }
+    }
+}
