@@ -132,12 +132,7 @@ namespace Amazon.Extensions.CognitoAuthentication
     {
         public CognitoUserPool(string poolID, string clientID, AmazonCognitoIdentityProviderClient provider)
         {
-            PoolID = poolID;
-            ClientID = clientID;
         }
-
-        public string PoolID { get; }
-        public string ClientID { get; }
     }
 
     public class CognitoUser
@@ -178,9 +173,6 @@ namespace Amazon.CognitoIdentity.Model
     public class Credentials : AWSCredentials
     {
         public string AccessKeyId { get; set; }
-        public string SecretKey { get; set; }
-        public string SessionToken { get; set; }
-        public DateTime Expiration { get; set; }
     }
 
     public class GetIdRequest
@@ -229,13 +221,7 @@ namespace Amazon.CognitoIdentity
             return Task.FromResult(new GetCredentialsForIdentityResponse
             {
                 IdentityId = request.IdentityId,
-                Credentials = new Credentials
-                {
-                    AccessKeyId = accessKeyId,
-                    SecretKey = Guid.NewGuid().ToString("N"),
-                    SessionToken = Guid.NewGuid().ToString("N"),
-                    Expiration = DateTime.UtcNow.AddHours(1)
-                }
+                Credentials = new Credentials { AccessKeyId = accessKeyId }
             });
         }
 

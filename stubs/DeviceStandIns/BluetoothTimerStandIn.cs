@@ -128,19 +128,6 @@ namespace DeviceStandIns
             }
         }
 
-        /// <summary>
-        /// The value last written to a characteristic, or null.
-        /// </summary>
-        public byte[] GetValue(CharacteristicType type, int channel = 0)
-        {
-            lock (_lock)
-            {
-                return _values.TryGetValue(Key(_protocol.GetCharacteristic(type).UUID, ChannelTypes.Contains(type) ? channel : 0), out var value)
-                    ? value
-                    : null;
-            }
-        }
-
         #endregion
 
         #region IBluetoothLEService

@@ -16,17 +16,11 @@ namespace uPLibrary.Networking.M2Mqtt
 {
     public enum MqttSslProtocols
     {
-        None,
-        SSLv3,
-        TLSv1_0,
-        TLSv1_1,
         TLSv1_2
     }
 
     public class MqttClient
     {
-        public const byte CONNACK_ACCEPTED = 0x00;
-
         private readonly IMqttClient _client;
         private readonly string _brokerHostName;
         private readonly int _brokerPort;
@@ -59,8 +53,7 @@ namespace uPLibrary.Networking.M2Mqtt
             _client.ApplicationMessageReceivedAsync += e =>
             {
                 MqttMsgPublishReceived?.Invoke(this, new MqttMsgPublishEventArgs(e.ApplicationMessage.Topic,
-                    e.ApplicationMessage.Payload.ToArray(), (byte)e.ApplicationMessage.QualityOfServiceLevel,
-                    e.ApplicationMessage.Retain));
+                    e.ApplicationMessage.Payload.ToArray()));
                 return Task.CompletedTask;
             };
         }
@@ -149,22 +142,19 @@ namespace uPLibrary.Networking.M2Mqtt
                 _client.UnsubscribeAsync(builder.Build()).GetAwaiter().GetResult();
             }
 
-            MqttMsgUnsubscribed?.Invoke(this, new MqttMsgUnsubscribedEventArgs(messageId));
+            MqttMsgUnsubscribed?.Invoke(this, new MqttMsgUnsubscribedEventArgs());
             return messageId;
         }
 
+        /// <summary>
+        /// Publishes at most once (QoS 0), not retained.
+        /// </summary>
         public ushort Publish(string topic, byte[] message)
-        {
-            return Publish(topic, message, 0, false);
-        }
-
-        public ushort Publish(string topic, byte[] message, byte qosLevel, bool retain)
         {
             var applicationMessage = new MqttApplicationMessageBuilder()
                 .WithTopic(topic)
                 .WithPayload(message)
-                .WithQualityOfServiceLevel((MqttQualityOfServiceLevel)qosLevel)
-                .WithRetainFlag(retain)
+                .WithQualityOfServiceLevel(MqttQualityOfServiceLevel.AtMostOnce)
                 .Build();
 
             _client.PublishAsync(applicationMessage).GetAwaiter().GetResult();
@@ -180,15 +170,8 @@ namespace uPLibrary.Networking.M2Mqtt
                 builder.WithTopicFilter(filter);
             }
 
-            var result = _client.SubscribeAsync(builder.Build()).GetAwaiter().GetResult();
-            var granted = new byte[result.Items.Count];
-            int i = 0;
-            foreach (var item in result.Items)
-            {
-                granted[i++] = (byte)item.ResultCode;
-            }
-
-            MqttMsgSubscribed?.Invoke(this, new MqttMsgSubscribedEventArgs(messageId, granted));
+            _client.SubscribeAsync(builder.Build()).GetAwaiter().GetResult();
+            MqttMsgSubscribed?.Invoke(this, new MqttMsgSubscribedEventArgs());
             return messageId;
         }
     }

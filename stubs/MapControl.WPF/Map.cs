@@ -166,7 +166,7 @@ namespace MapControl
         /// <summary>
         /// The point of the view where a location is shown.
         /// </summary>
-        public Point LocationToView(Location location)
+        internal Point LocationToView(Location location)
         {
             Point world = LocationToWorld(location);
             Point center = LocationToWorld(Center);

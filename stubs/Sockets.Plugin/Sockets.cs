@@ -11,23 +11,12 @@ namespace Sockets.Plugin
     public class WebClient
     {
         /// <summary>
-        /// True when a network interface is up and a well-known host name resolves.
+        /// True when a network interface other than loopback is up; no host outside this machine
+        /// is asked.
         /// </summary>
         public bool CheckForInternetConnection()
         {
-            try
-            {
-                if (!NetworkInterface.GetIsNetworkAvailable())
-                {
-                    return false;
-                }
-
-                return Dns.GetHostAddresses("www.example.com").Length > 0;
-            }
-            catch (Exception)
-            {
-                return false;
-            }
+            return NetworkInterface.GetIsNetworkAvailable();
         }
     }
 

@@ -81,15 +81,29 @@ namespace Welnodex.V16.Windows.Tests
     internal static class TestSupport
     {
         /// <summary>
-        /// Waits until the value is there.
+        /// Waits until the value is there. The lists it looks into are filled from the connections'
+        /// threads, so a look that meets a change in progress is simply tried again.
         /// </summary>
         internal static async Task<T> Within<T>(Func<T> found, int milliseconds = 30000) where T : class
         {
-            for (int waited = 0; waited < milliseconds && found() == null; waited += 50)
+            T value = null;
+            for (int waited = 0; waited < milliseconds && (value = Read(found)) == null; waited += 50)
             {
                 await Task.Delay(50);
             }
-            return Assert.IsAssignableFrom<T>(found());
+            return Assert.IsAssignableFrom<T>(value);
+        }
+
+        private static T Read<T>(Func<T> found) where T : class
+        {
+            try
+            {
+                return found();
+            }
+            catch (InvalidOperationException)
+            {
+                return null;
+            }
         }
     }
 }

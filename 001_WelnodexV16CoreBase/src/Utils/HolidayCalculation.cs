@@ -25,7 +25,6 @@ namespace Welnodex.V16.Core.Base.Utils
                 ? NthWeekdayOfMonth(year, Convert.ToInt32(values[1]), (DayOfWeek)Convert.ToInt32(values[2]), Convert.ToInt32(values[3]))
                 : EasterSunday(year).AddDays(Convert.ToInt32(values[0]));
 
-            Country = values[4];
             Name = values[5];
             Day = date.Day;
             Month = date.Month;
@@ -37,8 +36,6 @@ namespace Welnodex.V16.Core.Base.Utils
         #region Properties
         public string Name { get; set; }
 
-        public string Country { get; set; }
-
         public int Day { get; set; }
 
         public int Month { get; set; }
@@ -49,11 +46,6 @@ namespace Welnodex.V16.Core.Base.Utils
         /// 1 for a fixed holiday, 2 for a floating one.
         /// </summary>
         public int FixedFlag { get; set; }
-
-        public DateTime Date
-        {
-            get { return new DateTime(Year, Month, Day); }
-        }
         #endregion
 
         #region Methods

@@ -13,11 +13,6 @@ namespace Welnodex.V16.Core.Interfaces.Common
   public interface IAwsConnection
   {
     /// <summary>
-    /// Name of the current thing
-    /// </summary>
-    string ThingName { get; set; }
-
-    /// <summary>
     /// A thing was added
     /// </summary>
     event EventHandler<AddSuccessfulEventArgs> AddSuccessful;
@@ -41,31 +36,6 @@ namespace Welnodex.V16.Core.Interfaces.Common
     /// True, if the internet can be reached
     /// </summary>
     bool CheckInternetConnection();
-
-    /// <summary>
-    /// Signs up a new user
-    /// </summary>
-    Task<ConnectionResult> SignUp(string username, string password, string email);
-
-    /// <summary>
-    /// Confirms a sign up with the code sent to the user
-    /// </summary>
-    Task<ConnectionResult> ConfirmSignUp(string username, string code);
-
-    /// <summary>
-    /// Sends the confirmation code again
-    /// </summary>
-    Task<ConnectionResult> ResendConfirmationCode(string username);
-
-    /// <summary>
-    /// Starts resetting a forgotten password
-    /// </summary>
-    Task<ConnectionResult> ForgotPassword(string username);
-
-    /// <summary>
-    /// Sets a new password with the code sent to the user
-    /// </summary>
-    Task<ConnectionResult> ConfirmForgotPassword(string username, string password, string code);
 
     /// <summary>
     /// Checks user name and password
@@ -111,20 +81,5 @@ namespace Welnodex.V16.Core.Interfaces.Common
     /// Sends a program to a system of a thing
     /// </summary>
     Task<ConnectionResult> SendProgram(string thingName, int sysId, ITimerProgram program);
-
-    /// <summary>
-    /// Deletes the user
-    /// </summary>
-    Task<ConnectionResult> DeleteUser(string username, string password);
-
-    /// <summary>
-    /// Logs in
-    /// </summary>
-    Task<ConnectionResult> Login(string username, string password);
-
-    /// <summary>
-    /// Publishes the messages waiting to be published
-    /// </summary>
-    void ContinueToPublish();
   }
 }

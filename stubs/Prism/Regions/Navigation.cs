@@ -1,5 +1,5 @@
 // Stand-in for Prism.Regions navigation types (Prism.Wpf): navigation parameters, the context
-// handed to INavigationAware, and the navigated event.
+// handed to INavigationAware.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -86,15 +86,5 @@ namespace Prism.Regions
         public Uri Uri { get; }
 
         public NavigationParameters Parameters { get; }
-    }
-
-    public class RegionNavigationEventArgs : EventArgs
-    {
-        public RegionNavigationEventArgs(NavigationContext navigationContext)
-        {
-            NavigationContext = navigationContext;
-        }
-
-        public NavigationContext NavigationContext { get; }
     }
 }

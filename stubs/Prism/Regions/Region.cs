@@ -32,11 +32,6 @@ namespace Prism.Regions
     {
         IRegion Region { get; }
 
-        /// <summary>
-        /// Raised after a navigation request activated its view and called OnNavigatedTo.
-        /// </summary>
-        event EventHandler<RegionNavigationEventArgs> Navigated;
-
         void RequestNavigate(Uri target, NavigationParameters navigationParameters);
     }
 
@@ -115,8 +110,6 @@ namespace Prism.Regions
 
         public IRegion Region { get; }
 
-        public event EventHandler<RegionNavigationEventArgs> Navigated;
-
         public void RequestNavigate(Uri target, NavigationParameters navigationParameters)
         {
             string viewName = ViewNameOf(target);
@@ -140,8 +133,6 @@ namespace Prism.Regions
 
             foreach (INavigationAware aware in NavigationAwareOf(view))
                 aware.OnNavigatedTo(context);
-
-            Navigated?.Invoke(this, new RegionNavigationEventArgs(context));
         }
 
         private static string ViewNameOf(Uri target)

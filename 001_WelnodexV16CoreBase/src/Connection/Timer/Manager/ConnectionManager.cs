@@ -1061,7 +1061,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
                     return;
                 }
 
-                if (DataHelper.CheckTimerType(Timer, TimerType.B25))
+                if (DataHelper.CheckTimerType(Timer, TimerType.S25))
                 {
                     await ReadTimerExtensions();
                     if (ConnectionStopped())
@@ -1090,7 +1090,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
             {
                 int upDateFunctionTimerType = await FWUpdateTimerType(Timer);
 
-                // The top four bits of the bootloader's type value are compared with PURES; for
+                // The top four bits of the bootloader's type value are compared with C15; for
                 // example 0x35 >> 4 gives 3. A match only sets IsCE2, any other value is mapped to
                 // an OEM type using the full value.
                 if ((upDateFunctionTimerType >> 4) == (int)TimerType.C15)
