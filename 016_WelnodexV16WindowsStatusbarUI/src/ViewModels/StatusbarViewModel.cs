@@ -12,7 +12,7 @@ using Welnodex.V16.Windows.MessageService.Messaging;
 using Welnodex.V16.Windows.PresentationUtility.BaseClass;
 using Welnodex.V16.Windows.PresentationUtility.Events;
 using Welnodex.V16.Windows.StatusbarUI.Controller;
-using MahApps.Metro.SimpleChildWindow;
+using Welnodex.V16.Windows.PresentationUtility.Helpers;
 using Prism.Commands;
 using Prism.Events;
 using Unity;
@@ -222,7 +222,7 @@ namespace Welnodex.V16.Windows.StatusbarUI.ViewModels
                     _dataService.SaveTimer(timer);
                 }
 
-                CloseWindow(childWindow);
+                ChildWindowHelper.Close(childWindow);
                 CustomMessageBox.PopUp(receive ? "readsuccess" : "transmitsuccess", "transmit", 2000);
             }
             else if (result.Message != null && result.Message.Contains("Forbidden"))
@@ -239,16 +239,8 @@ namespace Welnodex.V16.Windows.StatusbarUI.ViewModels
             }
             else
             {
-                CloseWindow(childWindow);
+                ChildWindowHelper.Close(childWindow);
                 CustomMessageBox.Show(receive ? "failedToReadData" : "sendingError", "error");
-            }
-        }
-
-        private static void CloseWindow(object childWindow)
-        {
-            if (childWindow != null)
-            {
-                ((ChildWindow)childWindow).IsOpen = false;
             }
         }
 

@@ -6,6 +6,7 @@ using Welnodex.V16.Windows.PresentationUtility.Localization.Service;
 using Welnodex.V16.Windows.PresentationUtility.Names;
 using Welnodex.V16.Windows.SwitchingProgramDialogUI.Controller;
 using MahApps.Metro.SimpleChildWindow;
+using Welnodex.V16.Windows.PresentationUtility.Helpers;
 using Prism.Commands;
 using Prism.Regions;
 using System;
@@ -139,8 +140,7 @@ namespace Welnodex.V16.Windows.SwitchingProgramDialogUI.ViewModels
 
             _dataService.SaveSwitchingProgram(_switchingProgram, false);
             _dataService.SaveSelectedTimer();
-            if (obj != null)
-                CloseWindow(obj);
+            ChildWindowHelper.Close(obj);
         }
 
         /// <summary>
@@ -149,18 +149,7 @@ namespace Welnodex.V16.Windows.SwitchingProgramDialogUI.ViewModels
         /// <param name="obj">ChildWindow des Popups</param>
         private void Cancel(object obj)
         {
-            if (obj != null)
-                CloseWindow(obj);
-        }
-
-        /// <summary>
-        /// Schließt das Popup. In einer eigenen Methode, damit der WPF-Typ ChildWindow nur geladen
-        /// wird, wenn es ein Fenster zu schließen gibt.
-        /// </summary>
-        /// <param name="window">ChildWindow des Popups</param>
-        private static void CloseWindow(object window)
-        {
-            ((ChildWindow) window).IsOpen = false;
+            ChildWindowHelper.Close(obj);
         }
 
         #region Region Methods

@@ -9,6 +9,7 @@ using Welnodex.V16.Windows.PresentationUtility.BaseClass;
 using Welnodex.V16.Windows.PresentationUtility.Names;
 using Welnodex.V16.Windows.TimeCommandDialogUI.Controller;
 using MahApps.Metro.SimpleChildWindow;
+using Welnodex.V16.Windows.PresentationUtility.Helpers;
 using Prism.Commands;
 using Prism.Mvvm;
 using Prism.Regions;
@@ -419,18 +420,7 @@ namespace Welnodex.V16.Windows.TimeCommandDialogUI.ViewModels
             _dataService.SaveSwitchingProgram(_switchingProgram, _newProgram);
             _dataService.SaveSelectedTimer();
             // Without a window (the view model used on its own) there is nothing to close.
-            if (obj != null)
-                CloseWindow(obj);
-        }
-
-        /// <summary>
-        /// Schließt das Popup. In einer eigenen Methode, damit der WPF-Typ ChildWindow nur geladen
-        /// wird, wenn es ein Fenster zu schließen gibt.
-        /// </summary>
-        /// <param name="window">ChildWindow des Popups</param>
-        private static void CloseWindow(object window)
-        {
-            ((ChildWindow) window).IsOpen = false;
+            ChildWindowHelper.Close(obj);
         }
 
         /// <summary>

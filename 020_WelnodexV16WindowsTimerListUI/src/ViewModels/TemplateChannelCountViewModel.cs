@@ -87,8 +87,7 @@ namespace Welnodex.V16.Windows.TimerListUI.ViewModels
             _dataService.SelectedTimer.TimerProperties.ChannelCount = number;
             _dataService.SaveSelectedTimer();
 
-            if (o[1] != null)
-                CloseWindow(o[1]);
+            ChildWindowHelper.Close(o[1]);
         }
 
         /// <summary>
@@ -100,17 +99,7 @@ namespace Welnodex.V16.Windows.TimerListUI.ViewModels
             _dataService.DeleteTimer(_dataService.SelectedTimer.TimerID);
             _dataService.SetSelectedTimer(Guid.Empty);
 
-            if (obj != null)
-                CloseWindow(obj);
-        }
-
-        /// <summary>
-        /// Closes the popup; kept apart so the WPF type ChildWindow is only loaded when there is a
-        /// window to close (the view model used on its own has none).
-        /// </summary>
-        private static void CloseWindow(object window)
-        {
-            ((ChildWindow)window).IsOpen = false;
+            ChildWindowHelper.Close(obj);
         }
 
         #endregion

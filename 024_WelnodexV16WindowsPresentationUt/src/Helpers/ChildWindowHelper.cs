@@ -32,5 +32,23 @@ namespace Welnodex.V16.Windows.PresentationUtility.Helpers
                 childWindow.ShowCloseButton = show;
             }
         }
+
+        /// <summary>
+        /// Closes the child window a command was given; without one (a view model used on its own)
+        /// there is nothing to close. The cast is kept apart so the WPF type is only loaded when
+        /// there is a window.
+        /// </summary>
+        public static void Close(object childWindow)
+        {
+            if (childWindow != null)
+            {
+                CloseChildWindow(childWindow);
+            }
+        }
+
+        private static void CloseChildWindow(object childWindow)
+        {
+            ((ChildWindow)childWindow).IsOpen = false;
+        }
     }
 }
