@@ -323,12 +323,13 @@ namespace Welnodex.V16.Core.Base
                             = LanGatewaySettings.ConnectedTimers[i].TimerSettings.Channels[t - 1].ServiceHourCounter;
 
                         // "svc_cnt" is sent only as 0, and only when a reset is requested, so the
-                        // counter is reset without any other value being sent.
+                        // counter is reset without any other value being sent; the request is then cleared.
                         if (LanGatewaySettings.ConnectedTimers[i].TimerSettings.Channels[t - 1]
                             .ResetServiceHourCountActual)
                         {
                             jsonObject["systems"][system]["channels"][string.Format("ch{0}", t)][
                                 "svc_cnt"] = 0;
+                            LanGatewaySettings.ConnectedTimers[i].TimerSettings.Channels[t - 1].ResetServiceHourCountActual = false;
                         }
                     }
                 }

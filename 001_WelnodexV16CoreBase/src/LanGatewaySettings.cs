@@ -28,6 +28,8 @@ namespace Welnodex.V16.Core.Base
             DisplayLight = 120;
             Aws = true;
             Language = Languages.Instance.DefaultLanguage;
+            // As a new timer's, a new gateway's clock starts in the application's time zone.
+            TimeZone = ApplicationContext.Instance.Settings?.TimeZone?.Clone();
         }
         #endregion
 

@@ -16,6 +16,7 @@ namespace Welnodex.V16.Core.Base
         public TimerSettings()
         {
             DaylightSavingTime = new DaylightSavingTime();
+            CustomerInfo = new CustomerInfo();
             TimerChannels = new ObservableCollection<IChannel>();
             Channels = new ObservableCollection<IChannel>();
             Extensions = new List<IExtension>();

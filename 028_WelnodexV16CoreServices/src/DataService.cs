@@ -759,6 +759,7 @@ namespace Welnodex.V16.Core.Services
             if (fromCloud)
             {
                 lanGateway.AwsOnlineState = true;
+                lanGateway.ConnectedToAws = true;
             }
             else
             {

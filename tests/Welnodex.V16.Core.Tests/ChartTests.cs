@@ -47,6 +47,22 @@ namespace Welnodex.V16.Core.Tests
         }
 
         [Fact]
+        public void ZoomedYearChartStartsOnTheFirstSelectedDay()
+        {
+            var chart = (YearChart)NewChart(new YearChart(), 0);
+            var parameter = new ChartParameter();
+            parameter.Add(ChartParameterType.Channel, 0);
+            parameter.Add(ChartParameterType.Year, new DateTime(2025, 1, 1));
+            parameter.Add(ChartParameterType.ZoomStart, new DateTime(2025, 3, 1));
+            parameter.Add(ChartParameterType.ZoomEnd, new DateTime(2025, 5, 1, 23, 59, 0));
+            DrawPng(chart, parameter, 800, 600);
+
+            var margin = chart.ChartMargin;
+            Assert.Equal(new DateTime(2025, 3, 1), chart.GetDateTime(margin.Left + 1, margin.Top + 1, new Point(-1, -1)).Date);
+            Assert.Equal(new DateTime(2025, 5, 1), chart.GetDateTime(margin.Left + 1, 600 - margin.Bottom - 1, new Point(-1, -1)).Date);
+        }
+
+        [Fact]
         public void WeekdayChartIsOnColourInsideTheSwitchedOnTimeAndOffColourOutside()
         {
             var chart = NewChart(new WeekdayChart(), 0);

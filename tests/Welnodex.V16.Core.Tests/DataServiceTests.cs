@@ -3,7 +3,9 @@ using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using DeviceStandIns;
+using Amazon;
 using Welnodex.V16.Core.Base;
+using Welnodex.V16.Core.Base.Connection.Timer.AWSIoT;
 using Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE;
 using Welnodex.V16.Core.Base.Connection.Timer.Helper;
 using Welnodex.V16.Core.Base.Helper;
@@ -11,6 +13,7 @@ using Welnodex.V16.Core.Interfaces.Common;
 using Welnodex.V16.Core.Interfaces.Devices;
 using Welnodex.V16.Core.Interfaces.Enums;
 using Welnodex.V16.Core.Interfaces.Services;
+using Welnodex.V16.Core.Interfaces.Utils;
 using Welnodex.V16.Core.Services;
 using Xunit;
 using static Welnodex.V16.Core.Tests.TestSupport;
@@ -50,6 +53,25 @@ namespace Welnodex.V16.Core.Tests
             Assert.Equal("B25", timer.Name);
             Assert.Equal(saved, QueueGenerator.TimerProgramToByte(timer.TimerProgram));
             Assert.Equal("Program1", timer.TimerProgram.SwitchingPrograms.Single().Name);
+        }
+
+        [Fact]
+        public void TimersFromTemplatesOwnTheirLocationAndDaylightSavingTime()
+        {
+            var first = _dataService.GetTimerById(_dataService.CreateTimerTemplate(TypeTemplate(OemTimerType.B25))).TimerSettings;
+            var second = _dataService.GetTimerById(_dataService.CreateTimerTemplate(TypeTemplate(OemTimerType.B25))).TimerSettings;
+            var application = ApplicationContext.Instance.Settings;
+            var before = (second.Gps.Longitude, second.Gps.Latitude, second.DaylightSavingTime.Mode);
+
+            // The settings pages edit these objects in place.
+            first.Gps.Longitude = 151.2;
+            first.DaylightSavingTime.Mode = DaylightSavingTimeMode.Kalib2;
+            application.GeoData.Latitude = -33.9;
+
+            Assert.Equal(before, (second.Gps.Longitude, second.Gps.Latitude, second.DaylightSavingTime.Mode));
+            Assert.Equal((before.Longitude, before.Mode), (application.GeoData.Longitude, application.DaylightSavingTime.Mode));
+            // What the print of a new timer reads.
+            Assert.NotNull(first.CustomerInfo);
         }
 
         [Fact]
@@ -202,6 +224,29 @@ namespace Welnodex.V16.Core.Tests
             Assert.Equal(QueueGenerator.TimerProgramToByte(program), QueueGenerator.TimerProgramToByte(_dataService.SelectedTimer.TimerProgram));
             var saved = new Base.Timer().FromXml(File.ReadAllText(DataHelper.GetTimerPathById(timer.TimerID)));
             Assert.Equal("Cook", saved.TimerProgram.SwitchingPrograms.Single().Name);
+        }
+
+        [Fact]
+        public async Task GatewayAddedThroughTheCloudIsMarkedAsLinkedToIt()
+        {
+            var user = Guid.NewGuid().ToString("N");
+            AwsCloudStandIn.SignUp(user, "Secret-1", "user@example.invalid");
+            AwsCloudStandIn.Confirm(user, AwsCloudStandIn.GetConfirmationCode(user));
+            (ApplicationContext.Instance.Settings.Username, ApplicationContext.Instance.Settings.Password) = (user, "Secret-1");
+            var thingId = Guid.NewGuid();
+            AwsCloudStandIn.CreateThing(thingId.ToString());
+            // The gateway reports its settings to its thing.
+            var reported = new LanGateway { Name = "Cloud gateway" }.ToJSON(true);
+            reported["sys_cnt"] = 0;
+            AwsCloudStandIn.UpdateShadow(null, thingId.ToString(), "{\"state\":{\"reported\":" + reported + "}}");
+            var aws = new AwsConnection();
+            aws.Initialize();
+            _dataService.SubscribeToAwsConnection(aws);
+
+            Assert.True((await aws.TryAddThingByGuid(thingId)).Successful);
+
+            // What the gateway list's delete asks before it detaches the gateway from the cloud.
+            Assert.True(StartDataService().LanGateways.Single(x => x.LanGatewayId == thingId).ConnectedToAws);
         }
 
         #region Helpers

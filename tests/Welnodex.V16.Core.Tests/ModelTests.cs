@@ -7,6 +7,9 @@ using System.Threading.Tasks;
 using DeviceStandIns;
 using Welnodex.V16.Core.Base;
 using Welnodex.V16.Core.Base.Connection.HttpDownload;
+using Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE;
+using Welnodex.V16.Core.Base.Connection.Timer.Helper;
+using Welnodex.V16.Core.Base.Helper;
 using Welnodex.V16.Core.Interfaces.Common;
 using Welnodex.V16.Core.Interfaces.Devices;
 using Welnodex.V16.Core.Interfaces.Enums;
@@ -124,6 +127,50 @@ namespace Welnodex.V16.Core.Tests
             Assert.InRange(TimeSpan.Parse(june[1]).TotalMinutes, 4 * 60 + 38, 4 * 60 + 48);
             Assert.InRange(TimeSpan.Parse(december[1]).TotalMinutes, 8 * 60 + 10, 8 * 60 + 20);
             Assert.True(TimeSpan.Parse(june[2]) > TimeSpan.Parse(december[2]));
+        }
+
+        [Fact]
+        public void AstroExportTakesSummerTimeThatRunsAcrossTheYearEnd()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
+            // Sydney, summer time from 5 October to 6 April (2026: a year no other test draws, as the
+            // switching map keeps the start and end of one year).
+            var settings = new TimerSettings
+            {
+                Gps = new GeoPoint(151.21, -33.87),
+                TimeZone = new Base.TimeZone().TimeZoneByOffset(600),
+                DaylightSavingTime = new DaylightSavingTime { Mode = DaylightSavingTimeMode.Kalib2, FixedDateSummer = new DateTime(2026, 10, 5), FixedDateWinter = new DateTime(2026, 4, 6) }
+            };
+            var path = Path.Combine(ApplicationContext.Instance.FileSystem.LoggingFilePath, "astro.csv");
+
+            Assert.True(CSVHelper.SaveAstro(path, 2026, new[] { "Date", "Sunrise", "Sunset" }, settings));
+
+            var january = File.ReadAllLines(path)[15].Split(';');
+            CultureInfo.CurrentCulture = culture;
+            // About 05:59 summer time (04:59 standard time).
+            Assert.InRange(TimeSpan.Parse(january[1]).TotalMinutes, 5 * 60 + 54, 6 * 60 + 4);
+        }
+
+        [Fact]
+        public void HourCounterResetGoesWithTheNextTransmissionOnly()
+        {
+            var timer = CSVHelper.GetTemplateTimer().First(x => x.TimerProperties.TimerType == TimerType.B25).Clone();
+            timer.SystemCount = 1;
+            DataHelper.ApplyAppSettingsToTimerSettings(timer.TimerSettings, ApplicationContext.Instance.Settings);
+            var channel = timer.TimerSettings.Channels.First();
+            var gateway = new LanGateway();
+            gateway.LanGatewaySettings.ConnectedTimers.Add(timer);
+
+            // Over Bluetooth: one command more while the reset is asked for.
+            channel.ResetServiceHourCountActual = true;
+            int withReset = QueueGenerator.GenerateQueueTimerSettings("C0:FF:EE:00:00:01", ConnectionProtocolManager.TimerProtocol, timer).Count;
+            Assert.Equal(withReset - 1, QueueGenerator.GenerateQueueTimerSettings("C0:FF:EE:00:00:01", ConnectionProtocolManager.TimerProtocol, timer).Count);
+
+            // Over the gateway: the counter as 0.
+            channel.ResetServiceHourCountActual = true;
+            Assert.Equal(0, (int)gateway.ToJSON(false)["systems"]["sys1"]["channels"]["ch1"]["svc_cnt"]);
+            Assert.Null(gateway.ToJSON(false)["systems"]["sys1"]["channels"]["ch1"]["svc_cnt"]);
         }
 
         [Fact]

@@ -185,6 +185,19 @@ namespace Welnodex.V16.Windows.Tests
             }
         }
 
+        [Fact]
+        public async Task GatewayKnownOnlyByItsStatusHasTheApplicationsTimeZoneAndSendsItsSettings()
+        {
+            // A PIN-protected gateway is added from its status alone.
+            Assert.True((await _lan.SetPin("127.0.0.1", _port, GatewayMac, "1234", Const.LANGATEWAY_SYSTEMCOUNT.ToString())).Successful);
+            ILanGateway lanGateway = await AddGatewayByAddress();
+            Assert.True(lanGateway.IsFromStatus);
+
+            // What the settings page shows and the send writes.
+            Assert.Equal(_container.Resolve<IApplicationContext>().Settings.TimeZone.UTCOffset, lanGateway.LanGatewaySettings.TimeZone.UTCOffset);
+            Assert.True((await _lan.SendSettings(lanGateway, "1234")).Successful);
+        }
+
         #region Helpers
 
         /// <summary>

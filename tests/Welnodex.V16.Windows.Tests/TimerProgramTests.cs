@@ -116,6 +116,30 @@ namespace Welnodex.V16.Windows.Tests
         }
 
         [Fact]
+        public void PriorityStaysWithinWhatTheTimerTakes()
+        {
+            Guid timerId = NewSelectedTimer();
+            try
+            {
+                var program = new SwitchingProgram { Name = "Week" };
+                _dataService.SaveSwitchingProgram(program, true);
+                var data = _container.Resolve<TimerProgramDataViewModel>();
+
+                data.PriorityDownCommand.Execute(program);
+                Assert.Equal(0, _dataService.GetSwitchingProgramById(program.Id).Priority);
+                for (int i = 0; i < 9; i++)
+                {
+                    data.PriorityUpCommand.Execute(program);
+                }
+                Assert.Equal(7, _dataService.GetSwitchingProgramById(program.Id).Priority);
+            }
+            finally
+            {
+                _dataService.DeleteTimer(timerId);
+            }
+        }
+
+        [Fact]
         public void EditedDateRangeReplacesTheOldOne()
         {
             Guid timerId = NewSelectedTimer();

@@ -1,4 +1,5 @@
 using System;
+using Welnodex.V16.Core.Base.Draw.Helper;
 using Welnodex.V16.Core.Interfaces.Common;
 using Welnodex.V16.Core.Interfaces.Utils;
 
@@ -62,43 +63,12 @@ namespace Welnodex.V16.Core.Base.Astro
         }
 
         /// <summary>
-        /// Europe: last Sunday of March to last Sunday of October; USA: second Sunday of March to
-        /// first Sunday of November; the calibrated modes use the fixed summer and winter dates.
+        /// Daylight saving time by the rule the switching map uses, so astro times, chart marks
+        /// and switching times agree.
         /// </summary>
         public static bool IsDaylightSavingTime(DateTime date, DaylightSavingTime daylightSavingTime)
         {
-            if (daylightSavingTime == null)
-            {
-                return false;
-            }
-
-            DateTime day = date.Date;
-            switch (daylightSavingTime.Mode)
-            {
-                case DaylightSavingTimeMode.AutoEurope:
-                    return day >= LastSunday(day.Year, 3) && day < LastSunday(day.Year, 10);
-                case DaylightSavingTimeMode.AutoUSA:
-                    return day >= NthSunday(day.Year, 3, 2) && day < NthSunday(day.Year, 11, 1);
-                case DaylightSavingTimeMode.Kalib1:
-                case DaylightSavingTimeMode.Kalib2:
-                    var summer = new DateTime(day.Year, daylightSavingTime.FixedDateSummer.Month, daylightSavingTime.FixedDateSummer.Day);
-                    var winter = new DateTime(day.Year, daylightSavingTime.FixedDateWinter.Month, daylightSavingTime.FixedDateWinter.Day);
-                    return day >= summer && day < winter;
-                default:
-                    return false;
-            }
-        }
-
-        private static DateTime LastSunday(int year, int month)
-        {
-            var day = new DateTime(year, month, DateTime.DaysInMonth(year, month));
-            return day.AddDays(-(int)day.DayOfWeek);
-        }
-
-        private static DateTime NthSunday(int year, int month, int n)
-        {
-            var first = new DateTime(year, month, 1);
-            return first.AddDays((7 - (int)first.DayOfWeek) % 7 + 7 * (n - 1));
+            return daylightSavingTime != null && SwitchingMapCreator.IsDaylightSavingDate(date.Date, daylightSavingTime);
         }
 
         private int Calculate(DateTime date, bool sunrise)

@@ -351,10 +351,9 @@ namespace Welnodex.V16.Core.Base.Draw
 
         private void SetStartAndEndDate(DateTime startDate, DateTime endDate)
         {
-            // DayOfYear is 1-based, while row indices count from 0 at January 1. A zoom starting
-            // on a given date therefore begins one row later.
-            int startDayInYear = startDate.DayOfYear;
-            int endDayInYear = endDate.DayOfYear;
+            // DayOfYear is 1-based, while row indices count from 0 at January 1.
+            int startDayInYear = startDate.DayOfYear - 1;
+            int endDayInYear = endDate.DayOfYear - 1;
 
             // The days and minutes are each ordered independently, so dragging in any direction
             // gives a valid rectangle.

@@ -21,8 +21,8 @@ namespace Welnodex.V16.Core.Base.Helper
         {
             timerSettings.TimeZone = appSettings.TimeZone;
             timerSettings.Time24hMode = appSettings.Time24hMode;
-            timerSettings.DaylightSavingTime = appSettings.DaylightSavingTime;
-            timerSettings.Gps = appSettings.GeoData;
+            timerSettings.DaylightSavingTime = TimerSettings.CopyDaylightSavingTime(appSettings.DaylightSavingTime);
+            timerSettings.Gps = appSettings.GeoData == null ? null : new GeoPoint(appSettings.GeoData.Longitude, appSettings.GeoData.Latitude);
             timerSettings.FirstDayOfWeek = appSettings.FirstDayOfWeek;
             timerSettings.DisplayLight = appSettings.DisplayLightSwitchOff;
             // An unsupported app language is replaced by a default rather than copied unchanged.

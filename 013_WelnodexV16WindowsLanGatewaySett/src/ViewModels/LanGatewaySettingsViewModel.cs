@@ -264,6 +264,7 @@ namespace Welnodex.V16.Windows.LanGatewaySettingsUI.ViewModels
             if (result.Successful)
             {
                 _dataService.SelectedLanGateway.AwsOnlineState = false;
+                _dataService.SelectedLanGateway.ConnectedToAws = false;
                 _dataService.SaveSelectedLanGateway();
 
                 CustomMessageBox.PopUp("cloudRemoveSuccess", "info", 2000);

@@ -204,12 +204,13 @@ namespace Welnodex.V16.Windows.TimeCommandDialogUI.Views
 
         /// <summary>
         /// All three buttons copy the locally tracked selections into the view model before their
-        /// other handling. The values are whatever the last selection events stored.
+        /// other handling. The values are whatever the last selection events stored; a list no
+        /// selection event has stored yet keeps the view model's.
         /// </summary>
         private void ListsToViewModel(object sender, RoutedEventArgs e)
         {
-            _viewModel.Weekdays = _selectedWeekdays;
-            _viewModel.Channels = _selectedChannels;
+            _viewModel.Weekdays = _selectedWeekdays ?? _viewModel.Weekdays;
+            _viewModel.Channels = _selectedChannels ?? _viewModel.Channels;
             _viewModel.AstroCorrection = _selectedAstroCorrection;
         }
 

@@ -171,7 +171,8 @@ namespace Welnodex.V16.Windows.TimerProgramDataUI.ViewModels
 
         private void ChangePriority(ISwitchingProgram switchingProgram, int step)
         {
-            switchingProgram.Priority += step;
+            // The timer takes priorities 0 to 7.
+            switchingProgram.Priority = Math.Max(0, Math.Min(7, switchingProgram.Priority + step));
             _dataService.UpdateSwitchingProgramPriority(switchingProgram);
             SaveIf(true);
         }

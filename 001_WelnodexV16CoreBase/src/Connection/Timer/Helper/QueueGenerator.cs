@@ -101,8 +101,8 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
 
         /// <summary>
         /// Appends per channel: id, name, desired service hours, and a reset of the actual counter
-        /// to 0 only when requested. An exception stops the loop silently, leaving the commands
-        /// added so far in the queue.
+        /// to 0 only when requested (the request is then cleared). An exception stops the loop
+        /// silently, leaving the commands added so far in the queue.
         /// </summary>
         private static void GenerateQueueChannel(string bluetoothAddress,
             IConnectionProtocol connectionProtocol,
@@ -123,6 +123,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Helper
                         queue.Enqueue(WriteCommandCreator.ServiceHourCounterActual(connectionProtocol,
                             bluetoothAddress,
                             0));
+                        channel.ResetServiceHourCountActual = false;
                     }
                 }
             }
