@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
@@ -82,6 +83,54 @@ namespace Welnodex.V16.Core.Tests
             connection.StartDeviceFirmwareUpdate(TimerAddress, zipPath, false, false);
 
             Assert.True(await Within(complete.Task));
+            Assert.Equal(image, timer.InstalledFirmware);
+        }
+
+        [Fact]
+        public async Task TimerDataTransferEndsWithItsLastWrite()
+        {
+            var (connection, timer) = await ConnectTimer();
+            var settings = new TimerSettings { Language = new CultureInfo("de-DE"), TimeZone = new Base.TimeZone("CET", 60), Gps = new GeoPoint(13.40, 52.52), IsAstroActive = true };
+            settings.TimerChannels.Add(new Channel(0));
+            settings.TimerChannels.Add(new Channel(1));
+            settings.UpdateChannels();
+            var program = CreateProgram();
+            // The packages the timer holds when the progress reaches its end.
+            var heldAtEnd = new List<int>();
+            connection.WriteProgress += (s, e) => { if (e.WrittenCommandsCount >= e.TotalWriteCommandCount) heldAtEnd.Add(timer.ProgramPackages.Count); };
+
+            Assert.True(await connection.SendTimerData(TimerAddress, new Timer("Timer") { TimerProperties = new TimerProperties { Astro = true, ChannelCount = 2 }, TimerSettings = settings }, program));
+
+            Assert.Equal(new[] { QueueGenerator.GenerateByteQueue(program).Count }, heldAtEnd);
+        }
+
+        [Fact]
+        public async Task RefusedImageFailsWithItsMessageAndAnUpdateAfterItSucceeds()
+        {
+            var (connection, timer) = await ConnectTimer();
+            var image = Enumerable.Range(0, 205).Select(x => (byte)(x * 7)).ToArray();
+            var folder = NewFolder();
+            var refused = CreateDfuPackage(Path.Combine(folder, "refused.zip"), image);
+            using (var zip = ZipFile.Open(refused, ZipArchiveMode.Update))
+            using (var bin = zip.GetEntry("app.bin").Open())
+            {
+                // The image no longer matches the CRC its init packet names.
+                bin.WriteByte(1);
+            }
+            string stoppedWith = null;
+            connection.FirmwareUpdateProgress += (s, e) => { if (e.UpdateStopped) stoppedWith = e.Message; };
+            Task<bool> Update(string zipPath)
+            {
+                var outcome = new TaskCompletionSource<bool>();
+                connection.FirmwareUpdateComplete += (s, e) => outcome.TrySetResult(e.IsComplete);
+                connection.FirmwareUpdateFailed += (s, e) => outcome.TrySetResult(false);
+                connection.StartDeviceFirmwareUpdate(TimerAddress, zipPath, false, false);
+                return Within(outcome.Task);
+            }
+
+            Assert.False(await Update(refused));
+            Assert.Equal("Operation 4: CRC error", stoppedWith);
+            Assert.True(await Update(CreateDfuPackage(Path.Combine(folder, "timer.zip"), image)));
             Assert.Equal(image, timer.InstalledFirmware);
         }
 

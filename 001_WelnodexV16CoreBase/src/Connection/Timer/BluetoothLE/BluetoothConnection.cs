@@ -917,8 +917,8 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         /// <summary>
         /// Subscribes for packet count notifications and starts a batch from _queue, which holds
         /// whatever was left by a previous SendTimerProgram. It then writes the generated settings
-        /// and program queue through WriteCharacteristicQueue. The second argument is 25 for astro
-        /// timers and 14 otherwise, and is passed to the service together with the queue.
+        /// and program queue through WriteCharacteristicQueue with no overhead: the service counts
+        /// every write of the queue, settings included, so the progress ends with the last write.
         /// </summary>
         public async Task<bool> SendTimerData(string bluetoothAddress, ITimer timer, ITimerProgram timerProgram)
         {
@@ -942,12 +942,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 _bluetoothService.WriteProgress -= OnWriteProgress;
                 _bluetoothService.WriteProgress += OnWriteProgress;
                 Logger.Write(Level.Dev, "BluetoothConnection->SendTimerData: " + bluetoothAddress);
-                var timerSettingsCount = timer.TimerProperties.Astro ? 25 : 14;
                 return await
                 _bluetoothService.WriteCharacteristicQueue(
                     QueueGenerator.GenerateQueueTimerData(bluetoothAddress,
                         GetConnectionProtocol(bluetoothAddress),
-                        timer, timerProgram), timerSettingsCount);
+                        timer, timerProgram), 0);
             }
             finally
             {

@@ -126,6 +126,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE.FirmwareUpdate
         {
             _suspendProgress = suspendProgress;
             _sendBytesOffset = 0;
+            _abort = false;
             AllowedPercentage = 1;
             // A fresh semaphore is created for each image start so that counts left over from a
             // previous session do not carry into this one.
@@ -424,9 +425,10 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE.FirmwareUpdate
                             case "Error":
                                 Logger.Write(Level.Error, "FirmwareUpdateService->Error: " + operation[1]);
                                 _abort = true;
+                                _updateComplete = true;
                                 CleanUp();
-                                FirmwareUpdateComplete?.Invoke(true);
                                 PaketReceiptComfirmation(0, 0, operation[1], true);
+                                FirmwareUpdateFailed?.Invoke(true);
                                 break;
                         }
                     }
