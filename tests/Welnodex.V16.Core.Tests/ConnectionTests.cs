@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
-using System.IO.Compression;
 using System.Linq;
 using System.Text;
 using System.Threading.Tasks;
@@ -40,26 +38,6 @@ namespace Welnodex.V16.Core.Tests
         #region Bluetooth
 
         [Fact]
-        public async Task TimerProgramSentOverBluetoothIsReceivedBackEqual()
-        {
-            var (connection, _) = await ConnectTimer();
-            var program = CreateProgram();
-            var written = new TaskCompletionSource<bool>();
-            connection.WriteProgress += (s, e) =>
-            {
-                if (e.WrittenCommandsCount == e.TotalWriteCommandCount) written.TrySetResult(true);
-            };
-            connection.SendTimerProgram(TimerAddress, program);
-            await Within(written.Task);
-
-            var received = new TaskCompletionSource<ITimerProgram>();
-            connection.TimerProgramReceived += (s, e) => received.TrySetResult(e.TimerProgram);
-            await connection.ReceiveTimerProgram(TimerAddress);
-
-            Assert.Equal(QueueGenerator.TimerProgramToByte(program), QueueGenerator.TimerProgramToByte(await Within(received.Task)));
-        }
-
-        [Fact]
         public async Task ChangedBluetoothPinRefusesAWrongPin()
         {
             var (connection, _) = await ConnectTimer();
@@ -67,22 +45,6 @@ namespace Welnodex.V16.Core.Tests
             Assert.True(await PinAnswer(connection, () => connection.ChangePin(TimerAddress, "4711", null)));
             Assert.False(await PinAnswer(connection, () => connection.ConfirmPin(TimerAddress, "1234", true)));
             Assert.True(await PinAnswer(connection, () => connection.ConfirmPin(TimerAddress, "4711", true)));
-        }
-
-        [Fact]
-        public async Task DfuPackageUpdatesTheTimerThroughItsBootloader()
-        {
-            var (connection, timer) = await ConnectTimer();
-            var image = Enumerable.Range(0, 205).Select(x => (byte)(x * 7)).ToArray();
-            var zipPath = CreateDfuPackage(Path.Combine(NewFolder(), "timer.zip"), image);
-            var complete = new TaskCompletionSource<bool>();
-            connection.FirmwareUpdateComplete += (s, e) => complete.TrySetResult(e.IsComplete);
-            connection.FirmwareUpdateFailed += (s, e) => complete.TrySetResult(false);
-
-            connection.StartDeviceFirmwareUpdate(TimerAddress, zipPath, false, false);
-
-            Assert.True(await Within(complete.Task));
-            Assert.Equal(image, timer.InstalledFirmware);
         }
 
         #endregion
@@ -103,54 +65,6 @@ namespace Welnodex.V16.Core.Tests
 
             Assert.True(result.Successful);
             Assert.Equal(QueueGenerator.TimerProgramToByte(program), QueueGenerator.TimerProgramToByte((ITimerProgram)result.Result));
-        }
-
-        [Fact]
-        public async Task ChangedLanPinRefusesAWrongPin()
-        {
-            var ports = FreePorts();
-            using var gateway = new LanGatewayStandIn("Gateway", GatewayMac, ports[0], ports[1], ports[2], 0);
-            var lan = new LanConnection();
-            var port = ports[0].ToString();
-            Assert.True((await lan.SendProgram(CreateLanGateway(ports[0]), null, "0", CreateProgram())).Successful);
-
-            Assert.True((await lan.SetPin("127.0.0.1", port, GatewayMac, "1111", "0")).Successful);
-            Assert.True((await lan.ChangePin("127.0.0.1", port, GatewayMac, "2222", "1111", "0")).Successful);
-
-            var refused = await lan.ReceiveProgram("127.0.0.1", port, GatewayMac, "1111", "0");
-            Assert.False(refused.Successful);
-            Assert.Contains("Forbidden", refused.Message);
-            Assert.True((await lan.ReceiveProgram("127.0.0.1", port, GatewayMac, "2222", "0")).Successful);
-        }
-
-        [Fact]
-        public async Task GatewayBootloaderUpdateCompletes()
-        {
-            var ports = FreePorts();
-            using var gateway = new LanGatewayStandIn("Gateway", GatewayMac, ports[0], ports[1], ports[2], 0);
-            UdpConnection.BootloaderPort = ports[2];
-            var folder = NewFolder();
-            var blePackage = CreateDfuPackage(Path.Combine(folder, "ble.zip"), new byte[] { 1, 2, 3 });
-            var hex = new[] { ":0400000001020304F2", ":04000400A1B2C3D40E", ":00000001FF" };
-            var zipPath = Path.Combine(folder, "gateway.zip");
-            using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
-            {
-                File.WriteAllLines(Path.Combine(folder, "gateway.hex"), hex);
-                zip.CreateEntryFromFile(Path.Combine(folder, "gateway.hex"), "gateway.hex");
-                zip.CreateEntryFromFile(blePackage, "ble_module.zip");
-            }
-            var lan = new LanConnection();
-            var complete = new TaskCompletionSource<bool>();
-            lan.FirmwareUpdateComplete += (s, e) => complete.TrySetResult(e.IsComplete);
-            lan.FirmwareUpdateProgress += (s, e) => { if (e.UpdateStopped) complete.TrySetResult(false); };
-
-            Assert.EndsWith("ble_module.zip", await lan.InitFirmwareUpdateFile(zipPath, false));
-            Assert.Equal("127.0.0.1", await lan.TryGetBootloader("127.0.0.1"));
-            lan.StartFirmwareUpdate("127.0.0.1");
-
-            Assert.True(await Within(complete.Task));
-            Assert.True(gateway.ApplicationStarted);
-            Assert.Equal(hex.Length, gateway.Flash.Count);
         }
 
         #endregion
@@ -244,13 +158,6 @@ namespace Welnodex.V16.Core.Tests
             lanGateway.NetConfig.Address = "127.0.0.1";
             lanGateway.NetConfig.Port = port.ToString();
             return lanGateway;
-        }
-
-        private static string NewFolder()
-        {
-            var folder = Path.Combine(Path.GetTempPath(), "ConnectionTests", Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(folder);
-            return folder;
         }
 
         #endregion

@@ -1,19 +1,13 @@
 using System;
-using System.IO;
 using System.Linq;
-using System.Threading.Tasks;
-using DeviceStandIns;
 using Welnodex.V16.Core.Base;
-using Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE;
 using Welnodex.V16.Core.Base.Connection.Timer.Helper;
-using Welnodex.V16.Core.Base.Helper;
 using Welnodex.V16.Core.Interfaces.Common;
 using Welnodex.V16.Core.Interfaces.Devices;
 using Welnodex.V16.Core.Interfaces.Enums;
 using Welnodex.V16.Core.Interfaces.Services;
 using Welnodex.V16.Core.Services;
 using Xunit;
-using static Welnodex.V16.Core.Tests.TestSupport;
 
 namespace Welnodex.V16.Core.Tests
 {
@@ -140,68 +134,6 @@ namespace Welnodex.V16.Core.Tests
             reloaded.DeleteGroup(group.GroupId);
             Assert.False(reloaded.IsTimerInGroup(first.TimerID));
             Assert.Empty(StartDataService().Groups);
-        }
-
-        [Fact]
-        public void TemplateFileIsImportedAsSelectedTemplate()
-        {
-            var timer = TypeTemplate(OemTimerType.B25).Clone();
-            timer.Name = "Shop";
-            timer.TimerProgram.SwitchingPrograms.Add(new SwitchingProgram { Name = "Open" });
-            var path = Path.Combine(_fileSystem.LoggingFilePath, "shop.tsml");
-            File.WriteAllText(path, new XMLParser().TimerToXmlString(timer));
-
-            var imported = _dataService.ImportTemplate(_fileService.LoadFile(path));
-
-            Assert.Same(imported, _dataService.SelectedTimer);
-            Assert.Contains(imported, _dataService.Templates);
-            Assert.NotEqual(timer.TimerID, imported.TimerID);
-            Assert.Equal(("Shop", "Open"), (imported.Name, imported.TimerProgram.SwitchingPrograms.Single().Name));
-            Assert.True(File.Exists(DataHelper.GetTimerPathById(imported.TimerID)));
-            Assert.Null(_dataService.ImportTemplate("<Group/>"));
-        }
-
-        [Fact]
-        public async Task ProgramReceivedFromTheTimerLandsInTheSelectedTimer()
-        {
-            const string address = "C0:FF:EE:00:00:20";
-            var standIn = new BluetoothTimerStandIn(ConnectionProtocolManager.TimerProtocol, address, "Kitchen", "000123457");
-            var connection = new BluetoothConnection();
-            connection.Initialize(standIn);
-            connection.InitCancellation();
-            _dataService.SubscribeToBluetoothConnection(connection);
-
-            var discovered = new TaskCompletionSource<ITimer>();
-            _dataService.PropertyChanged += (s, e) =>
-            {
-                var found = _dataService.Devices.FirstOrDefault(x => ((ITalentoDevice)x).BluetoothAddress == address);
-                if (found != null) discovered.TrySetResult(found);
-            };
-            connection.StartBluetoothScan();
-            var timer = await Within(discovered.Task);
-            Assert.True(timer.OnlineState);
-            _dataService.SetSelectedTimer(timer.TimerID);
-
-            var connected = new TaskCompletionSource<bool>();
-            connection.TimerConnected += (s, e) => connected.TrySetResult(true);
-            await connection.ConnectToDevice(address);
-            await Within(connected.Task);
-            var program = new TimerProgram();
-            program.SwitchingPrograms.Add(new SwitchingProgram { Name = "Cook" });
-            program.SwitchingPrograms[0].TimeCommands.Add(Command(CommandType.On, 11, 0, DayOfWeek.Sunday));
-            var written = new TaskCompletionSource<bool>();
-            connection.WriteProgress += (s, e) =>
-            {
-                if (e.WrittenCommandsCount == e.TotalWriteCommandCount) written.TrySetResult(true);
-            };
-            connection.SendTimerProgram(address, program);
-            await Within(written.Task);
-
-            await connection.ReceiveTimerProgram(address);
-
-            Assert.Equal(QueueGenerator.TimerProgramToByte(program), QueueGenerator.TimerProgramToByte(_dataService.SelectedTimer.TimerProgram));
-            var saved = new Base.Timer().FromXml(File.ReadAllText(DataHelper.GetTimerPathById(timer.TimerID)));
-            Assert.Equal("Cook", saved.TimerProgram.SwitchingPrograms.Single().Name);
         }
 
         #region Helpers

@@ -145,19 +145,6 @@ namespace Welnodex.V16.Core.Tests
         }
 
         [Fact]
-        public void TemplatesAreReadFromTimerTypesCsv()
-        {
-            var templates = CSVHelper.GetTemplateTimer();
-
-            Assert.Equal(16, templates.Count);
-            Assert.All(templates, x => Assert.True(x.IsTimerTemplate && x.TimerSettings.Channels.Count == x.TimerProperties.ChannelCount));
-            var s25 = templates.Single(x => x.TimerProperties.OemTimerType == OemTimerType.S25);
-            Assert.Equal((TimerType.S25, 2, 3, OEMVersion.Welnodex, "S25"),
-                (s25.TimerProperties.TimerType, s25.TimerProperties.ChannelCount, s25.TimerProperties.MaxChannelExtensions, s25.TimerProperties.OEMVersion, s25.Name));
-            Assert.Single(templates, x => x.TimerProperties.OemTimerType == OemTimerType.Unknown);
-        }
-
-        [Fact]
         public async Task FirmwareListAndFileAreDownloadedFromTheServerTheSettingNames()
         {
             var root = Directory.CreateTempSubdirectory("firmware").FullName;

@@ -23,6 +23,7 @@ namespace Welnodex.V16.Windows.Tests
         [Fact]
         public void EachRegisteredChartRendersTheSelectedTimerAsPngOfTheChartSize()
         {
+            using var userFiles = new UserFiles();
             StartTests.InstallDataFiles();
             var unityContainer = new UnityContainer();
             var container = new UnityContainerExtension(unityContainer);

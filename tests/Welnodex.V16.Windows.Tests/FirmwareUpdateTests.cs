@@ -29,11 +29,12 @@ namespace Welnodex.V16.Windows.Tests
     /// The firmware update dialogs' update from a .zip file, through their view models over the
     /// services the core and file system modules start (StartTests) and the device stand-ins.
     /// </summary>
-    public class FirmwareUpdateTests
+    public class FirmwareUpdateTests : IDisposable
     {
         private const string TimerAddress = "C0:FF:EE:00:00:40";
         private const string GatewayMac = "00:1E:C0:11:22:66";
 
+        private readonly UserFiles _userFiles = new UserFiles();
         private readonly IUnityContainer _container;
         private readonly IDataService _dataService;
         private readonly IConnectionManager _connectionManager;
@@ -45,6 +46,11 @@ namespace Welnodex.V16.Windows.Tests
             _container = StartTests.Start();
             _dataService = _container.Resolve<IDataService>();
             _connectionManager = _container.Resolve<IConnectionManager>();
+        }
+
+        public void Dispose()
+        {
+            _userFiles.Dispose();
         }
 
         [Fact]

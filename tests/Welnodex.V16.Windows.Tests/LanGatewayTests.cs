@@ -31,6 +31,7 @@ namespace Welnodex.V16.Windows.Tests
     {
         private const string GatewayMac = "00:1E:C0:11:22:55";
 
+        private readonly UserFiles _userFiles = new UserFiles();
         private readonly IUnityContainer _container;
         private readonly IDataService _dataService;
         private readonly ILanConnection _lan;
@@ -63,6 +64,7 @@ namespace Welnodex.V16.Windows.Tests
                 _dataService.DeleteLanGateway(lanGateway.LanGatewayId);
             }
             _gateway.Dispose();
+            _userFiles.Dispose();
         }
 
         [Fact]
@@ -80,42 +82,29 @@ namespace Welnodex.V16.Windows.Tests
         }
 
         [Fact]
-        public async Task ChangedSettingsSentToTheGatewayAreReadBack()
-        {
-            ILanGateway lanGateway = await AddGatewayByAddress();
-            _dataService.SetSelectedLanGateway(lanGateway.LanGatewayId);
-            // What the settings view sets: display light off, 12 hour mode, time zone UTC+2.
-            lanGateway.LanGatewaySettings.DisplayLight = 120;
-            lanGateway.LanGatewaySettings.Time24hMode = false;
-            lanGateway.LanGatewaySettings.TimeZone = _container.Resolve<ITimeZone>().TimeZoneByOffset(120);
-
-            // The statusbar's send and receive.
-            Assert.True((await _lan.SendSettings(lanGateway, lanGateway.Pin)).Successful);
-            var read = await _lan.ReceiveSettings(lanGateway.NetConfig.GetAddress(), lanGateway.NetConfig.Port, lanGateway.NetConfig.MacAddress, lanGateway.Pin);
-
-            Assert.True(read.Successful);
-            var received = (ILanGateway)read.Result;
-            Assert.Equal(120, received.LanGatewaySettings.DisplayLight);
-            Assert.False(received.LanGatewaySettings.Time24hMode);
-            Assert.Equal(120, received.LanGatewaySettings.TimeZone.UTCOffset);
-        }
-
-        [Fact]
         public async Task GatewayPinRefusesARequestWithoutIt()
         {
             ILanGateway lanGateway = await AddGatewayByAddress();
             string address = lanGateway.NetConfig.GetAddress();
+            // What the settings view sets: display light off, 12 hour mode, time zone UTC+1.
+            lanGateway.LanGatewaySettings.DisplayLight = 120;
+            lanGateway.LanGatewaySettings.Time24hMode = false;
             lanGateway.LanGatewaySettings.TimeZone = _container.Resolve<ITimeZone>().TimeZoneByOffset(60);
             Assert.True((await _lan.SendSettings(lanGateway, null)).Successful);
 
-            // The PIN dialog in set mode for the gateway itself (SysCount -1).
-            Assert.True((await _lan.SetPin(address, lanGateway.NetConfig.Port, lanGateway.BluetoothAddress, "1234", Const.LANGATEWAY_SYSTEMCOUNT.ToString())).Successful);
+            // The PIN dialog in set mode, then in change mode, for the gateway itself (SysCount -1).
+            string system = Const.LANGATEWAY_SYSTEMCOUNT.ToString();
+            Assert.True((await _lan.SetPin(address, lanGateway.NetConfig.Port, lanGateway.BluetoothAddress, "1234", system)).Successful);
+            Assert.True((await _lan.ChangePin(address, lanGateway.NetConfig.Port, lanGateway.BluetoothAddress, "4711", "1234", system)).Successful);
 
             // Forbidden is what makes the statusbar ask for the PIN.
             var refused = await _lan.ReceiveSettings(address, lanGateway.NetConfig.Port, lanGateway.NetConfig.MacAddress, null);
             Assert.False(refused.Successful);
             Assert.Equal(HttpStatusCode.Forbidden, refused.Result);
-            Assert.True((await _lan.ReceiveSettings(address, lanGateway.NetConfig.Port, lanGateway.NetConfig.MacAddress, "1234")).Successful);
+            var read = await _lan.ReceiveSettings(address, lanGateway.NetConfig.Port, lanGateway.NetConfig.MacAddress, "4711");
+            Assert.True(read.Successful);
+            var received = ((ILanGateway)read.Result).LanGatewaySettings;
+            Assert.Equal((120, false, 60), (received.DisplayLight, received.Time24hMode, received.TimeZone.UTCOffset));
         }
 
         [Fact]
@@ -159,30 +148,21 @@ namespace Welnodex.V16.Windows.Tests
         public async Task CloudSignInIsStoredAndReturnsToTheCloudPage()
         {
             var applicationContext = _container.Resolve<IApplicationContext>();
-            var (username, password) = (applicationContext.Settings.Username, applicationContext.Settings.Password);
             var user = Guid.NewGuid().ToString("N");
             AwsCloudStandIn.SignUp(user, "Secret-1", "user@example.invalid");
             AwsCloudStandIn.Confirm(user, AwsCloudStandIn.GetConfirmationCode(user));
             var lanGatewayId = Guid.NewGuid();
             var login = _container.Resolve<AwsLoginViewModel>();
             login.OnNavigatedTo(new NavigationContext(null, ViewNames.AwsLoginViewUri, new NavigationParameters { { "LanGatewayId", lanGatewayId } }));
-            try
-            {
-                login.Username = user;
-                login.Password = "Secret-1";
-                login.LoginCommand.Execute(null);
+            login.Username = user;
+            login.Password = "Secret-1";
+            login.LoginCommand.Execute(null);
 
-                await Within(() => _popupRegion.Source);
-                Assert.Equal(ViewNames.NewLanGatewayViewUri, _popupRegion.Source);
-                Assert.Equal(lanGatewayId, _popupRegion.Parameters["LanGatewayId"]);
-                // What the cloud connection signs in with.
-                Assert.Equal((user, "Secret-1"), (applicationContext.Settings.Username, applicationContext.Settings.Password));
-            }
-            finally
-            {
-                (applicationContext.Settings.Username, applicationContext.Settings.Password) = (username, password);
-                applicationContext.SaveApplicationSettings();
-            }
+            await Within(() => _popupRegion.Source);
+            Assert.Equal(ViewNames.NewLanGatewayViewUri, _popupRegion.Source);
+            Assert.Equal(lanGatewayId, _popupRegion.Parameters["LanGatewayId"]);
+            // What the cloud connection signs in with.
+            Assert.Equal((user, "Secret-1"), (applicationContext.Settings.Username, applicationContext.Settings.Password));
         }
 
         #region Helpers

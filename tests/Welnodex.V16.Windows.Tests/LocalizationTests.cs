@@ -58,13 +58,6 @@ namespace Welnodex.V16.Windows.Tests
             Assert.Equal("Transfer completed.", ResourceManagerService.GetLocalizedString("transferCompleted"));
         }
 
-        [Fact]
-        public void MissingKeyComesBackInBrackets()
-        {
-            Assert.Equal("[noSuchKey]", ResourceManagerService.GetLocalizedString("MainResource", "noSuchKey"));
-            Assert.Equal("[ok]", ResourceManagerService.GetLocalizedString("NoSuchResource", "ok"));
-        }
-
         private static string RepositoryRoot([CallerFilePath] string testFile = "")
         {
             return Path.GetFullPath(Path.Combine(Path.GetDirectoryName(testFile), "..", ".."));

@@ -24,6 +24,7 @@ namespace Welnodex.V16.Windows.Tests
     /// </summary>
     public class SettingsTests : IDisposable
     {
+        private readonly UserFiles _userFiles = new UserFiles();
         private IUnityContainer _container;
 
         public SettingsTests()
@@ -42,9 +43,8 @@ namespace Welnodex.V16.Windows.Tests
 
         public void Dispose()
         {
-            // The shipped Settings.csv and its language for the tests that follow.
-            StartTests.InstallDataFiles();
-            Start();
+            // The user's Settings.csv as it was; the next test's start reads it.
+            _userFiles.Dispose();
         }
 
         /// <summary>

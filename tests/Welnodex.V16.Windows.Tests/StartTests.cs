@@ -69,6 +69,7 @@ namespace Welnodex.V16.Windows.Tests
         [Fact]
         public void CoreAndFileSystemModulesStartTheServicesAndLoadTheTemplates()
         {
+            using var userFiles = new UserFiles();
             string data = InstallDataFiles();
             var unityContainer = new UnityContainer();
             var container = new UnityContainerExtension(unityContainer);
@@ -90,11 +91,13 @@ namespace Welnodex.V16.Windows.Tests
             string[] names = File.ReadAllLines(Path.Combine(data, "TimerTypes.csv")).Skip(1)
                 .Where(l => l.Trim() != "").Select(l => l.Split(';')[0]).ToArray();
             Assert.Equal(names, container.Resolve<IDataService>().TemplateTimer.Select(t => t.Name).ToArray());
+            Assert.All(container.Resolve<IDataService>().TemplateTimer, x => Assert.True(x.IsTimerTemplate && x.TimerSettings.Channels.Count == x.TimerProperties.ChannelCount));
         }
 
         [Fact]
         public void FileSystemHandlerSavesLoadsAndListsTimerFiles()
         {
+            using var userFiles = new UserFiles();
             var fileSystem = new FileSystemHandler();
             // ".placeholder" files are listed but not loaded as timers, so other tests never read it
             string path = Path.Combine(fileSystem.TimerFolderPath, "StartTests.placeholder");

@@ -1,5 +1,7 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Threading.Tasks;
 using Prism.Regions;
@@ -75,6 +77,45 @@ namespace Welnodex.V16.Windows.Tests
             var controller = (T) RuntimeHelpers.GetUninitializedObject(typeof(T));
             controller.RegionManager = this;
             container.RegisterInstance(controller);
+        }
+    }
+
+    /// <summary>
+    /// The user's files as a test found them. FileSystemHandler keeps Settings.csv, the timers,
+    /// gateways, groups and the log under the user's application data (%AppData%\Welnodex\V16, here
+    /// ~/.config/Welnodex/V16) and never overwrites a user copy, so Dispose writes back what the
+    /// test changed and deletes the files and folders it added.
+    /// </summary>
+    internal sealed class UserFiles : IDisposable
+    {
+        private static readonly string Root = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Welnodex");
+        private readonly string[] _folders = Folders();
+        private readonly Dictionary<string, byte[]> _files = Files().ToDictionary(x => x, File.ReadAllBytes);
+
+        public void Dispose()
+        {
+            foreach (string file in Files().Except(_files.Keys))
+            {
+                File.Delete(file);
+            }
+            foreach (string folder in Folders().Except(_folders).OrderByDescending(x => x.Length))
+            {
+                Directory.Delete(folder);
+            }
+            foreach (var file in _files.Where(x => !File.Exists(x.Key) || !File.ReadAllBytes(x.Key).SequenceEqual(x.Value)))
+            {
+                File.WriteAllBytes(file.Key, file.Value);
+            }
+        }
+
+        private static string[] Folders()
+        {
+            return Directory.Exists(Root) ? Directory.GetDirectories(Root, "*", SearchOption.AllDirectories).Append(Root).ToArray() : new string[0];
+        }
+
+        private static string[] Files()
+        {
+            return Directory.Exists(Root) ? Directory.GetFiles(Root, "*", SearchOption.AllDirectories) : new string[0];
         }
     }
 

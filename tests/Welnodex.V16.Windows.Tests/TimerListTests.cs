@@ -23,8 +23,9 @@ namespace Welnodex.V16.Windows.Tests
     /// the core and file system modules start (StartTests). Where a view model's method also shows
     /// a message box or the open dialog (WPF types), the test makes the calls that method makes.
     /// </summary>
-    public class TimerListTests
+    public class TimerListTests : IDisposable
     {
+        private readonly UserFiles _userFiles = new UserFiles();
         private readonly IUnityContainer _container;
         private readonly IDataService _dataService;
         private readonly RegionManagerStandIn _regions;
@@ -46,6 +47,11 @@ namespace Welnodex.V16.Windows.Tests
             // The shell's "Templates" button shows the list with this parameter.
             _templates = _container.Resolve<TimerListViewModel>();
             _templates.OnNavigatedTo(new NavigationContext(null, ViewNames.TimerListViewUri, new NavigationParameters { { "TimerType", "Templates" } }));
+        }
+
+        public void Dispose()
+        {
+            _userFiles.Dispose();
         }
 
         /// <summary>
@@ -137,6 +143,7 @@ namespace Welnodex.V16.Windows.Tests
                 imported = _dataService.ImportTemplate(_container.Resolve<IFileService>().LoadFile(path));
 
                 Assert.Contains(imported, _templates.TimerList);
+                Assert.Same(imported, _dataService.SelectedTimer);
                 Assert.NotEqual(exported.TimerID, imported.TimerID);
                 Assert.Equal((exported.Name, OemTimerType.B25), (imported.Name, imported.TimerProperties.OemTimerType));
                 Assert.Equal(exported.Name, SavedTimer(imported.TimerID).Name);

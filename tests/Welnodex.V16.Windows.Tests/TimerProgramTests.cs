@@ -22,8 +22,9 @@ namespace Welnodex.V16.Windows.Tests
     /// Editing a timer's switching programs through the dialogs' view models over the real data
     /// service, started by the core and file system modules (StartTests).
     /// </summary>
-    public class TimerProgramTests
+    public class TimerProgramTests : IDisposable
     {
+        private readonly UserFiles _userFiles = new UserFiles();
         private readonly IUnityContainer _container;
         private readonly IDataService _dataService;
         private readonly RegionManagerStandIn _popupRegion;
@@ -42,6 +43,11 @@ namespace Welnodex.V16.Windows.Tests
             });
             _popupRegion.RegisterController<SwitchingProgramDialogUI.Controller.RegionController>(_container);
             _popupRegion.RegisterController<TimerProgramDataUI.Controller.RegionController>(_container);
+        }
+
+        public void Dispose()
+        {
+            _userFiles.Dispose();
         }
 
         private T Dialog<T>()

@@ -30,11 +30,12 @@ namespace Welnodex.V16.Windows.Tests
     /// models over the services the core and file system modules start (StartTests) and the
     /// device stand-ins.
     /// </summary>
-    public class TimerSettingsTests
+    public class TimerSettingsTests : IDisposable
     {
         private const string TimerAddress = "C0:FF:EE:00:00:30";
         private const string GatewayMac = "00:1E:C0:11:22:44";
 
+        private readonly UserFiles _userFiles = new UserFiles();
         private readonly IUnityContainer _container;
         private readonly IDataService _dataService;
         private readonly IConnectionManager _connectionManager;
@@ -45,6 +46,11 @@ namespace Welnodex.V16.Windows.Tests
             _container = StartTests.Start();
             _dataService = _container.Resolve<IDataService>();
             _connectionManager = _container.Resolve<IConnectionManager>();
+        }
+
+        public void Dispose()
+        {
+            _userFiles.Dispose();
         }
 
         [Fact]
@@ -91,6 +97,7 @@ namespace Welnodex.V16.Windows.Tests
             _dataService.SubscribeToBluetoothConnection(_connectionManager.BluetoothConnection);
             _connectionManager.BluetoothConnection.StartBluetoothScan();
             ITimer timer = await Within(() => _dataService.Devices.FirstOrDefault(x => ((ITalentoDevice)x).BluetoothAddress == TimerAddress));
+            Assert.True(timer.OnlineState);
             _dataService.SetSelectedTimer(timer.TimerID);
             try
             {
