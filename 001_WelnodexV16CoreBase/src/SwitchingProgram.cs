@@ -117,16 +117,7 @@ namespace Welnodex.V16.Core.Base
 
             foreach (var dateRange in DateRanges)
             {
-                switchingProgram.DateRanges.SortedAdd(new DateRange
-                {
-                    Name = dateRange.Name,
-                    StartDate = dateRange.StartDate,
-                    EndDate = dateRange.EndDate,
-                    StartYearIsWildcard = dateRange.StartYearIsWildcard,
-                    StartMonthIsWildcard = dateRange.StartMonthIsWildcard,
-                    EndYearIsWildcard = dateRange.EndYearIsWildcard,
-                    EndMonthIsWildcard = dateRange.EndMonthIsWildcard
-                });
+                switchingProgram.DateRanges.SortedAdd(dateRange.Copy());
             }
 
             return switchingProgram;

@@ -1,8 +1,8 @@
 using Welnodex.V16.Core.Base;
+using Welnodex.V16.Core.Base.Connection.Timer.Manager;
 using Welnodex.V16.Core.Interfaces.Common;
 using Welnodex.V16.Core.Interfaces.Devices;
 using Welnodex.V16.Core.Interfaces.Enums;
-using System;
 using System.Collections.Generic;
 
 namespace Welnodex.V16.Core.Services
@@ -55,8 +55,8 @@ namespace Welnodex.V16.Core.Services
 
         #region Methods
         /// <summary>
-        /// Same rule as the connection manager's firmware check: a firmware or release of 0 is
-        /// unknown and never out of date; the release counts only when the firmware number does not.
+        /// The connection manager's firmware check, for a device with known firmware and firmware
+        /// infos that hold a version.
         /// </summary>
         private static bool IsOutOfDate(ITalentoDevice device, FirmwareInfos firmwareInfos)
         {
@@ -65,9 +65,7 @@ namespace Welnodex.V16.Core.Services
                 return false;
             }
 
-            int serverFirmwareVersion = Convert.ToInt32(firmwareInfos.ServerFirmwareVersion);
-            return (device.DeviceInfo.FirmwareVersion > 0 && device.DeviceInfo.FirmwareVersion < serverFirmwareVersion) ||
-                   (device.DeviceInfo.ReleaseVersion > 0 && device.DeviceInfo.ReleaseVersion < firmwareInfos.ServerReleaseVersion);
+            return ConnectionManager.IsFirmwareUpdateNeeded(device.DeviceInfo, firmwareInfos);
         }
         #endregion
     }

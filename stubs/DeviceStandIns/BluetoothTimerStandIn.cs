@@ -374,7 +374,7 @@ namespace DeviceStandIns
         /// </summary>
         private void HandlePinCommand(byte[] data)
         {
-            var pin = DecryptPin(data, 1, RotationCount);
+            var pin = DecryptPin(Address, data, 1, RotationCount);
             var success = false;
             switch (data[0])
             {
@@ -383,7 +383,7 @@ namespace DeviceStandIns
                     _pinConfirmed |= success;
                     break;
                 case 78:
-                    var oldPin = data.Length >= 9 ? DecryptPin(data, 5, RotationCount + 4) : null;
+                    var oldPin = data.Length >= 9 ? DecryptPin(Address, data, 5, RotationCount + 4) : null;
                     success = string.IsNullOrEmpty(Pin) || oldPin == Pin;
                     if (success)
                     {
@@ -406,11 +406,12 @@ namespace DeviceStandIns
 
         /// <summary>
         /// The key is the XOR of the address bytes rotated left by the rotation count; each PIN
-        /// character is XORed with the key, which turns one bit further per character.
+        /// character is XORed with the key, which turns one bit further per character. The LAN
+        /// gateway's PIN is encrypted the same way.
         /// </summary>
-        private string DecryptPin(byte[] data, int offset, int rotationCount)
+        internal static string DecryptPin(string address, byte[] data, int offset, int rotationCount)
         {
-            var key = Address.Split(':').Select(x => Convert.ToByte(x, 16)).Aggregate((a, b) => (byte)(a ^ b));
+            var key = address.Split(':').Select(x => Convert.ToByte(x, 16)).Aggregate((a, b) => (byte)(a ^ b));
             key = RotateLeft(key, rotationCount);
             var pin = new char[4];
             for (var i = 0; i < 4; i++)

@@ -241,28 +241,12 @@ namespace DeviceStandIns
         }
 
         /// <summary>
-        /// The key is the XOR of the MAC address bytes rotated left by the shift; each PIN
-        /// character (one byte of the little endian number) is XORed with the key, which turns one
-        /// bit further per character.
+        /// Decrypted as the Bluetooth timer does, with the MAC address and the shift; each PIN
+        /// character is one byte of the little endian number.
         /// </summary>
         private string DecryptPin(uint encrypted, int shift)
         {
-            var bytes = BitConverter.GetBytes(encrypted);
-            var key = MacAddress.Split(':').Select(x => Convert.ToByte(x, 16)).Aggregate((a, b) => (byte)(a ^ b));
-            key = RotateLeft(key, shift);
-            var pin = new char[4];
-            for (var i = 0; i < 4; i++)
-            {
-                pin[i] = (char)(bytes[i] ^ key);
-                key = RotateLeft(key, 1);
-            }
-            return new string(pin);
-        }
-
-        private static byte RotateLeft(byte value, int count)
-        {
-            count %= 8;
-            return (byte)((value << count) | (value >> (8 - count)));
+            return BluetoothTimerStandIn.DecryptPin(MacAddress, BitConverter.GetBytes(encrypted), 0, shift);
         }
 
         #endregion

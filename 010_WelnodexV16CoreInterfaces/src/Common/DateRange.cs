@@ -47,5 +47,22 @@ namespace Welnodex.V16.Core.Interfaces.Common
     /// True, if the range recurs: a year or month of its start or end is a wildcard
     /// </summary>
     public bool HasWildcard => StartYearIsWildcard || StartMonthIsWildcard || EndYearIsWildcard || EndMonthIsWildcard;
+
+    /// <summary>
+    /// A copy with the same values
+    /// </summary>
+    public DateRange Copy()
+    {
+      return new DateRange
+      {
+        Name = Name,
+        StartDate = StartDate,
+        EndDate = EndDate,
+        StartYearIsWildcard = StartYearIsWildcard,
+        StartMonthIsWildcard = StartMonthIsWildcard,
+        EndYearIsWildcard = EndYearIsWildcard,
+        EndMonthIsWildcard = EndMonthIsWildcard
+      };
+    }
   }
 }

@@ -1,7 +1,6 @@
 namespace Welnodex.V16.Core.Interfaces.Common
 {
   using Welnodex.V16.Core.Interfaces.Devices;
-  using Welnodex.V16.Core.Interfaces.Utils.Connection;
   using Welnodex.V16.Core.Interfaces.Utils.Connection.Events;
   using System;
   using System.Threading.Tasks;
@@ -33,24 +32,9 @@ namespace Welnodex.V16.Core.Interfaces.Common
     ITimer Timer { get; }
 
     /// <summary>
-    /// Selected LAN gateway
-    /// </summary>
-    ILanGateway LanGateway { get; }
-
-    /// <summary>
-    /// True, if the selected timer is online
-    /// </summary>
-    bool IsTimerOnline { get; }
-
-    /// <summary>
     /// True, if the selected timer is connected
     /// </summary>
     bool IsTimerConnected { get; }
-
-    /// <summary>
-    /// True, while a transmission is in progress
-    /// </summary>
-    bool InProgress { get; set; }
 
     /// <summary>
     /// True, while connecting
@@ -63,11 +47,6 @@ namespace Welnodex.V16.Core.Interfaces.Common
     bool UseChannelExtensions { get; set; }
 
     /// <summary>
-    /// True, if the selected timer runs its bootloader
-    /// </summary>
-    bool IsTimerInBootloader { get; }
-
-    /// <summary>
     /// Connecting started
     /// </summary>
     event EventHandler ConnectingStarted;
@@ -76,36 +55,6 @@ namespace Welnodex.V16.Core.Interfaces.Common
     /// Connecting stopped
     /// </summary>
     event EventHandler ConnectingStopped;
-
-    /// <summary>
-    /// Timer connected
-    /// </summary>
-    event EventHandler<DeviceConnectionEventArgs> TimerConnected;
-
-    /// <summary>
-    /// Connecting to the timer failed
-    /// </summary>
-    event EventHandler<DeviceConnectionEventArgs> TimerConnectionFailed;
-
-    /// <summary>
-    /// Timer disconnected
-    /// </summary>
-    event EventHandler<DeviceDisconnectedEventArgs> TimerDisconnected;
-
-    /// <summary>
-    /// Channel extension connected
-    /// </summary>
-    event EventHandler<DeviceConnectionEventArgs> ExtensionConnected;
-
-    /// <summary>
-    /// Connecting to a channel extension failed
-    /// </summary>
-    event EventHandler<DeviceConnectionEventArgs> ExtensionConnectionFailed;
-
-    /// <summary>
-    /// Channel extension disconnected
-    /// </summary>
-    event EventHandler<DeviceDisconnectedEventArgs> ExtensionDisconnected;
 
     /// <summary>
     /// Status message of the connection
@@ -133,24 +82,9 @@ namespace Welnodex.V16.Core.Interfaces.Common
     event EventHandler<string> StopProgress;
 
     /// <summary>
-    /// Timer settings received
-    /// </summary>
-    event EventHandler<TimerSettingsReceivedEventArgs> TimerSettingsReceived;
-
-    /// <summary>
     /// Timer program received
     /// </summary>
     event EventHandler<TimerProgramReceivedEventArgs> TimerProgramReceived;
-
-    /// <summary>
-    /// Channels of the timer read
-    /// </summary>
-    event EventHandler<DeviceConnectionEventArgs> TimerChannelsInitialized;
-
-    /// <summary>
-    /// Channels of a channel extension read
-    /// </summary>
-    event EventHandler<DeviceConnectionEventArgs> ExtensionChannelsInitialized;
 
     /// <summary>
     /// A firmware update is available
@@ -178,11 +112,6 @@ namespace Welnodex.V16.Core.Interfaces.Common
     event EventHandler<TransmissionEventArgs> TransmissionStatus;
 
     /// <summary>
-    /// True, if the device is connected
-    /// </summary>
-    bool IsDeviceConnected(string bluetoothAddress);
-
-    /// <summary>
     /// Connects to the selected timer
     /// </summary>
     Task<bool> Connect();
@@ -191,11 +120,6 @@ namespace Welnodex.V16.Core.Interfaces.Common
     /// Disconnects all devices
     /// </summary>
     Task<bool> Disconnect();
-
-    /// <summary>
-    /// Disconnects one device
-    /// </summary>
-    Task<bool> DisconnectSingleDevice(string bluetoothAddress);
 
     /// <summary>
     /// Receives settings and program of the selected timer
@@ -208,11 +132,6 @@ namespace Welnodex.V16.Core.Interfaces.Common
     void SendTimerSettingsAndTimerProgram();
 
     /// <summary>
-    /// Stops the running transmission
-    /// </summary>
-    void StopTransmission();
-
-    /// <summary>
     /// Releases all connections
     /// </summary>
     Task CleanUp();
@@ -221,36 +140,6 @@ namespace Welnodex.V16.Core.Interfaces.Common
     /// Sends the Bluetooth PIN the user entered
     /// </summary>
     void ConfirmBlePin(string pin, bool isPinEncrypted);
-
-    /// <summary>
-    /// Changes the Bluetooth PIN
-    /// </summary>
-    void ChangeBlePin(string newpin, string oldPin);
-
-    /// <summary>
-    /// Removes the Bluetooth PIN
-    /// </summary>
-    void RemoveBlePin(string pin);
-
-    /// <summary>
-    /// Sets the PIN of a LAN gateway system
-    /// </summary>
-    Task<ConnectionResult> SetLanPin(string pin, string systemCount);
-
-    /// <summary>
-    /// Changes the PIN of a LAN gateway system
-    /// </summary>
-    Task<ConnectionResult> ChangeLanPin(string newpin, string oldPin, string systemCount);
-
-    /// <summary>
-    /// Removes the PIN of a LAN gateway system
-    /// </summary>
-    Task<ConnectionResult> RemoveLanPin(string pin, string systemCount);
-
-    /// <summary>
-    /// Reads the timer type from the bootloader
-    /// </summary>
-    Task<int> FWUpdateTimerType(ITalentoDevice device);
 
     /// <summary>
     /// Starts checking the online state of LAN gateways periodically

@@ -5,7 +5,6 @@ using Welnodex.V16.Windows.PresentationUtility.BaseClass;
 using Welnodex.V16.Windows.PresentationUtility.Localization.Service;
 using Welnodex.V16.Windows.PresentationUtility.Names;
 using Welnodex.V16.Windows.SwitchingProgramDialogUI.Controller;
-using MahApps.Metro.SimpleChildWindow;
 using Welnodex.V16.Windows.PresentationUtility.Helpers;
 using Prism.Commands;
 using Prism.Regions;
@@ -24,10 +23,10 @@ namespace Welnodex.V16.Windows.SwitchingProgramDialogUI.ViewModels
     {
         #region Member
 
-        private readonly IUnityContainer _container;
-        private readonly IDataService _dataService;
+        protected readonly IUnityContainer _container;
+        protected readonly IDataService _dataService;
 
-        private ISwitchingProgram _switchingProgram;
+        protected ISwitchingProgram _switchingProgram;
         private bool _newProgram;
         private string _name;
         private int _priority;
@@ -89,7 +88,7 @@ namespace Welnodex.V16.Windows.SwitchingProgramDialogUI.ViewModels
         public bool NewProgram
         {
             get => _newProgram;
-            private set
+            protected set
             {
                 _newProgram = value;
                 NotifyPropertyChanged(nameof(NewProgram));
@@ -120,7 +119,7 @@ namespace Welnodex.V16.Windows.SwitchingProgramDialogUI.ViewModels
         /// Handler für SaveCommand
         /// </summary>
         /// <param name="obj">ChildWindow des Popups</param>
-        private void Save(object obj)
+        protected virtual void Save(object obj)
         {
             _switchingProgram.Name = Name;
             _switchingProgram.Priority = Priority;
@@ -158,7 +157,7 @@ namespace Welnodex.V16.Windows.SwitchingProgramDialogUI.ViewModels
         /// With "SwitchingProgramId" the dialog edits a clone of that program; without it, it
         /// starts a new program under the next free default name.
         /// </summary>
-        public void OnNavigatedTo(NavigationContext navigationContext)
+        public virtual void OnNavigatedTo(NavigationContext navigationContext)
         {
             object switchingProgramId = navigationContext.Parameters["SwitchingProgramId"];
 
@@ -191,7 +190,7 @@ namespace Welnodex.V16.Windows.SwitchingProgramDialogUI.ViewModels
         /// <summary>
         /// The view leaves the popup region, so the next opening builds a new one.
         /// </summary>
-        public void OnNavigatedFrom(NavigationContext navigationContext)
+        public virtual void OnNavigatedFrom(NavigationContext navigationContext)
         {
             _container.Resolve<RegionController>().RemoveView("PopupRegion", ViewNames.SwitchingProgramNameViewName);
         }

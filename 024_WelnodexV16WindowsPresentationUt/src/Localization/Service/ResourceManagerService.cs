@@ -1,8 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Linq;
 using System.Resources;
+using Welnodex.V16.Core.Base;
 
 namespace Welnodex.V16.Windows.PresentationUtility.Localization.Service
 {
@@ -34,13 +34,9 @@ namespace Welnodex.V16.Windows.PresentationUtility.Localization.Service
 
         /// <summary>
         /// The languages a timer or LAN gateway display can be set to, in the order of their
-        /// language codes on the device.
+        /// language codes on the device (Languages.TimerLanguages).
         /// </summary>
-        public static List<CultureInfo> SupportedTimerLanguages { get; } = new[]
-        {
-            "en-US", "de-DE", "fr-FR", "es-ES", "pt-PT", "it-IT", "nl-NL",
-            "cs-CZ", "sv-SE", "nb-NO", "fi-FI", "da-DK", "pl-PL", "hu-HU"
-        }.Select(x => new CultureInfo(x)).ToList();
+        public static List<CultureInfo> SupportedTimerLanguages => Languages.Instance.TimerLanguages;
 
         #endregion
 

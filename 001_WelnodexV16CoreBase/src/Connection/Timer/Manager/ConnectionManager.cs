@@ -737,24 +737,9 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
                     return;
                 }
 
-                bool updateNeeded = false;
                 int serverFirmwareVersion = Convert.ToInt32(firmwareInfos.ServerFirmwareVersion);
 
-                // A firmware or release version of 0 is treated as unknown and never triggers an
-                // update. The firmware number is checked first, and the release number only when
-                // the firmware does not call for an update.
-                if (device.DeviceInfo.FirmwareVersion > 0 &&
-                    device.DeviceInfo.FirmwareVersion < serverFirmwareVersion)
-                {
-                    updateNeeded = true;
-                }
-                else if (device.DeviceInfo.ReleaseVersion > 0 &&
-                    device.DeviceInfo.ReleaseVersion < firmwareInfos.ServerReleaseVersion)
-                {
-                    updateNeeded = true;
-                }
-
-                if (updateNeeded)
+                if (IsFirmwareUpdateNeeded(device.DeviceInfo, firmwareInfos))
                 {
                     Logger.Write(Level.Dev, $"ConnectionManager->CheckFirmwareVersion Firmware update needed.");
                     ConnectionStatus?.Invoke(this, new ConnectionStatusEventArgs(Level.Info, Timer.Name , new[] { Timer.TimerProperties.TimerTypeName }, false));
@@ -765,6 +750,32 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
             {
                 Logger.Write(Level.Dev, "ConnectionManager->CheckFirmwareVersion Error: " + ex.Message);
             }
+        }
+
+        /// <summary>
+        /// True, if the device's firmware is older than the newest one of the firmware infos (which
+        /// hold at least one version); the firmware devices of the update views ask the same.
+        /// </summary>
+        public static bool IsFirmwareUpdateNeeded(DeviceInfo deviceInfo, FirmwareInfos firmwareInfos)
+        {
+            bool updateNeeded = false;
+            int serverFirmwareVersion = Convert.ToInt32(firmwareInfos.ServerFirmwareVersion);
+
+            // A firmware or release version of 0 is treated as unknown and never triggers an
+            // update. The firmware number is checked first, and the release number only when
+            // the firmware does not call for an update.
+            if (deviceInfo.FirmwareVersion > 0 &&
+                deviceInfo.FirmwareVersion < serverFirmwareVersion)
+            {
+                updateNeeded = true;
+            }
+            else if (deviceInfo.ReleaseVersion > 0 &&
+                deviceInfo.ReleaseVersion < firmwareInfos.ServerReleaseVersion)
+            {
+                updateNeeded = true;
+            }
+
+            return updateNeeded;
         }
 
         private async Task ReadTimerExtensions()
