@@ -191,7 +191,7 @@ namespace Welnodex.V16.Core.Base
             DaylightSavingTime = TimerSettings.CopyDaylightSavingTime(lanGatewaySettings.DaylightSavingTime);
             TimeZone = lanGatewaySettings.TimeZone?.Clone();
             FirstDayOfWeek = lanGatewaySettings.FirstDayOfWeek;
-            Gps = lanGatewaySettings.Gps == null ? null : new GeoPoint(lanGatewaySettings.Gps.Longitude, lanGatewaySettings.Gps.Latitude);
+            Gps = lanGatewaySettings.Gps?.Clone();
             Time24hMode = lanGatewaySettings.Time24hMode;
             DisplayLight = lanGatewaySettings.DisplayLight;
             Aws = lanGatewaySettings.Aws;

@@ -83,7 +83,7 @@ namespace Welnodex.V16.Core.Base
             TimeZone = timerSettings.TimeZone?.Clone();
             Language = timerSettings.Language;
             FirstDayOfWeek = timerSettings.FirstDayOfWeek;
-            Gps = timerSettings.Gps == null ? null : new GeoPoint(timerSettings.Gps.Longitude, timerSettings.Gps.Latitude);
+            Gps = timerSettings.Gps?.Clone();
             Time24hMode = timerSettings.Time24hMode;
             IsAstroActive = timerSettings.IsAstroActive;
             DisplayLight = timerSettings.DisplayLight;
@@ -150,7 +150,7 @@ namespace Welnodex.V16.Core.Base
             DaylightSavingTime = CopyDaylightSavingTime(lanGatewaySettings.DaylightSavingTime);
             TimeZone = lanGatewaySettings.TimeZone?.Clone();
             FirstDayOfWeek = lanGatewaySettings.FirstDayOfWeek;
-            Gps = lanGatewaySettings.Gps == null ? null : new GeoPoint(lanGatewaySettings.Gps.Longitude, lanGatewaySettings.Gps.Latitude);
+            Gps = lanGatewaySettings.Gps?.Clone();
             Time24hMode = lanGatewaySettings.Time24hMode;
             DisplayLight = lanGatewaySettings.DisplayLight;
             Language = lanGatewaySettings.Language;

@@ -22,7 +22,7 @@ namespace Welnodex.V16.Core.Base.Helper
             timerSettings.TimeZone = appSettings.TimeZone;
             timerSettings.Time24hMode = appSettings.Time24hMode;
             timerSettings.DaylightSavingTime = TimerSettings.CopyDaylightSavingTime(appSettings.DaylightSavingTime);
-            timerSettings.Gps = appSettings.GeoData == null ? null : new GeoPoint(appSettings.GeoData.Longitude, appSettings.GeoData.Latitude);
+            timerSettings.Gps = appSettings.GeoData?.Clone();
             timerSettings.FirstDayOfWeek = appSettings.FirstDayOfWeek;
             timerSettings.DisplayLight = appSettings.DisplayLightSwitchOff;
             // An unsupported app language is replaced by a default rather than copied unchanged.

@@ -29,6 +29,14 @@ namespace Welnodex.V16.Core.Interfaces.Common
     }
 
     /// <summary>
+    /// A copy with the same position
+    /// </summary>
+    public GeoPoint Clone()
+    {
+      return new GeoPoint(Longitude, Latitude);
+    }
+
+    /// <summary>
     /// Gets the point as JSON array [longitude, latitude] for the LAN gateway
     /// </summary>
     public JArray ToJSON()
