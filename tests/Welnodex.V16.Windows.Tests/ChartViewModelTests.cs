@@ -1,8 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using Prism.Events;
-using Prism.Ioc;
 using SkiaSharp;
 using Unity;
 using Unity.Resolution;
@@ -24,12 +22,7 @@ namespace Welnodex.V16.Windows.Tests
         public void EachRegisteredChartRendersTheSelectedTimerAsPngOfTheChartSize()
         {
             using var userFiles = new UserFiles();
-            StartTests.InstallDataFiles();
-            var unityContainer = new UnityContainer();
-            var container = new UnityContainerExtension(unityContainer);
-            unityContainer.RegisterInstance<IEventAggregator>(new EventAggregator());
-            StartTests.RunModule<Core.ServiceModule.ModuleDefinitions.Module>(container);
-            StartTests.RunModule<FileSystemHandler.ModuleDefinitions.Module>(container);
+            var unityContainer = StartTests.Start();
             var dataService = unityContainer.Resolve<IDataService>();
 
             Guid timerId = dataService.CreateTimerTemplate(dataService.TemplateTimer.First(x => x.TimerProperties.OemTimerType == OemTimerType.B25));

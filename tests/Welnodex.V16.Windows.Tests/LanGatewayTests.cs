@@ -41,7 +41,6 @@ namespace Welnodex.V16.Windows.Tests
 
         public LanGatewayTests()
         {
-            StartTests.InstallDataFiles();
             _container = StartTests.Start();
             _dataService = _container.Resolve<IDataService>();
             _lan = _container.Resolve<IConnectionManager>().LanConnection;

@@ -29,7 +29,6 @@ namespace Welnodex.V16.Windows.Tests
 
         public SettingsTests()
         {
-            StartTests.InstallDataFiles();
             Start();
         }
 

@@ -52,11 +52,12 @@ namespace Welnodex.V16.Windows.Tests
         }
 
         /// <summary>
-        /// The program's start over the data files in place: code page 1252 of the device names,
-        /// then the core services and file system modules.
+        /// The program's start over the data files, put in place first: code page 1252 of the
+        /// device names, then the core services and file system modules.
         /// </summary>
         internal static IUnityContainer Start()
         {
+            InstallDataFiles();
             Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
             var unityContainer = new UnityContainer();
             var container = new UnityContainerExtension(unityContainer);

@@ -33,7 +33,6 @@ namespace Welnodex.V16.Windows.Tests
 
         public TimerListTests()
         {
-            StartTests.InstallDataFiles();
             _container = StartTests.Start();
             _dataService = _container.Resolve<IDataService>();
 

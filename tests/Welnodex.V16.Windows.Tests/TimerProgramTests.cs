@@ -31,7 +31,6 @@ namespace Welnodex.V16.Windows.Tests
 
         public TimerProgramTests()
         {
-            StartTests.InstallDataFiles();
             _container = StartTests.Start();
             _dataService = _container.Resolve<IDataService>();
 

@@ -42,7 +42,6 @@ namespace Welnodex.V16.Windows.Tests
 
         public TimerSettingsTests()
         {
-            StartTests.InstallDataFiles();
             _container = StartTests.Start();
             _dataService = _container.Resolve<IDataService>();
             _connectionManager = _container.Resolve<IConnectionManager>();
