@@ -134,22 +134,33 @@ namespace Welnodex.V16.Core.Tests
         {
             var culture = CultureInfo.CurrentCulture;
             CultureInfo.CurrentCulture = CultureInfo.InvariantCulture;
-            // Sydney, summer time from 5 October to 6 April (2026: a year no other test draws, as the
-            // switching map keeps the start and end of one year).
+            // Madrid first, Europe's summer time in the same year.
+            var madrid = new TimerSettings
+            {
+                Gps = new GeoPoint(-3.70, 40.42),
+                TimeZone = new Base.TimeZone().TimeZoneByOffset(60),
+                DaylightSavingTime = new DaylightSavingTime { Mode = DaylightSavingTimeMode.AutoEurope }
+            };
+            var path = Path.Combine(ApplicationContext.Instance.FileSystem.LoggingFilePath, "astro.csv");
+            Assert.True(CSVHelper.SaveAstro(path, 2026, new[] { "Date", "Sunrise", "Sunset" }, madrid));
+            // Then Sydney, summer time from 5 October to 6 April.
             var settings = new TimerSettings
             {
                 Gps = new GeoPoint(151.21, -33.87),
                 TimeZone = new Base.TimeZone().TimeZoneByOffset(600),
                 DaylightSavingTime = new DaylightSavingTime { Mode = DaylightSavingTimeMode.Kalib2, FixedDateSummer = new DateTime(2026, 10, 5), FixedDateWinter = new DateTime(2026, 4, 6) }
             };
-            var path = Path.Combine(ApplicationContext.Instance.FileSystem.LoggingFilePath, "astro.csv");
 
             Assert.True(CSVHelper.SaveAstro(path, 2026, new[] { "Date", "Sunrise", "Sunset" }, settings));
 
-            var january = File.ReadAllLines(path)[15].Split(';');
+            var lines = File.ReadAllLines(path);
+            var january = lines[15].Split(';');
+            var june = lines[172].Split(';');
             CultureInfo.CurrentCulture = culture;
-            // About 05:59 summer time (04:59 standard time).
+            // About 05:59 summer time (04:59 standard time) on 15 January, 07:00 standard time on 21 June.
             Assert.InRange(TimeSpan.Parse(january[1]).TotalMinutes, 5 * 60 + 54, 6 * 60 + 4);
+            Assert.StartsWith("06/21/2026", june[0]);
+            Assert.InRange(TimeSpan.Parse(june[1]).TotalMinutes, 6 * 60 + 55, 7 * 60 + 5);
         }
 
         [Fact]

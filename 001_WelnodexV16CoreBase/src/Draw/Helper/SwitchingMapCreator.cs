@@ -772,8 +772,7 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
         /// <summary>
         /// True when the date lies in the daylight-saving period of the given or configured rule.
         /// When start falls after end, the period wraps the year end and the test becomes
-        /// start-or-before-end. Start and end are kept per year in static fields, so the cached
-        /// pair is reused for a different rule in the same year.
+        /// start-or-before-end. Start and end are worked out for the given rule on every call.
         /// </summary>
         public static bool IsDaylightSavingDate(DateTime date, DaylightSavingTime daylightSavingTime = null)
         {
@@ -781,14 +780,8 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
             bool isDaylightSavingDate = false;
             if (daylightSavingTime.Mode != DaylightSavingTimeMode.None)
             {
-                if (_daylightSavingTimeStart.Year != date.Year) // Cache
-                {
-                    _daylightSavingTimeStart = GetDaylightSavingTimeStart(daylightSavingTime, date.Year);
-                }
-                if (_daylightSavingTimeEnd.Year != date.Year) // Cache
-                {
-                    _daylightSavingTimeEnd = GetDaylightSavingTimeEnd(daylightSavingTime, date.Year);
-                }
+                _daylightSavingTimeStart = GetDaylightSavingTimeStart(daylightSavingTime, date.Year);
+                _daylightSavingTimeEnd = GetDaylightSavingTimeEnd(daylightSavingTime, date.Year);
                 if (_daylightSavingTimeStart.CompareTo(_daylightSavingTimeEnd) <= 0)
                 {
                     isDaylightSavingDate = (_daylightSavingTimeStart.CompareTo(date) <= 0) && (_daylightSavingTimeEnd.CompareTo(date) > 0);
