@@ -21,8 +21,6 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
         private static Astro.AstroHelper _astroHelper;
         private static SwitchingProgramHelper _switchingProgramHelper;
         private static int _channel;
-        private static DateTime _daylightSavingTimeStart;
-        private static DateTime _daylightSavingTimeEnd;
 
         private enum RelaisState
         {
@@ -780,15 +778,15 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
             bool isDaylightSavingDate = false;
             if (daylightSavingTime.Mode != DaylightSavingTimeMode.None)
             {
-                _daylightSavingTimeStart = GetDaylightSavingTimeStart(daylightSavingTime, date.Year);
-                _daylightSavingTimeEnd = GetDaylightSavingTimeEnd(daylightSavingTime, date.Year);
-                if (_daylightSavingTimeStart.CompareTo(_daylightSavingTimeEnd) <= 0)
+                DateTime daylightSavingTimeStart = GetDaylightSavingTimeStart(daylightSavingTime, date.Year);
+                DateTime daylightSavingTimeEnd = GetDaylightSavingTimeEnd(daylightSavingTime, date.Year);
+                if (daylightSavingTimeStart.CompareTo(daylightSavingTimeEnd) <= 0)
                 {
-                    isDaylightSavingDate = (_daylightSavingTimeStart.CompareTo(date) <= 0) && (_daylightSavingTimeEnd.CompareTo(date) > 0);
+                    isDaylightSavingDate = (daylightSavingTimeStart.CompareTo(date) <= 0) && (daylightSavingTimeEnd.CompareTo(date) > 0);
                 }
                 else
                 {
-                    isDaylightSavingDate = (_daylightSavingTimeStart.CompareTo(date) <= 0) || (_daylightSavingTimeEnd.CompareTo(date) > 0);
+                    isDaylightSavingDate = (daylightSavingTimeStart.CompareTo(date) <= 0) || (daylightSavingTimeEnd.CompareTo(date) > 0);
                 }
             }
             return isDaylightSavingDate;
