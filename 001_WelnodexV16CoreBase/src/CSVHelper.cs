@@ -185,10 +185,14 @@ namespace Welnodex.V16.Core.Base
         Logger.Write(Level.Dev, "CSVHelper->GetSettings: Loading settings from csv-file...");
         string settingsFile = fileSystem.LoadFile(fileSystem.SettingsFilePath);
         char[] charSeparators = {' '};
-        // Throws if the settings file exists but is empty, because lines[0] is read without
-        // checking the length.
+        // A settings file that exists but has no lines falls back to the default settings.
         string[] lines = settingsFile.Trim(charSeparators)
                                      .Split("\n\r".ToCharArray(), StringSplitOptions.RemoveEmptyEntries);
+        if (lines.Length == 0)
+        {
+          settings.LoadDefault();
+          return settings;
+        }
 
         string[] header = lines[0].Trim(charSeparators).Split(';');
 

@@ -101,6 +101,11 @@ namespace Welnodex.V16.Core.Tests
             var loaded = CSVHelper.GetSettings();
             Assert.Equal(("user@example.org", "s3cret#pass", 330, DaylightSavingTimeMode.None, "en-US"),
                 (loaded.Username, loaded.Password, loaded.TimeZone.UTCOffset, loaded.DaylightSavingTime.Mode, loaded.Language.Name));
+
+            // A settings file left empty, as by an interrupted save, gives the default settings.
+            File.WriteAllText(ApplicationContext.Instance.FileSystem.SettingsFilePath, "");
+            var defaults = CSVHelper.GetSettings();
+            Assert.Equal(("", DaylightSavingTimeMode.AutoEurope), (defaults.Username, defaults.DaylightSavingTime.Mode));
         }
 
         [Fact]
