@@ -228,16 +228,19 @@ namespace Welnodex.V16.Core.Tests
             AwsCloudStandIn.SignUp(user, "Secret-1", "user@example.invalid");
             AwsCloudStandIn.Confirm(user, AwsCloudStandIn.GetConfirmationCode(user));
             ApplicationContext.Instance.Settings.Username = user;
-            ApplicationContext.Instance.Settings.Password = "Secret-1";
+            ApplicationContext.Instance.Settings.Password = "Secret-2";
             var thingId = Guid.NewGuid();
             AwsCloudStandIn.CreateThing(thingId.ToString());
             var aws = new Base.Connection.Timer.AWSIoT.AwsConnection();
             aws.Initialize();
-            // The thing is attached; it has no shadow until the gateway reports.
-            Assert.False((await aws.TryAddThingByGuid(thingId)).Successful);
             var lanGateway = new LanGateway { Name = "Cloud gateway", LanGatewayId = thingId };
             lanGateway.LanGatewaySettings.DisplayLight = 7;
             lanGateway.LanGatewaySettings.TimeZone = new Base.TimeZone();
+            // Not signed in and the stored password is wrong: the send fails with a result.
+            Assert.False((await aws.SendSettings(lanGateway)).Successful);
+            ApplicationContext.Instance.Settings.Password = "Secret-1";
+            // The thing is attached; it has no shadow until the gateway reports.
+            Assert.False((await aws.TryAddThingByGuid(thingId)).Successful);
 
             Assert.True((await aws.SendSettings(lanGateway)).Successful);
             // The gateway applies the desired settings and reports them with its system count.

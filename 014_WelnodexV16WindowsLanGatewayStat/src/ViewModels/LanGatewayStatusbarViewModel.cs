@@ -357,7 +357,7 @@ namespace Welnodex.V16.Windows.LanGatewayStatusbarUI.ViewModels
             {
                 if (res.Result != null)
                 {
-                    if (((HttpStatusCode)res.Result) == HttpStatusCode.Forbidden)
+                    if (res.Result is HttpStatusCode statusCode && statusCode == HttpStatusCode.Forbidden)
                     {
                         // Same 403 retry loop as in ReceiveSettings, with the PIN-entered event
                         // pointed at the send path.

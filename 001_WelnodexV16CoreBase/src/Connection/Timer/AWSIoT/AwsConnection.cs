@@ -1003,8 +1003,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
 
         /// <summary>
         /// Writes the settings as the desired state, leaving the device to apply them and report
-        /// back. It returns null, not a failed result, when the fallback login fails, so callers
-        /// must check for null.
+        /// back. It returns the failed login result when the fallback login fails.
         /// </summary>
         private async Task<ConnectionResult> SendShadow(string thingName, JObject settings)
         {
@@ -1022,7 +1021,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.AWSIoT
 
                 if (!result.Successful)
                 {
-                    return null;
+                    return result;
                 }
                 else
                 {
