@@ -118,8 +118,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
 
         /// <summary>
         /// Cancels the shared token, which makes every pending operation return early at its next
-        /// IsConnectionCancelled check. It also frees the gate that an unfinished ConnectToDevice
-        /// left for the connect event.
+        /// IsConnectionCancelled check. A pending connect is no longer marked as connecting.
         /// </summary>
         public void Cancel()
         {
@@ -130,7 +129,6 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             if (_isConnecting)
             {
                 _isConnecting = false;
-                ReleaseSemaphore(nameof(Cancel));
             }
         }
 
@@ -196,8 +194,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         /// <summary>
         /// Starts a connection without waiting for it. The semaphore is released as soon as the
         /// request is issued. OnDeviceConnected, OnDeviceConnectionFailed or the 10 s watchdog
-        /// reports the result. _isConnecting lets Cancel release the gate while a connection is
-        /// still pending.
+        /// reports the result. _isConnecting marks a connection that is still pending.
         /// </summary>
         public async Task ConnectToDevice(string bluetoothAddress)
         {
@@ -210,6 +207,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                     return;
                 }
                 Logger.Write(Level.Dev, "BluetoothConnection->ConnectToDevice: " + bluetoothAddress);
+                _connectedTimer.RemoveAll(x => x.Equals(bluetoothAddress));
                 _bluetoothService.ConnectToDevice(bluetoothAddress);
                 _isConnecting = true;
                 // The handler is kept in a field so that it can be detached exactly, both by the
@@ -789,11 +787,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
 
         /// <summary>
         /// Program upload. The first queued command sets the direction and is retried until it
-        /// succeeds, with no retry limit. The second command writes the packet count. The remainder
-        /// is sent in one of two ways. On iOS it is sent as a single queue, with progress throttled
-        /// in OnWriteProgress. Elsewhere it is sent in 100-command batches that are paced by packet
-        /// count notifications. The semaphore is released when the first batch has been started,
-        /// not when the upload finishes.
+        /// succeeds or the connection is cancelled or lost. The second command writes the packet
+        /// count. The remainder is sent in one of two ways. On iOS it is sent as a single queue,
+        /// with progress throttled in OnWriteProgress. Elsewhere it is sent in 100-command batches
+        /// that are paced by packet count notifications. The semaphore is released when the first
+        /// batch has been started, not when the upload finishes.
         /// </summary>
         public async void SendTimerProgram(string bluetoothAddress, ITimerProgram timerProgram)
         {
@@ -812,7 +810,11 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                     do
                     {
                         success = await _bluetoothService.WriteCharacteristic(directionCommand);
-                    } while (!success);
+                    } while (!success && !IsConnectionCancelled && IsConnectedToDevice(bluetoothAddress));
+                    if (!success)
+                    {
+                        return;
+                    }
 
                     Logger.Write(Level.Dev, "BluetoothConnection - Write packet count.");
                     await _bluetoothService.WriteCharacteristic(_queue.Dequeue());
@@ -1288,9 +1290,9 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                             }
                             else
                             {
-                                // The task may still be running after a timeout. In that case,
-                                // reading Result here waits for the connect event.
-                                Logger.Write(Level.Error, string.Format("{0}->{1}: Connection failed or timeout - Task result {2}", nameof(BluetoothConnection), nameof(TryFindExtensionsByDeviceId), _taskCompletionSource.Task.Result));
+                                // The task may still be running after a timeout, so only its
+                                // status is logged here.
+                                Logger.Write(Level.Error, string.Format("{0}->{1}: Connection failed or timeout - Task status {2}", nameof(BluetoothConnection), nameof(TryFindExtensionsByDeviceId), _taskCompletionSource.Task.Status));
                             }
                         }
                         finally
@@ -1640,9 +1642,9 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
 
         /// <summary>
         /// Releases only when the count is zero, so the semaphore never goes above its maximum of
-        /// one. Extra releases, such as from cancellation, a disconnect event or a connect event
-        /// after the caller already released, are absorbed. The guard on _semaphoreCount skips the
-        /// release entirely once every AddSemaphore has been matched.
+        /// one. Extra releases, such as from a disconnect event after the caller already released,
+        /// are absorbed. The guard on _semaphoreCount skips the release entirely once every
+        /// AddSemaphore has been matched.
         /// </summary>
         private void ReleaseSemaphore(string callingMethod)
         {
@@ -1713,8 +1715,8 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         }
 
         /// <summary>
-        /// Connection outcome for timers. The watchdog is stopped and the semaphore taken in
-        /// ConnectToDevice is released here. A device named "TimerUpdate" is reported as connected
+        /// Connection outcome for timers. The watchdog is stopped here; ConnectToDevice has
+        /// already released the semaphore. A device named "TimerUpdate" is reported as connected
         /// right away. Known extensions raise ExtensionConnected. For other devices the Device
         /// characteristic is read. A first byte of PinRequired asks for a PIN, any other value
         /// reports the timer as connected, and a null read reports a failure and stops the scan.
@@ -1726,7 +1728,6 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             // that the address is contained.
             _connectedTimer.Add(e.BluetoothAddress);
             Logger.Write(Level.Dev, "BluetoothConnection->OnDeviceConnected: " + e.BluetoothAddress + " | " + e.DeviceName);
-            ReleaseSemaphore(nameof(OnDeviceConnected));
             _stopWatch.Elapsed -= _stopWatchElapsedHandler;
             _stopWatch.Stop();
             if (IsConnectionCancelled)
