@@ -38,6 +38,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         private ChannelExtensionConnectionProtocol _extensionProtocol;
         private FirmwareUpdateServiceNew _firmwareUpdateservice;
         private CancellationTokenSource _cancellationToken;
+        private ElapsedEventHandler _stopWatchElapsedHandler;
         private TimerConnectionProtocol _timerProtocol;
         private int _writtenPackageCount;
         private int _writtenCommandsCount;
@@ -117,8 +118,8 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                
 
         /// <summary>
-        /// Cancels the current token. If a connect is still pending, the lock is released here as
-        /// well.
+        /// Cancels the current token. If a connect is still pending, it is no longer marked as
+        /// connecting.
         /// </summary>
         public void Cancel()
         {
@@ -130,7 +131,6 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             if (_isConnecting)
             {
                 _isConnecting = false;
-                ReleaseSemaphore("Cancel");
             }
         }
         
@@ -194,8 +194,8 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         public async Task ConnectToDevice(Guid id)
         {
             // The lock is released again before the connection finishes, so a later caller can
-            // take the slot before OnDeviceConnected arrives. OnDeviceConnected also releases, and
-            // that second release is ignored if the slot is free.
+            // take the slot before OnDeviceConnected arrives. OnDeviceConnected does not release
+            // it again.
             await AddSemaphore("ConnectToDevice");
             try
             {
@@ -206,13 +206,16 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 }
 
                 Logger.Write(Level.Debug, $"BluetoothConnection->ConnectToDevice: {id}");
+                _connectedTimer.RemoveAll(x => x.Equals(id));
                 _bluetoothService.ConnectToDevice(id);
                 _isConnecting = true;
 
                 // Starts a one-shot 10000 ms timer (AutoReset is false). If the device is not in
-                // _connectedTimer when it fires, TimerConnectionFailed is raised. A handler is
-                // attached on every call.
-                _stopWatch.Elapsed += (sender, e) => OnStopWatchElapsed(sender, e, id);
+                // _connectedTimer when it fires, TimerConnectionFailed is raised. The handler of an
+                // earlier call is detached first.
+                _stopWatch.Elapsed -= _stopWatchElapsedHandler;
+                _stopWatchElapsedHandler = (sender, e) => OnStopWatchElapsed(sender, e, id);
+                _stopWatch.Elapsed += _stopWatchElapsedHandler;
                 _stopWatch.Start();
                 ReleaseSemaphore("ConnectToDevice");
             }
@@ -864,12 +867,17 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                     var writeSuccess = false;
                     var directionCommand = _queue.Dequeue();
                     // The direction command is repeated until a write succeeds, with no retry
-                    // limit and no cancellation check.
+                    // limit, while the connection is neither cancelled nor lost.
                     do
                     {
                         writeSuccess = await _bluetoothService.WriteCharacteristic(directionCommand);
 
-                    } while (writeSuccess == false);
+                    } while (writeSuccess == false && !IsConnectionCancelled && IsConnectedToDevice(id));
+
+                    if (!writeSuccess)
+                    {
+                        return;
+                    }
 
                     Logger.Write(Level.Info, "BluetoothConnection - Write packet count.");
                     await _bluetoothService.WriteCharacteristic(_queue.Dequeue());
@@ -1218,7 +1226,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         /// </summary>
         private void OnStopWatchElapsed(object sender, ElapsedEventArgs e, Guid id)
         {
-            _stopWatch.Elapsed -= (send, ev) => OnStopWatchElapsed(send, ev, id);
+            _stopWatch.Elapsed -= _stopWatchElapsedHandler;
             _stopWatch.Stop();
 
             if (_connectedTimer.Contains(id))
@@ -1732,9 +1740,9 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
 
         /// <summary>
         /// A release is ignored when the slot is already free (CurrentCount not 0), so a second
-        /// release for the same operation has no effect. For example, ConnectToDevice releases at
-        /// once, and OnDeviceConnected releases again later when the device reports back. Any
-        /// exception from Release is swallowed.
+        /// release for the same operation has no effect. For example, TryFindExtensionsByDeviceId
+        /// releases in finally, and OnExtensionDisconnected releases again when the disconnect
+        /// arrives. Any exception from Release is swallowed.
         /// </summary>
         private void ReleaseSemaphore(string callingMethod)
         {
@@ -1810,8 +1818,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
             _isConnecting = false;
             _connectedTimer.Add(e.Id);
             Logger.Write(Level.Debug, $"BluetoothConnection->OnDeviceConnected: {e.Id} | {e.DeviceName}");
-            ReleaseSemaphore("OnDeviceConnected");
-            _stopWatch.Elapsed -= (send, ev) => OnStopWatchElapsed(send, ev, e.Id);
+            _stopWatch.Elapsed -= _stopWatchElapsedHandler;
             _stopWatch.Stop();
 
             if (IsConnectionCancelled)
