@@ -96,6 +96,10 @@ namespace Welnodex.V16.Core.Tests
             Assert.Equal("Operation 4: CRC error", stoppedWith);
             Assert.True(await Update(CreateDfuPackage(Path.Combine(folder, "timer.zip"), image)));
             Assert.Equal(image, timer.InstalledFirmware);
+            // A soft device first: the application follows it at full speed.
+            var application = image.Reverse().ToArray();
+            Assert.True(await Update(CreateDfuPackage(Path.Combine(folder, "system.zip"), application, image)));
+            Assert.Equal(application, timer.InstalledFirmware);
         }
 
         #endregion

@@ -15,16 +15,23 @@ namespace Welnodex.V16.Core.Tests
     internal static class TestSupport
     {
         /// <summary>
-        /// A DFU package with one application image; the init packet ends with the image's CRC-16.
+        /// A DFU package with one application image, and a soft device image before it when one
+        /// is given; each init packet ends with its image's CRC-16.
         /// </summary>
-        internal static string CreateDfuPackage(string zipPath, byte[] image)
+        internal static string CreateDfuPackage(string zipPath, byte[] image, byte[] softdevice = null)
         {
             using (var zip = ZipFile.Open(zipPath, ZipArchiveMode.Create))
             {
-                Write(zip, "manifest.json", Encoding.UTF8.GetBytes(
-                    "{\"manifest\":{\"application\":{\"bin_file\":\"app.bin\",\"dat_file\":\"app.dat\"}}}"));
+                Write(zip, "manifest.json", Encoding.UTF8.GetBytes("{\"manifest\":{" + (softdevice == null ? "" :
+                    "\"softdevice\":{\"bin_file\":\"sd.bin\",\"dat_file\":\"sd.dat\"},") +
+                    "\"application\":{\"bin_file\":\"app.bin\",\"dat_file\":\"app.dat\"}}}"));
                 Write(zip, "app.bin", image);
                 Write(zip, "app.dat", new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }.Concat(ChecksumCreator.ComputeCrc16Checksum(image)).ToArray());
+                if (softdevice != null)
+                {
+                    Write(zip, "sd.bin", softdevice);
+                    Write(zip, "sd.dat", new byte[] { 0xFF, 0xFF, 0xFF, 0xFF }.Concat(ChecksumCreator.ComputeCrc16Checksum(softdevice)).ToArray());
+                }
             }
             return zipPath;
         }

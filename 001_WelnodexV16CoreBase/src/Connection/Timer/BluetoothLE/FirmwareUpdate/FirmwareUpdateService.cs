@@ -396,11 +396,13 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE.FirmwareUpdate
                                     {
                                         // After a soft device or bootloader update the device
                                         // restarts into the bootloader again. The same address is
-                                        // reused with timerInBootloader set, which skips the
-                                        // bootloader search.
+                                        // reused without a bootloader search, with the progress
+                                        // limit the update began with. The next part runs its own
+                                        // response loop, so this one ends.
                                         await _bluetoothService.WriteCharacteristic(UpdateCommandCreator.ActiveAndResetCommand(_bluetoothAddress));
                                         Logger.Write(Level.Info, "Bootloader and/or softdevice update complete. Send reset command. Application or EEPROM next.");
-                                        await StartDeviceFirmwareUpdate(_bluetoothAddress, true);
+                                        await StartDeviceFirmwareUpdate(_bluetoothAddress, _suspendProgress);
+                                        return;
                                     }
                                     else
                                     {
@@ -439,6 +441,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE.FirmwareUpdate
                     Logger.Write(Level.Error, "FirmwareUpdateService->Error: " + error);
                     FirmwareUpdateFailed?.Invoke(true);
                     _abort = true;
+                    _updateComplete = true;
                     CleanUp();
                 }
             }

@@ -253,7 +253,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE.FirmwareUpdate
         private async Task<bool> InitializeUpdate()
         {
             var fwStarted = false;
-            if ((_dfuPackageHandler.FirmwareType & 3) > 0)
+            if ((_dfuPackageHandler.FirmwareType & 3) == 3)
             {
                 _firmwareType = FirmwareTypeEnum.Softdevice_Bootloader;
                 _initialPackage = await _dfuPackageHandler.ReadToBytes(_dfuPackageHandler.SystemInitFile);
@@ -473,7 +473,8 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE.FirmwareUpdate
                                     Logger.Write(Level.Informational, "Bootloader and/or softdevice update complete. Send reset command. Application or EEPROM next.");
                                     // After a system part, the device resets into the bootloader
                                     // and the next part starts under the same id.
-                                    await StartDeviceFirmwareUpdate(_id, true);
+                                    await StartDeviceFirmwareUpdate(_id, _suspendProgress);
+                                    return;
                                 }
                                 else
                                 {
@@ -497,6 +498,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE.FirmwareUpdate
                             case "Error":
                                 Logger.Write(Level.Error, "FirmwareUpdateService->Error: " + importantResponse[1]);
                                 _abort = true;
+                                _updateComplete = true;
                                 CleanUp();
                                 // Handlers of the completion event also receive true when the
                                 // update ends with an error.
@@ -512,6 +514,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE.FirmwareUpdate
                     Logger.Write(Level.Error, "FirmwareUpdateService->Error: " + timeoutResponse);
                     FirmwareUpdateFailed?.Invoke(true);
                     _abort = true;
+                    _updateComplete = true;
                     CleanUp();
                 }
             }
