@@ -474,6 +474,8 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.Manager
 
                 ConnectionStatus?.Invoke(this,
                     new ConnectionStatusEventArgs(Level.Error, extension.BluetoothName, new[] { "connectionFailed" }, true));
+
+                ConnectExtensionFroQueue(new DeviceConnectionEventArgs(extension.BluetoothName, extension.BluetoothAddress, 0, null, false));
             }
         }
 
