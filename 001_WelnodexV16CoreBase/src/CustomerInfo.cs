@@ -25,8 +25,8 @@ namespace Welnodex.V16.Core.Base
                };
     }
     /// <summary>
-    /// Throws NullReferenceException if any field on this instance is null; fields on the other
-    /// instance may be null and then compare as unequal.
+    /// Compares each field by value; a null field on either instance equals only a null field
+    /// on the other instance.
     /// </summary>
     public bool Equals(ICustomerInfo obj)
     {
@@ -34,11 +34,11 @@ namespace Welnodex.V16.Core.Base
 
       if (retVal)
       {
-        retVal = CustomerAddress.Equals(obj.CustomerAddress) &&
-                 CustomerName.Equals(obj.CustomerName) &&
-                 CustomerNumber.Equals(obj.CustomerNumber) &&
-                 CustomerAdditionalInfo.Equals(obj.CustomerAdditionalInfo) &&
-                 PIN.Equals(obj.PIN);
+        retVal = string.Equals(CustomerAddress, obj.CustomerAddress) &&
+                 string.Equals(CustomerName, obj.CustomerName) &&
+                 string.Equals(CustomerNumber, obj.CustomerNumber) &&
+                 string.Equals(CustomerAdditionalInfo, obj.CustomerAdditionalInfo) &&
+                 string.Equals(PIN, obj.PIN);
       }
 
       return retVal;
