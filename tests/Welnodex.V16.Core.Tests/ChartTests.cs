@@ -129,6 +129,19 @@ namespace Welnodex.V16.Core.Tests
         }
 
         [Fact]
+        public void OffWinsOverTheOnCommandsOfTheSameMinute()
+        {
+            // Three commands at 08:00 with the off one in the middle, then on again at 09:00.
+            var program = Program(0, (CommandType.On, ON), (CommandType.Off, ON), (CommandType.On, ON), (CommandType.On, 9 * 60), (CommandType.Off, OFF));
+            var timerProgram = new TimerProgram();
+            timerProgram.SwitchingPrograms.Add(program);
+
+            var map = SwitchingMapCreator.CalculateMap(0, timerProgram, Settings(), new DateTime(2025, 6, 10), new DateTime(2025, 6, 10, 23, 59, 59));
+
+            Assert.Equal((0, 1), (map[ON + 1, 0], map[9 * 60 + 1, 0]));
+        }
+
+        [Fact]
         public void SunsetCommandMovesOneHourLaterWhenDaylightSavingTimeStarts()
         {
             var program = Program(0, (CommandType.On, 0), (CommandType.Off, 23 * 60));

@@ -405,6 +405,7 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
                                 removeStates.Add(k);
                         }
                     }
+                    i = upperEnd - 1;
                 }
             }
             for (int i = removeStates.Count - 1; i >= 0; i--)
@@ -519,7 +520,7 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
                             }
                             if (currentCommand.AstroCorrection == 1 && sunriseTimeOfDay <= commandTimeOfDay)
                             {
-                                commands.Remove(currentCommand);
+                                RemoveCommand(commands, currentCommand, ref i);
                                 foreach (var timeCommand in astroSunriseCommands)
                                 {
                                     int midOffset = timeCommand.Offset;
@@ -527,12 +528,12 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
                                         midOffset += 60;
                                     TimeSpan astroTime = new TimeSpan(0, _astroHelper.CalculateSunrise(date) + midOffset, 0);
                                     if (astroTime.Ticks % TICKS_PER_DAY / TICKS_PER_SECOND <= commandTimeOfDay)
-                                        commands.Remove(timeCommand);
+                                        RemoveCommand(commands, timeCommand, ref i);
                                 }
                             }
                             if (currentCommand.AstroCorrection == 2 && commandTimeOfDay <= sunriseTimeOfDay)
                             {
-                                commands.Remove(currentCommand);
+                                RemoveCommand(commands, currentCommand, ref i);
                                 foreach (var timeCommand in astroSunriseCommands)
                                 {
                                     int midOffset = timeCommand.Offset;
@@ -541,7 +542,7 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
                                     TimeSpan astroTime = new TimeSpan(0, _astroHelper.CalculateSunrise(date) + midOffset, 0);
                                     long compTimeOfDay = astroTime.Ticks % TICKS_PER_DAY / TICKS_PER_SECOND;
                                     if (commandTimeOfDay <= compTimeOfDay)
-                                        commands.Remove(timeCommand);
+                                        RemoveCommand(commands, timeCommand, ref i);
                                 }
                             }
                         }
@@ -586,7 +587,7 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
                             }
                             if (currentCommand.AstroCorrection == 3 && sunsetTimeOfDay <= commandTimeOfDay)
                             {
-                                commands.Remove(currentCommand);
+                                RemoveCommand(commands, currentCommand, ref i);
                                 foreach (var timeCommand in astroSunsetCommands)
                                 {
                                     int midOffset = timeCommand.Offset;
@@ -594,12 +595,12 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
                                         midOffset += 60;
                                     TimeSpan astroTime = new TimeSpan(0, _astroHelper.CalculateSunset(date) + midOffset, 0);
                                     if (astroTime.Ticks % TICKS_PER_DAY / TICKS_PER_SECOND <= commandTimeOfDay)
-                                        commands.Remove(timeCommand);
+                                        RemoveCommand(commands, timeCommand, ref i);
                                 }
                             }
                             if (currentCommand.AstroCorrection == 4 && commandTimeOfDay <= sunsetTimeOfDay)
                             {
-                                commands.Remove(currentCommand);
+                                RemoveCommand(commands, currentCommand, ref i);
                                 foreach (var timeCommand in astroSunsetCommands)
                                 {
                                     int midOffset = timeCommand.Offset;
@@ -608,7 +609,7 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
                                     TimeSpan astroTime = new TimeSpan(0, _astroHelper.CalculateSunset(date) + midOffset, 0);
                                     long compTimeOfDay = astroTime.Ticks % TICKS_PER_DAY / TICKS_PER_SECOND;
                                     if (commandTimeOfDay <= compTimeOfDay)
-                                        commands.Remove(timeCommand);
+                                        RemoveCommand(commands, timeCommand, ref i);
                                 }
                             }
                         }
@@ -634,7 +635,7 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
                     time = item.Time.Ticks % TICKS_PER_DAY / TICKS_PER_SECOND;
                 }
                 int offset = 0;
-                if (item.Type == CommandType.RandomOff || item.Type == CommandType.Off)
+                if (item.Type == CommandType.Off)
                 {
                     offset = item.Offset;
                 }
@@ -654,6 +655,20 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
             {
                 commands.Remove(item);
             }
+        }
+
+        /// <summary>
+        /// Removes the command from the list and moves the loop index back when the removed entry
+        /// sat at or before it, so the next entry is not skipped.
+        /// </summary>
+        private static void RemoveCommand(List<ITimeCommand> commands, ITimeCommand command, ref int index)
+        {
+            int position = commands.IndexOf(command);
+            if (position < 0)
+                return;
+            commands.RemoveAt(position);
+            if (position <= index)
+                index--;
         }
 
         /// <summary>
