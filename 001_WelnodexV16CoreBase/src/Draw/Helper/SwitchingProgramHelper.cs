@@ -10,7 +10,7 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
     /// </summary>
     public class SwitchingProgramHelper
     {
-        private static int _channel;
+        private int _channel;
         
         private readonly Dictionary<DateTime, List<ISwitchingProgram>> _dateToSwitchingProgram =
             new Dictionary<DateTime, List<ISwitchingProgram>>();
@@ -261,9 +261,10 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
                 if (dateWildCardStart.Month == 2 && dateWildCardStart.Day == 29)
                 {
                     // A recurring 29 February start is only the latest occurrence if the reference
-                    // year is a leap year and the reference date is already past February.
+                    // year is a leap year and the reference date has already reached 29 February.
                     // Otherwise the search goes back to the nearest earlier leap year.
-                    if (referenceDate.Month > 2 && DateTime.IsLeapYear(referenceDate.Year))
+                    if ((referenceDate.Month > 2 || (referenceDate.Month == 2 && referenceDate.Day == 29)) &&
+                        DateTime.IsLeapYear(referenceDate.Year))
                         sunRise = new DateTime(referenceDate.Year, 2, 29);
                     else
                     {
