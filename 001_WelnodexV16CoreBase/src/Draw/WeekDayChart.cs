@@ -341,7 +341,7 @@ namespace Welnodex.V16.Core.Base.Draw
         {
             if (_isZoomed)
             {
-                if ((_zoomEnd.TimeOfDay - _zoomStart.TimeOfDay).TotalHours < 3)
+                if ((_zoomEnd.TimeOfDay - _zoomStart.TimeOfDay).Duration().TotalHours < 3)
                 {
                     _switchingMap = null;
                     _useSeconds = true;
