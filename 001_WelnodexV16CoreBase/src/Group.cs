@@ -20,6 +20,7 @@ namespace Welnodex.V16.Core.Base
             Name = name;
             // Each new group gets a fresh id; FromXml overwrites it.
             GroupId = Guid.NewGuid();
+            TimerList = new ObservableCollection<Guid>();
         }
 
         public string Name { get; set; }
@@ -37,7 +38,7 @@ namespace Welnodex.V16.Core.Base
 
             XElement timers = new XElement(XmlConsts.TIMER_PROPERTY);
 
-            // Throws if TimerList was never assigned, because only FromXml and Clone set it.
+            // Throws if TimerList has been set to null.
             foreach (Guid timerId in TimerList)
             {
                 timers.Add(new XElement(XmlConsts.TIMER_PARAMETER_ID, timerId));
@@ -72,15 +73,15 @@ namespace Welnodex.V16.Core.Base
         }
 
         /// <summary>
-        /// The clone gets a new GroupId but shares the same TimerList instance, so changes to the
-        /// clone's list also appear in the source.
+        /// The clone gets a new GroupId and its own copy of the TimerList, so changes to the
+        /// clone's list do not appear in the source.
         /// </summary>
         public IGroup Clone()
         {
             var clone = new Group();
 
             ((IGroup) clone).Name = Name;
-            ((IGroup) clone).TimerList = TimerList;
+            ((IGroup) clone).TimerList = TimerList != null ? new ObservableCollection<Guid>(TimerList) : null;
 
             return clone;
         }
