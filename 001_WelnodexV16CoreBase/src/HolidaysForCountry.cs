@@ -57,7 +57,7 @@ namespace Welnodex.V16.Core.Base {
                 // This runs once for each fixed row. IsInList keeps repeated movable rows from
                 // being added twice.
                 for (int j = 1; j < lines.Length; j++) {
-                    if (!(lines[j].Contains(cnt) && !csvLine.Contains("//"))) continue;
+                    if (!(lines[j].Contains(cnt) && !lines[j].Contains("//"))) continue;
                     _holy = new HolidayCalculation(lines[j], year);
                     if (!IsInList()) {
                         _holy.FixedFlag = 2;
