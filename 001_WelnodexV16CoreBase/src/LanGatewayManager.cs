@@ -13,7 +13,7 @@ namespace Welnodex.V16.Core.Base
 
     /// <summary>
     /// Singleton holding the in-memory gateway list. LanGateways stays null until GetLanGateways
-    /// runs, so adding or removing before a load dereferences null.
+    /// runs, so removing before a load dereferences null; adding loads the list first.
     /// </summary>
     public class LanGatewayManager
     {
@@ -52,6 +52,10 @@ namespace Welnodex.V16.Core.Base
         /// </summary>
         public bool AddLanGateway(ILanGateway lanGateway)
         {
+            if (LanGateways == null)
+            {
+                GetLanGateways();
+            }
             if (!LanGateways.Any(x => x.LanGatewayId.Equals(lanGateway.LanGatewayId)))
             {
                 LanGateways.Add(lanGateway);
