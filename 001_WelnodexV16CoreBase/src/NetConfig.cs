@@ -147,7 +147,7 @@ namespace Welnodex.V16.Core.Base
         public void OverrideSettings(INetConfig netConfig)
         {
             Address = netConfig.Address;
-            OldAddress = OldAddress;
+            OldAddress = netConfig.OldAddress;
             MacAddress = netConfig.MacAddress;
             Subnet = netConfig.Subnet;
             Dns = netConfig.Dns;
