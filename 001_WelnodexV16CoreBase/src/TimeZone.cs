@@ -12,7 +12,7 @@ namespace Welnodex.V16.Core.Base
         public TimeZone()
         {
             Name = "UTC Standard";
-            UTCOffset = 1;
+            UTCOffset = 0;
         }
 
         public TimeZone(string name,int utcoffset)
