@@ -204,9 +204,10 @@ namespace Welnodex.V16.Core.Base
             timer.OnlineState = false;
             timer.IsLanTimer = false;
             timer.IsPinProtected = false;
-            // Throws NullReferenceException when the source had no TimerProperties, since Clone
-            // leaves them null.
-            timer.TimerProperties.FirmwareVersion = 0;
+            // Clone leaves TimerProperties null when the source had none.
+            if (timer.TimerProperties != null) {
+                timer.TimerProperties.FirmwareVersion = 0;
+            }
 
             return timer;
         }
