@@ -43,6 +43,8 @@ namespace Welnodex.V16.Windows.Tests
 
                     viewModel.ChartWidth = 640;
                     viewModel.ChartHeight = 320;
+                    // a leap day, which only a leap year holds
+                    viewModel.Day = viewModel.Week = new DateTime(2028, 2, 29);
                     using (Stream png = viewModel.GeneratePng())
                     using (SKBitmap bitmap = SKBitmap.Decode(png))
                     {

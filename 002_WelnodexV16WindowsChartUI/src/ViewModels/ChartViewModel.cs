@@ -412,7 +412,8 @@ namespace Welnodex.V16.Windows.ChartUI.ViewModels
         private void SetMinMaxDate()
         {
             // If several flags are set, the later block wins. Only the month, day and time of the
-            // bounds are used later (via DayOfYear and TimeOfDay), hence the fixed year.
+            // bounds are used later (via DayOfYear and TimeOfDay), hence the fixed year of the
+            // year bound.
             if (IsYearRequired)
             {
                 _minDate = new DateTime(1900, 1, 1, 0, 0, 0);
@@ -420,7 +421,7 @@ namespace Welnodex.V16.Windows.ChartUI.ViewModels
             }
             if (IsWeekRequired)
             {
-                _minDate = new DateTime(1900, _week.Month, _week.Day, 0, 0, 0);
+                _minDate = new DateTime(_week.Year, _week.Month, _week.Day, 0, 0, 0);
                 // Example: a week starting on day N ends at day N + 7, 23:59:59, so the bound
                 // includes the day after the week.
                 DateTime week = _week.AddDays(7);
@@ -428,7 +429,7 @@ namespace Welnodex.V16.Windows.ChartUI.ViewModels
             }
             if (IsDayRequired)
             {
-                _minDate = new DateTime(1900, _day.Month, _day.Day, 0, 0, 0);
+                _minDate = new DateTime(_day.Year, _day.Month, _day.Day, 0, 0, 0);
                 DateTime day = _day.AddDays(1);
                 _maxDate = new DateTime(day.Year, day.Month, day.Day, 23, 59, 59);
             }
