@@ -398,7 +398,7 @@ namespace Welnodex.V16.Windows.ChartUI.Views
             var chartMargin = (DataContext as ChartViewModel).ChartMargin;
             var minMaxXValue = MinMaxXValueY(mousePos.Y);
 
-            selectionBox.Fill = SizeValid(point, new Point(mousePos.X, minMaxXValue), false) ? (SolidColorBrush)FindResource("SecondaryAccentColorBrush") : (SolidColorBrush)FindResource("ChartSelectionErrorColorBrush");
+            selectionBox.Fill = SizeValid(new Point(MinMaxXValueX(chartMargin.Left), point.Y), new Point(MinMaxXValueX(grdImageGrid.ActualWidth), minMaxXValue), false) ? (SolidColorBrush)FindResource("SecondaryAccentColorBrush") : (SolidColorBrush)FindResource("ChartSelectionErrorColorBrush");
 
             if (_mouseDownPos.Y < minMaxXValue)
             {
