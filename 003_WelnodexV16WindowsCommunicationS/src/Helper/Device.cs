@@ -132,7 +132,7 @@ namespace Welnodex.V16.Windows.CommunicationService.Helper
                 {
                     // Returns at once when already connected, so a second Connect does not add the
                     // same services to the list again.
-                    if (IsConnected)
+                    if (IsConnected && _services.Count > 0)
                         return true;
 
                     // Resetting here gives each pass after an exception a fresh set of 5 attempts,
@@ -189,6 +189,7 @@ namespace Welnodex.V16.Windows.CommunicationService.Helper
                     await System.Threading.Tasks.Task.Delay(1000);
                     // Disposed after the delay, so the next pass starts with a new handle.
                     _bleDevice?.Dispose();
+                    _bleDevice = null;
                     Logger.Write(Level.Error, "Device->Connect: Error: " + ex.Message);
                 }
             } while (retryPowerCycle < 3);
@@ -209,6 +210,7 @@ namespace Welnodex.V16.Windows.CommunicationService.Helper
             }
             _services.Clear();
             _bleDevice?.Dispose();
+            _bleDevice = null;
         }
         #endregion
     }
