@@ -145,7 +145,15 @@ namespace Welnodex.V16.Windows.CommunicationService.Services
                     watcher.Dispose();
                 }
 
-                MatchDeviceList();
+                await Semaphore.WaitAsync();
+                try
+                {
+                    MatchDeviceList();
+                }
+                finally
+                {
+                    Semaphore.Release();
+                }
                 ScanTimeoutElapsed?.Invoke(null, null);
                 // The flag is cleared last, so a new scan cannot start before ScanTimeoutElapsed
                 // has been raised. That event is raised with null sender and null args.
