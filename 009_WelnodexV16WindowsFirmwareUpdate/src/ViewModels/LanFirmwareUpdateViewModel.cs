@@ -231,6 +231,7 @@ namespace Welnodex.V16.Windows.FirmwareUpdateUI.ViewModels
                 {
                     _lanConnection.CleanUpFirmwareUpdate();
                     _bleConnection.CleanUpFirmwareUpdate();
+                    CleanUp();
                     
                     // If Bluetooth found its bootloader but LAN did not, the device is in
                     // bootloader mode, so the extra message points at the network path instead.
