@@ -27,7 +27,7 @@ namespace Welnodex.V16.Core.Interfaces.Helper
         {
             // Reference comparison. On the captured context, handlers are invoked directly with no
             // dispatch.
-            if (SynchronizationContext.Current == _synchronizationContext)
+            if (_synchronizationContext == null || SynchronizationContext.Current == _synchronizationContext)
             {
                 RaiseCollectionChanged(e);
             }
@@ -49,7 +49,7 @@ namespace Welnodex.V16.Core.Interfaces.Helper
 
         protected override void OnPropertyChanged(PropertyChangedEventArgs e)
         {
-            if (SynchronizationContext.Current == _synchronizationContext)
+            if (_synchronizationContext == null || SynchronizationContext.Current == _synchronizationContext)
             {
                 RaisePropertyChanged(e);
             }
