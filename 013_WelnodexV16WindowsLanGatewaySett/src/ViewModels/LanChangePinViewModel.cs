@@ -318,7 +318,7 @@ namespace Welnodex.V16.Windows.LanGatewaySettingsUI.ViewModels
 
         #region Region Management
         /// <summary>
-        /// Mode flags are only ever set to true here, from whichever parameters are present.
+        /// Mode flags are cleared here, then set to true from whichever parameters are present.
         /// SystemCount is -1 when SysCount is absent.
         /// </summary>
         public void OnNavigatedTo(NavigationContext navigationContext)
@@ -326,6 +326,9 @@ namespace Welnodex.V16.Windows.LanGatewaySettingsUI.ViewModels
             IsProcessing = false;
             NewPin = string.Empty;
             SystemCount = -1;
+            SetPin = ChangePin = EnterPin = RemovePin = false;
+            KeepPin = false;
+            OldPin = string.Empty;
             if (navigationContext.Parameters["SetPin"] != null)
             {
                 SetPin = true;
