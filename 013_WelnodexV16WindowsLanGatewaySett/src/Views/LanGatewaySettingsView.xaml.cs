@@ -39,9 +39,13 @@ namespace Welnodex.V16.Windows.LanGatewaySettingsUI.Views
             }
         }
 
+        private bool _longitudeError;
+        private bool _latitudeError;
+        private bool _hourCounterError;
+
         /// <summary>
-        /// Each text change overwrites SettingErrors, so whichever field was validated last decides
-        /// the flag. For example, a valid latitude edit clears an error left by an invalid
+        /// Each field keeps its own error flag, and SettingErrors stays set while any field is
+        /// invalid. For example, a valid latitude edit does not clear an error left by an invalid
         /// longitude.
         /// </summary>
         private void ValidateLongitudeInput(object sender, TextChangedEventArgs e)
@@ -50,7 +54,8 @@ namespace Welnodex.V16.Windows.LanGatewaySettingsUI.Views
             var textBox = sender as TextBox;
             var value = textBox.Text;
             var result = validator.Validate(value);
-            Model.SettingErrors = !result.IsValid;
+            _longitudeError = !result.IsValid;
+            Model.SettingErrors = _longitudeError || _latitudeError || _hourCounterError;
         }
 
         private void ValidateLatitudeInput(object sender, TextChangedEventArgs e)
@@ -59,7 +64,8 @@ namespace Welnodex.V16.Windows.LanGatewaySettingsUI.Views
             var textBox = sender as TextBox;
             var value = textBox.Text;
             var result = validator.Validate(value);
-            Model.SettingErrors = !result.IsValid;
+            _latitudeError = !result.IsValid;
+            Model.SettingErrors = _longitudeError || _latitudeError || _hourCounterError;
         }
 
         private void ValidateHourCounterInput(object sender, TextChangedEventArgs e)
@@ -68,7 +74,8 @@ namespace Welnodex.V16.Windows.LanGatewaySettingsUI.Views
             var textBox = sender as TextBox;
             var value = textBox.Text;
             var result = validator.Validate(value);
-            Model.SettingErrors = !result.IsValid;
+            _hourCounterError = !result.IsValid;
+            Model.SettingErrors = _longitudeError || _latitudeError || _hourCounterError;
         }
 
         /// <summary>

@@ -45,27 +45,34 @@ namespace Welnodex.V16.Windows.TimerSettingsUI.Views
             }
         }
 
+        private bool _longitudeError;
+        private bool _latitudeError;
+        private bool _hourCounterError;
+
         private void ValidateLongitudeInput(object sender, TextChangedEventArgs e)
         {
             var validator = new PresentationUtility.Validation.LongitudeValidator();
             var input = (sender as TextBox).Text;
-            // All three validators write the same flag, so the most recently edited field decides
-            // SettingErrors. An invalid entry can be cleared by a valid edit in another field.
-            Model.SettingErrors = !validator.Validate(input).IsValid;
+            // Each field keeps its own error flag, and SettingErrors stays set while any field is
+            // invalid, so a valid edit in another field does not clear an invalid entry.
+            _longitudeError = !validator.Validate(input).IsValid;
+            Model.SettingErrors = _longitudeError || _latitudeError || _hourCounterError;
         }
 
         private void ValidateLatitudeInput(object sender, TextChangedEventArgs e)
         {
             var validator = new PresentationUtility.Validation.LatitudeValidator();
             var input = (sender as TextBox).Text;
-            Model.SettingErrors = !validator.Validate(input).IsValid;
+            _latitudeError = !validator.Validate(input).IsValid;
+            Model.SettingErrors = _longitudeError || _latitudeError || _hourCounterError;
         }
 
         private void ValidateHourCounterInput(object sender, TextChangedEventArgs e)
         {
             var validator = new PresentationUtility.Validation.HourCounterValidator();
             var input = (sender as TextBox).Text;
-            Model.SettingErrors = !validator.Validate(input).IsValid;
+            _hourCounterError = !validator.Validate(input).IsValid;
+            Model.SettingErrors = _longitudeError || _latitudeError || _hourCounterError;
         }
 
         /// <summary>
