@@ -172,8 +172,9 @@ namespace Welnodex.V16.Windows.Printing.Handler
 
         /// <summary>
         /// Renders one page from the saved resume state. Each call advances that state, so pages
-        /// must be requested in order and InitPrograms must be called before a new pass. The
-        /// returned value is what the signature field reports, and GetPage stores it as the
+        /// must be requested in order and InitPrograms must be called before a new pass. If a
+        /// program does not fit, true is returned without the signature field; otherwise the
+        /// returned value is what the signature field reports. GetPage stores it as the
         /// more-pages flag.
         /// </summary>
         private bool PrintAll(DrawingContext dc)
@@ -208,7 +209,7 @@ namespace Welnodex.V16.Windows.Printing.Handler
                 _currentY += DISTANCE_TO_PAGE_HEADER;
                 // A true result means the page is full. The loop stops here, leaving the index on
                 // this program so the next page continues it.
-                if (PrintSwitchingProgram(dc, prog)) break;
+                if (PrintSwitchingProgram(dc, prog)) return true;
                 _actSwitchingProgramIndex++;
                 _actRangeIndex = 0;
                 _actTimeCommandIndex = 0;
