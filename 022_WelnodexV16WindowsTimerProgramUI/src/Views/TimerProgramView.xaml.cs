@@ -13,6 +13,7 @@ namespace Welnodex.V16.Windows.TimerProgramUI.Views
     public partial class TimerProgramView : UserControl
     {
         IEventAggregator _eventAggregator;
+        bool _viewsInitialized;
         public string ViewName => ViewNames.TimerProgramViewName;
 
         public TimerProgramView(TimerProgramViewModel viewModel,
@@ -22,10 +23,12 @@ namespace Welnodex.V16.Windows.TimerProgramUI.Views
             _eventAggregator = eventAggregator;            
             InitializeComponent();
             DataContext = viewModel;
-            // Views are set up on every Loaded, which fires again each time the control re-enters
+            // Views are set up on the first Loaded only; Loaded fires again each time the control re-enters
             // the visual tree.
             Loaded += (s, e) =>
             {
+                if (_viewsInitialized) return;
+                _viewsInitialized = true;
                 RegionController regionController = container.Resolve<RegionController>();
                 regionController.InitializeViews();
             };
