@@ -248,27 +248,12 @@ namespace Welnodex.V16.Windows.TimerSettingsUI.ViewModels
             IsProcessing = false;
             NewPin = "";
 
-            // Flags are only ever set to true here and never cleared. A reused view model keeps
-            // the modes from earlier navigations.
-            if (navigationContext.Parameters["SetPin"] != null)
-            {
-                SetPin = true;
-            }
-
-            if (navigationContext.Parameters["ChangePin"] != null)
-            {
-                ChangePin = true;
-            }
-
-            if (navigationContext.Parameters["EnterPin"] != null)
-            {
-                EnterPin = true;
-            }
-
-            if (navigationContext.Parameters["RemovePin"] != null)
-            {
-                RemovePin = true;
-            }
+            // Flags are set from the current navigation parameters on every navigation, so a
+            // reused view model does not keep the modes from earlier navigations.
+            SetPin = navigationContext.Parameters["SetPin"] != null;
+            ChangePin = navigationContext.Parameters["ChangePin"] != null;
+            EnterPin = navigationContext.Parameters["EnterPin"] != null;
+            RemovePin = navigationContext.Parameters["RemovePin"] != null;
 
             if (ChangePin)
             {
