@@ -64,7 +64,7 @@ namespace Welnodex.V16.Windows.Tests
             // Twenty 20-byte packets; the timer confirms each ten with a receipt.
             var image = Enumerable.Range(0, 400).Select(x => (byte)(x * 3)).ToArray();
             var zipPath = CreateDfuPackage(Path.Combine(_folder, "timer.zip"), image);
-            // The timer control (019) hands in the out-of-date devices; no firmware server is
+            // The timer control hands in the out-of-date devices; no firmware server is
             // listed here, so the timer is put on the list as the version check would.
             var devices = _container.Resolve<IFirmwareDevices>(new ParameterOverride("timer", timer));
             var device = _container.Resolve<IFirmwareDevice>();

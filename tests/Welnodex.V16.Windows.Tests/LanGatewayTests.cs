@@ -44,7 +44,7 @@ namespace Welnodex.V16.Windows.Tests
             _container = StartTests.Start();
             _dataService = _container.Resolve<IDataService>();
             _lan = _container.Resolve<IConnectionManager>().LanConnection;
-            // What the communication module (003) does with the connections.
+            // What the communication module does with the connections.
             _dataService.SubscribeToLanConnection(_lan);
 
             // The region controller only navigates the popup region.

@@ -42,7 +42,7 @@ namespace Welnodex.V16.Windows.Tests
         [Fact]
         public void EveryKeyTheCodeLooksUpHasAText()
         {
-            string[] keys = Directory.GetDirectories(RepositoryRoot(), "0*")
+            string[] keys = Directory.GetDirectories(RepositoryRoot(), "Welnodex.V16.*")
                 .SelectMany(x => Directory.GetFiles(x, "*.cs", SearchOption.AllDirectories))
                 .Where(x => !x.EndsWith("New.cs"))
                 .Select(x => Regex.Replace(File.ReadAllText(x), @"//[^\n]*", ""))

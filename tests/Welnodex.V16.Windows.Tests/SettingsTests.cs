@@ -19,7 +19,7 @@ using Xunit;
 namespace Welnodex.V16.Windows.Tests
 {
     /// <summary>
-    /// The application settings page (006) over the services the core and file system modules
+    /// The application settings page over the services the core and file system modules
     /// start (StartTests): saving into Settings.csv and the defaults new timers take.
     /// </summary>
     public class SettingsTests : IDisposable

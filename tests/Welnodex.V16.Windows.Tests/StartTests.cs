@@ -19,18 +19,19 @@ namespace Welnodex.V16.Windows.Tests
     using FileSystemHandler = FileSystemHandler.Handler.FileSystemHandler;
 
     /// <summary>
-    /// The program's start: the core services module (007) and the file system module (004) as
+    /// The program's start: the core services module and the file system module as
     /// PrismApplication runs them, over the data files an installer puts in place.
     /// </summary>
     public class StartTests
     {
         /// <summary>
         /// FileSystemHandler reads the shipped data files from the all-users data folder (on Windows
-        /// %ProgramData%\Welnodex\V16, which the build of 006 fills); here the test puts them there.
+        /// %ProgramData%\Welnodex\V16, which the build of Windows.Main fills); here the test puts
+        /// them there.
         /// </summary>
         internal static string InstallDataFiles([CallerFilePath] string sourceFile = "")
         {
-            string data = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFile), "..", "..", "001_WelnodexV16CoreBase", "Data"));
+            string data = Path.GetFullPath(Path.Combine(Path.GetDirectoryName(sourceFile), "..", "..", "Welnodex.V16.Core.Base", "Data"));
             string target = new FileSystemHandler().ApplicationFilesPath;
             foreach (string file in Directory.GetFiles(data, "*", SearchOption.AllDirectories))
             {

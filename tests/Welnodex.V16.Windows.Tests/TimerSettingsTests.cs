@@ -91,7 +91,7 @@ namespace Welnodex.V16.Windows.Tests
         {
             var standIn = new BluetoothTimerStandIn(ConnectionProtocolManager.TimerProtocol, TimerAddress, "Timer", "000123458");
             standIn.SetValue(CharacteristicType.VersionEEPROMType, "010001B10");
-            // What the communication module (003) does with the Windows Bluetooth service.
+            // What the communication module does with the Windows Bluetooth service.
             _connectionManager.BluetoothConnection.Initialize(standIn);
             _dataService.SubscribeToBluetoothConnection(_connectionManager.BluetoothConnection);
             _connectionManager.BluetoothConnection.StartBluetoothScan();
