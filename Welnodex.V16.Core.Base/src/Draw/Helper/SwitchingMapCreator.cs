@@ -99,7 +99,7 @@ namespace Welnodex.V16.Core.Base.Draw.Helper
                             // started 1000 s before midnight: 1000 % 900 = 100, so the relay is on
                             // with 500 s left. Seconds of diff are not counted and a zero period
                             // divides by zero.
-                            int diffPos = ((diff.Days * 86400) + (diff.Hours * 3600) + (diff.Minutes * 60)) % (cycleTimeOn + cycleTimeOff);
+                            int diffPos = ((diff.Days * SECONDS_OF_DAY) + (diff.Hours * 3600) + (diff.Minutes * 60)) % (cycleTimeOn + cycleTimeOff);
                             if (diffPos < cycleTimeOn)
                             {
                                 startState = RelaisState.CycleOn;
