@@ -80,8 +80,8 @@ namespace Welnodex.V16.Core.Base
         {
             var clone = new Group();
 
-            ((IGroup) clone).Name = Name;
-            ((IGroup) clone).TimerList = TimerList != null ? new ObservableCollection<Guid>(TimerList) : null;
+            clone.Name = Name;
+            clone.TimerList = TimerList != null ? new ObservableCollection<Guid>(TimerList) : null;
 
             return clone;
         }
