@@ -85,7 +85,9 @@ namespace Welnodex.V16.Core.Tests
             connection.FirmwareUpdateProgress += (s, e) => { if (e.UpdateStopped) stoppedWith = e.Message; };
             Task<bool> Update(string zipPath)
             {
-                var outcome = new TaskCompletionSource<bool>();
+                // The test goes on after the update's handler has returned, as the user starts the next
+                // update from the update view, not from inside the completion event.
+                var outcome = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
                 connection.FirmwareUpdateComplete += (s, e) => outcome.TrySetResult(e.IsComplete);
                 connection.FirmwareUpdateFailed += (s, e) => outcome.TrySetResult(false);
                 connection.StartDeviceFirmwareUpdate(TimerAddress, zipPath, false, false);
