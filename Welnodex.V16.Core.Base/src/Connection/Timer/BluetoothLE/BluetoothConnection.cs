@@ -78,7 +78,6 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         private List<string> _discoveredTimer;
         private ChannelExtensionConnectionProtocol _extensionProtocol;
         private FirmwareUpdateService _firmwareUpdateservice;
-        private bool _isConnecting;
         private string _notifyAddress;
         private Queue<ICharacteristicWriteCommand> _queue;
         private TaskCompletionSource<bool> _taskCompletionSource;
@@ -118,17 +117,13 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
 
         /// <summary>
         /// Cancels the shared token, which makes every pending operation return early at its next
-        /// IsConnectionCancelled check. A pending connect is no longer marked as connecting.
+        /// IsConnectionCancelled check.
         /// </summary>
         public void Cancel()
         {
             if (_cancellationToken != null)
             {
                 _cancellationToken.Cancel();
-            }
-            if (_isConnecting)
-            {
-                _isConnecting = false;
             }
         }
 
@@ -194,7 +189,7 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         /// <summary>
         /// Starts a connection without waiting for it. The semaphore is released as soon as the
         /// request is issued. OnDeviceConnected, OnDeviceConnectionFailed or the 10 s watchdog
-        /// reports the result. _isConnecting marks a connection that is still pending.
+        /// reports the result.
         /// </summary>
         public async Task ConnectToDevice(string bluetoothAddress)
         {
@@ -209,7 +204,6 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 Logger.Write(Level.Dev, "BluetoothConnection->ConnectToDevice: " + bluetoothAddress);
                 _connectedTimer.RemoveAll(x => x.Equals(bluetoothAddress));
                 _bluetoothService.ConnectToDevice(bluetoothAddress);
-                _isConnecting = true;
                 // The handler is kept in a field so that it can be detached exactly, both by the
                 // watchdog and on connect. Each call overwrites it, so only the latest handler can
                 // be detached from the field.
@@ -1327,7 +1321,6 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
 
         private void OnExtensionConnected(object sender, DeviceConnectedEventArgs e)
         {
-            _isConnecting = false;
             _connectedTimer.Add(e.BluetoothAddress);
             Logger.Write(Level.Dev, "BluetoothConnection->OnExtensionConnected: " + e.BluetoothAddress);
             _taskCompletionSource?.TrySetResult(true);
@@ -1723,7 +1716,6 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         /// </summary>
         private async void OnDeviceConnected(object sender, DeviceConnectedEventArgs e)
         {
-            _isConnecting = false;
             // The address is added on every connect, duplicates included. The watchdog only checks
             // that the address is contained.
             _connectedTimer.Add(e.BluetoothAddress);

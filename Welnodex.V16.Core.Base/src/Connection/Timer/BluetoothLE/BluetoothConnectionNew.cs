@@ -32,7 +32,6 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
         private readonly System.Timers.Timer _stopWatch = new System.Timers.Timer { AutoReset = false, Interval = 10000 };
 
         private IBluetoothLEServiceNew _bluetoothService;
-        private bool _isConnecting;
         private List<IExtension> _discoveredExtensions;
         private List<Guid> _discoveredTimer;
         private ChannelExtensionConnectionProtocol _extensionProtocol;
@@ -118,19 +117,13 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                
 
         /// <summary>
-        /// Cancels the current token. If a connect is still pending, it is no longer marked as
-        /// connecting.
+        /// Cancels the current token.
         /// </summary>
         public void Cancel()
         {
             if (_cancellationToken != null)
             {
                 _cancellationToken.Cancel();
-            }
-
-            if (_isConnecting)
-            {
-                _isConnecting = false;
             }
         }
         
@@ -208,7 +201,6 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
                 Logger.Write(Level.Debug, $"BluetoothConnection->ConnectToDevice: {id}");
                 _connectedTimer.RemoveAll(x => x.Equals(id));
                 _bluetoothService.ConnectToDevice(id);
-                _isConnecting = true;
 
                 // Starts a one-shot 10000 ms timer (AutoReset is false). If the device is not in
                 // _connectedTimer when it fires, TimerConnectionFailed is raised. The handler of an
@@ -1408,7 +1400,6 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
 
         private void OnExtensionConnected(object sender, DeviceConnectedEventArgs e)
         {
-            _isConnecting = false;
             _connectedTimer.Add(e.Id);
             Logger.Write(Level.Info, $"BluetoothConnection->{nameof(OnExtensionConnected)}: {e.Id}");
 
@@ -1815,7 +1806,6 @@ namespace Welnodex.V16.Core.Base.Connection.Timer.BluetoothLE
 
         private async void OnDeviceConnected(object sender, DeviceConnectedEventArgs e)
         {
-            _isConnecting = false;
             _connectedTimer.Add(e.Id);
             Logger.Write(Level.Debug, $"BluetoothConnection->OnDeviceConnected: {e.Id} | {e.DeviceName}");
             _stopWatch.Elapsed -= _stopWatchElapsedHandler;
