@@ -23,8 +23,8 @@ namespace Welnodex.V16.Windows.TimerProgramUI.Views
             _eventAggregator = eventAggregator;            
             InitializeComponent();
             DataContext = viewModel;
-            // Views are set up on the first Loaded only; Loaded fires again each time the control re-enters
-            // the visual tree.
+            // Views are set up on the first Loaded only; Loaded fires again each time the control
+            // re-enters the visual tree.
             Loaded += (s, e) =>
             {
                 if (_viewsInitialized) return;
