@@ -49,15 +49,14 @@ namespace Welnodex.V16.Windows.Main
 
 		protected override void OnStartup(StartupEventArgs e)
 		{
-			base.OnStartup(e);
-
 			// "MainResource" must be registered before any view asks ResourceManagerService for a
-			// localized string.
+			// localized string, so the shell and the modules are started after it.
 			MessageListener.Instance.ReceiveMessage("Beginn Initialization");
 
 			try
 			{
 				RegisterLocalization();
+				base.OnStartup(e);
 			}
 			catch (System.IO.FileNotFoundException)
 			{
