@@ -40,8 +40,8 @@ namespace Welnodex.V16.Windows.MapControlUI.Controller
         {
 
             // The keys "Latitude" and "Longitude" must match what the target settings view reads;
-            // a null location throws here.
-            NavigationParameters parameter = new NavigationParameters
+            // a null location passes no parameters, as NavigateBack() does.
+            NavigationParameters parameter = location == null ? null : new NavigationParameters
             {
                 { "Latitude", location.Latitude },
                 { "Longitude", location.Longitude }
