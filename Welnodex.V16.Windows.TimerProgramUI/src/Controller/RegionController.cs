@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using Prism.Events;
 using Prism.Regions;
 using Welnodex.V16.Windows.ChartUI.Views;
@@ -50,9 +51,14 @@ namespace Welnodex.V16.Windows.TimerProgramUI.Controller
             RegionManager.RequestNavigate("StatusbarRegion", ViewNames.StatusbarViewUri);
             RegionManager.RequestNavigate("TimerProgramDataRegion", ViewNames.TimerProgramDataViewUri);
             // The override hands "YearChart" to the chartName constructor parameter; the chart is
-            // added and activated directly rather than navigated to.
-            ChartView View = _container.Resolve<ChartView>(new ParameterOverride("chartName", "YearChart"));
-            RegionManager.AddToRegion("ChartRegion", View);
+            // added and activated directly rather than navigated to. A year chart already in the
+            // region is reused, so each call does not add another.
+            ChartView View = RegionManager.Regions["ChartRegion"].Views.OfType<ChartView>().FirstOrDefault(x => x.ViewName == "YearChart");
+            if (View == null)
+            {
+                View = _container.Resolve<ChartView>(new ParameterOverride("chartName", "YearChart"));
+                RegionManager.AddToRegion("ChartRegion", View);
+            }
             // Adding a view to a region does not make it visible; activation is needed for it to
             // show.
             RegionManager.Regions["ChartRegion"].Activate(View);
