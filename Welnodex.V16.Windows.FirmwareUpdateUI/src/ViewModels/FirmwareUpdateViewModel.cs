@@ -459,10 +459,11 @@ namespace Welnodex.V16.Windows.FirmwareUpdateUI.ViewModels
 
             _childWindow = obj as ChildWindow;
 
-            // Handlers are detached only while an update is running, because InitUpdate attaches
-            // them only then.
+            // Handlers are detached and the watcher stopped only while an update is running,
+            // because InitUpdate attaches them only then.
             if (IsUpdating)
             {
+                _runWatcher = false;
                 _bluetoothConnection.FirmwareUpdateProgress -= OnFirmwareUpdateProgress;
                 _bluetoothConnection.FirmwareUpdateComplete -= OnFirmwareUpdateComplete;
                 _bluetoothConnection.FirmwareUpdateFailed -= OnFirmwareUpdateFailed;
