@@ -71,12 +71,14 @@ namespace Welnodex.V16.Windows.TimeCommandDialogUI.Views
 
         /// <summary>
         /// A channel value is treated as a list box index, so channel n selects the item at
-        /// position n. Values outside the item range select nothing.
+        /// position n. Values outside the item range select nothing. The previous command's
+        /// selection is cleared first.
         /// </summary>
         private void SelectChannels(ObservableCollection<int> list)
         {
             if (list != null)
             {
+                lbxChannels.SelectedItems.Clear();
                 foreach (var channel in list)
                 {
                     for (var i = 0; i < lbxChannels.Items.Count; i++)
@@ -132,15 +134,17 @@ namespace Welnodex.V16.Windows.TimeCommandDialogUI.Views
 
         private void TimeTypeSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            // Reads AddedItems[0] without a count check, so it relies on a selection always being
-            // added.
+            // A cleared selection leaves the grids as they are.
+            if (e.AddedItems.Count == 0)
+                return;
+
             if ((TimeType) e.AddedItems[0] == TimeType.Time)
             {
                 grdTime.Visibility = Visibility.Visible;
 
                 // For Dim and DisplayTimerData, a fixed time leaves both offset grids as they
-                // were.
-                CommandType commandType = (CommandType) lbxCommandType.SelectedItem;
+                // were. When no command type is selected, it is read as the enum value 0.
+                CommandType commandType = (CommandType) ((CommandType?) lbxCommandType.SelectedItem ?? 0);
                 if (commandType != CommandType.Dim && commandType != CommandType.DisplayTimerData)
                 {
                     grdOffset.Visibility = Visibility.Collapsed;
